@@ -1,0 +1,158 @@
+using Welsabex.Boundary;
+
+namespace Welsabex.App.Shell;
+
+/// <summary>
+/// The one reading of an <see cref="AgentOperationOutcome"/> the inspector
+/// trusts: whether an operation carries only values this build knows, whether
+/// its control matches its outcome, which failure reason it carries and
+/// whether it is a done one.
+/// </summary>
+internal static class AgentOperationOutcomes
+{
+    /// <summary>
+    /// Whether this <see cref="AgentOperation"/> is one this build is willing
+    /// to act on: <see cref="Incoherence"/> finds nothing wrong with it.
+    /// </summary>
+    public static bool IsCoherent(this AgentOperation operation) => Incoherence(operation) is null;
+
+    /// <summary>
+    /// Why this <see cref="AgentOperation"/> is refused, or <c>null</c> when
+    /// it is not: it carries a presentation, control or failure reason this
+    /// build does not know, or its control and outcome disagree about whether
+    /// it is done.
+    /// </summary>
+    public static string? Incoherence(this AgentOperation operation)
+    {
+        // A null operation throws here rather than being reported as incoherent.
+        ArgumentNullException.ThrowIfNull(operation);
+        // The unknown-value test runs before the done comparison, so an unknown value is reported
+        // as such even when control and outcome also disagree. FailureReason is null for every
+        // outcome that is not a service failure, so the third test can only trip on a failed
+        // outcome.
+        if (
+            operation.Presentation is AgentOperationPresentation.Unknown
+            || operation.Control is AgentOperationControl.Unknown
+            || operation.Outcome.FailureReason() is AgentOperationFailureReason.Unknown
+        )
+        {
+            return "the agentOperation carries a value this build does not know";
+        }
+        // Both mismatches are refused. A delivered stop whose control is not Done is refused, and
+        // so is a Done control over a declined stop. Only agreement in both directions yields
+        // null.
+        return operation.Outcome.IsDone() == (operation.Control == AgentOperationControl.Done)
+            ? null
+            : "the agentOperation's control and outcome disagree";
+    }
+
+    /// <summary>
+    /// The reason the daemon surface failed, when the outcome is such a
+    /// failure; <c>null</c> for every other outcome.
+    /// </summary>
+    public static AgentOperationFailureReason? FailureReason(this AgentOperationOutcome outcome) =>
+        outcome.Match(
+            stop: stop => stop.Match(
+                delivered: () => null,
+                declined: () => null,
+                unknownItem: () => null,
+                unknownJob: () => null,
+                serviceFailed: reason => (AgentOperationFailureReason?)reason
+            ),
+            reopen: reopen => reopen.Match(
+                delivered: () => null,
+                declined: () => null,
+                unknownItem: () => null,
+                serviceFailed: reason => (AgentOperationFailureReason?)reason
+            ),
+            // The clean enrollment is the done one; the other cases are
+            // ordinary refusals, and only the service failure carries a reason.
+            enroll: enroll => enroll.Match(
+                enrolled: _ => null,
+                declined: () => null,
+                unknownProfile: () => null,
+                invalidBinding: () => null,
+                incompatible: _ => null,
+                serviceFailed: reason => (AgentOperationFailureReason?)reason
+            ),
+            move: MoveFailure,
+            movementChange: MoveFailure,
+            release: release => release.Match(
+                answered: _ => null,
+                decided: () => null,
+                unknownRequest: () => null,
+                invalidAnswer: () => null,
+                unknownBinding: () => null,
+                delivered: () => null,
+                serviceFailed: reason => (AgentOperationFailureReason?)reason
+            )
+        );
+
+    /// <summary>
+    /// Whether this outcome is a done one: a delivered stop or reopen, a
+    /// completed enrollment, a completed move or an answered release.
+    /// </summary>
+    public static bool IsDone(this AgentOperationOutcome outcome) =>
+        outcome.Match(
+            stop: stop => stop.Match(
+                delivered: () => true,
+                declined: () => false,
+                unknownItem: () => false,
+                unknownJob: () => false,
+                serviceFailed: _ => false
+            ),
+            reopen: reopen => reopen.Match(
+                delivered: () => true,
+                declined: () => false,
+                unknownItem: () => false,
+                serviceFailed: _ => false
+            ),
+            enroll: enroll => enroll.Match(
+                enrolled: _ => true,
+                declined: () => false,
+                unknownProfile: () => false,
+                invalidBinding: () => false,
+                incompatible: _ => false,
+                serviceFailed: _ => false
+            ),
+            move: MoveDone,
+            movementChange: MoveDone,
+            release: release => release.Match(
+                answered: _ => true,
+                decided: () => false,
+                unknownRequest: () => false,
+                invalidAnswer: () => false,
+                unknownBinding: () => false,
+                delivered: () => false,
+                serviceFailed: _ => false
+            )
+        );
+
+    /// <summary>
+    /// Move and movementChange share this, so both kinds read the same. Only serviceFailed carries
+    /// a reason, and every refusal yields null.
+    /// </summary>
+    private static AgentOperationFailureReason? MoveFailure(AgentMoveOutcome move) =>
+        move.Match(
+            registered: () => null,
+            unregistered: () => null,
+            declined: () => null,
+            unknownItem: () => null,
+            unknownTarget: () => null,
+            serviceFailed: reason => (AgentOperationFailureReason?)reason
+        );
+
+    /// <summary>
+    /// Only a registered move is done. An unregistered one counts as not done, like the refusals,
+    /// so its control must not be Done.
+    /// </summary>
+    private static bool MoveDone(AgentMoveOutcome move) =>
+        move.Match(
+            registered: () => true,
+            unregistered: () => false,
+            declined: () => false,
+            unknownItem: () => false,
+            unknownTarget: () => false,
+            serviceFailed: _ => false
+        );
+}

@@ -1,0 +1,34 @@
+using System.Text.Json;
+
+namespace Welsabex.App.Shell {
+    public enum AgentPanelKind {
+        Unavailable,
+        UpdateRequired,
+        NoAccess
+    }
+
+    public enum AgentConnectHandoff {
+        Form,
+        Command
+    }
+
+    /// <summary>
+    /// Declaration order sets the numeric values; appending keeps existing ones, reordering changes
+    /// them.
+    /// </summary>
+    public enum AgentReportingOff {
+        CanTurnOn,
+        NotOwner,
+        HasHistory,
+        CollieBound,
+        Unavailable
+    }
+
+    public enum AgentReportingTrailing {
+        Checking,
+        On,
+        Off,
+        TurnOn,
+        Retry
+    }
+}

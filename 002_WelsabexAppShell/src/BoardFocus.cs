@@ -1,0 +1,25 @@
+namespace Welsabex.App.Shell;
+
+public enum CardFocusCause
+{
+    Pointer,
+    Keyboard,
+    Programmatic,
+}
+
+public enum ColumnPickerFocusAt
+{
+    Elsewhere,
+    Picker,
+    Holder,
+}
+
+/// <summary>
+/// An unset move reads as None, the zero-valued first member.
+/// </summary>
+public enum ColumnPickerFocusMove
+{
+    None,
+    HandToHolder,
+    ReturnToPicker,
+}

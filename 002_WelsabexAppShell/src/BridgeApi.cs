@@ -1,0 +1,1 @@
+namespace Welsabex.App.Shell;

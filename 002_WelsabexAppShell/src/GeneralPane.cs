@@ -1,0 +1,77 @@
+using Welsabex.Api.Types;
+using Welsabex.App.Version;
+using Welsabex.Boundary;
+
+namespace Welsabex.App.Shell;
+
+/// <summary>
+/// The General pane's copy.
+/// </summary>
+public static class GeneralPane
+{
+    /// <summary>The read-only board label.</summary>
+    public const string BoardTitle = "Board";
+
+    /// <summary>The celebration toggle label.</summary>
+    public const string CelebrateTitle = "Celebrate completed task cleanup";
+
+    /// <summary>The celebration footnote.</summary>
+    public const string CelebrateFootnote =
+        "Clearing the Done column with the bin animates completed tasks out with a short "
+        + "celebration. Turning off animation effects in Windows still turns the effect off.";
+
+    /// <summary>The data section label.</summary>
+    public const string DataTitle = "Data";
+
+    /// <summary>The private-project export consent label.</summary>
+    public const string ExportToggleTitle = "Include this PC's projects in Momentum";
+
+    /// <summary>The frozen unavailable copy shown when export is absent/unknown.</summary>
+    public const string ExportUnavailable =
+        "Sending this PC's projects to Momentum is not built on Windows yet.";
+
+    /// <summary>The available manual export action label.</summary>
+    public const string ExportNowTitle = "Export Now";
+
+    /// <summary>The available export consequence footnote.</summary>
+    public const string ExportFootnote =
+        "Sends a record of how work moves, never task titles or notes. Shared projects are already included.";
+
+    /// <summary>The disclosure label.</summary>
+    public const string DisclosureTitle = "What gets shared?";
+
+    /// <summary>The disclosure opening paragraph.</summary>
+    public const string DisclosureSummary =
+        "When this is on, Welsabex Buzz sends a record of how work moves in your projects on this PC, "
+        + "so Momentum can show trends for them and not just today's counts.";
+
+    /// <summary>The disclosure timing paragraph.</summary>
+    public const string DisclosureTiming =
+        "Changes in the project you have open are sent as you work. Export Now sends that project's waiting changes "
+        + "straight away. Turn this off at any time and nothing more is sent.";
+
+    /// <summary>The disclosure key column, in order.</summary>
+    public static IReadOnlyList<(string Key, string Value)> DisclosureRows { get; } =
+    [
+        ("Sent", "When a task is created, finished or held up; when a blocker or review is raised or cleared; "
+            + "when a decision is asked for or an assumption is challenged; which tasks a new task depends on; "
+            + "and who a task affects or is waiting on, as IDs rather than names. Every change goes out under your name and email."),
+        ("Never sent", "Task titles and notes, blocker and decision reasons, and attachments."),
+        ("Not affected", "Shared projects. They already live on Welsabex's server."),
+    ];
+
+    /// <summary>The updates section label.</summary>
+    public const string UpdatesTitle = "Updates";
+
+    /// <summary>The exact version label.</summary>
+    public const string VersionTitle = "Version";
+
+    /// <summary>The update-failure details action title.</summary>
+    public const string UpdateDetailsTitle = "Details";
+
+    /// <summary>The update-failure details window name.</summary>
+    public const string UpdateDetailsName = "Update failure details";
+
+    /// <summary>Whether Windows export is currently available.</summary>
+    public static bool ExportIsAvailable => false;
+}

@@ -1,0 +1,11 @@
+using Welsabex.Boundary;
+
+namespace Welsabex.App.Shell;
+
+/// <summary>Decides when the introduction hands over to the work queue.</summary>
+public static class IntroductionEntryRule
+{
+    /// <summary>Whether the work queue should be opened. This is true when the introduction's stage needs an unblocking task.</summary>
+    public static bool ShouldOpenWork(IntroductionProjection? introduction)
+        => introduction?.Stage?.NeedsUnblockingTask is not null;
+}

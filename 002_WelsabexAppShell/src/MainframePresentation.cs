@@ -1,0 +1,4 @@
+using System.Text.Json;
+using Welsabex.SharedApi;
+
+namespace Welsabex.App.Shell;

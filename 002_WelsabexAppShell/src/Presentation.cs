@@ -1,0 +1,3 @@
+using Welsabex.SharedApi;
+
+namespace Welsabex.App.Shell;

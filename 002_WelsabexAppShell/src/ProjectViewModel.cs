@@ -1,0 +1,6 @@
+using System.Text.Json.Serialization;
+using Welsabex.App;
+using Welsabex.Auth;
+using Welsabex.SharedApi;
+
+namespace Welsabex.App.Shell;

@@ -1,0 +1,3 @@
+namespace Welsabex.App.Shell;
+
+using Welsabex.Auth;

@@ -1,0 +1,5 @@
+using System;
+
+namespace Welsabex.SharedApi;
+
+public sealed record AgentConsentCallback(string RedirectTo, DateTimeOffset ExpiresAt);

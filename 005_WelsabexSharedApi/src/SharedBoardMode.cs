@@ -1,0 +1,14 @@
+namespace Welsabex.SharedApi;
+
+/// <summary>
+/// The owner's agreed mode for the Board.
+/// </summary>
+public enum SharedBoardMode
+{
+    /// <summary>
+    /// The zero value is Unknown, so a default mode is neither Personal nor Collective.
+    /// </summary>
+    Unknown,
+    Personal,
+    Collective
+}

@@ -26,7 +26,7 @@ public static class AgentConnectionKinds
     public static string Title(AgentConnectionClientKind kind) => kind switch
     {
         AgentConnectionClientKind.Claude => "Claude",
-        AgentConnectionClientKind.Chatgpt => "ChatGPT",
+        AgentConnectionClientKind.ChatGpt => "ChatGPT",
         AgentConnectionClientKind.Codex => "Codex",
         AgentConnectionClientKind.Other => "Other apps",
     };
@@ -38,7 +38,7 @@ public static class AgentConnectionKinds
     public static string Spelling(AgentConnectionClientKind kind) => kind switch
     {
         AgentConnectionClientKind.Claude => "claude",
-        AgentConnectionClientKind.Chatgpt => "chatgpt",
+        AgentConnectionClientKind.ChatGpt => "chatgpt",
         AgentConnectionClientKind.Codex => "codex",
         AgentConnectionClientKind.Other => "other",
     };
@@ -50,7 +50,7 @@ public static class AgentConnectionKinds
     public static int Rank(AgentConnectionClientKind kind) => kind switch
     {
         AgentConnectionClientKind.Claude => 0,
-        AgentConnectionClientKind.Chatgpt => 1,
+        AgentConnectionClientKind.ChatGpt => 1,
         AgentConnectionClientKind.Codex => 2,
         AgentConnectionClientKind.Other => 3,
     };
@@ -66,7 +66,7 @@ public static class AgentConnectionKinds
     public static string Monogram(AgentConnectionClientKind kind) => kind switch
     {
         AgentConnectionClientKind.Claude => "Cl",
-        AgentConnectionClientKind.Chatgpt => "GP",
+        AgentConnectionClientKind.ChatGpt => "GP",
         AgentConnectionClientKind.Codex => "Cx",
         AgentConnectionClientKind.Other => "…",
     };

@@ -189,7 +189,7 @@ public static class AgentConnectionSetups
                     (SafeServerName(setup) is { } serverName
                         ? "`codex mcp login " + serverName + "`."
                         : "`codex mcp login` with the Welsabex server’s name.")),
-            AgentConnectionClientKind.Chatgpt => new AgentConnectGuide(
+            AgentConnectionClientKind.ChatGpt => new AgentConnectGuide(
                 AgentConnectHandoff.Web,
                 [
                     new AgentConnectStep("In ChatGPT, open **Settings** → **Apps & Connectors** → **Create** (developer mode)."),

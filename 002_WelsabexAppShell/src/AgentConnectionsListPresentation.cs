@@ -335,7 +335,7 @@ public static class AgentConnectionsListPresentation
             ConnectionAction.None => ConnectionActionEffect.None.Instance,
             ConnectionAction.CheckStatus => ConnectionActionEffect.Refresh.Instance,
             ConnectionAction.Reconnect or ConnectionAction.ConnectAgain
-                when connection.ClientKind == AgentConnectionClientKind.Unknown =>
+                when connection.ClientKind == AgentConnectionClientKind.Other =>
                     ConnectionActionEffect.None.Instance,
             ConnectionAction.Reconnect or ConnectionAction.ConnectAgain =>
                 new ConnectionActionEffect.Connect(

@@ -59,10 +59,10 @@ public sealed record AgentReportingRow(
     /// </summary>
     private static readonly AgentConnectionClientKind[] KindOrder =
     {
-        AgentConnectionClientKind.ClaudeWelsabex,
+        AgentConnectionClientKind.Claude,
         AgentConnectionClientKind.ChatGpt,
         AgentConnectionClientKind.Codex,
-        AgentConnectionClientKind.Unrecognized,
+        AgentConnectionClientKind.Other,
     };
 
     /// <summary>Whether the registrar column should offer management for this row.</summary>
@@ -230,7 +230,7 @@ public sealed record AgentReportingRow(
         var names = KindOrder
                     .Where(kindsShown.Contains)
                     .Select((kind, index) =>
-                                kind == AgentConnectionClientKind.Unrecognized
+                                kind == AgentConnectionClientKind.Other
                                     ? index == 0 ? "Another app" : "another app"
                                     : KindTitle(kind))
                     .ToList();
@@ -252,9 +252,9 @@ public sealed record AgentReportingRow(
     private static string KindTitle(AgentConnectionClientKind kind) =>
         kind switch
         {
-            AgentConnectionClientKind.ClaudeWelsabex => "Claude",
+            AgentConnectionClientKind.Claude => "Claude",
             AgentConnectionClientKind.ChatGpt => "ChatGPT",
             AgentConnectionClientKind.Codex => "Codex",
-            AgentConnectionClientKind.Unrecognized => "Another app",
+            AgentConnectionClientKind.Other => "Another app",
         };
 }

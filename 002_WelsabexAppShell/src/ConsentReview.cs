@@ -17,7 +17,7 @@ public static class ConsentReview
     public const int AgentNameMax = 255;
 
     public static IReadOnlyList<AgentConnectionClientKind> Kinds { get; } =
-        [AgentConnectionClientKind.Codex, AgentConnectionClientKind.Claude, AgentConnectionClientKind.ChatGpt, AgentConnectionClientKind.Custom];
+        [AgentConnectionClientKind.Codex, AgentConnectionClientKind.Claude, AgentConnectionClientKind.ChatGpt, AgentConnectionClientKind.Other];
 
     /// <summary>
     /// An unknown scope is shown by its raw scope string.

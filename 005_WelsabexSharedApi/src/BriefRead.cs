@@ -23,8 +23,3 @@ public sealed record BriefRead
     public OpenSprint? Open(Guid id) => SprintsOpen.FirstOrDefault(sprint => sprint.Id == id);
     public ClosedSprint? Closed(Guid id) => SprintsClosed.FirstOrDefault(sprint => sprint.Id == id);
 }
-
-public sealed record BriefSettings(
-    bool WorksInSprints,
-    AgentRule Coordinate,
-    AgentRule Propose);

@@ -10,5 +10,13 @@ public enum SharedBoardMode
     /// </summary>
     Unknown,
     Personal,
-    Collective
+    Collective,
+    Layer,
+    Grid,
+    EmptyStart,
+    ProposalQueue,
+    TeamOwned,
+
+    /// <summary>The shell's name for <see cref="Unknown"/>.</summary>
+    Unspecified = Unknown
 }

@@ -9,5 +9,8 @@ public enum TeamCreationPolicy
     /// Owners is the zero value, so a default policy is the narrower one.
     /// </summary>
     Owners,
-    Everyone
+    Everyone,
+
+    /// <summary>The shell's name for <see cref="Owners"/>.</summary>
+    OwnerOnly = Owners
 }

@@ -7,5 +7,8 @@ public enum TeamRole
     /// Owner is the zero value, so a default TeamRole reads as Owner, not Member.
     /// </summary>
     Owner,
-    Member
+    Member,
+
+    /// <summary>The shell's name for <see cref="Owner"/>.</summary>
+    Admin = Owner
 }

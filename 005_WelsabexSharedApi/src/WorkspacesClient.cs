@@ -23,45 +23,45 @@ public sealed partial class WorkspacesClient : IWorkspacesClient, IWorkspaceWrit
     private const string UnreadableReply = "the server's reply could not be read, though the change may have been saved.";
 
     private static readonly RequestSentences Sentences = new(
-        TimeoutMessage: "Project members timed out. They will retry next time.",
-        DownPrefix: "Project members could not be fetched: ",
-        Word: "workspaces",
-        Misconfigured: false);
+        timeout: "Project members timed out. They will retry next time.",
+        couldNotFetchPrefix: "Project members could not be fetched: ",
+        subject: "workspaces",
+        isMutation: false);
 
     // A workspace change carries no list on its reply (the server answers with
     // the updated workspace), so its sentences name the change rather than a
     // fetch.
     private static readonly RequestSentences WriteSentences = new(
-        TimeoutMessage: "The project change timed out. Refresh to check whether it was saved.",
-        DownPrefix: "The project change could not be completed: ",
-        Word: "project change",
-        Misconfigured: false);
+        timeout: "The project change timed out. Refresh to check whether it was saved.",
+        couldNotFetchPrefix: "The project change could not be completed: ",
+        subject: "project change",
+        isMutation: true);
 
     // `POST /api/v1/workspaces` answers with the new workspace AND its
     // projects as one unit -- the seed of the caller's first snapshot.
     private static readonly RequestSentences CreateSentences = new(
-        TimeoutMessage: "Creating the shared project timed out. It may have been created; try again to finish.",
-        DownPrefix: "Creating the shared project did not finish: ",
-        Word: "new project",
-        Misconfigured: false);
+        timeout: "Creating the shared project timed out. It may have been created; try again to finish.",
+        couldNotFetchPrefix: "Creating the shared project did not finish: ",
+        subject: "new project",
+        isMutation: true);
 
     // The invitation-inbox sentences. The pending list and an accept answer are
     // distinct operations on the same client, so each has its own wording -- a
     // failed fetch must not read as a failed accept.
     private static readonly RequestSentences InvitationSentences = new(
-        TimeoutMessage: "Invitations timed out. They will retry next time.",
-        DownPrefix: "Invitations could not be fetched: ",
-        Word: "invitations",
-        Misconfigured: false);
+        timeout: "Invitations timed out. They will retry next time.",
+        couldNotFetchPrefix: "Invitations could not be fetched: ",
+        subject: "invitations",
+        isMutation: false);
 
     /// <summary>
     /// Both accept operations use this, the project invite and the company invitation alike.
     /// </summary>
     private static readonly RequestSentences AcceptSentences = new(
-        TimeoutMessage: "Accepting the invitation timed out. Refresh to check whether it went through.",
-        DownPrefix: "Accepting the invitation did not finish: ",
-        Word: "invitation",
-        Misconfigured: false);
+        timeout: "Accepting the invitation timed out. Refresh to check whether it went through.",
+        couldNotFetchPrefix: "Accepting the invitation did not finish: ",
+        subject: "invitation",
+        isMutation: true);
 
     /// <summary>
     /// This client owns the HttpClient, and Dispose disposes it.

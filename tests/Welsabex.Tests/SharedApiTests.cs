@@ -59,6 +59,18 @@ public class SharedApiTests
     }
 
     [Fact]
+    public async Task Pending_invites_drop_rows_whose_instant_cannot_be_read()
+    {
+        var http = StubHttp.Json(HttpStatusCode.OK,
+            $$"""[{"id":"{{Team}}","workspace_id":"{{Ana}}","invited_email":"ana@example.com","expires_at":"2025-07-01T00:00:00Z"},{"id":"{{Bo}}","workspace_id":"{{Ana}}","invited_email":"bo@example.com","expires_at":"soon"},null]""");
+        using var client = new WorkspacesClient(http.Client());
+
+        var invites = await client.ListPendingProjectInvitesAsync(Api, "tok");
+
+        Assert.Equal(new PendingProjectInvite(Guid.Parse(Team), Guid.Parse(Ana), "ana@example.com", new DateTimeOffset(2025, 7, 1, 0, 0, 0, TimeSpan.Zero)), Assert.Single(invites));
+    }
+
+    [Fact]
     public async Task Teams_list_reads_roles_company_links_and_who_may_leave()
     {
         var body = $$"""

@@ -58,11 +58,14 @@ internal sealed partial class AgentBoardTimeZoneFallback
                 .ConfigureAwait(false);
         }
 
-        var response = await exchange(request, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            return await exchange(request, cancellationToken).ConfigureAwait(false);
+        }
         // Only a MalformedRequest whose detail is exactly the wording for this same zone counts.
         // For zone "Europe/Oslo" the detail must end with `knows: "Europe/Oslo".`. Any other fault
-        // returns unchanged.
-        if (response is HostResponse.Faulted fault && RejectedTimeZone(fault.Error, zone))
+        // propagates unchanged.
+        catch (WelsabexHostException fault) when (RejectedTimeZone(fault.Error, zone))
         {
             // Cached before the retry, so later calls with this zone skip the rejected attempt
             // even if the UTC retry also fails.
@@ -72,8 +75,6 @@ internal sealed partial class AgentBoardTimeZoneFallback
             return await exchange(WithUtcTimeZone(request), cancellationToken)
                 .ConfigureAwait(false);
         }
-
-        return response;
     }
 
     // PINNED EXCEPTION (debt tracked by

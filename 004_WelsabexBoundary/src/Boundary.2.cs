@@ -28,6 +28,7 @@ public enum HostErrorKind
     [WireName( "authorizationRejected" )] AuthorizationRejected,
     [WireName( "alreadySyncing" )] AlreadySyncing,
     [WireName( "reconcileRequired" )] ReconcileRequired,
+    [WireName( "refused" )] Refused,
 }
 
 [JsonConverter( typeof(WireEnumConverter<WorkLane>) )]
@@ -37,6 +38,8 @@ public enum WorkLane
     [WireName( "backlog" )] Backlog,
     [WireName( "inProgress" )] InProgress,
     [WireName( "done" )] Done,
+    /// <summary>The shell's name for the done lane.</summary>
+    Completed = Done,
 }
 
 [JsonConverter( typeof(WireEnumConverter<WorkStatus>) )]
@@ -55,6 +58,9 @@ public enum WorkStatus
     [WireName( "meetingRequired" )] MeetingRequired,
     [WireName( "recentlyUnblocked" )] RecentlyUnblocked,
     [WireName( "complete" )] Complete,
+    [WireName( "techDebt" )] TechDebt,
+    /// <summary>The shell's name for a complete item.</summary>
+    Done = Complete,
 }
 
 [JsonConverter( typeof(WireEnumConverter<TaskFlowDayState>) )]
@@ -86,6 +92,9 @@ public enum MomentumTimeRange
     Unknown,
     [WireName( "sevenDays" )] SevenDays,
     [WireName( "oneMonth" )] OneMonth,
+    /// <summary>The projection's own names for the two ranges: the week is the seven-day range.</summary>
+    ThisWeek = SevenDays,
+    Month = OneMonth,
 }
 
 [JsonConverter( typeof(WireEnumConverter<HeadsUpItemKind>) )]
@@ -94,6 +103,8 @@ public enum HeadsUpItemKind
     Unknown,
     [WireName( "assumption" )] Assumption,
     [WireName( "blocker" )] Blocker,
+    [WireName( "task" )] Task,
+    [WireName( "proposalApproval" )] ProposalApproval,
 }
 
 [JsonConverter( typeof(WireEnumConverter<SignalTone>) )]
@@ -105,6 +116,13 @@ public enum SignalTone
     [WireName( "warning" )] Warning,
     [WireName( "critical" )] Critical,
     [WireName( "info" )] Info,
+    [WireName( "quiet" )] Quiet,
+    [WireName( "none" )] None,
+    [WireName( "waiting" )] Waiting,
+    [WireName( "basis" )] Basis,
+    [WireName( "stale" )] Stale,
+    [WireName( "regression" )] Regression,
+    [WireName( "blocked" )] Blocked,
 }
 
 [JsonConverter( typeof(WireEnumConverter<AssumptionEffect>) )]
@@ -162,6 +180,14 @@ public enum HostOperation
     [WireName( "syncOpen" )] SyncOpen,
     [WireName( "syncPoll" )] SyncPoll,
     [WireName( "syncDispatch" )] SyncDispatch,
+    [WireName( "syncAgentBoard" )] SyncAgentBoard,
+    [WireName( "syncAgentStop" )] SyncAgentStop,
+    [WireName( "syncAgentReopen" )] SyncAgentReopen,
+    [WireName( "syncAgentRoute" )] SyncAgentRoute,
+    [WireName( "syncAgentScope" )] SyncAgentScope,
+    [WireName( "syncAgentEnroll" )] SyncAgentEnroll,
+    [WireName( "syncAgentRelease" )] SyncAgentRelease,
+    [WireName( "syncClosedSprintTasks" )] SyncClosedSprintTasks,
 }
 
 [JsonConverter( typeof(WireEnumConverter<NavigationSectionWire>) )]
@@ -181,6 +207,9 @@ public enum ProjectBoardMode
     Unknown,
     [WireName( "personal" )] Personal,
     [WireName( "collective" )] Collective,
+    [WireName( "inspected" )] Inspected,
+    /// <summary>The shell's name for a binding's explicit personal board.</summary>
+    LocalPersonal = Personal,
 }
 
 [JsonConverter( typeof(WireEnumConverter<SharedWorkspaceRole>) )]
@@ -225,6 +254,8 @@ public enum IntroductionCoachRun
     [WireName( "headsUp" )] HeadsUp,
     [WireName( "opening" )] Opening,
     [WireName( "taskCreation" )] TaskCreation,
+    [WireName( "recommendation" )] Recommendation,
+    [WireName( "marking" )] Marking,
 }
 
 [JsonConverter( typeof(WireEnumConverter<ViewerResolution>) )]
@@ -236,6 +267,10 @@ public enum ViewerResolution
     [WireName( "accountNamePerson" )] AccountNamePerson,
     [WireName( "sampleFallbackPerson" )] SampleFallbackPerson,
     [WireName( "firstWorkspacePerson" )] FirstWorkspacePerson,
+    /// <summary>The shell's names for the sample stand-in.</summary>
+    SampleFallback = SampleFallbackPerson,
+    Sample = SampleFallbackPerson,
+    JustSampleData = SampleFallbackPerson,
 }
 
 [JsonConverter( typeof(WireEnumConverter<MomentumPressureSource>) )]
@@ -333,6 +368,23 @@ public enum BoundaryFailureTreatment
     WorkspaceUnreadable,
     HostUnavailable,
     VersionCheckRefused,
+    PreserveLocalStart,
+    ModalFailure,
+    FatalFailure,
+
+    // The shell's names for the same treatments.
+    Definite = ShowMessage,
+    Refusal = ShowMessage,
+    ReturnToWork = AlreadyOpen,
+    HandOff = AlreadySyncingElsewhere,
+    EarnAccess = RefreshCredential,
+    SignInRequired = RefreshCredential,
+    Resync = ReconcileFirst,
+    ShowEnvironment = ReportBug,
+    RetryThisLaunch = RetrySave,
+    InspectableFailure = WorkspaceUnreadable,
+    WaitAndRetry = HostUnavailable,
+    StopStarting = VersionCheckRefused,
 }
 
 /// <summary>

@@ -2,6 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace Welsabex.Boundary;
 
+#if false // Repeats Boundary.2.cs's UpsertPersonPayload, RenamePersonPayload and UpdateWorkItemTextPayload, which are built.
 public sealed record UpsertPersonPayload
 {
     /// <summary>
@@ -51,6 +52,8 @@ public sealed record UpdateWorkItemTextPayload
     [JsonPropertyName("title")]
     public required string Title { get; init; }
 }
+
+#endif
 
 public sealed record ResolveAssumptionPayload
 {
@@ -109,6 +112,7 @@ public sealed record CommentOnAssumptionPayload
     public required string Comment { get; init; }
 }
 
+#if false // Repeats Boundary.2.cs's WorkLaneCommands, which is built: that copy refuses the Unknown lane WorkLane has.
 /// <summary>
 /// Helpers for canonical work-item lane moves and creates. <c>BlockedHere</c> is rejected before send.
 /// </summary>
@@ -152,6 +156,7 @@ public static class WorkLaneCommands
                 blockerWho,
                 blockerWhat);
 }
+#endif
 
 [JsonConverter(typeof(WireEnumConverter<AgentCheckpointStatus>))]
 public enum AgentCheckpointStatus
@@ -165,6 +170,9 @@ public enum AgentCheckpointStatus
     [WireName("working")] Working,
     [WireName("completed")] Completed,
     [WireName("skipped")] Skipped,
+    /// <summary>The detail view's names for a checkpoint in progress and one finished.</summary>
+    Doing = Working,
+    Done = Completed,
 }
 
 [JsonConverter(typeof(WireEnumConverter<AgentDoneWindow>))]
@@ -185,6 +193,10 @@ public enum AgentHandOver
     Unknown,
     [WireName("asOwner")] AsOwner,
     [WireName("takeFirst")] TakeFirst,
+    [WireName("noAssistedRoute")] NoAssistedRoute,
+    /// <summary>The shell's names: an owner's task moves, another's is taken first and moved.</summary>
+    Move = AsOwner,
+    TransferAndMove = TakeFirst,
 }
 
 [JsonConverter(typeof(WireEnumConverter<AgentOperationControl>))]
@@ -193,6 +205,8 @@ public enum AgentOperationControl
     Unknown,
     [WireName("retire")] Retire,
     [WireName("keep")] Keep,
+    /// <summary>The shell's name for a control the operation has retired.</summary>
+    Done = Retire,
 }
 
 [JsonConverter(typeof(WireEnumConverter<AgentOperationFailureReason>))]
@@ -213,6 +227,8 @@ public enum AgentOperationPresentation
     Unknown,
     [WireName("answer")] Answer,
     [WireName("problem")] Problem,
+    /// <summary>The shell's name for a problem presentation.</summary>
+    Refusal = Problem,
 }
 
 [JsonConverter(typeof(WireEnumConverter<AgentProvider>))]
@@ -227,4 +243,82 @@ public enum AgentProvider
     /// above has no wire name and is separate from it.
     /// </summary>
     [WireName("unknown")] Unspecified,
+}
+
+[JsonConverter(typeof(WireEnumConverter<AgentReleaseAnswer>))]
+public enum AgentReleaseAnswer
+{
+    Unknown,
+    [WireName("keep")] Keep,
+    [WireName("freeIt")] FreeIt,
+    [WireName("moveToTechDebt")] MoveToTechDebt,
+}
+
+[JsonConverter(typeof(WireEnumConverter<AgentStateGlyph>))]
+public enum AgentStateGlyph
+{
+    Unknown,
+    [WireName("needsYou")] NeedsYou,
+    [WireName("paused")] Paused,
+    [WireName("actionNeeded")] ActionNeeded,
+    [WireName("blocked")] Blocked,
+    [WireName("testsFailing")] TestsFailing,
+    [WireName("readyForReview")] ReadyForReview,
+    [WireName("draftReview")] DraftReview,
+    [WireName("mergeable")] Mergeable,
+    [WireName("conflicting")] Conflicting,
+    [WireName("behindBase")] BehindBase,
+    [WireName("working")] Working,
+    [WireName("waiting")] Waiting,
+    [WireName("stale")] Stale,
+    [WireName("passing")] Passing,
+    [WireName("done")] Done,
+}
+
+[JsonConverter(typeof(WireEnumConverter<AgentTone>))]
+public enum AgentTone
+{
+    Unknown,
+    [WireName("accent")] Accent,
+    [WireName("attention")] Attention,
+    [WireName("information")] Information,
+    [WireName("live")] Live,
+    [WireName("problem")] Problem,
+    [WireName("subdued")] Subdued,
+}
+
+/// <summary>Which board a linked task sits on.</summary>
+[JsonConverter(typeof(WireEnumConverter<AgentTaskBoard>))]
+public enum AgentTaskBoard
+{
+    Unknown,
+    [WireName("agents")] Agents,
+    [WireName("mine")] Mine,
+    [WireName("you")] You,
+}
+
+[JsonConverter(typeof(WireEnumConverter<AssumptionResolutionOutcome>))]
+public enum AssumptionResolutionOutcome
+{
+    Unknown,
+    [WireName("maintainedAsProvided")] MaintainedAsProvided,
+    [WireName("negotiationAccepted")] NegotiationAccepted,
+    [WireName("conditionallyAccepted")] ConditionallyAccepted,
+}
+
+[JsonConverter(typeof(WireEnumConverter<ChallengeType>))]
+public enum ChallengeType
+{
+    Unknown,
+    [WireName("recordedFact")] RecordedFact,
+}
+
+/// <summary>
+/// Why an agents payload could not be read. No wire names: it only travels inside this build.
+/// </summary>
+public enum AgentWireDefect
+{
+    MalformedPayload,
+    UnknownVocabulary,
+    IllegalCombination,
 }

@@ -1,8 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Welsabex.Client;
-using Welsabex.Slate;
 
 namespace Welsabex.Boundary;
 

@@ -3,9 +3,12 @@ namespace Welsabex.Boundary;
 public sealed record MomentumSnapshot
 {
     /// <summary>
-    /// Both parts are required, so object initializers must set each one.
+    /// The board is required. Exactly one of the legacy <see cref="Momentum"/> section and the
+    /// <see cref="Governed"/> one is set.
     /// </summary>
     public required BoardSnapshot Board { get; init; }
 
-    public required MomentumProjection Momentum { get; init; }
+    public MomentumProjection? Momentum { get; init; }
+
+    public MomentumGovernedProjection? Governed { get; init; }
 }

@@ -164,12 +164,12 @@ public abstract record SyncFreshness
         /// supply all five.
         /// </summary>
         public override T Match<T> (
-            Func<DateTimeOffset, T> upToDate,
+            Func<DateTimeOffset, T> since,
             Func<string, T> offlineRetrying,
             Func<string, T> authorizationRejected,
             Func<string, T> idle,
             Func<string, SyncFreshnessDefect, T> unreadable) =>
-            upToDate (Since);
+            since (Since);
 
         /// <summary>
         /// "with { }" gives a shallow copy with equal values. The covariant return type lets
@@ -187,7 +187,7 @@ public abstract record SyncFreshness
         /// The message is passed through unchanged; this case never touches the cached projects.
         /// </summary>
         public override T Match<T> (
-            Func<DateTimeOffset, T> upToDate,
+            Func<DateTimeOffset, T> since,
             Func<string, T> offlineRetrying,
             Func<string, T> authorizationRejected,
             Func<string, T> idle,
@@ -204,7 +204,7 @@ public abstract record SyncFreshness
     public sealed record AuthorizationRejected (string Message) : SyncFreshness
     {
         public override T Match<T> (
-            Func<DateTimeOffset, T> upToDate,
+            Func<DateTimeOffset, T> since,
             Func<string, T> offlineRetrying,
             Func<string, T> authorizationRejected,
             Func<string, T> idle,
@@ -224,7 +224,7 @@ public abstract record SyncFreshness
         /// Idle.Nothing has a null Reason, so this handler can receive null.
         /// </summary>
         public override T Match<T> (
-            Func<DateTimeOffset, T> upToDate,
+            Func<DateTimeOffset, T> since,
             Func<string, T> offlineRetrying,
             Func<string, T> authorizationRejected,
             Func<string, T> idle,
@@ -245,7 +245,7 @@ public abstract record SyncFreshness
         /// This is the only case whose handler takes two values, the failed phase and its defect.
         /// </summary>
         public override T Match<T> (
-            Func<DateTimeOffset, T> upToDate,
+            Func<DateTimeOffset, T> since,
             Func<string, T> offlineRetrying,
             Func<string, T> authorizationRejected,
             Func<string, T> idle,
@@ -257,7 +257,7 @@ public abstract record SyncFreshness
 
     /// <summary>Projects the case onto the matching function.</summary>
     public abstract T Match<T> (
-        Func<DateTimeOffset, T> upToDate,
+        Func<DateTimeOffset, T> since,
         Func<string, T> offlineRetrying,
         Func<string, T> authorizationRejected,
         Func<string, T> idle,

@@ -13,6 +13,7 @@ public static class ViewerResolutions
     /// survived but its secret is gone and the session again needs sign-in.
     /// </summary>
     public static bool IsAccountGrounded(this ViewerResolution resolution) =>
-        resolution is ViewerResolution.Reader
-            or ViewerResolution.SelectedWithAccountToken;
+        resolution is ViewerResolution.AccountMember
+            or ViewerResolution.AccountEmailPerson
+            or ViewerResolution.AccountNamePerson;
 }

@@ -12,7 +12,7 @@ public abstract record AgentLaneContent<TCard>
 		{
 			global::System.ArgumentNullException.ThrowIfNull(items, "items");
 			// Copies the items, so later changes to the caller's list never reach this lane.
-			global::System.Collections.Generic.IReadOnlyList<TCard> a = new global::Welsabex.Boundary.ValueList<TCard>(global::System.Linq.Enumerable.ToArray<TCard>(items));
+			global::System.Collections.Generic.IReadOnlyList<TCard> a = new global::Welsabex.Boundary.EquatableArray<TCard>(global::System.Linq.Enumerable.ToArray<TCard>(items));
 			// A lane with no cards must be built as Empty with a note.
 			if (a.Count <= 0)
 			{

@@ -219,13 +219,15 @@ public sealed class WelsabexCatalogClient : IAsyncDisposable
     /// </summary>
     /// <param name="projectId">The project that was opened.</param>
     /// <param name="cancellationToken">Cancels the wait for the reply.</param>
+    /// <param name="retiringIntroductionId">The introduction project this opening retires, if any.</param>
     public async Task<CatalogSnapshot> MarkProjectOpenedAsync(
         string projectId,
-        CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken = default,
+        string? retiringIntroductionId = null)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(projectId);
         HostResponse response = await SendAsync(
-            id => HostRequest.MarkProjectOpened(id, projectId),
+            id => HostRequest.MarkProjectOpened(id, projectId, retiringIntroductionId),
             cancellationToken).ConfigureAwait(false);
         return Snapshot(response);
     }

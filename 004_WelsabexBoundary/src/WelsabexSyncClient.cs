@@ -35,6 +35,9 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
     private bool _restarted;
     private bool _disposed;
     private BoundaryError? _faulted;
+    /// <summary>The stderr of each host this client has replaced, for <see cref="HostLogs"/>.</summary>
+    private readonly HostLogBuffer _replacedHostLogs = new();
+    private int _reconcilesAsked;
 
     private WelsabexSyncClient(WelsabexHostOptions options, HostProcess host)
     {
@@ -47,6 +50,12 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
 
     /// <summary>The host's sync projection as observed during startup.</summary>
     public SyncSession StartupStatus { get; private set; }
+
+    /// <summary>The stderr diagnostics of every host this client has run, oldest first.</summary>
+    internal HostLogSet HostLogs => _replacedHostLogs.Snapshot().Then(new HostLogSet([HostLog.Of(_host)], 0));
+
+    /// <summary>How many reconciles this client has been asked for.</summary>
+    internal int ReconcilesAsked => Volatile.Read(ref _reconcilesAsked);
 
     /// <summary>
     /// Starts a <c>welsabex run</c> sync host and reads its sync status before any caller gets a
@@ -110,6 +119,7 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
         ArgumentException.ThrowIfNullOrWhiteSpace(credential.AccessToken);
         ArgumentException.ThrowIfNullOrWhiteSpace(credential.AuthUserId);
 
+        Interlocked.Increment(ref _reconcilesAsked);
         return Projection(await SendAsync(
             id => HostRequest.SyncReconcile(id, credential), cancellationToken).ConfigureAwait(false));
     }
@@ -144,7 +154,7 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
         ArgumentException.ThrowIfNullOrWhiteSpace(projectId, nameof(projectId));
 
         return Snapshot(await SendAsync(
-            id => HostRequest.SyncOpen(id, credential, projectId, itemId), cancellationToken)
+            id => HostRequest.SyncOpen(id, credential, projectId, BoardRequestOptions.ForItem(itemId)), cancellationToken)
             .ConfigureAwait(false));
     }
 
@@ -159,7 +169,7 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
         ArgumentException.ThrowIfNullOrWhiteSpace(credential.AuthUserId);
 
         return Snapshot(await SendAsync(
-            id => HostRequest.SyncPoll(id, credential, itemId), cancellationToken).ConfigureAwait(false));
+            id => HostRequest.SyncPoll(id, credential, BoardRequestOptions.ForItem(itemId)), cancellationToken).ConfigureAwait(false));
     }
 
     /// <summary>
@@ -182,7 +192,7 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
         ArgumentException.ThrowIfNullOrWhiteSpace(credential.AuthUserId);
 
         return Snapshot(await SendAsync(
-            id => HostRequest.SyncDispatch(id, credential, command, itemId), cancellationToken)
+            id => HostRequest.SyncDispatch(id, credential, command, BoardRequestOptions.ForItem(itemId)), cancellationToken)
             .ConfigureAwait(false));
     }
 
@@ -315,6 +325,7 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
         var dead = _host;
         await dead.KillAsync(cancellationToken).ConfigureAwait(false);
         await dead.DisposeAsync().ConfigureAwait(false);
+        _replacedHostLogs.Add(new HostLogSet([HostLog.Of(dead)], 0));
         // Set before the spawn, so StartAsync treats a lock refusal from any restarted host as an
         // ordinary failure and does not undo the first spawn's clearance.
         _restarted = true;

@@ -22,6 +22,8 @@ public sealed class HostProcess : IAsyncDisposable
     private readonly Queue<string> _last = new();
     private TaskCompletionSource<string>? _pending;
     private bool _stdoutClosed;
+    /// <summary>Set when a reply did not come in time: any later line may be that late reply.</summary>
+    private bool _outOfStep;
     private long _linesSeen;
     private DateTime _rateWindowStart;
     private int _rateWindowCount;
@@ -115,6 +117,11 @@ public sealed class HostProcess : IAsyncDisposable
                 throw Unavailable("The host has closed its output" + ExitNote() + ".");
             }
 
+            if (_outOfStep)
+            {
+                throw Unavailable("The host is out of step: an earlier reply did not come in time.");
+            }
+
             _pending = reply;
         }
 
@@ -135,12 +142,19 @@ public sealed class HostProcess : IAsyncDisposable
 
         try
         {
-            // A reply that comes after a timeout or cancellation still belongs to this request; until
-            // it arrives, the exchange stays pending.
+            // A reply that comes after a cancellation still belongs to this request; until it
+            // arrives, the exchange stays pending.
             return await reply.Task.WaitAsync(timeout, cancellationToken).ConfigureAwait(false);
         }
         catch (TimeoutException exception)
         {
+            lock (_gate)
+            {
+                // The late reply, if it ever comes, answers nothing and is dropped.
+                _pending = _pending == reply ? null : _pending;
+                _outOfStep = true;
+            }
+
             throw Unavailable($"The host did not answer within {timeout.TotalSeconds:0.###} s.", exception);
         }
     }

@@ -1,6 +1,6 @@
 namespace Welsabex.App.Shell;
 
-/// <summary>The outcome of clearing a guard's Raised mark back to Opened.</summary>
+/// <summary>The outcome of clearing the release mark (<see cref="ReleaseMarkFile.ResetAsync"/>).</summary>
 public abstract record ResetOutcome
 {
     /// <summary>
@@ -10,9 +10,15 @@ public abstract record ResetOutcome
     {
     }
 
-    public abstract T Match<T>(Func<T> reset, Func<string, T> notReset);
+    public abstract T Match<T>(Func<T> proceed, Func<string, T> refused);
 
-    /// <summary>Reset: the mark is Opened.</summary>
+    /// <summary>
+    /// The form App.cs calls, where each handler returns the step to run: a lambda that returns a
+    /// lambda gives Match&lt;T&gt; no type to infer.
+    /// </summary>
+    public Action Match(Func<Action> proceed, Func<string, Action> refused) => Match<Action>(proceed, refused);
+
+    /// <summary>Reset: the mark is cleared, and the workspace may open.</summary>
     public sealed record Reset : ResetOutcome
     {
         /// <summary>
@@ -20,14 +26,14 @@ public abstract record ResetOutcome
         /// </summary>
         public static Reset Instance { get; } = new();
 
-        public override T Match<T>(Func<T> reset, Func<string, T> notReset)
-            => reset();
+        public override T Match<T>(Func<T> proceed, Func<string, T> refused)
+            => proceed();
     }
 
     /// <summary>NotReset: the mark was not cleared; Detail says why.</summary>
     public sealed record NotReset(string Detail) : ResetOutcome
     {
-        public override T Match<T>(Func<T> reset, Func<string, T> notReset)
-            => notReset(Detail);
+        public override T Match<T>(Func<T> proceed, Func<string, T> refused)
+            => refused(Detail);
     }
 }

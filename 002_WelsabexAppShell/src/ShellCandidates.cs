@@ -159,12 +159,15 @@ public enum NavigationSection
     Settings,
 }
 
+// A repeat of PollStopReason in PollDecision.cs, which is the one built.
+#if false
 public enum PollStopReason
 {
     NoCadence,
     NothingFocused,
     NeedsSignIn,
 }
+#endif
 
 public enum ProjectMenuActionKind
 {

@@ -27,8 +27,8 @@ public sealed class CatalogSession : ICatalogSession, IAsyncDisposable
         _spawnCheck = spawnCheck;
         // Whether the workspace exists is known before any host is asked anything about it.
         Origin = Directory.Exists(location.WorkspaceRootPath)
-            ? WorkspaceOrigin.ExistingWorkspace
-            : WorkspaceOrigin.FreshWorkspace;
+            ? WorkspaceOrigin.Existing
+            : WorkspaceOrigin.Fresh;
     }
 
     /// <summary>

@@ -17,9 +17,15 @@ public abstract record SharedBoardOutcome
     {
     }
 
-    public sealed record Loaded(SharedBoardSnapshot Snapshot) : SharedBoardOutcome;
+    public sealed record Loaded(SharedBoardSnapshot Snapshot) : SharedBoardOutcome
+    {
+        public override T Match<T>(Func<SharedBoardSnapshot, T> loaded, Func<BoundaryError, T> refused) => loaded(Snapshot);
+    }
 
-    public sealed record Refused(BoundaryError Error) : SharedBoardOutcome;
+    public sealed record Refused(BoundaryError Error) : SharedBoardOutcome
+    {
+        public override T Match<T>(Func<SharedBoardSnapshot, T> loaded, Func<BoundaryError, T> refused) => refused(Error);
+    }
 
     public abstract T Match<T>(Func<SharedBoardSnapshot, T> loaded, Func<BoundaryError, T> refused);
 

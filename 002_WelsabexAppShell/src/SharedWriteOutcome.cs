@@ -18,18 +18,36 @@ public abstract record SharedWriteOutcome
     {
     }
 
-    public sealed record Written(SharedBoardSnapshot Snapshot) : SharedWriteOutcome;
+    public sealed record Written(SharedBoardSnapshot Snapshot) : SharedWriteOutcome
+    {
+        public override T Match<T>(
+        Func<SharedBoardSnapshot, T> written,
+        Func<SharedBoardSnapshot, string, T> notDelivered,
+        Func<BoundaryError, T> refused) => written(Snapshot);
+    }
 
     /// <summary>
     /// Stored but not delivered, it still carries the board, so AgentBoard is set while
     /// CreatedItemId stays null.
     /// </summary>
-    public sealed record NotDelivered(SharedBoardSnapshot Snapshot, string CoreMessage) : SharedWriteOutcome;
+    public sealed record NotDelivered(SharedBoardSnapshot Snapshot, string CoreMessage) : SharedWriteOutcome
+    {
+        public override T Match<T>(
+        Func<SharedBoardSnapshot, T> written,
+        Func<SharedBoardSnapshot, string, T> notDelivered,
+        Func<BoundaryError, T> refused) => notDelivered(Snapshot, CoreMessage);
+    }
 
     /// <summary>
     /// Only this case leaves both AgentBoard and CreatedItemId null.
     /// </summary>
-    public sealed record Refused(BoundaryError Error) : SharedWriteOutcome;
+    public sealed record Refused(BoundaryError Error) : SharedWriteOutcome
+    {
+        public override T Match<T>(
+        Func<SharedBoardSnapshot, T> written,
+        Func<SharedBoardSnapshot, string, T> notDelivered,
+        Func<BoundaryError, T> refused) => refused(Error);
+    }
 
     public abstract T Match<T>(
         Func<SharedBoardSnapshot, T> written,

@@ -159,12 +159,14 @@ public enum NavigationSection
     Settings,
 }
 
+#if false // Repeats PollDecision.cs's PollStopReason, which is built.
 public enum PollStopReason
 {
     NoCadence,
     NothingFocused,
     NeedsSignIn,
 }
+#endif
 
 public enum ProjectMenuActionKind
 {

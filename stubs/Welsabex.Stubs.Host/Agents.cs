@@ -1,0 +1,214 @@
+// Stand-in for the Welsabex host process (see Program.cs): the agents' board of a shared project (the
+// tasks handed to agents, kept with the shared board) and the agent operations that change it.
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Welsabex.Boundary;
+
+namespace Welsabex.Stubs.Host;
+
+/// <summary>A board task handed to agents.</summary>
+internal sealed class AgentTask
+{
+    public string Id { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string Summary { get; set; } = "";
+    public WorkLane Lane { get; set; } = WorkLane.Backlog;
+    public AgentHandOver HandOver { get; set; }
+    public string? AttemptId { get; set; }
+    public string? MachineId { get; set; }
+    public bool Relegated { get; set; }
+    public bool TechDebt { get; set; }
+    public bool DropRequested { get; set; }
+    public string LastReportText { get; set; } = "";
+    public DateTimeOffset LastReportAt { get; set; }
+    public DateTimeOffset? DoneAt { get; set; }
+}
+
+internal static class Agents
+{
+    private static readonly AgentDoneWindowOption[] DoneWindows =
+        [new(AgentDoneWindow.Day, "Last 24 hours"), new(AgentDoneWindow.TwoDays, "Last 48 hours"), new(AgentDoneWindow.Week, "Last 7 days")];
+
+    /// <summary>The agents' board the query asks for: its lanes, done window and selected task.</summary>
+    public static AgentBoardReply Board(Board board, string projectId, JsonObject query, DateTimeOffset now)
+    {
+        long generation = query["generation"]?.GetValue<long>() ?? 0;
+        AgentDoneWindow window = query["doneWindow"]?.Deserialize<AgentDoneWindow>(BoundaryJson.Options) is { } asked and not AgentDoneWindow.Unknown
+            ? asked : AgentDoneWindow.Day;
+        TimeSpan kept = window switch { AgentDoneWindow.Week => TimeSpan.FromDays(7), AgentDoneWindow.TwoDays => TimeSpan.FromDays(2), _ => TimeSpan.FromDays(1) };
+        List<AgentTask> shown = [.. board.Agents.Where(task => !task.Relegated)];
+        List<AgentDoneCard> done =
+        [
+            .. shown.Where(task => task.Lane == WorkLane.Done && now - task.DoneAt <= kept)
+                .Select(task => new AgentDoneCard(Card(task), new AgentEvidence.None("The agent reported no evidence."))),
+        ];
+        AgentSelection? selected = query["selectedTaskID"]?.GetValue<string>() is { } id && board.Agents.Find(task => task.Id == id) is { } chosen
+            ? new AgentSelection(chosen.Id, Detail(chosen))
+            : null;
+        AgentReadyBoard ready = new(
+            now, null, null!,
+            new AgentLanes(
+                Lane("Backlog", shown.Where(task => task.Lane == WorkLane.Backlog), "Nothing waits for an agent."),
+                Lane("In progress", shown.Where(task => task.Lane == WorkLane.InProgress), "No agent is working."),
+                new AgentDoneLane("Done", done.Count, new AgentDoneWindowChoice(window, DoneWindows),
+                    done.Count == 0 ? new AgentLaneContent<AgentDoneCard>.Empty("Nothing finished in this window.") : new AgentLaneContent<AgentDoneCard>.Cards(done))),
+            selected!);
+        return new AgentBoardReply.Readable(new AgentBoard(generation, now, new AgentBoardAvailability.Ready(projectId, now.AddSeconds(30), ready)));
+    }
+
+    /// <summary>One agent operation on the task the request names; counts an event when it changed the board.</summary>
+    public static (AgentOperation Operation, bool Changed) Operate(Board board, string op, Req request, DateTimeOffset now)
+    {
+        string taskId = request.Required("agentTaskID");
+        AgentTask? task = board.Agents.Find(each => each.Id == taskId);
+        (AgentOperationOutcome outcome, bool changed, string message) = op switch
+        {
+            "syncAgentEnroll" => Enroll(board, taskId, task, request.Read<AgentHandOver>("agentHandOver"), now),
+            "syncAgentStop" => task is not { Lane: WorkLane.InProgress }
+                ? (new AgentOperationOutcome.Stop(new AgentStopOutcome.AlreadyEnded()), false, "That attempt has ended already.")
+                : task.AttemptId != request.Required("attemptID")
+                    ? (new AgentOperationOutcome.Stop(new AgentStopOutcome.AnotherAttempt()), false, "Another attempt is under way.")
+                    : (new AgentOperationOutcome.Stop(new AgentStopOutcome.Stopped()), Report(task, WorkLane.Backlog, "Stopped.", now), "Stopped."),
+            "syncAgentReopen" => task is not { Lane: WorkLane.Done }
+                ? (new AgentOperationOutcome.Reopen(new AgentReopenOutcome.NoLongerDone()), false, "The task is not done any more.")
+                : (new AgentOperationOutcome.Reopen(new AgentReopenOutcome.Reopened()), Report(task, WorkLane.Backlog, request.Text("reopenNote") ?? "Reopened.", now), "Reopened."),
+            "syncAgentRoute" => Move(task, true, request.Node("agentRoute") as JsonObject, now),
+            "syncAgentScope" => Move(task, false, request.Node("agentScope") as JsonObject, now),
+            "syncAgentRelease" => Release(board, task, request.Read<AgentReleaseAnswer>("agentRelease")),
+            _ => throw new HostFault(HostErrorKind.UnsupportedOperation, $"\"{op}\" is not an agent operation."),
+        };
+        if (changed)
+        {
+            board.EventCount++;
+        }
+
+        bool answered = changed || outcome is AgentOperationOutcome.Enroll { Outcome: AgentEnrollOutcome.Changed };
+        return (new AgentOperation(outcome, message,
+            answered ? AgentOperationPresentation.Answer : AgentOperationPresentation.Problem,
+            answered ? AgentOperationControl.Retire : AgentOperationControl.Keep), changed);
+    }
+
+    /// <summary>A board task handed over: as owner it waits in the agents' backlog; taken first, an attempt starts at once.</summary>
+    private static (AgentOperationOutcome, bool, string) Enroll(Board board, string taskId, AgentTask? task, AgentHandOver handOver, DateTimeOffset now)
+    {
+        if (handOver is AgentHandOver.Unknown || board.Items.Find(item => item.Id == taskId) is not { } item)
+        {
+            return (new AgentOperationOutcome.Enroll(new AgentEnrollOutcome.Refused()), false, "That task cannot be handed to agents.");
+        }
+
+        if (task is not null)
+        {
+            bool differs = task.HandOver != handOver;
+            task.HandOver = handOver;
+            return (new AgentOperationOutcome.Enroll(new AgentEnrollOutcome.Changed()), differs, "The hand-over changed.");
+        }
+
+        bool first = handOver == AgentHandOver.TakeFirst;
+        board.Agents.Add(new AgentTask
+        {
+            Id = item.Id,
+            Title = item.Title,
+            Summary = item.Summary,
+            HandOver = handOver,
+            Lane = first ? WorkLane.InProgress : WorkLane.Backlog,
+            AttemptId = first ? Guid.NewGuid().ToString("D") : null,
+            LastReportText = first ? "An agent took it." : "Waiting for an agent.",
+            LastReportAt = now,
+        });
+        return (new AgentOperationOutcome.Enroll(new AgentEnrollOutcome.HandedOver(true)), true, "Handed to agents.");
+    }
+
+    /// <summary>A route names the machine the task runs on; a scope relegates it off the board or pulls it back in.</summary>
+    private static (AgentOperationOutcome, bool, string) Move(AgentTask? task, bool route, JsonObject? choice, DateTimeOffset now)
+    {
+        AgentOperationOutcome Of(AgentMoveOutcome outcome) =>
+            route ? new AgentOperationOutcome.Route(outcome) : new AgentOperationOutcome.Scope(outcome);
+        if (choice is null || choice.Count != 1)
+        {
+            throw new HostFault(HostErrorKind.MissingField, route ? "The route names no machine." : "The scope names no choice.");
+        }
+
+        if (task is null)
+        {
+            return (Of(new AgentMoveOutcome.Refused()), false, "That task is not on the agents' board.");
+        }
+
+        string key = choice.First().Key;
+        bool changed = route
+            ? Set(task.MachineId, key == "machine" ? choice["machine"]?["id"]?.GetValue<string>() : null, value => task.MachineId = value)
+            : Set(task.Relegated, key == "relegate", value => task.Relegated = value);
+        task.LastReportAt = changed ? now : task.LastReportAt;
+        return changed ? (Of(new AgentMoveOutcome.Changed()), true, "Changed.") : (Of(new AgentMoveOutcome.NotSent()), false, "Nothing to change.");
+    }
+
+    private static (AgentOperationOutcome, bool, string) Release(Board board, AgentTask? task, AgentReleaseAnswer answer)
+    {
+        AgentOperationOutcome Of(AgentReleaseOutcome outcome) => new AgentOperationOutcome.Release(outcome);
+        if (task is null)
+        {
+            return (Of(new AgentReleaseOutcome.AlreadyClosed()), false, "That task has left the agents' board.");
+        }
+
+        if (!task.DropRequested || answer is AgentReleaseAnswer.Unknown)
+        {
+            return (Of(new AgentReleaseOutcome.NotWaiting()), false, "No drop request waits for an answer.");
+        }
+
+        task.DropRequested = false;
+        _ = answer switch
+        {
+            AgentReleaseAnswer.FreeIt => board.Agents.Remove(task),
+            AgentReleaseAnswer.MoveToTechDebt => task.TechDebt = true,
+            _ => true,
+        };
+        return (Of(new AgentReleaseOutcome.Decided(answer)), true, "Answered.");
+    }
+
+    private static bool Report(AgentTask task, WorkLane lane, string text, DateTimeOffset now)
+    {
+        (task.Lane, task.AttemptId, task.DoneAt, task.LastReportText, task.LastReportAt) = (lane, null, null, text, now);
+        return true;
+    }
+
+    private static bool Set<T>(T current, T next, Action<T> set)
+    {
+        if (EqualityComparer<T>.Default.Equals(current, next)) return false;
+        set(next);
+        return true;
+    }
+
+    private static AgentLane Lane(string title, IEnumerable<AgentTask> tasks, string emptyNote)
+    {
+        List<AgentCard> cards = [.. tasks.Select(Card)];
+        return new AgentLane(title, cards.Count,
+            cards.Count == 0 ? new AgentLaneContent<AgentCard>.Empty(emptyNote) : new AgentLaneContent<AgentCard>.Cards(cards));
+    }
+
+    private static AgentCard Card(AgentTask task)
+    {
+        AgentState state = task switch
+        {
+            { DropRequested: true } => new(AgentStateGlyph.NeedsYou, "Needs you", null!, null!, AgentTone.Attention),
+            { Lane: WorkLane.InProgress } => new(AgentStateGlyph.Working, "Working", null!, null!, AgentTone.Live),
+            { Lane: WorkLane.Done } => new(AgentStateGlyph.Done, "Done", null!, null!, AgentTone.Information),
+            _ => new(AgentStateGlyph.Waiting, "Waiting", null!, null!, AgentTone.Subdued),
+        };
+        return new AgentCard(task.Id, task.Title, task.LastReportAt, task.LastReportText,
+            new AgentChatLine(AgentProvider.Unspecified, "Agent", new AgentChatName.Unreported("The agent has not named its chat."),
+                new AgentChatApp.None(), "No chat reported", "Where the agent works is not reported."),
+            state, null!, null!, null!, $"{task.Title}, {state.Word}",
+            TechDebt: task.TechDebt ? true : null,
+            ReportedMachine: task.MachineId is { } machine ? new AgentReportedMachine(machine, machine) : null);
+    }
+
+    private static AgentTaskDetail Detail(AgentTask task) => new(
+        task.Summary, null!,
+        task.Lane == WorkLane.Done
+            ? new AgentStateSlot.Reopen("The agent finished this task.", new AgentReopenAction("Reopen", "Reopen this task?",
+                "An agent picks it up again.", "What should change?", "Reopen", 500))
+            : new AgentStateSlot.Note(task.LastReportText),
+        task is { Lane: WorkLane.InProgress, AttemptId: { } attempt }
+            ? new AgentStopAction(attempt, "An attempt is under way.", "Stop", "Stop this attempt?", "The agent stops working on it.", "Stop")
+            : null!,
+        null!, [], new AgentFooter($"Last report {task.LastReportAt:d MMM HH:mm}", "When the agent last reported."));
+}

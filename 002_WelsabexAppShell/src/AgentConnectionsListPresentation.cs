@@ -408,13 +408,13 @@ public static class AgentConnectionsListPresentation
         // ActivityDate is the verified date, else the created date, while Activity is relative to
         // LastUsedAt.
         return new ConnectionDetail(
-            Kind: AgentConnectionKinds.Title(connection.ClientKind),
-            Heading: connection.ProjectName ?? "an unnamed project",
+            AppTitle: AgentConnectionKinds.Title(connection.ClientKind),
+            ProjectName: connection.ProjectName ?? "an unnamed project",
             Status: Status(connection),
-            StatusTone: Tone(connection.Status),
-            Activity: connection.LastUsedAt is {} used ? Relative(used, now) : "Not yet",
-            ActivityDate: date,
-            Activated: ConnectedDate.Format(date, culture, timeZone),
+            Tone: Tone(connection.Status),
+            LastUsed: connection.LastUsedAt is {} used ? Relative(used, now) : "Not yet",
+            ConnectedOn: date,
+            Connected: ConnectedDate.Format(date, culture, timeZone),
             Capabilities: Capabilities(connection.Scopes),
             Action: Action(connection),
             CanDisconnect: IsDisconnectable(connection)

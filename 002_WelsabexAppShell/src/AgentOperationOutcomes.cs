@@ -53,38 +53,38 @@ internal static class AgentOperationOutcomes
     public static AgentOperationFailureReason? FailureReason(this AgentOperationOutcome outcome) =>
         outcome.Match(
             stop: stop => stop.Match(
-                delivered: () => null,
-                declined: () => null,
-                unknownItem: () => null,
-                unknownJob: () => null,
-                serviceFailed: reason => (AgentOperationFailureReason?)reason
+                stopped: () => null,
+                alreadyEnded: () => null,
+                anotherAttempt: () => null,
+                unconfirmed: () => null,
+                failed: reason => (AgentOperationFailureReason?)reason
             ),
             reopen: reopen => reopen.Match(
-                delivered: () => null,
-                declined: () => null,
-                unknownItem: () => null,
-                serviceFailed: reason => (AgentOperationFailureReason?)reason
+                reopened: () => null,
+                noLongerDone: () => null,
+                unconfirmed: () => null,
+                failed: reason => (AgentOperationFailureReason?)reason
             ),
             // The clean enrollment is the done one; the other cases are
             // ordinary refusals, and only the service failure carries a reason.
             enroll: enroll => enroll.Match(
-                enrolled: _ => null,
-                declined: () => null,
-                unknownProfile: () => null,
-                invalidBinding: () => null,
-                incompatible: _ => null,
-                serviceFailed: reason => (AgentOperationFailureReason?)reason
+                handedOver: _ => null,
+                changed: () => null,
+                refused: () => null,
+                editNotSaved: () => null,
+                unconfirmed: _ => null,
+                failed: reason => (AgentOperationFailureReason?)reason
             ),
-            move: MoveFailure,
-            movementChange: MoveFailure,
+            route: MoveFailure,
+            scope: MoveFailure,
             release: release => release.Match(
-                answered: _ => null,
-                decided: () => null,
-                unknownRequest: () => null,
-                invalidAnswer: () => null,
-                unknownBinding: () => null,
-                delivered: () => null,
-                serviceFailed: reason => (AgentOperationFailureReason?)reason
+                decided: _ => null,
+                alreadyClosed: () => null,
+                notWaiting: () => null,
+                locked: () => null,
+                changedSinceRead: () => null,
+                unconfirmed: () => null,
+                failed: reason => (AgentOperationFailureReason?)reason
             )
         );
 
@@ -95,64 +95,64 @@ internal static class AgentOperationOutcomes
     public static bool IsDone(this AgentOperationOutcome outcome) =>
         outcome.Match(
             stop: stop => stop.Match(
-                delivered: () => true,
-                declined: () => false,
-                unknownItem: () => false,
-                unknownJob: () => false,
-                serviceFailed: _ => false
+                stopped: () => true,
+                alreadyEnded: () => false,
+                anotherAttempt: () => false,
+                unconfirmed: () => false,
+                failed: _ => false
             ),
             reopen: reopen => reopen.Match(
-                delivered: () => true,
-                declined: () => false,
-                unknownItem: () => false,
-                serviceFailed: _ => false
+                reopened: () => true,
+                noLongerDone: () => false,
+                unconfirmed: () => false,
+                failed: _ => false
             ),
             enroll: enroll => enroll.Match(
-                enrolled: _ => true,
-                declined: () => false,
-                unknownProfile: () => false,
-                invalidBinding: () => false,
-                incompatible: _ => false,
-                serviceFailed: _ => false
+                handedOver: _ => true,
+                changed: () => false,
+                refused: () => false,
+                editNotSaved: () => false,
+                unconfirmed: _ => false,
+                failed: _ => false
             ),
-            move: MoveDone,
-            movementChange: MoveDone,
+            route: MoveDone,
+            scope: MoveDone,
             release: release => release.Match(
-                answered: _ => true,
-                decided: () => false,
-                unknownRequest: () => false,
-                invalidAnswer: () => false,
-                unknownBinding: () => false,
-                delivered: () => false,
-                serviceFailed: _ => false
+                decided: _ => true,
+                alreadyClosed: () => false,
+                notWaiting: () => false,
+                locked: () => false,
+                changedSinceRead: () => false,
+                unconfirmed: () => false,
+                failed: _ => false
             )
         );
 
     /// <summary>
-    /// Move and movementChange share this, so both kinds read the same. Only serviceFailed carries
+    /// Route and scope share this, so both kinds read the same. Only failed carries
     /// a reason, and every refusal yields null.
     /// </summary>
     private static AgentOperationFailureReason? MoveFailure(AgentMoveOutcome move) =>
         move.Match(
-            registered: () => null,
-            unregistered: () => null,
-            declined: () => null,
-            unknownItem: () => null,
-            unknownTarget: () => null,
-            serviceFailed: reason => (AgentOperationFailureReason?)reason
+            changed: () => null,
+            notSent: () => null,
+            refused: () => null,
+            changedSinceRead: () => null,
+            unconfirmed: () => null,
+            failed: reason => (AgentOperationFailureReason?)reason
         );
 
     /// <summary>
-    /// Only a registered move is done. An unregistered one counts as not done, like the refusals,
+    /// Only a changed move is done. One not sent counts as not done, like the refusals,
     /// so its control must not be Done.
     /// </summary>
     private static bool MoveDone(AgentMoveOutcome move) =>
         move.Match(
-            registered: () => true,
-            unregistered: () => false,
-            declined: () => false,
-            unknownItem: () => false,
-            unknownTarget: () => false,
-            serviceFailed: _ => false
+            changed: () => true,
+            notSent: () => false,
+            refused: () => false,
+            changedSinceRead: () => false,
+            unconfirmed: () => false,
+            failed: _ => false
         );
 }

@@ -4,12 +4,17 @@ namespace Welsabex.App.Shell {
     public enum AgentPanelKind {
         Unavailable,
         UpdateRequired,
-        NoAccess
+        NoAccess,
+        Error,
+        Working,
+        Settled
     }
 
     public enum AgentConnectHandoff {
         Form,
-        Command
+        Command,
+        Terminal,
+        Web
     }
 
     /// <summary>
@@ -21,7 +26,8 @@ namespace Welsabex.App.Shell {
         NotOwner,
         HasHistory,
         CollieBound,
-        Unavailable
+        Unavailable,
+        TurnedOff
     }
 
     public enum AgentReportingTrailing {

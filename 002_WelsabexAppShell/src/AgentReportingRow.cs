@@ -2,6 +2,8 @@ namespace Welsabex.App.Shell;
 
 using Welsabex.SharedApi;
 
+// A repeat of AgentReportingTrailing in AgentReadsPresentation.cs, which is the copy built.
+#if false
 /// <summary>The trailing slot of the Settings row, as data.</summary>
 ///
 /// <remarks>
@@ -27,6 +29,7 @@ public enum AgentReportingTrailing
     /// <summary>The read couldn't complete; the action is to check again.</summary>
     Retry,
 }
+#endif
 
 /// <summary>The Settings row, reduced to data a host can render without knowing it.</summary>
 ///

@@ -32,9 +32,9 @@ public sealed record AgentTaskActionPresentation(
     {
         ArgumentNullException.ThrowIfNull(board);
         ArgumentNullException.ThrowIfNull(state);
-        return board.Inspector.Match(
-            onNoOpening: () => null,
-            onOpened: opened =>
+        return board.Inspector.Match<AgentTaskActionPresentation?>(
+            closed: () => null,
+            opened: opened =>
             {
                 // No slot at all is shown when the opened task has no loaded AgentTaskDetail or
                 // that detail offers nothing. Either case yields null, not an empty presentation.
@@ -51,18 +51,18 @@ public sealed record AgentTaskActionPresentation(
                     opened.Card.Title,
                     offer,
                     offer.Match(
-                        onStop: stop => (AgentActionRow)new AgentActionRow.StopRow(stop.Action.Row),
-                        onReopen: reopen => new AgentActionRow.DoneNote(
+                        stop: stop => (AgentActionRow)new AgentActionRow.StopRow(stop.Action.Row),
+                        reopen: reopen => new AgentActionRow.DoneNote(
                             new AgentStateNote(
                                 reopen.DoneNote,
                                 opened.Card.State.Glyph,
                                 opened.Card.State.Tone
                             )
                         ),
-                        onHandOver: _ => throw new UnreachableException(
+                        handOver: _ => throw new UnreachableException(
                             "An Agents detail never offers a hand-over."
                         ),
-                        onRelease: _ => throw new UnreachableException(
+                        release: _ => throw new UnreachableException(
                             "An Agents detail never offers a drop request's answer."
                         )
                     ),
@@ -82,10 +82,10 @@ public sealed record AgentTaskActionPresentation(
         // The label is resolved before the operation state is read. A release offer therefore
         // throws even when the operation is idle, so callers must never pass one.
         var label = offer.Match(
-            onStop: stop => stop.Action.Button,
-            onReopen: reopen => reopen.Action.Button,
-            onHandOver: _ => "Hand to Agents…",
-            onRelease: _ => throw new UnreachableException(
+            stop: stop => stop.Action.Button,
+            reopen: reopen => reopen.Action.Button,
+            handOver: _ => "Hand to Agents…",
+            release: _ => throw new UnreachableException(
                 "A drop request's buttons are DropRequestPanel's, never this slot's."
             )
         );
@@ -93,24 +93,24 @@ public sealed record AgentTaskActionPresentation(
         // it is only disabled, never relabelled. The busy text comes from the in-flight request's
         // kind, not from this offer.
         return operation.Match(
-            onIdle: () => (AgentActionButton)new AgentActionButton.Ready(label, true),
-            onConfirming: confirming => new AgentActionButton.Ready(
+            idle: () => (AgentActionButton)new AgentActionButton.Ready(label, true),
+            confirming: confirming => new AgentActionButton.Ready(
                 label,
                 confirming.Confirmation.TaskId == taskId
             ),
-            onInFlight: flying => flying.Request.TaskId == taskId
+            inFlight: flying => flying.Request.TaskId == taskId
                 ? new AgentActionButton.Busy(
                     flying.Request.Match(
-                        onStop: _ => "Stopping",
-                        onReopen: _ => "Reopening",
-                        onEnroll: _ => "Handing to your agents",
-                        onRelease: _ => "Sending your answer…"
+                        stop: _ => "Stopping",
+                        reopen: _ => "Reopening",
+                        enroll: _ => "Handing to your agents",
+                        release: _ => "Sending your answer…"
                     )
                 )
                 : new AgentActionButton.Ready(label, false),
             // Only a retiring answer to this very task retires the slot; any
             // other done state leaves the button ready.
-            onDone: done => done.Answer.Retires && done.Request.Answers(taskId, offer)
+            done: done => done.Answer.Retires && done.Request.Answers(taskId, offer)
                 ? AgentActionButton.Retired.Instance
                 : new AgentActionButton.Ready(label, true)
         );

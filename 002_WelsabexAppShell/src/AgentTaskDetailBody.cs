@@ -48,7 +48,7 @@ public sealed record AgentTaskDetailBody(
             reopenLine,
             stateNote,
             waitingOn,
-            new ListBuilder<AgentDetailBlock>(sections),
+            ValueList.Create<AgentDetailBlock>([.. sections]),
             detail.Footer);
     }
 
@@ -62,12 +62,12 @@ public sealed record AgentTaskDetailBody(
                 prose => [],
                 latest => [],
                 phases => [],
-                reopenHeirs: links => links,
-                queued: links => links,
-                plans: _ => [],
-                ideas: _ => [],
+                after: links => links,
+                neededBy: links => links,
+                outputs: _ => [],
+                noOutputs: _ => [],
                 assumptions: _ => [],
-                messages: _ => [])))
+                agentMessages: _ => [])))
             .OfType<AgentTaskLink.Visible>();
 
     /// <summary>
@@ -85,12 +85,12 @@ public sealed record AgentTaskDetailBody(
             _ => Array.Empty<string>(),
             _ => Array.Empty<string>(),
             phases => Array.Empty<string>(),
-            reopenHeirs: _ => Array.Empty<string>(),
-            queued: _ => Array.Empty<string>(),
-            plans: _ => Array.Empty<string>(),
-            ideas: _ => Array.Empty<string>(),
+            after: _ => Array.Empty<string>(),
+            neededBy: _ => Array.Empty<string>(),
+            outputs: _ => Array.Empty<string>(),
+            noOutputs: _ => Array.Empty<string>(),
             assumptions: _ => Array.Empty<string>(),
-            messages: rows => rows.Select(row => row.OpenTaskId)));
+            agentMessages: rows => rows.Select(row => row.OpenTaskId)));
 
     /// <summary>Feed every displayed piece to the sink exactly once, in reading order: the header fields, the state note, each section heading and prose leaf, and the footer.</summary>
     internal void Describe(Action<object> add)
@@ -118,13 +118,13 @@ public sealed record AgentTaskDetailBody(
                     add(blocked.Reason);
                     return Each(blocked.Mentions, add);
                 },
-                text => Each(new First<string>(text), add),
-                progress => Each(new First<AgentDetailSection.LatestProgress>(progress), add),
+                text => Each(new[] { text }, add),
+                progress => Each(new[] { progress }, add),
                 rows => Each(rows, add),
                 links => Each(links, add),
                 links => Each(links, add),
                 items => Each(items, add),
-                text => Each(new First<string>(text), add),
+                text => Each(new[] { text }, add),
                 rows => Each(rows, add),
                 rows => Each(rows, add));
         }

@@ -5,6 +5,8 @@ public enum CardFocusCause
     Pointer,
     Keyboard,
     Programmatic,
+    ActionSuccess,
+    ActionFailure,
 }
 
 public enum ColumnPickerFocusAt
@@ -22,4 +24,5 @@ public enum ColumnPickerFocusMove
     None,
     HandToHolder,
     ReturnToPicker,
+    FocusPicker = ReturnToPicker,
 }

@@ -343,8 +343,8 @@ public static partial class BoardSprintPresentation
             all: () => null,
             none: () => null,
             sprint: id => Guid.TryParse(id, out var guid) ? read.Open(guid) : null,
-            tag: _ => null);
+            unreadable: _ => null);
 
     private static bool NamesASprint(Welsabex.Boundary.SprintFilter filter) =>
-        filter.Match(all: () => false, none: () => false, sprint: _ => true, tag: _ => false);
+        filter.Match(all: () => false, none: () => false, sprint: _ => true, unreadable: _ => false);
 }

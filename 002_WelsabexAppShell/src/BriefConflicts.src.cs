@@ -49,7 +49,7 @@ internal static class BriefConflicts
             {
                 // A sprint that is not open in the read gives empty goal text, so with a non-empty
                 // base goal it reads as moved.
-                yield return Text(BriefSectionKey.Goal, sprint.BaseGoal, sprint.Goal, on.Open(sprint.SprintId)?.Goal ?? string.Empty);
+                yield return Text(BriefSectionKey.Sprint, sprint.BaseGoal, sprint.Goal, on.Open(sprint.SprintId)?.Goal ?? string.Empty);
                 yield return Text(BriefSectionKey.Impact, sprint.BaseImpact, sprint.Impact, on.Sections.Impact.Text);
                 yield break;
             }

@@ -16,7 +16,7 @@ public abstract record BriefEditPhase
     private BriefEditPhase() { }
 
     /// <summary>No save in flight; the editor is open. <c>Message</c> is the line shown beside it.</summary>
-    public sealed record Editing(string Message) : BriefEditPhase;
+    public sealed record Editing(string? Message = null) : BriefEditPhase;
 
     /// <summary>Waiting on a reply to a save. <see cref="IsResend"/> marks a repeated attempt;
     /// <c>false</c> is the ordinary first save.</summary>

@@ -192,7 +192,7 @@ public sealed record BriefPagePresentation
         return new SprintEditPresentation
         {
             Goal = edit is BriefEdit.Sprint sprint && edit.Phase is BriefEditPhase.Conflict.Held held
-                   && edit.UsesTheirs(BriefSectionKey.Goal)
+                   && edit.UsesTheirs(BriefSectionKey.Sprint)
                 ? held.On.Open(sprint.SprintId)?.Goal ?? string.Empty
                 : goal,
             Starts = starts,
@@ -204,10 +204,10 @@ public sealed record BriefPagePresentation
             ShowsPresets = presets,
             Message = Message(edit.Phase),
             CanType = edit.CanType,
-            CanTypeGoal = edit is BriefEdit.NewSprint ? edit.CanType : edit.CanTypeIn(BriefSectionKey.Goal),
+            CanTypeGoal = edit is BriefEdit.NewSprint ? edit.CanType : edit.CanTypeIn(BriefSectionKey.Sprint),
             CanTypeImpact = edit.CanTypeIn(BriefSectionKey.Impact),
             GoalConflict = edit is BriefEdit.Sprint newSprint
-                ? Conflict<string>(edit, BriefSectionKey.Goal, "Goal",
+                ? Conflict<string>(edit, BriefSectionKey.Sprint, "Goal",
                     on => on.Open(newSprint.SprintId)?.Goal ?? string.Empty)
                 : null,
             ImpactConflict = Conflict<string>(edit, BriefSectionKey.Impact,

@@ -218,7 +218,7 @@ public sealed record BriefPageState
             return this with { Edit = fresh with { Goal = goal } };
         // An ongoing sprint gates goal and impact per block, so one can be locked while the other
         // takes input.
-        if (Edit is BriefEdit.Sprint edit && edit.CanTypeIn(BriefSectionKey.Goal) && Admits(goal, edit.Goal))
+        if (Edit is BriefEdit.Sprint edit && edit.CanTypeIn(BriefSectionKey.Sprint) && Admits(goal, edit.Goal))
             return this with { Edit = edit with { Goal = goal } };
         return this;
     }

@@ -102,7 +102,7 @@ internal static class BriefRebase
             // through to the throw.
             case BriefEdit.Sprint sprint when read.Open(sprint.SprintId) is { } open:
             {
-                var (baseGoal, goal) = Value(BriefSectionKey.Goal, sprint.BaseGoal, sprint.Goal, open.Goal ?? string.Empty, !Same(sprint.Goal, sprint.BaseGoal), held, choose);
+                var (baseGoal, goal) = Value(BriefSectionKey.Sprint, sprint.BaseGoal, sprint.Goal, open.Goal ?? string.Empty, !Same(sprint.Goal, sprint.BaseGoal), held, choose);
                 var (baseImpact, impact) = Value(BriefSectionKey.Impact, sprint.BaseImpact, sprint.Impact, read.Sections.Impact.Text, !Same(sprint.Impact, sprint.BaseImpact), held, choose);
                 // Dates have no section key, so no card ever holds them. Edited dates stay as
                 // typed, unedited ones follow the read, and the base dates always move to the

@@ -304,7 +304,7 @@ public static class BriefWords
     /// There is no default arm, so a key outside these cases throws SwitchExpressionException.
     /// </summary>
     public static string SectionName(BriefSectionKey section) => section switch {
-        BriefSectionKey.Sprints => SprintsTitle,
+        BriefSectionKey.Sprint => SprintsTitle,
         BriefSectionKey.Decisions => "Decisions",
         BriefSectionKey.Impact => "Impact",
         BriefSectionKey.About => "About",

@@ -9,7 +9,7 @@ public sealed record TurnOnReportingOverlay(ConnectSheetOverlay Sheet, string Pr
         AgentConnectionsCopy.TurnOnTitle(ProjectName),
         "AI apps you connect will be able to report work here. This can't be turned off later, and this project's activity won't feed Collie insights.",
         "Turn on",
-        SecondaryIsDestructive: false);
+        IsDestructive: false);
 
     protected internal override void Answered(ShellPresenter presenter, OverlayAnswer answer)
     {
@@ -32,7 +32,7 @@ public sealed record CreateProjectForAgentsOverlay(ConnectSheetOverlay Sheet, st
         AgentConnectionsCopy.TurnOnTitle(Name),
         "Creates a new shared project with agent reporting turned on. AI apps you connect will be able to report work there. This can't be turned off later, and the project's activity won't feed Collie insights.",
         "Create and turn on",
-        SecondaryIsDestructive: false);
+        IsDestructive: false);
 
     protected internal override void Answered(ShellPresenter presenter, OverlayAnswer answer)
     {
@@ -57,7 +57,7 @@ public sealed record DisconnectConnectionOverlay(System.Guid ConnectionId, strin
         Title,
         "The app loses access to this project straight away. Tasks it reported stay as they are.",
         "Disconnect",
-        SecondaryIsDestructive: true);
+        IsDestructive: true);
 
     protected internal override void Answered(ShellPresenter presenter, OverlayAnswer answer)
     {

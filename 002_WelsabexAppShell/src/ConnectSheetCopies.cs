@@ -27,8 +27,8 @@ public static class ConnectSheetCopies
         // throw.
         return item switch
         {
-            ConnectSheetCopied.Name => guide.Handoff is ConnectHandoff.CopyOrOpen ? AgentConnectionSetups.ConnectorName(setup) : null,
-            ConnectSheetCopied.Url => guide.Handoff is ConnectHandoff.CopyOrOpen ? setup.McpUrl : null,
+            ConnectSheetCopied.Name => guide.Handoff is AgentConnectHandoff.Web ? AgentConnectionSetups.ConnectorName(setup) : null,
+            ConnectSheetCopied.Url => guide.Handoff is AgentConnectHandoff.Web ? setup.McpUrl : null,
             ConnectSheetCopied.Prompt => guide.OffersSetupPrompt ? AgentConnectionSetups.SetupPrompt(setup, kind) : null,
             ConnectSheetCopied.Step { Index: var index } =>
                 index >= 0 && index < guide.Steps.Count &&

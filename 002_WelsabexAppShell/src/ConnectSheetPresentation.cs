@@ -84,7 +84,7 @@ public sealed record ConnectSheetPresentation(string Title, string DismissTitle,
         // Name and URL rows exist only for the CopyOrOpen handoff. That is the same condition
         // under which ConnectSheetCopies.Text returns their values, so the rows never look up a
         // null.
-        ValueList<ConnectFormRow> form = guide.Handoff is not ConnectHandoff.CopyOrOpen
+        ValueList<ConnectFormRow> form = guide.Handoff is not AgentConnectHandoff.Web
             ? ValueList<ConnectFormRow>.Empty
             :
             [

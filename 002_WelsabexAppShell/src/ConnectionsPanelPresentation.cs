@@ -123,6 +123,29 @@ public sealed partial record ConnectionsPanelPresentation(
             IsDimmed: connection.Status == AgentConnectionStatus.Revoked,
             AccessibleName: $"{title}, {status}");
     }
+
+    /// <summary>The selected row's detail: what it shows, its footer action, its copy button and its notice.</summary>
+    private static ConnectionDetailPresentation DetailFor(
+        ShellState state, AgentConnection connection, bool signedIn, DateTimeOffset now, CultureInfo culture, TimeZoneInfo timeZone)
+    {
+        var action = AgentConnectionsListPresentation.Action(connection);
+        var notice = state.Connections.Notice is { } shown && shown.ConnectionId == connection.Id ? shown : null;
+        return new ConnectionDetailPresentation(
+            connection.Id,
+            AgentConnectionKinds.Monogram(connection.ClientKind),
+            AgentConnectionsListPresentation.Detail(connection, now, culture, timeZone),
+            connection.ProjectName ?? "an unnamed project",
+            AgentConnectionsListPresentation.ActionTitle(action) ?? DisconnectLabel,
+            signedIn && AgentConnectionsListPresentation.ActionTitle(action) is not null,
+            (notice as ConnectionNotice.Failed)?.Message,
+            AgentConnectionsListPresentation.CopyButton(
+                connection,
+                state.BoundSharedProject(connection.ProjectId) is not null,
+                signedIn,
+                notice is ConnectionNotice.Copied,
+                SettingsDevice.Pc),
+            AgentConnectionsListPresentation.CanDisconnect(connection, signedIn));
+    }
 }
 
 /// <summary>A connection in the list — its title and status as text, with its monogram beside them.</summary>

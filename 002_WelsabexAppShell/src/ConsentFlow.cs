@@ -84,7 +84,7 @@ public abstract record ConsentFlow
         public string SentAgentName =>
             ConsentReview.SentAgentName(Draft.Label, Draft.Kind, Consent);
 
-        public bool CanApprove => ConsentReview.CanApprove(SentAgentName, Draft.ScopeSet);
+        public bool CanApprove => ConsentReview.CanApprove(SentAgentName, Draft.ScopeSet, isWorking: false);
     }
 
     /// <summary>

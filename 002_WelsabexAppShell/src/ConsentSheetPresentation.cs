@@ -33,7 +33,7 @@ public sealed record ConsentSheetPresentation(
     /// <param name="overlay">Which mode the sheet is in.</param>
     public static ConsentSheetPresentation For(
         ShellState state,
-        ConsentSheetOverlay overlay = ConsentSheetOverlay.PhoneModal)
+        ConsentSheetOverlay? overlay = null)
     {
         ArgumentNullException.ThrowIfNull(state);
 
@@ -191,8 +191,8 @@ public sealed record ConsentRequestPresentation(
                 [.. consent.RequestedScopes.Select(scope => new ConsentPermission(
                     Scope: scope,
                     Title: ConsentReview.ScopeTitle(scope),
-                    Selected: draft.Scopes.Contains(scope),
-                    Locked: ConsentReview.IsScopeLocked(scope)))]),
+                    IsOn: draft.Scopes.Contains(scope),
+                    IsLocked: ConsentReview.IsScopeLocked(scope)))]),
             Persistence: ConsentCopy.Persistence(consent.InactivityDays),
             IsEditable: editable);
     }

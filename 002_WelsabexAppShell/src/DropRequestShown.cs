@@ -25,10 +25,10 @@ namespace Welsabex.App.Shell {
             // Then and DueAt, any Ask matches an Ask, and a secured request never counts as the
             // same. The reason check runs only once the case matches.
             return shown.Match(
-                        askedBy: was => now is HeadsUpDropRequest.Request isNow && isNow.Then == was.Then
+                        request: was => now is HeadsUpDropRequest.Request isNow && isNow.Then == was.Then
                                         && isNow.DueAt == was.DueAt,
-                        askedAt: () => now is HeadsUpDropRequest.Ask,
-                        secured: _ => false)
+                        ask: () => now is HeadsUpDropRequest.Ask,
+                        unreadable: _ => false)
                    && SameReason(shown.Details, now.Details);
         }
 

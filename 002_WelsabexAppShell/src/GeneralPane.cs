@@ -1,5 +1,3 @@
-using Welsabex.Api.Types;
-using Welsabex.App.Version;
 using Welsabex.Boundary;
 
 namespace Welsabex.App.Shell;

@@ -37,6 +37,10 @@ public enum BriefTextVerdict
     Fits,
     TooLong,
     ControlCharacter,
+
+    // The limits' names for the same verdicts.
+    Admit = Fits,
+    OverLimit = TooLong,
 }
 
 public enum BriefTheirsWait
@@ -44,4 +48,10 @@ public enum BriefTheirsWait
     None,
     Reading,
     Unread,
+
+    // The page's names: reading again on its own, or waiting to be asked.
+    Loading = Reading,
+    Retrying = Reading,
+    Failed = Unread,
+    Manual = Unread,
 }

@@ -1,4 +1,3 @@
-using Welsabex.Api.Types;
 using Welsabex.Boundary;
 
 namespace Welsabex.App.Shell;

@@ -170,7 +170,7 @@ public sealed record DropRequestPanel(
         ArgumentNullException.ThrowIfNull(operation);
 
         // An empty task id counts as no drop request, and so does a key without a carried request.
-        if (row.Key.DropRequest is not { Value.Length: > 0 and var taskId } || row.DropRequest is null)
+        if (row.Key.DropRequest is not { Value: { Length: > 0 } taskId } || row.DropRequest is null)
         {
             return null;
         }
@@ -212,7 +212,7 @@ public sealed record DropRequestPanel(
     {
         ArgumentNullException.ThrowIfNull(row);
 
-        if (row.Key.DropRequest is not { Value.Length: > 0 and var taskId } ||
+        if (row.Key.DropRequest is not { Value: { Length: > 0 } taskId } ||
             row.DropRequest is not { } shown)
         {
             return ImmutableArray<AgentOperationOffer.Release>.Empty;

@@ -15,12 +15,12 @@ public abstract record IntroductionLeaveResponse
 	    ArgumentNullException.ThrowIfNull(outcome);
 	    // Only a set-up outcome shows an error, using FallbackError when lastError is null.
 	    // No-project and project-chosen outcomes do nothing.
-	    return outcome.Match(
-	        forNoProject: _ => Nothing.Instance,
-	        forAlreadySet: () => AskForProjectName.Instance,
-	        forSetUp: () => new ShowError(
+	    return outcome.Match<IntroductionLeaveResponse>(
+	        opened: _ => Nothing.Instance,
+	        needsNewProject: () => AskForProjectName.Instance,
+	        failed: () => new ShowError(
 	            lastError ?? FallbackError),
-	        forProjectChosen: () => Nothing.Instance);
+	        notOnIntroduction: () => Nothing.Instance);
 	}
 
 	/// <summary>

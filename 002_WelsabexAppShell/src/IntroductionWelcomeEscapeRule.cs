@@ -8,7 +8,7 @@ public static class IntroductionWelcomeEscapeRule
         if (exit is null) return IntroductionWelcomeEscape.PutAway;
 
         return exit.Match(
-            forPuttedAway: _ => IntroductionWelcomeEscape.PutAway,
-            forLeave: () => IntroductionWelcomeEscape.Leave);
+            openProject: _ => IntroductionWelcomeEscape.PutAway,
+            needsNewProject: () => IntroductionWelcomeEscape.Leave);
     }
 }

@@ -43,9 +43,9 @@ public sealed record ReportingGroupPresentation
         var state = reporting.State(projectId);
         var turningOn = reporting.IsTurningOn(projectId);
 
-        // The row is made without a codex binding, so it is fed by the state, the id and whether
+        // The row is made without connections, so it is fed by the state, the id and whether
         // the project is open.
-        var row = AgentReportingRow.Make(state, projectId, codexBinding: null, isOpen);
+        var row = AgentReportingRow.Make(state, projectId, connections: null, isOpen);
 
         // The conditional binds looser than ||. So the error is looked up only when the row shows
         // a turn-on error or offers Retry, and otherwise TurnOnError stays null even if one is

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Nodes;
-using static Welsabex.Boundary.Implemented;
 using Welsabex.Boundary;
 
 namespace Welsabex.App.Shell

@@ -117,6 +117,8 @@ public sealed record ProjectMenuItem(
         ProjectMenuActionKind.Move => "Move to a Team…",
         ProjectMenuActionKind.Delete => "Delete Project…",
         ProjectMenuActionKind.Leave => "Leave Project…",
+        ProjectMenuActionKind.StopSharing => "Stop Sharing…",
+        ProjectMenuActionKind.RemoveLocal => "Remove from This Computer…",
     };
 
     /// <summary>Styled destructive (Delete, Leave).</summary>

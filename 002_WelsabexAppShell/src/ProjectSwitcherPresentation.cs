@@ -51,13 +51,13 @@ public sealed record ProjectSwitcherPresentation
         // and unavailable always present an empty list, so a failure never shows stale tiles. A
         // null sharedProjects keeps every catalog entry, and the catalog's order is preserved.
         return catalog.Match(
-            onLoading: static () => new ProjectSwitcherPresentation
+            loading: static () => new ProjectSwitcherPresentation
             {
                 Projects = [],
                 IsLoading = true,
                 Failure = null,
             },
-            onAvailable: value => new ProjectSwitcherPresentation
+            ready: value => new ProjectSwitcherPresentation
             {
                 Projects = [.. value.Projects
                     .Where(project => CanSwitch(project.Id, sharedProjects))
@@ -65,7 +65,7 @@ public sealed record ProjectSwitcherPresentation
                 IsLoading = false,
                 Failure = null,
             },
-            onUnavailable: static error => new ProjectSwitcherPresentation
+            failed: static error => new ProjectSwitcherPresentation
             {
                 Projects = [],
                 IsLoading = false,

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Welsabex.App;
 using Welsabex.Auth;
 using Welsabex.SharedApi;
 

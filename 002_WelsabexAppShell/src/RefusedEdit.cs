@@ -21,7 +21,7 @@ public sealed record RefusedEdit(
     [property: JsonPropertyName("text")] string Text,
     [property: JsonPropertyName("overtaken")] bool Overtaken = false,
     [property: JsonPropertyName("reason")]
-    [property: JsonConverter(typeof(StringOrNone))]
+    [property: JsonConverter(typeof(RefusedEdit.StringOrNone))]
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Reason = null,
     [property: JsonPropertyName("uncertain")]
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] bool Uncertain = false)

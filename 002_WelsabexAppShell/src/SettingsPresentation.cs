@@ -1,8 +1,4 @@
 using System.Globalization;
-using Welsabex.App.Shell;
-using Welsabex.Domain.Board;
-using Welsabex.Domain.Planning;
-using Welsabex.Domain.Workspaces;
 
 namespace Welsabex.App.Shell;
 

@@ -1,4 +1,3 @@
-using Welsabex.AppClient.Core.Scope;
 using Welsabex.Auth;
 using Welsabex.Boundary;
 using Welsabex.SharedApi;

@@ -97,11 +97,11 @@ public abstract record SharedWritePresentation : IEquatable<SharedWritePresentat
         // NotDelivered built here never shows empty words. Its remedy comes from the snapshot's
         // sync freshness, not from any error.
         return outcome.Match(
-            landed: _ => Landed.Instance,
-            failed: (snapshot, message) => new NotDelivered(
+            written: _ => Landed.Instance,
+            notDelivered: (snapshot, message) => new NotDelivered(
                 string.IsNullOrWhiteSpace(message) ? CouldNotConfirm : message,
                 SyncFreshnessPresentation.RemedyFor(snapshot.Sync.Freshness)),
-            showFailure: Failure);
+            refused: Failure);
     }
 
     /// <summary>

@@ -47,6 +47,10 @@ public enum BindingKnowledge
     LocalOnly,
     Unknown,
     Known,
+
+    // The presenter's names for the same knowledge.
+    Unread = Unknown,
+    Answered = Known,
 }
 
 public enum BindingWalkStage
@@ -178,6 +182,8 @@ public enum ProjectMenuActionKind
     Move,
     Delete,
     Leave,
+    StopSharing,
+    RemoveLocal,
 }
 
 public enum RosterRole

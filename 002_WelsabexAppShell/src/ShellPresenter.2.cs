@@ -258,7 +258,7 @@ public sealed partial class ShellPresenter : IDisposable
     /// </summary>
     void RecoverCreatedTaskSprint()
     {
-        if (State.Section != NavigationSection.Create || State.SwitchTarget is not null)
+        if (State.Section != NavigationSection.Work || State.SwitchTarget is not null)
         {
             return;
         }
@@ -576,7 +576,7 @@ public sealed partial class ShellPresenter : IDisposable
         if (!email.Contains('@', StringComparison.Ordinal))
         {
             Replace(State with { TeamsPane = State.TeamsPane.WithMessage(teamId, new(
-                "Enter a valid email address.", Refused: true)) });
+                "Enter a valid email address.", IsError: true)) });
 
             return Task.CompletedTask;
         }
@@ -584,8 +584,8 @@ public sealed partial class ShellPresenter : IDisposable
         return RunTeamWriteAsync(
             (client, url, token) => client.InviteAsync(url, token, teamId, email),
             pane => pane.WithInviteDraft(teamId, string.Empty).WithMessage(teamId, new(
-                "Invitation sent.", Refused: false)),
-            (pane, message) => pane.WithMessage(teamId, new(message, Refused: true)),
+                "Invitation sent.", IsError: false)),
+            (pane, message) => pane.WithMessage(teamId, new(message, IsError: true)),
             pane => pane.WithMessage(teamId, null));
     }
 
@@ -599,7 +599,7 @@ public sealed partial class ShellPresenter : IDisposable
 
         return RunTeamWriteAsync(
             (client, url, token) => client.SetMemberRoleAsync(url, token, teamId, memberUserId, role),
-            pane => pane, (pane, message) => pane.WithMessage(teamId, new(message, Refused: true)),
+            pane => pane, (pane, message) => pane.WithMessage(teamId, new(message, IsError: true)),
             pane => pane.WithMessage(teamId, null));
     }
 
@@ -618,7 +618,7 @@ public sealed partial class ShellPresenter : IDisposable
 
         return RunTeamWriteAsync(
             (client, url, token) => client.SetCreationPolicyAsync(url, token, teamId, policy),
-            pane => pane, (pane, message) => pane.WithMessage(teamId, new(message, Refused: true)),
+            pane => pane, (pane, message) => pane.WithMessage(teamId, new(message, IsError: true)),
             pane => pane.WithMessage(teamId, null));
     }
 
@@ -628,7 +628,7 @@ public sealed partial class ShellPresenter : IDisposable
         {
             return RunTeamWriteAsync(
                 (client, url, token) => client.LinkCompanyAsync(url, token, teamId),
-                pane => pane, (pane, message) => pane.WithMessage(teamId, new(message, Refused: true)),
+                pane => pane, (pane, message) => pane.WithMessage(teamId, new(message, IsError: true)),
                 pane => pane.WithMessage(teamId, null));
         }
         return Task.CompletedTask;
@@ -640,7 +640,7 @@ public sealed partial class ShellPresenter : IDisposable
         {
             return RunTeamWriteAsync(
                 (client, url, token) => client.UnlinkCompanyAsync(url, token, teamId),
-                pane => pane, (pane, message) => pane.WithMessage(teamId, new(message, Refused: true)),
+                pane => pane, (pane, message) => pane.WithMessage(teamId, new(message, IsError: true)),
                 pane => pane.WithMessage(teamId, null));
         }
         return Task.CompletedTask;
@@ -703,7 +703,7 @@ public sealed partial class ShellPresenter : IDisposable
         }
 
         // An unlisted team gets the same refusal as a non-owner.
-        Replace(State with { TeamsPane = State.TeamsPane.WithMessage(teamId, new(refusal, Refused: true)) });
+        Replace(State with { TeamsPane = State.TeamsPane.WithMessage(teamId, new(refusal, IsError: true)) });
         return false;
     }
 

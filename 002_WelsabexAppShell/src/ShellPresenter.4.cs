@@ -149,7 +149,7 @@ public sealed partial class ShellPresenter : IDisposable
         try
         {
             IAgentConsentClient client = ConsentClient ?? throw new SharedApiException("The request could not be loaded. Try again in a moment.", null, null, false, null);
-            AgentConsent consent = await WithConnectionsTokenAsync<AgentConsent>((baseUrl, accessToken) => client.GetAsync(baseUrl, accessToken, id)).ConfigureAwait(true);
+            AgentConsent consent = await WithConnectionsTokenAsync<AgentConsent>((baseUrl, accessToken) => client.ReadConsentAsync(baseUrl, accessToken, id)).ConfigureAwait(true);
             // A response for a different request is treated as a load failure.
             if (consent.AuthorizationId != id)
                 throw new SharedApiException("The request could not be loaded. Try again in a moment.", null, null, false, null);

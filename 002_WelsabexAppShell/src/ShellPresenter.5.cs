@@ -85,7 +85,7 @@ public sealed partial class ShellPresenter : IDisposable
 
         // The released project is looked up before the write, so the write's own state changes
         // cannot alter which project is left afterwards.
-        string? releasedProjectId = State.SharedProjects.FirstOrDefault(project => project.WorkspaceId == workspaceId)?.Id;
+        string? releasedProjectId = State.SharedProjects.FirstOrDefault(project => Guid.TryParse(project.WorkspaceId, out var id) && id == workspaceId)?.Id;
         bool written = false;
         Replace(State with { ProjectsPane = State.ProjectsPane.WithMessage(workspaceId, null) with { IsWorking = true } });
 
@@ -250,7 +250,7 @@ public sealed partial class ShellPresenter : IDisposable
             else
             {
                 await WithBriefTokenAsync(accessToken =>
-                    client.AnswerAsync(target, proposalId, answer, commandId, accessToken)).ConfigureAwait(true);
+                    client.AnswerAsync(_appliedApiBaseUrl, target, proposalId, answer, commandId, accessToken)).ConfigureAwait(true);
             }
         }
         catch (SharedApiException error)

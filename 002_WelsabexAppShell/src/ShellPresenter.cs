@@ -239,8 +239,7 @@ public sealed partial class ShellPresenter : IDisposable
 
         Replace(State.WithConnections(pane => pane with
         {
-            Sheet = new ConnectSheetState(
-                AgentConnectFlow.Start(Guid.NewGuid(), kind, project)),
+            Sheet = ConnectSheetState.Start(unchecked(++_connectSheetRuns), kind, project),
         }));
         // The run reads the sheet from State as its first step, so it must start after the sheet
         // is stored.

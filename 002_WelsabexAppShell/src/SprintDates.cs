@@ -67,8 +67,8 @@ public static class SprintDates
         while (!WorkWeek.IsWorking(starts, workWeek))
             starts = starts.AddDays(1);
 
-        // SevenDay asks for five working days, and every other preset asks for ten.
-        var workingDays = preset == SprintPreset.SevenDay ? 5 : 10;
+        // OneWeek asks for five working days, and every other preset asks for ten.
+        var workingDays = preset == SprintPreset.OneWeek ? 5 : 10;
         var ends = starts;
         // The count starts at one because the start is already a working day. From a Monday on a
         // Monday-to-Friday week, five working days end that Friday and ten end the Friday after.

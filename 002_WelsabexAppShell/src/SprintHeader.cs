@@ -3,6 +3,8 @@ namespace Welsabex.App.Shell;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 
+// Repeats of SprintDatesVerdict (SprintDates.cs) and SprintPhase (SprintDays.cs), which are the copies built.
+#if false
 /// <summary>
 /// Fits is zero, so an unassigned verdict reads as Fits.
 /// </summary>
@@ -20,6 +22,8 @@ public enum SprintPhase
     Running,
     Overrun,
 }
+
+#endif
 
 public enum SprintPreset
 {

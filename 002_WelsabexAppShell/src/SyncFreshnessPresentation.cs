@@ -35,10 +35,10 @@ public abstract record SyncFreshnessPresentation
         // Since and both defects, even though From shows no remedy for them.
         return freshness.Match<SyncRemedy>(
             since: _ => SyncRemedy.WaitAndRetry,
-            neverSynced: _ => SyncRemedy.WaitAndRetry,
-            mergeFailed: _ => SyncRemedy.SignIn,
-            defect: _ => SyncRemedy.WaitAndRetry,
-            requestDefect: (_, _) => SyncRemedy.WaitAndRetry);
+            offlineRetrying: _ => SyncRemedy.WaitAndRetry,
+            authorizationRejected: _ => SyncRemedy.SignIn,
+            idle: _ => SyncRemedy.WaitAndRetry,
+            unreadable: (_, _) => SyncRemedy.WaitAndRetry);
     }
 
     /// <summary>The presentation of one sync freshness: a <c>Since</c> mark is a binned line and never wears advice; <c>NeverSynced</c> and <c>MergeFailed</c> carry their own message with the <see cref="RemedyFor"/> remedy; a defect is silence. The <paramref name="now"/> parameter makes the presentation deterministic.</summary>
@@ -51,10 +51,10 @@ public abstract record SyncFreshnessPresentation
         // WaitAndRetry and MergeFailed always gets SignIn.
         return freshness.Match<SyncFreshnessPresentation>(
             since: since => Since(since, now),
-            neverSynced: message => Words(message, RemedyFor(freshness)),
-            mergeFailed: message => Words(message, RemedyFor(freshness)),
-            defect: _ => Silent.Instance,
-            requestDefect: (_, _) => Silent.Instance);
+            offlineRetrying: message => Words(message, RemedyFor(freshness)),
+            authorizationRejected: message => Words(message, RemedyFor(freshness)),
+            idle: _ => Silent.Instance,
+            unreadable: (_, _) => Silent.Instance);
     }
 
     /// <summary>

@@ -40,13 +40,13 @@ public sealed record SyncPanelPresentation
             Binding = state.SharedBoard is null ? "Local project" : "Collective board",
             LocalEvents = state.Board?.EventCount,
             LastRefresh = freshness?.Match(
-                currentFromLocalSnapshot: label => label,
-                errorFromCurrentBoard: (_, _) => null,
-                noCurrentBoard: () => null),
+                updated: label => label,
+                problem: (_, _) => null,
+                silent: () => null),
             LastError = freshness?.Match(
-                currentFromLocalSnapshot: _ => null,
-                errorFromCurrentBoard: (message, _) => message,
-                noCurrentBoard: () => null),
+                updated: _ => null,
+                problem: (message, _) => message,
+                silent: () => null),
             Account = state.Auth is AuthSessionState.SignedIn signedIn
                 ? signedIn.Session.User.Email
                 : "Not signed in",

@@ -21,6 +21,8 @@ public abstract record TeamRoleControl
     public sealed record None : TeamRoleControl
     {
         public static readonly None Instance = new();
+
+        public override T Match<T>(Func<None, T> none, Func<Change, T> change, Func<OnlyOwner, T> onlyOwner) => none(this);
     }
 
     public sealed record Change(TeamRole To, bool IsEnabled) : TeamRoleControl
@@ -34,6 +36,8 @@ public abstract record TeamRoleControl
         /// Only a demotion carries help text; promotions have none.
         /// </summary>
         public string? Help => To == TeamRole.Member ? "Demote to member" : null;
+
+        public override T Match<T>(Func<None, T> none, Func<Change, T> change, Func<OnlyOwner, T> onlyOwner) => change(this);
     }
 
     public sealed record OnlyOwner : TeamRoleControl
@@ -44,6 +48,8 @@ public abstract record TeamRoleControl
             "You are this team's only owner. Promote someone else before leaving.";
 
         public static readonly OnlyOwner Instance = new();
+
+        public override T Match<T>(Func<None, T> none, Func<Change, T> change, Func<OnlyOwner, T> onlyOwner) => onlyOwner(this);
     }
 
     public abstract T Match<T>(

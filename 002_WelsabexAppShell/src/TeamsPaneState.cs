@@ -17,11 +17,11 @@ public sealed record TeamsPaneState
     }
 
     /// <summary>The fields the create form reads.</summary>
-    public TeamCreateDraft Create
+    public TeamCreateDraft? Create
     {
         get;
         init;
-    } = new();
+    }
 
     /// <summary>Each team's composer, drafts left in place. Who a team names is not disposable, so switching away does not clear it.</summary>
     public FrozenDictionary<Guid, string> InviteDrafts

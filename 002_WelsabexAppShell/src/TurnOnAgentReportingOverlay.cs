@@ -11,7 +11,7 @@ public sealed record TurnOnAgentReportingOverlay(Guid WorkspaceId, Guid ProjectI
         AgentReportingCopy.TurnOnTitle(ProjectName),
         "AI apps you connect will be able to report work here. This can't be turned off later, and this project's activity won't feed Collie insights.",
         "Turn on",
-        CancelLabel: "Cancel");
+        CancelTitle: "Cancel");
 
     /// <summary>
     /// Turns agent reporting on once the owner confirms.

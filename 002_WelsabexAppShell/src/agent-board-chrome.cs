@@ -57,7 +57,7 @@ public sealed record AgentBoardPresentation(
                 ? AgentBoardBody.HostFault
                 : AgentBoardBody.Waiting,
             _ => AgentBoardBody.HostFault,
-            board => board.Board.Availability.Match(
+            board => board.Board.Availability.Match<AgentBoardBody>(
                 loading => new AgentBoardBody.Loading(loading.Spoken),
                 panel => new AgentBoardBody.Panel(AgentPanelKind.Unavailable, panel.Title, panel.Detail),
                 panel => new AgentBoardBody.Panel(AgentPanelKind.UpdateRequired, panel.Title, panel.Detail),

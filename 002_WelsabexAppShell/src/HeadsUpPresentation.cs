@@ -1,0 +1,189 @@
+using Welsabex.Boundary;
+
+namespace Welsabex.App.Shell;
+
+/// <summary>One run of a Heads Up sentence: its text, and whether it is a name or title in strong text.</summary>
+public sealed record HeadsUpSentenceRun(string Text, bool Strong);
+
+/// <summary>A kind chip of the inbox's filter.</summary>
+public sealed record HeadsUpKindChoice(HeadsUpItemKind Kind, string Title);
+
+/// <summary>One row of the Heads Up inbox, carried from the host's item.</summary>
+public sealed record HeadsUpRow(
+    HeadsUpRef Key,
+    HeadsUpItemKind Kind,
+    string PlainText,
+    IReadOnlyList<HeadsUpSentenceRun> Runs,
+    string Prompt,
+    string Detail,
+    IReadOnlyList<string> MetaFragments,
+    string AccessibilityText,
+    HeadsUpDropRequest? DropRequest,
+    HeadsUpItem Item)
+{
+    public static HeadsUpRow From(HeadsUpItem item)
+    {
+        ArgumentNullException.ThrowIfNull(item);
+        return new HeadsUpRow(
+            item.Ref,
+            item.Kind,
+            item.Sentence.PlainText,
+            [.. item.Sentence.Runs.Select(run => new HeadsUpSentenceRun(run.Text, run.Strong))],
+            item.DetailPrompt,
+            item.Detail,
+            item.MetaFragments,
+            item.AccessibilityText,
+            item.DropRequest,
+            item);
+    }
+}
+
+/// <summary>
+/// What the Heads Up inbox shows: nothing asked yet, no people to be waiting on, an answer this
+/// build cannot read, or what is waiting on the viewer.
+/// </summary>
+public abstract record HeadsUpPresentation
+{
+    private HeadsUpPresentation() { }
+
+    public sealed record Closed : HeadsUpPresentation
+    {
+        public static Closed Instance { get; } = new();
+    }
+
+    public sealed record NoPeople : HeadsUpPresentation
+    {
+        public static NoPeople Instance { get; } = new();
+    }
+
+    public sealed record Outranged : HeadsUpPresentation
+    {
+        public static Outranged Instance { get; } = new();
+    }
+
+    public sealed record Waiting(
+        PersonPresentation Viewer,
+        ViewerResolution ResolvedBy,
+        IReadOnlyList<HeadsUpRow> AllRows,
+        IReadOnlyList<HeadsUpKindChoice> KindOptions,
+        HeadsUpItemKind? Filter) : HeadsUpPresentation
+    {
+        /// <summary>The rows the filter lets through.</summary>
+        public IReadOnlyList<HeadsUpRow> Rows =>
+            Filter is { } kind ? [.. AllRows.Where(row => row.Kind == kind)] : AllRows;
+
+        /// <summary>A filter that hides every row while others wait.</summary>
+        public bool IsFilteredToNothing => Filter is not null && Rows.Count == 0 && AllRows.Count > 0;
+
+        /// <summary>Rows of that kind, or all rows for none.</summary>
+        public int CountOf(HeadsUpItemKind? kind) =>
+            kind is { } k ? AllRows.Count(row => row.Kind == k) : AllRows.Count;
+    }
+
+    public T Match<T>(Func<T> closed, Func<T> noPeople, Func<T> outranged, Func<Waiting, T> waiting) => this switch
+    {
+        Closed => closed(),
+        NoPeople => noPeople(),
+        Outranged => outranged(),
+        Waiting w => waiting(w),
+        _ => throw new InvalidOperationException("Not a Heads Up case this build knows."),
+    };
+
+    /// <summary>The inbox as the state holds it, filtered by the chosen kind.</summary>
+    public static HeadsUpPresentation For(ShellState state)
+    {
+        ArgumentNullException.ThrowIfNull(state);
+        return From(state.HeadsUpInbox, state.HeadsUpFilter);
+    }
+
+    public static HeadsUpPresentation From(HeadsUpInbox? inbox, HeadsUpItemKind? filter)
+    {
+        if (inbox is null)
+        {
+            return Closed.Instance;
+        }
+
+        if (inbox.ViewerUnresolved is not null)
+        {
+            return NoPeople.Instance;
+        }
+
+        if (inbox.WaitingOn is not { } waiting)
+        {
+            return Outranged.Instance;
+        }
+
+        return new Waiting(
+            new PersonPresentation(waiting.Viewer.Id, waiting.Viewer.DisplayName),
+            waiting.ResolvedBy,
+            [.. waiting.Items.Select(HeadsUpRow.From)],
+            [.. waiting.KindOptions.Select(option => new HeadsUpKindChoice(option.Id, option.Title))],
+            filter);
+    }
+}
+
+/// <summary>The detail pane beside the inbox: the selected row, or the empty words.</summary>
+public sealed record HeadsUpDetail
+{
+    public HeadsUpRef? Key { get; init; }
+
+    public HeadsUpRow? Row { get; init; }
+
+    public bool HasSelection => Row is not null;
+
+    public string? EmptyGlyph { get; init; }
+
+    public string? EmptyTitle { get; init; }
+
+    public string? EmptyDetail { get; init; }
+
+    public string PlainText => Row?.PlainText ?? string.Empty;
+
+    public IReadOnlyList<HeadsUpSentenceRun> Runs => Row?.Runs ?? [];
+
+    public string? Prompt => Row?.Prompt is { Length: > 0 } prompt ? prompt : null;
+
+    public string? Detail => Row?.Detail is { Length: > 0 } detail ? detail : null;
+
+    public IReadOnlyList<string> MetaFragments => Row?.MetaFragments ?? [];
+
+    /// <summary>The task "Open task" opens.</summary>
+    public string? OpensItemId { get; init; }
+
+    /// <summary>The task "Clear blocker" clears.</summary>
+    public string? ClearsBlockerFor { get; init; }
+
+    /// <summary>Shown when the viewer cannot act on this row.</summary>
+    public string? ReadOnlyNote { get; init; }
+
+    public bool HasActions => OpensItemId is not null || ClearsBlockerFor is not null;
+
+    public static HeadsUpDetail Empty { get; } = new()
+    {
+        EmptyGlyph = "\uE73E",
+        EmptyTitle = "Nothing selected",
+        EmptyDetail = "Choose something waiting on you to see what it needs.",
+    };
+
+    /// <summary>The detail of the selected row, or the empty pane when it is not among the rows shown.</summary>
+    public static HeadsUpDetail For(HeadsUpPresentation inbox, HeadsUpRef? selected, bool acceptsGesture)
+    {
+        ArgumentNullException.ThrowIfNull(inbox);
+        if (selected is null || inbox is not HeadsUpPresentation.Waiting waiting
+            || waiting.Rows.FirstOrDefault(row => row.Key == selected) is not { } row)
+        {
+            return Empty;
+        }
+
+        var item = row.Item;
+        var blocked = item.Ref.Blocker is { Value.Length: > 0 } blocker ? blocker.Value : null;
+        return new HeadsUpDetail
+        {
+            Key = row.Key,
+            Row = row,
+            OpensItemId = acceptsGesture ? blocked ?? item.AgentTaskId : null,
+            ClearsBlockerFor = acceptsGesture ? blocked : null,
+            ReadOnlyNote = acceptsGesture ? null : "Changes are paused while Welsabex catches up.",
+        };
+    }
+}

@@ -1,0 +1,51 @@
+using Welsabex.Boundary;
+
+namespace Welsabex.App.Shell;
+
+// The agents board: its query, what was applied of it, the selection, the operation under way and
+// the notice it left.
+public sealed partial record ShellState
+{
+    public AppliedAgentBoard AgentBoard { get; init; } = AppliedAgentBoard.NotAsked;
+
+    public AgentTaskSelection AgentSelection { get; init; } = AgentTaskSelection.None;
+
+    /// <summary>The machine's locale and time zone that agent queries carry, or why they cannot be read.</summary>
+    public AgentQueryEnvironment AgentEnvironment { get; init; } = AgentQueryEnvironment.Current();
+
+    public AgentOpState AgentOperation { get; init; } = AgentOpState.Idle.Instance;
+
+    public AgentActionNotice? AgentNotice { get; init; }
+
+    public AgentProvider? AgentProvider { get; init; }
+
+    public AgentDoneWindow AgentDoneWindow { get; init; } = AgentDoneWindow.TwoDays;
+
+    /// <summary>Counts agent queries, so the host can tell a newer one from an older.</summary>
+    public long AgentQueryGeneration { get; init; }
+
+    /// <summary>The task a hand-over just sent to the agents, which the notice offers to show.</summary>
+    public bool CanShowHandedOverTask =>
+        AgentNotice is { Request: AgentOperationRequest.Enroll } && CanSwitchTaskSurface && SwitchTarget is null;
+
+    /// <summary>
+    /// The agent board the shared reads ask for: the project's done window, provider and selection,
+    /// in this machine's locale and zone. Null without a shared project, or when the query is refused.
+    /// </summary>
+    public AgentBoardQuery? AgentQuery() =>
+        !ShowsSharedReads ? null
+        : AgentEnvironment.Match<AgentBoardQuery?>(
+            valid => AgentBoardQuery.TryCreate(
+                    AgentQueryGeneration, AgentDoneWindow, AgentProvider, AgentSelection.TaskId,
+                    valid.Locale, valid.TimeZone, AgentsSprintFilter)
+                .Match<AgentBoardQuery?>(query => query, _ => null),
+            _ => null);
+
+    /// <summary>The agent board is taken back to not asked, as after a reply that was dropped.</summary>
+    public ShellState AgentBoardWithdrawn() =>
+        ReferenceEquals(AgentBoard, AppliedAgentBoard.NotAsked) ? this : this with { AgentBoard = AppliedAgentBoard.NotAsked };
+
+    /// <summary>Folds the agent board an operation's answer carried, when it answers the query shown.</summary>
+    public ShellState AgentBoardFolded(AgentBoardQuery? query, AgentBoardReply? reply) =>
+        throw new NotImplementedException("fill: Agents");
+}

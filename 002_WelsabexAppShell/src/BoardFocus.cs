@@ -14,6 +14,9 @@ public enum ColumnPickerFocusAt
     Elsewhere,
     Picker,
     Holder,
+
+    // The inspector's name: its scroller holds the caret.
+    Scroller = Holder,
 }
 
 /// <summary>
@@ -25,4 +28,8 @@ public enum ColumnPickerFocusMove
     HandToHolder,
     ReturnToPicker,
     FocusPicker = ReturnToPicker,
+
+    // The inspector's names for the same moves.
+    PickerReady = ReturnToPicker,
+    RestoreScroller = HandToHolder,
 }

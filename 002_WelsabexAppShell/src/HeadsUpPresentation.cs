@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using Welsabex.Boundary;
 
 namespace Welsabex.App.Shell;
@@ -185,5 +186,55 @@ public sealed record HeadsUpDetail
             ClearsBlockerFor = acceptsGesture ? blocked : null,
             ReadOnlyNote = acceptsGesture ? null : "Changes are paused while Welsabex catches up.",
         };
+    }
+}
+
+/// <summary>One answer button of a Brief proposal.</summary>
+public sealed record ProposalButton(ProposalAnswer Answer, string Title, bool IsPrimary, bool Enabled);
+
+/// <summary>
+/// A Brief proposal in the Heads Up detail: the sections it changes, its answers, the line while an
+/// answer is sent, the notice of how the answer went, and the try-again of an unconfirmed one.
+/// </summary>
+public sealed record ProposalPanel(
+    ImmutableArray<HeadsUpProposalSection> Sections,
+    ImmutableArray<ProposalButton> Buttons,
+    string? Line,
+    string? Notice,
+    string? TryAgain)
+{
+    /// <summary>The panel of a proposal row, from the proposal the host carried and the answer state kept for it.</summary>
+    public static ProposalPanel? For(HeadsUpRow row, ProposalAnswerState? answer, bool acceptsGesture)
+    {
+        ArgumentNullException.ThrowIfNull(row);
+        if (row.Kind != HeadsUpItemKind.ProposalApproval || row.Item.Proposal is not { } proposal)
+        {
+            return null;
+        }
+
+        var sending = answer is ProposalAnswerState.Sending;
+        var settled = answer is ProposalAnswerState.Answered;
+        var buttons = settled || answer is ProposalAnswerState.Unconfirmed
+            ? ImmutableArray<ProposalButton>.Empty
+            : proposal.Answers
+                .Where(action => action.Answer is HeadsUpProposalAnswer.Accept or HeadsUpProposalAnswer.Reject)
+                .Select(action => new ProposalButton(
+                    action.Answer == HeadsUpProposalAnswer.Accept ? ProposalAnswer.Accept : ProposalAnswer.Reject,
+                    action.Title,
+                    action.IsPrimary,
+                    acceptsGesture && !sending))
+                .ToImmutableArray();
+        return new ProposalPanel(
+            [.. proposal.Sections],
+            buttons,
+            sending ? ProposalWords.Answering : null,
+            answer switch
+            {
+                ProposalAnswerState.Answered answered => ProposalWords.Answered(answered.Answer),
+                ProposalAnswerState.Unconfirmed => ProposalWords.Unconfirmed,
+                ProposalAnswerState.Refused refused => refused.Message,
+                _ => null,
+            },
+            answer is ProposalAnswerState.Unconfirmed ? ProposalWords.TryAgain : null);
     }
 }

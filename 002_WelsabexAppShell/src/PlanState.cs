@@ -97,3 +97,36 @@ public sealed record PlanPanelPresentation(
         return new PlanPanelPresentation(plan.Rows, poll, PlanState.PollCadence, plan.IsRefreshing, plan.Error);
     }
 }
+
+/// <summary>One column of the plan comparison: the tier's name, price, subtitle, features and footnote.</summary>
+public sealed record PlanTierContent(string Name, string PriceLine, string Subtitle, IReadOnlyList<string> Features, string? Footnote);
+
+/// <summary>The Plan pane's fixed words: the two tiers compared and the checkout-watch line.</summary>
+public static class PlanCopy
+{
+    public static PlanTierContent Free { get; } = new(
+        "Free",
+        "£0",
+        "For trying Welsabex with a small team.",
+        ["Shared projects and the task board", "Heads Up", "The Brief and sprints"],
+        null);
+
+    public static PlanTierContent Team { get; } = new(
+        "Team",
+        "£69 a month",
+        "For teams that run their work through Welsabex.",
+        ["Everything in Free", "Momentum: tasks blocking you, tasks you're blocking, team pressure", "Agents reporting their work"],
+        "Billed per team, a month at a time.");
+
+    /// <summary>How often the pane looks for the payment while a checkout is open.</summary>
+    public static string PollCadenceLine(TimeSpan cadence) =>
+        $"Checking every {Math.Max(1, (int)Math.Round(cadence.TotalSeconds))} seconds.";
+}
+
+/// <summary>The plan chip's words and whether it is the accented one.</summary>
+public static class PlanChips
+{
+    public static string Title(WelsabexPlan plan) => plan == WelsabexPlan.Team ? "Team" : "Free";
+
+    public static bool IsAccented(WelsabexPlan plan) => plan == WelsabexPlan.Team;
+}

@@ -18,15 +18,6 @@ public sealed record HeldEdit(HeldEditKey Key, TaskEditorText Text, DateTimeOffs
     public string AccountId => Key.AccountId;
 }
 
-/// <summary>Which task the editor shows, and its fields.</summary>
-public sealed record TaskEditorView(TaskEditorFields? Fields)
-{
-    public static TaskEditorView None { get; } = new((TaskEditorFields?)null);
-}
-
-/// <summary>The editable fields of the task the editor shows.</summary>
-public sealed record TaskEditorFields(string ItemId, string Title, string Summary);
-
 /// <summary>Whether a Done clear was asked for and its celebration is expected.</summary>
 public abstract record DoneClearArming
 {
@@ -116,10 +107,8 @@ public sealed partial record ShellState
     public WorkItemCard? SelectedCard =>
         SelectedCardId is { } id && Inspected is { } board ? TaskEditorPresentation.Card(board.Columns, id) : null;
 
-    public TaskEditorView EditorView =>
-        SelectedCard is { } card
-            ? new TaskEditorView(new TaskEditorFields(card.Id, card.Title, card.Summary))
-            : TaskEditorView.None;
+    /// <summary>What the inspector's task editor shows.</summary>
+    public TaskEditorPresentation EditorView => TaskEditorPresentation.For(this);
 
     /// <summary>The selected task is a teammate's context task, shown read-only.</summary>
     public bool SelectedTaskIsContext =>

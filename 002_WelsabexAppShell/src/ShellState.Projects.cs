@@ -32,6 +32,9 @@ public sealed partial record ShellState
 
     public PlanState Plan { get; init; } = PlanState.Empty;
 
+    /// <summary>The new-project sheet, while it is open.</summary>
+    public NewProjectSheetState? NewProjectSheet { get; init; }
+
     /// <summary>The catalog's active project, when the catalog is read and names one.</summary>
     public string? ActiveProjectId =>
         Catalog is CatalogCondition.Ready { Catalog.ActiveProjectID: { Length: > 0 } id } ? id : null;

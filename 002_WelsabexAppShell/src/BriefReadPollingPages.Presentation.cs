@@ -36,7 +36,7 @@ public sealed record BriefSectionPagePresentation
     /// <summary>Whether a same-section submission is live.</summary>
     public required bool IsSaving { get; init; }
     /// <summary>The descendant-inclusive selectable scopes.</summary>
-    public required ImmutableArray<(Guid? Uuid, string Title)> Scopes { get; init; }
+    public required ImmutableArray<(Guid? Sprint, string Title)> Scopes { get; init; }
     /// <summary>The Sprint id-to-title map.</summary>
     public required ImmutableDictionary<Guid, string> SprintTitles { get; init; }
 }

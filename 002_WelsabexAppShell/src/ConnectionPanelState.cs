@@ -4,7 +4,7 @@ using System.Text.Json;
 using Welsabex.Boundary;
 using Welsabex.SharedApi;
 
-public enum ConnectionTone { Good, Attention, Quiet }
+public enum ConnectionTone { Good, Attention, Quiet, Working = Good, NeedsAttention = Attention, Idle = Quiet }
 /// <summary>
 /// None is zero, so an unset action reads as None.
 /// </summary>

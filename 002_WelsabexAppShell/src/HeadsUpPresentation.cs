@@ -203,6 +203,9 @@ public sealed record ProposalPanel(
     string? Notice,
     string? TryAgain)
 {
+    /// <summary>An answer is being sent.</summary>
+    public bool Busy => Line is not null;
+
     /// <summary>The panel of a proposal row, from the proposal the host carried and the answer state kept for it.</summary>
     public static ProposalPanel? For(HeadsUpRow row, ProposalAnswerState? answer, bool acceptsGesture)
     {

@@ -34,6 +34,10 @@ public sealed record NewProjectSheetPresentation
 
     public required bool ShowsCreate { get; init; }
 
+    /// <summary>Whether the typed name may be created now.</summary>
+    public bool CanCreate(string typedName) =>
+        ShowsCreate && CanEditName && WelsabexText.Trimmed(typedName ?? string.Empty).Length > 0;
+
     public required string ConfirmTitle { get; init; }
 
     public required string CancelTitle { get; init; }

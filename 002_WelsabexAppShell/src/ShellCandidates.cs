@@ -116,6 +116,10 @@ public enum IntroductionCoachVisibility
     Hidden,
     Coach,
     RestoreControl,
+
+    // The coach views' names for the hidden coach.
+    None = Hidden,
+    Collapsed = Hidden,
 }
 
 public enum IntroductionSeedDecision

@@ -48,7 +48,7 @@ public sealed partial class ShellPresenter
     public void RequestConnectionsRefresh() => _ = RefreshConnectionsAsync();
 
     /// <summary>Remembers the row the person selected.</summary>
-    public void SelectConnection(Guid? connectionId) =>
+    public void SelectConnection(Guid connectionId) =>
         Replace(State.WithConnections(pane => pane.Selection == connectionId ? pane : pane with { Selection = connectionId }));
 
     /// <summary>Moves the selection one row up (negative) or down (positive) the listed rows.</summary>

@@ -100,7 +100,7 @@ internal sealed class BriefFields
         string label,
         Action<string> changed,
         int limit = 2000,
-        bool multiline = false,
+        bool centred = false,
         bool enabled = true,
         string? placeholder = null)
     {
@@ -108,8 +108,8 @@ internal sealed class BriefFields
         _used.Add(key);
         if (!_fields.TryGetValue(key, out TextBox? field))
         {
-            field = new TextBox { AcceptsReturn = multiline };
-            field.TextWrapping = multiline ? TextWrapping.Wrap : TextWrapping.NoWrap;
+            field = new TextBox { AcceptsReturn = centred };
+            field.TextWrapping = centred ? TextWrapping.Wrap : TextWrapping.NoWrap;
             field.MinWidth = 240;
             field.HorizontalAlignment = HorizontalAlignment.Stretch;
             field = Chrome.Field(field);
@@ -201,7 +201,7 @@ internal sealed class BriefFields
     }
 
     /// <summary>The quiet secondary control; the ink picks its foreground.</summary>
-    internal static Button Quiet(string title, bool enabled, Action clicked, string ink = "WelsabexInkSoft")
+    internal static Button Quiet(string title, bool enabled, Action clicked, string key = "WelsabexInkSoft")
     {
         Button button = new()
         {
@@ -210,7 +210,7 @@ internal sealed class BriefFields
             Padding = new Thickness(12, 7, 12, 7),
             CornerRadius = new CornerRadius(Chrome.Metric("WelsabexControlRadius")),
             BorderThickness = new Thickness(0),
-            Foreground = Palette.Brush(ink),
+            Foreground = Palette.Brush(key),
             IsEnabled = enabled,
         };
         Chrome.MakeQuiet(button, null, null);
@@ -249,9 +249,10 @@ internal sealed class BriefFields
             Foreground = Palette.Brush(ink),
         };
 
-    internal static TextBlock Message(string text, bool isError = true)
+    internal static TextBlock Message(string text, bool isError = true, bool centre = false)
     {
         TextBlock line = Line(text, 13, isError ? "WelsabexCritical" : "WelsabexInkSoft");
+        line.TextAlignment = centre ? TextAlignment.Center : TextAlignment.Left;
         // Marked assertive, so the line is announced as a live region that takes priority over
         // other speech.
         AutomationProperties.SetLiveSetting(line, AutomationLiveSetting.Assertive);

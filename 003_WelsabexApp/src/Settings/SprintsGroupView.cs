@@ -62,7 +62,7 @@ internal sealed class SprintsGroupView
       rule => _presenter.ChooseAgentRuleAsync(false, rule),
       (agent, included) => _presenter.TickRuleAgentAsync(false, agent, included));
 
-    _clear = BriefFields.Quiet("Clear", enabled: true, onClick: () => _presenter.ClearCoordinatorAsync(), labelBrush: "WelsabexAccent");
+    _clear = BriefFields.Quiet("Clear", enabled: true, clicked: () => _presenter.ClearCoordinatorAsync(), key: "WelsabexAccent");
     _message = BriefFields.Message(string.Empty, true);
 
     _settings = new StackPanel

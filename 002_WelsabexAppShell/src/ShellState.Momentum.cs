@@ -113,9 +113,6 @@ public sealed partial record ShellState
     public ShellState WithPressure(MomentumPressureProjection? pressure, int attempt) =>
         this with { MomentumPressure = pressure, MomentumPressureAttempt = attempt };
 
-    public ShellState MomentumRangeChosen(MomentumTimeRange range) =>
-        MomentumRange == range ? this : this with { MomentumRange = range, MomentumFetchAttempt = MomentumFetchAttempt + 1 };
-
     public ShellState MomentumTabChosen(MomentumTab tab) =>
         MomentumTab == tab ? this : this with { MomentumTab = tab };
 }

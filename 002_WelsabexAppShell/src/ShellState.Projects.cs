@@ -90,8 +90,6 @@ public sealed partial record ShellState
     public ShellState SwitchingProject(ProjectSwitchTarget target) =>
         this with { SwitchTarget = target, ShowsSwitcher = false, ShowsBrief = false };
 
-    public ShellState SwitchLanded() => SwitchTarget is null ? this : this with { SwitchTarget = null };
-
     public ShellState WithRenameRefusal(ProjectRenameRefusal? refusal) =>
         RenameRefusal == refusal ? this : this with { RenameRefusal = refusal };
 }

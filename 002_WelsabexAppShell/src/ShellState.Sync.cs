@@ -88,9 +88,6 @@ public sealed partial record ShellState
     public ShellState WithSharedDetail(TaskDetail? detail) =>
         SharedDetail == detail ? this : this with { SharedDetail = detail };
 
-    public ShellState WithSharedRoster(SharedRoster? roster) =>
-        SharedRoster == roster ? this : this with { SharedRoster = roster };
-
     /// <summary>Takes what a shared reply brought; its heads-up inbox replaces the one shown.</summary>
     public ShellState WithSharedReply(SharedReply reply)
     {

@@ -5,13 +5,15 @@ namespace Welsabex.Auth;
 
 /// <summary>
 /// The app's settings file, <c>%LocalAppData%\Welsabex\settings.json</c>, which holds the API base
-/// URL under <c>api_base_url</c>. Setting it to, say, <c>http://127.0.0.1:5080</c> points the app
-/// at a server on this machine.
+/// URL under <c>api_base_url</c> and the Clerk publishable key under <c>clerk_publishable_key</c>.
+/// Setting them to, say, <c>http://127.0.0.1:5080</c> and a <c>pk_test_</c> key for <c>localhost</c>
+/// points the app at servers on this machine.
 /// </summary>
 public sealed class AuthSettingsStore
 {
     public const string FileName = "settings.json";
     public const string BaseUrlKey = "api_base_url";
+    public const string ClerkKeyKey = "clerk_publishable_key";
 
     private readonly string _path;
 
@@ -39,7 +41,7 @@ public sealed class AuthSettingsStore
     public string LoadMigratedBaseUrl()
     {
         var root = ReadRoot();
-        var stored = root[BaseUrlKey] is JsonValue value && value.TryGetValue<string>(out var text) ? text.Trim() : null;
+        var stored = Stored(root, BaseUrlKey);
         var baseUrl = stored is not null
             && Uri.TryCreate(stored, UriKind.Absolute, out var uri)
             && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp)
@@ -52,6 +54,34 @@ public sealed class AuthSettingsStore
         }
         return baseUrl;
     }
+
+    /// <summary>
+    /// The Clerk instance the stored publishable key names, by <see cref="ClerkInstance.FromPublishableKey"/>'s
+    /// rules, else production's; the key in use is written back like the base URL.
+    /// </summary>
+    public ClerkInstance LoadMigratedClerkInstance()
+    {
+        var root = ReadRoot();
+        var stored = Stored(root, ClerkKeyKey);
+        ClerkInstance instance;
+        try
+        {
+            instance = stored is null ? ClerkInstance.Production : ClerkInstance.FromPublishableKey(stored);
+        }
+        catch (ArgumentException)
+        {
+            instance = ClerkInstance.Production;
+        }
+        if (instance.PublishableKey != stored)
+        {
+            root[ClerkKeyKey] = instance.PublishableKey;
+            Write(root);
+        }
+        return instance;
+    }
+
+    private static string? Stored(JsonObject root, string key) =>
+        root[key] is JsonValue value && value.TryGetValue<string>(out var text) ? text.Trim() : null;
 
     /// <summary>Any other keys the file holds are kept.</summary>
     private JsonObject ReadRoot()

@@ -92,7 +92,7 @@ public partial class App : Application
 
         string baseUrl = new AuthSettingsStore().LoadMigratedBaseUrl();
         _api = new AuthApiClient(new Uri(baseUrl));
-        _clerk = new ClerkRestClient(ClerkInstance.Production);
+        _clerk = new ClerkRestClient(new AuthSettingsStore().LoadMigratedClerkInstance());
         var tokenStore = new DpapiRefreshTokenStore();
         _auth = new AuthSessionStore(_api, tokenStore, _clerk);
 

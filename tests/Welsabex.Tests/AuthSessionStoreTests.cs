@@ -27,7 +27,7 @@ public class AuthSessionStoreTests
         }
     }
 
-    private sealed class Tokens(string? stored, bool canSave = true) : IRefreshTokenStore
+    internal sealed class Tokens(string? stored, bool canSave = true) : IRefreshTokenStore
     {
         public string? Stored { get; private set; } = stored;
         public string? Load() => Stored;

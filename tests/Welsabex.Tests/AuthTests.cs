@@ -99,7 +99,11 @@ public class AuthTests
 
         Assert.Equal(ApiBaseUrl.Production, store.LoadMigratedBaseUrl());
         Assert.Contains(ApiBaseUrl.Production, File.ReadAllText(path));
-        File.WriteAllText(path, """{"api_base_url":"http://127.0.0.1:5080","other":1}""");
+        File.WriteAllText(path, """{"api_base_url":"http://127.0.0.1:5080","clerk_publishable_key":"sk_test_bG9jYWxob3N0JA","other":1}""");
+        Assert.Equal("http://127.0.0.1:5080", store.LoadMigratedBaseUrl());
+        Assert.Equal(ClerkInstance.Production, store.LoadMigratedClerkInstance());
+        File.WriteAllText(path, File.ReadAllText(path).Replace(ClerkInstance.Production.PublishableKey, "pk_test_bG9jYWxob3N0JA"));
+        Assert.Equal(new Uri("https://localhost"), store.LoadMigratedClerkInstance().FrontendApiBaseUrl);
         Assert.Equal("http://127.0.0.1:5080", store.LoadMigratedBaseUrl());
 
         Assert.Null(ApiBaseUrl.SyncOverride(ApiBaseUrl.Production + "/"));

@@ -33,6 +33,12 @@ internal static class Agents
     public static AgentBoardReply Board(Board board, string projectId, JsonObject query, DateTimeOffset now)
     {
         long generation = query["generation"]?.GetValue<long>() ?? 0;
+        string zone = query["timeZone"]?.GetValue<string>() ?? "UTC";
+        if (!TimeZoneInfo.TryFindSystemTimeZoneById(zone, out TimeZoneInfo? timeZone))
+        {
+            throw new HostFault(HostErrorKind.MalformedRequest, $"\"agentBoardQuery.timeZone\" is not a time zone this host knows: \"{zone}\".");
+        }
+
         AgentDoneWindow window = query["doneWindow"]?.Deserialize<AgentDoneWindow>(BoundaryJson.Options) is { } asked and not AgentDoneWindow.Unknown
             ? asked : AgentDoneWindow.Day;
         TimeSpan kept = window switch { AgentDoneWindow.Week => TimeSpan.FromDays(7), AgentDoneWindow.TwoDays => TimeSpan.FromDays(2), _ => TimeSpan.FromDays(1) };
@@ -43,7 +49,7 @@ internal static class Agents
                 .Select(task => new AgentDoneCard(Card(task), new AgentEvidence.None("The agent reported no evidence."))),
         ];
         AgentSelection? selected = query["selectedTaskID"]?.GetValue<string>() is { } id && board.Agents.Find(task => task.Id == id) is { } chosen
-            ? new AgentSelection(chosen.Id, Detail(chosen))
+            ? new AgentSelection(chosen.Id, Detail(chosen, timeZone))
             : null;
         AgentReadyBoard ready = new(
             now, null, null!,
@@ -201,7 +207,8 @@ internal static class Agents
             ReportedMachine: task.MachineId is { } machine ? new AgentReportedMachine(machine, machine) : null);
     }
 
-    private static AgentTaskDetail Detail(AgentTask task) => new(
+    /// <summary>The selected task's detail, its times told in the reader's time zone.</summary>
+    private static AgentTaskDetail Detail(AgentTask task, TimeZoneInfo timeZone) => new(
         task.Summary, null!,
         task.Lane == WorkLane.Done
             ? new AgentStateSlot.Reopen("The agent finished this task.", new AgentReopenAction("Reopen", "Reopen this task?",
@@ -210,5 +217,5 @@ internal static class Agents
         task is { Lane: WorkLane.InProgress, AttemptId: { } attempt }
             ? new AgentStopAction(attempt, "An attempt is under way.", "Stop", "Stop this attempt?", "The agent stops working on it.", "Stop")
             : null!,
-        null!, [], new AgentFooter($"Last report {task.LastReportAt:d MMM HH:mm}", "When the agent last reported."));
+        null!, [], new AgentFooter($"Last report {TimeZoneInfo.ConvertTime(task.LastReportAt, timeZone):d MMM HH:mm}", "When the agent last reported."));
 }

@@ -65,8 +65,7 @@ public sealed class AccountSyncSession : ISyncSession, IAsyncDisposable
                 SpawnCheck = _spawnCheck,
             }, cancellationToken).ConfigureAwait(false);
             _client = client;
-            long before = _seen;
-            Judge(HostOp.Start, before, Observe(client));
+            Judge(HostOp.Start, _seen, Observe(client));
             Projection = client.StartupStatus;
             return new SyncOutcome.Applied(client.StartupStatus);
         }
@@ -211,9 +210,20 @@ public sealed class AccountSyncSession : ISyncSession, IAsyncDisposable
     /// <summary>The sequence after noting whether <paramref name="client"/> now serves a different host process.</summary>
     private long Observe(WelsabexSyncClient client)
     {
-        if (client.HostProcessId != _hostId)
+        int hostId;
+        try
         {
-            _hostId = client.HostProcessId;
+            hostId = client.HostProcessId;
+        }
+        catch (InvalidOperationException)
+        {
+            // A host whose replacement could not be started has no process left.
+            hostId = 0;
+        }
+
+        if (hostId != _hostId)
+        {
+            _hostId = hostId;
             _sequence++;
         }
 

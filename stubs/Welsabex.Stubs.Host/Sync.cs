@@ -1,5 +1,8 @@
 // Stand-in for the Welsabex host process (see Program.cs): the sync session, which binds local projects
 // to shared ones and reads and writes the shared boards, and the directory of shared projects it syncs.
+using System.Net;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using Welsabex.Boundary;
 
 namespace Welsabex.Stubs.Host;
@@ -43,27 +46,90 @@ internal sealed class SharedWorkspace
 /// <summary>
 /// Where the sync session learns which shared projects exist and who belongs to them: the one place that
 /// lists them. Without a server they are the workspaces kept under the workspace folder's <c>shared/</c>;
-/// a sync session started with an API base URL is meant to list them from that server instead.
+/// a sync session started with an API base URL lists the workspaces that server answers for the account's
+/// token (<c>GET /api/v1/workspaces</c>), and keeps the last answer to show while the server cannot be reached.
 /// </summary>
 internal sealed class SharedDirectory(Store store, string? apiBaseUrl)
 {
-    public string? ApiBaseUrl => apiBaseUrl;
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
+    private IReadOnlyList<SharedWorkspace> _known = [];
+
+    /// <summary>The access token of the account's credential, sent to the server.</summary>
+    public string? Token { get; set; }
+
+    /// <summary>Why the last list did not come from the server: null when it answered, or without a server.</summary>
+    public SyncFreshness? Trouble { get; private set; }
 
     public IReadOnlyList<SharedWorkspace> Workspaces()
     {
+        if (apiBaseUrl is not null)
+        {
+            return Fetch();
+        }
+
         string shared = Path.Combine(store.Root, "shared");
         return Directory.Exists(shared)
             ? [.. Directory.GetDirectories(shared).Select(folder => store.Read<SharedWorkspace>(Path.Combine(folder, "workspace.json"))).Where(ws => ws.Id.Length > 0)]
             : [];
     }
 
+    /// <summary>The server's workspaces of the token's owner; a refused token is authorizationRejected.</summary>
+    private IReadOnlyList<SharedWorkspace> Fetch()
+    {
+        using HttpRequestMessage request = new(HttpMethod.Get, apiBaseUrl!.TrimEnd('/') + "/api/v1/workspaces");
+        request.Headers.Authorization = new("Bearer", Token);
+        try
+        {
+            using HttpResponseMessage response = Http.Send(request);
+            if (response.StatusCode == HttpStatusCode.Unauthorized)
+            {
+                Trouble = new SyncFreshness.AuthorizationRejected("The server no longer accepts this sign-in.");
+                throw new HostFault(HostErrorKind.AuthorizationRejected, "The server refused the account's access token.");
+            }
+
+            response.EnsureSuccessStatusCode();
+            _known = [.. JsonNode.Parse(response.Content.ReadAsStream())!.AsArray().Where(ws => ws!["deleted_at"] is null).Select(ws => new SharedWorkspace
+            {
+                Id = (string)ws!["id"]!,
+                Name = (string)ws["name"]!,
+                Members = [.. ws["members"]!.AsArray().Select(m => new SharedMember
+                {
+                    UserId = (string)m!["user_id"]!,
+                    Role = m["role"].Deserialize<SharedWorkspaceRole>(BoundaryJson.Options),
+                    DisplayName = (string?)m["display_name"] ?? (string?)m["email"],
+                })],
+                // A server project has no name of its own: it goes by its workspace's.
+                Projects = [.. ws["projects"]!.AsArray().Select(p => new SharedProject
+                {
+                    ServerProjectId = (string)p!["id"]!,
+                    Name = (string)ws["name"]!,
+                    BoardMode = p["board_mode"].Deserialize<ProjectBoardMode>(BoundaryJson.Options),
+                })],
+            })];
+            Trouble = null;
+        }
+        catch (Exception failure) when (failure is HttpRequestException or TaskCanceledException)
+        {
+            Trouble = new SyncFreshness.OfflineRetrying($"The server could not be reached; retrying. ({failure.Message})");
+        }
+
+        return _known;
+    }
+
     /// <summary>
     /// Binding to a project the directory does not hold yet creates it: in a new workspace the binder owns, or
-    /// in a workspace the binder belongs to. A workspace the binder is no member of refuses.
+    /// in a workspace the binder belongs to. A workspace the binder is no member of refuses. A server's
+    /// projects are the server's to create: binding to one it does not list refuses.
     /// </summary>
     public SharedWorkspace Ensure(string workspaceId, string serverProjectId, string projectName, string userId)
     {
-        SharedWorkspace workspace = Workspaces().FirstOrDefault(ws => ws.Id == workspaceId)
+        SharedWorkspace? listed = Workspaces().FirstOrDefault(ws => ws.Id == workspaceId);
+        if (apiBaseUrl is not null && listed?.Projects.Any(project => project.ServerProjectId == serverProjectId) != true)
+        {
+            throw new HostFault(HostErrorKind.PreconditionUnmet, $"The server lists no shared project \"{serverProjectId}\" in \"{workspaceId}\" for this account.");
+        }
+
+        SharedWorkspace workspace = listed
             ?? new SharedWorkspace { Id = workspaceId, Name = workspaceId, Members = [new SharedMember { UserId = userId, Role = SharedWorkspaceRole.Owner }] };
         if (workspace.Members.All(member => member.UserId != userId))
         {
@@ -183,11 +249,15 @@ internal sealed class SyncHost(Store store, SharedDirectory directory) : IHostKi
     /// <summary>The credential's account: the reconciled one, or reconcileRequired.</summary>
     private string Credential(Req request, bool reconciling)
     {
-        request.Required("accessToken");
+        string token = request.Required("accessToken");
         string user = request.Required("authUserID");
-        return reconciling || user == _user
-            ? user
-            : throw new HostFault(HostErrorKind.ReconcileRequired, "This sync session has not been reconciled with that account.");
+        if (!reconciling && user != _user)
+        {
+            throw new HostFault(HostErrorKind.ReconcileRequired, "This sync session has not been reconciled with that account.");
+        }
+
+        directory.Token = token;
+        return user;
     }
 
     private void Bind(SyncState state, string workspaceId, string serverProjectId, string projectId)
@@ -229,7 +299,17 @@ internal sealed class SyncHost(Store store, SharedDirectory directory) : IHostKi
 
     private SyncSession Projection(SyncState state)
     {
-        List<SharedWorkspace> mine = [.. directory.Workspaces().Where(ws => _user is not null && ws.Members.Any(m => m.UserId == _user))];
+        List<SharedWorkspace> mine;
+        try
+        {
+            mine = _user is null ? [] : [.. directory.Workspaces().Where(ws => ws.Members.Any(m => m.UserId == _user))];
+        }
+        catch (HostFault fault) when (fault.Kind == HostErrorKind.AuthorizationRejected)
+        {
+            // The server refused the token: the projection says so in its freshness.
+            mine = [];
+        }
+
         List<SharedProjectSync> projects =
         [
             .. state.Bindings.SelectMany(binding => mine.Where(ws => ws.Id == binding.WorkspaceId).SelectMany(ws => ws.Projects
@@ -269,6 +349,7 @@ internal sealed class SyncHost(Store store, SharedDirectory directory) : IHostKi
                 ? board!.Items.Count(item => item.Lane == WorkLane.Backlog && item.ClaimedBy is null)
                 : null,
             Freshness = _user is null ? new SyncFreshness.Idle("No account is reconciled.")
+                : directory.Trouble is { } trouble ? trouble
                 : open is not null && _polledAt is { } polled ? new SyncFreshness.UpToDate(polled) : SyncFreshness.Idle.Nothing,
             Cadence = new SyncCadence { DeltaPollIntervalSeconds = 5, TickIntervalSeconds = 2 },
             CachedEventCount = board?.EventCount,

@@ -1,10 +1,12 @@
 using Welsabex.App.Shell;
+using Welsabex.Auth;
 using Welsabex.Boundary;
+using Welsabex.SharedApi;
 
 namespace Welsabex.Tests;
 
 /// <summary>The sessions, each starting the host stand-in (stubs/Welsabex.Stubs.Host) on a workspace of its own.</summary>
-public sealed class HostSessionTests : IDisposable
+public sealed class HostSessionTests(StandIns stand) : IClassFixture<StandIns>, IDisposable
 {
     private static readonly HostSpawnCheck Cleared = _ => Task.FromResult<SpawnClearance>(new SpawnClearance.Cleared());
 
@@ -83,5 +85,31 @@ public sealed class HostSessionTests : IDisposable
         SharedBoardSnapshot polled = Assert.IsType<PollTick.Polled>(tick).Snapshot;
         Assert.Equal("p1", polled.Sync.ActiveProjectId);
         Assert.Equal(Assert.IsType<SharedWriteOutcome.Written>(written).CreatedItemId, Assert.Single(polled.Board[0].ActiveItems).Id);
+    }
+
+    [Fact]
+    public async Task StartedWithTheApiTheSyncHostTakesTheServersProjectsAndMembers()
+    {
+        string memberEmail = $"mo-{Guid.NewGuid():N}@example.com";
+        (string owner, string member) = (await stand.TokenAsync($"ow-{Guid.NewGuid():N}@example.com"), await stand.TokenAsync(memberEmail));
+        using WorkspacesClient client = new();
+        SharedWorkspaceWithProjects created = await client.CreateAsync(stand.Api, owner, new WorkspaceCreateRequest(Guid.NewGuid(), "Roadmap", SharedBoardMode.Collective, null));
+        await client.InviteAsync(stand.Api, owner, created.Workspace.Id, memberEmail);
+        PendingProjectInvite invite = Assert.Single(await client.ListPendingProjectInvitesAsync(stand.Api, member));
+        SharedWorkspaceMemberSummary[] members = [.. (await client.AcceptProjectInviteAsync(stand.Api, member, invite.Id)).Workspace.Members];
+        SyncCredential me = new(member, members.Single(m => m.Email == memberEmail).UserId.ToString());
+
+        await using AccountSyncSession sync = new(_location, Cleared, ApiBaseUrl.SyncOverride(stand.Api.ToString()));
+        await sync.StartAsync();
+        UnboundSharedProject listed = Assert.Single(Assert.IsType<SyncOutcome.Applied>(await sync.ReconcileAsync(me)).Projection.UnboundProjects);
+        Assert.Equal((created.Projects[0].Id.ToString(), "Roadmap"), (listed.ServerProjectId, listed.ProjectName));
+        SyncSession bound = Assert.IsType<SyncOutcome.Applied>(await sync.BindAsync(me, listed.WorkspaceId, listed.ServerProjectId, "p1")).Projection;
+        Assert.Equal((SharedWorkspaceRole.Member, ProjectBoardMode.Collective), (Assert.Single(bound.Projects).Role, bound.Projects[0].BoardMode));
+        Assert.IsType<SharedBoardOutcome.Loaded>(await sync.OpenAsync(me, "p1"));
+
+        SharedRoster roster = (await sync.RosterAsync())!;
+        Assert.Equal(
+            members.Select(m => (m.UserId.ToString(), m.IsOwner ? SharedWorkspaceRole.Owner : SharedWorkspaceRole.Member, m.DisplayName ?? m.Email)),
+            roster.Members.Select(m => (m.UserId, m.Role, m.DisplayName!)));
     }
 }

@@ -280,7 +280,7 @@ internal sealed class AgentDoneLaneTitle
 		bool lit = revealed && _chipHovered;
 		_chipFace.Background = lit ? _ink[AgentInkRole.ChipWash] : Chrome.Transparent;
 
-		Brush text = _ink[lit ? AgentInkRole.Title : AgentInkRole.Muted];
+		Brush text = _ink[lit ? AgentInkRole.Ink : AgentInkRole.Soft];
 		_chipText.Foreground = text;
 		_chipChevron.Foreground = text;
 	}

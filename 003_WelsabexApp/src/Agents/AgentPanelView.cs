@@ -3,7 +3,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
-using static Welsabex.App.Agents.Chrome;
+using static Welsabex.App.Chrome;
 
 namespace Welsabex.App.Agents;
 

@@ -55,7 +55,12 @@ internal sealed partial class SelectableButton : NamedButton
 
     private sealed partial class Peer : NamedPeer, ISelectionItemProvider
     {
-        private SelectableButton _owner;
+        private readonly SelectableButton _owner;
+
+        public Peer(SelectableButton owner) : base(owner)
+        {
+            _owner = owner;
+        }
 
         public bool IsSelected => _owner.IsChosen;
 

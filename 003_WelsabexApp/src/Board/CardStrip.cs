@@ -35,7 +35,7 @@ internal sealed class CardStrip
         foreach (var edit in CardListReconciliation.Between(_cards, next))
         {
             edit.Match(
-                removedAt: index =>
+                remove: index =>
                 {
                     // Raised before removal, while the view is still in the panel, so the listener
                     // can still read where it sat.
@@ -46,7 +46,7 @@ internal sealed class CardStrip
                     // Match needs a result; the value is ignored.
                     return 0;
                 },
-                addedAt: (index, card) =>
+                insert: (index, card) =>
                 {
                     var view = new BoardCardView(card);
                     view.Selected += OnCardSelected;
@@ -59,7 +59,7 @@ internal sealed class CardStrip
                     _cards.Insert(index, card);
                     return 0;
                 },
-                changedAt: (index, card) =>
+                replace: (index, card) =>
                 {
                     _views[index].Update(card);
                     _cards[index] = card;

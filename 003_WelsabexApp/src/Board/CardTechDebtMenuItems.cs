@@ -14,7 +14,7 @@ internal static class CardTechDebtMenuItems
     internal static void AddTo(MenuFlyout menu, TechDebtMoveOffer offer, bool busy, Action requestMove)
     {
         // Null means the move is allowed; otherwise the offer carries the sentence saying why not.
-        var reason = offer.Match(none: () => null, @try: sentence => sentence);
+        var reason = offer.Match<string?>(allowed: () => null, blocked: sentence => sentence);
         var move = new MenuFlyoutItem { Text = "Move to Tech Debt" };
         move.IsEnabled = reason is null && !busy;
         // A disabled item stays focusable only when it has a reason, so keyboard and screen-reader

@@ -289,9 +289,9 @@ internal sealed class DoneClearCelebrationView
         ConfettiInk.Accent => Palette.Brush("WelsabexAccent"),
         ConfettiInk.Warning => Palette.Brush("WelsabexWarning"),
         ConfettiInk.Info => Palette.Brush("WelsabexInfo"),
-        ConfettiInk.Aperture => new SolidColorBrush(
+        ConfettiInk.Rose => new SolidColorBrush(
             Windows.UI.Color.FromArgb(255, 0xD1, 0x5C, 0x61)),
-        ConfettiInk.Brass => new SolidColorBrush(
+        ConfettiInk.Amber => new SolidColorBrush(
             Windows.UI.Color.FromArgb(255, 0xF5, 0xC2, 0x47)),
     };
 }

@@ -374,7 +374,7 @@ internal sealed class TechDebtDrawerView
         button.FontSize = 13;
         button.Padding = new Thickness(12, 4, 12, 4);
         button.CornerRadius = new CornerRadius(8);
-        Chrome.Paint(button, "WelsabexInk", Chrome.Wash("WelsabexInk", .12), Chrome.Wash("WelsabexInk", .20), null);
+        Chrome.RepaintButton(button, Chrome.Wash("WelsabexInk", .12), Palette.Brush("WelsabexInk"), Chrome.Wash("WelsabexInk", .20));
     }
 
     private void Open()

@@ -263,6 +263,84 @@ internal sealed class HeadsUpDetailView
     internal event Action? ProposalRetried;
     internal event Action<FocusState>? ProposalLeftWithFocus;
 
+    /// <summary>
+    /// Show <paramref name="detail"/>: its context, the answer being sent, the decision, the drop request, the
+    /// proposal and the ways to the task. <paramref name="acceptsGesture"/> is false when no write session is
+    /// available; the controls then stay in view but disabled.
+    /// </summary>
+    internal void Update(HeadsUpDetail detail, bool acceptsGesture)
+    {
+        ArgumentNullException.ThrowIfNull(detail);
+
+        // Empty fields are refilled even when hidden, so a null glyph or text never leaves the
+        // previous selection's content behind.
+        _empty.Visibility = VisibleIf(!detail.HasSelection);
+        _emptyGlyph.Glyph = detail.EmptyGlyph ?? string.Empty;
+        _emptyTitle.Text = detail.EmptyTitle ?? string.Empty;
+        _emptyDetail.Text = detail.EmptyDetail ?? string.Empty;
+
+        _context.Visibility = VisibleIf(detail.HasSelection);
+        _sentence.Inlines.Clear();
+        foreach (HeadsUpSentenceRun run in detail.Runs)
+        {
+            _sentence.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run
+            {
+                Text = run.Text,
+                FontWeight = run.Strong ? FontWeights.SemiBold : FontWeights.Normal,
+            });
+        }
+        // The whole composed sentence is the panel's spoken name while a row is shown.
+        AutomationProperties.SetName(Root, detail.HasSelection ? detail.PlainText : "Heads Up detail");
+        Fill(_prompt, detail.Prompt);
+        Fill(_detail, detail.Detail);
+        Fill(_meta, detail.MetaFragments.Count > 0 ? string.Join(" · ", detail.MetaFragments) : null);
+
+        // A reason typed for one row never carries over to another.
+        if (_shownKey != detail.Key)
+        {
+            _decisionText.Text = string.Empty;
+        }
+
+        _shownKey = detail.Key;
+        _controls = detail.Controls;
+
+        // The decision's wording follows the row's own key: a live assumption or a challenge on it.
+        var decision = _controls.Decide && detail.Key is { } key ? HeadsUpDecision.For(key) : null;
+        _decision.Visibility = VisibleIf(decision is not null);
+        _decisionLabel.Text = decision?.Label ?? string.Empty;
+        _decisionExplanation.Text = decision?.Explanation ?? string.Empty;
+        _decisionText.PlaceholderText = decision?.Placeholder ?? string.Empty;
+        _proceed.Content = decision?.Proceed ?? string.Empty;
+        _stop.Content = decision?.Stop ?? string.Empty;
+        _decisionText.IsEnabled = _proceed.IsEnabled = _stop.IsEnabled = MayDecide && acceptsGesture;
+        _comment.IsEnabled = MayDecide && acceptsGesture && _decisionText.Text.Trim().Length > 0;
+
+        var answer = detail.Answer;
+        _answer.Visibility = VisibleIf(answer is not null);
+        Announce(_answerText, answer?.Text);
+        Fill(_answerReason, answer?.ReasonLine);
+        _answerOffer.Content = answer?.Offer switch
+        {
+            HeadsUpAnswerOffer.SendAgain => "Send again",
+            HeadsUpAnswerOffer.LinkAgain => "Link again",
+            _ => string.Empty,
+        };
+        _answerOffer.Visibility = VisibleIf(_controls.Offer && answer?.Offer is not null);
+        _answerOffer.IsEnabled = acceptsGesture;
+
+        UpdateDropRequest(detail.DropRequest);
+        UpdateProposal(detail.Proposal);
+
+        _opensItemId = detail.OpensItemId;
+        _opensAgentTaskId = detail.OpensAgentTaskId;
+        _clearsBlockerFor = detail.ClearsBlockerFor;
+        _actions.Visibility = VisibleIf(detail.HasActions);
+        _open.Visibility = VisibleIf(_controls.Open && (_opensAgentTaskId ?? _opensItemId) is not null);
+        _clear.Visibility = VisibleIf(_controls.Clear && _clearsBlockerFor is not null);
+        _createToUnblock.Visibility = VisibleIf(_controls.CreateToUnblock && _clearsBlockerFor is not null);
+        _open.IsEnabled = _clear.IsEnabled = _createToUnblock.IsEnabled = acceptsGesture;
+    }
+
     // Keeps the buttons whose answer and emphasis survived the pass, rewrites their wording and enabled flag, and
     // reports out only when focus would otherwise fall to the outer control.
     private void UpdateProposal(ProposalPanel? panel)

@@ -215,7 +215,7 @@ internal sealed class IntroductionCoachCardView
         }
 
         Root.Visibility = Visibility.Visible;
-        bool collapsed = visibility == IntroductionCoachVisibility.Collapsed;
+        bool collapsed = visibility == IntroductionCoachVisibility.RestoreControl;
         _restore.Visibility = collapsed ? Visibility.Visible : Visibility.Collapsed;
         // This loop sets each control back to visible when the card is expanded; Render and
         // RenderCard then hide the parts that a particular step leaves empty, so the order of

@@ -176,9 +176,9 @@ internal sealed class IntroductionSpotlightOverlay
         _card.Render(step, visibility);
         // A null step forces None, so the focus rule stops redirecting once the card is gone, even
         // if the caller passed a dimming visibility.
-        _visibility = step is null ? IntroductionCoachVisibility.None : visibility;
+        _visibility = step is null ? IntroductionCoachVisibility.Hidden : visibility;
 
-        if (visibility == IntroductionCoachVisibility.None || step is null)
+        if (visibility == IntroductionCoachVisibility.Hidden || step is null)
         {
             Root.Visibility = Visibility.Collapsed;
             return;

@@ -5,7 +5,6 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
-using static Welsabex.App.Shell.AutomationLabels;
 
 namespace Welsabex.App.Settings;
 

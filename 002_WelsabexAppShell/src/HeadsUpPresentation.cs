@@ -148,8 +148,21 @@ public sealed record HeadsUpDetail
 
     public IReadOnlyList<string> MetaFragments => Row?.MetaFragments ?? [];
 
+    /// <summary>Which of the detail's controls show.</summary>
+    public HeadsUpDetailControls Controls { get; init; } = new(false, false, false, false, false);
+
+    /// <summary>How the answer sent from this row stands, when one was sent.</summary>
+    public HeadsUpAnswerNote? Answer { get; init; }
+
+    public DropRequestPanel? DropRequest { get; init; }
+
+    public ProposalPanel? Proposal { get; init; }
+
     /// <summary>The task "Open task" opens.</summary>
     public string? OpensItemId { get; init; }
+
+    /// <summary>The agent task "Open" opens on the Agents board.</summary>
+    public string? OpensAgentTaskId { get; init; }
 
     /// <summary>The task "Clear blocker" clears.</summary>
     public string? ClearsBlockerFor { get; init; }
@@ -157,7 +170,7 @@ public sealed record HeadsUpDetail
     /// <summary>Shown when the viewer cannot act on this row.</summary>
     public string? ReadOnlyNote { get; init; }
 
-    public bool HasActions => OpensItemId is not null || ClearsBlockerFor is not null;
+    public bool HasActions => OpensItemId is not null || OpensAgentTaskId is not null || ClearsBlockerFor is not null;
 
     public static HeadsUpDetail Empty { get; } = new()
     {
@@ -165,6 +178,30 @@ public sealed record HeadsUpDetail
         EmptyTitle = "Nothing selected",
         EmptyDetail = "Choose something waiting on you to see what it needs.",
     };
+
+    /// <summary>The detail of the row the state selects, with its answer, drop request and proposal.</summary>
+    public static HeadsUpDetail For(ShellState state)
+    {
+        ArgumentNullException.ThrowIfNull(state);
+        var detail = For(HeadsUpPresentation.For(state), state.HeadsUpSelected, state.AcceptsGesture);
+        if (detail.Row is not { } row)
+        {
+            return detail;
+        }
+
+        var answer = state.HeadsUpAnswers.GetValueOrDefault(row.Key) is { } status ? HeadsUpAnswerNote.For(status) : null;
+        var proposal = BriefTarget.Of(state.ActiveSharedBinding) is { } target
+            && Guid.TryParse(row.Key.Proposal?.Value, out var proposalId)
+                ? state.ProposalAnswers.For(target, proposalId)
+                : null;
+        return detail with
+        {
+            Answer = answer,
+            Controls = detail.Controls with { Offer = answer?.Offer is not null },
+            DropRequest = DropRequestPanel.For(row, state.AgentOperation),
+            Proposal = ProposalPanel.For(row, proposal, state.AcceptsGesture),
+        };
+    }
 
     /// <summary>The detail of the selected row, or the empty pane when it is not among the rows shown.</summary>
     public static HeadsUpDetail For(HeadsUpPresentation inbox, HeadsUpRef? selected, bool acceptsGesture)
@@ -178,12 +215,20 @@ public sealed record HeadsUpDetail
 
         var item = row.Item;
         var blocked = item.Ref.Blocker is { Value.Length: > 0 } blocker ? blocker.Value : null;
+        var decides = item.Ref.Assumption is { Value.Length: > 0 } || item.Ref.ChallengeResponse is { Value.Length: > 0 };
         return new HeadsUpDetail
         {
             Key = row.Key,
             Row = row,
-            OpensItemId = acceptsGesture ? blocked ?? item.AgentTaskId : null,
-            ClearsBlockerFor = acceptsGesture ? blocked : null,
+            OpensItemId = blocked,
+            OpensAgentTaskId = item.AgentTaskId is { Length: > 0 } agentTask ? agentTask : null,
+            ClearsBlockerFor = blocked,
+            Controls = new HeadsUpDetailControls(
+                Open: true,
+                Clear: blocked is not null,
+                CreateToUnblock: blocked is not null,
+                Decide: decides,
+                Offer: false),
             ReadOnlyNote = acceptsGesture ? null : "Changes are paused while Welsabex catches up.",
         };
     }

@@ -1,8 +1,9 @@
+using System.Collections.Immutable;
 using Welsabex.Boundary;
 
 namespace Welsabex.App.Shell;
 
-// The Heads Up inbox: what it holds, the kind filter and the selected row.
+// The Heads Up inbox: what it holds, the kind filter, the selected row and the answers sent from it.
 public sealed partial record ShellState
 {
     public HeadsUpInbox? HeadsUpInbox { get; init; }
@@ -10,6 +11,10 @@ public sealed partial record ShellState
     public HeadsUpItemKind? HeadsUpFilter { get; init; }
 
     public HeadsUpRef? HeadsUpSelected { get; init; }
+
+    /// <summary>How each answer sent from the inbox stands, by the row it answered.</summary>
+    public ImmutableDictionary<HeadsUpRef, HeadsUpAnswerStatus> HeadsUpAnswers { get; init; } =
+        ImmutableDictionary<HeadsUpRef, HeadsUpAnswerStatus>.Empty;
 
     public ShellState HeadsUpFiltered(HeadsUpItemKind? kind) =>
         HeadsUpFilter == kind ? this : this with { HeadsUpFilter = kind };

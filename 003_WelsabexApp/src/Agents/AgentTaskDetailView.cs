@@ -282,7 +282,7 @@ internal sealed class AgentTaskDetailView
             // A waiting prompt is an inset card; a finished note stays as
             // quiet words.
             _action.Row.Match<object>(
-                onStop: row =>
+                stopRow: row =>
                 {
                     _actionWords.Child = Wrapped(row.Sentence, size: 13, AgentInkRole.Ink);
                     // The same slot serves both row kinds, so each branch sets padding, corner
@@ -293,7 +293,7 @@ internal sealed class AgentTaskDetailView
                     ActionSlot.Background = Palette.Brush("WelsabexInset");
                     return null;
                 },
-                onDone: row =>
+                doneNote: row =>
                 {
                     _actionWords.Child = StateNote(row.Note);
                     ActionSlot.Padding = new Thickness(0);
@@ -306,7 +306,7 @@ internal sealed class AgentTaskDetailView
         // The control that should take focus after this update. It is null when the button is
         // disabled or retired, since neither can hold focus.
         Control landed = _action.Button.Match<Control>(
-            onReady: ready =>
+            ready: ready =>
             {
                 _actionButton.Content = ready.Label;
                 _actionButton.IsEnabled = ready.Enabled;
@@ -315,7 +315,7 @@ internal sealed class AgentTaskDetailView
                 _actionSpinner.Visibility = Visibility.Collapsed;
                 return ready.Enabled ? (Control)_actionButton : null;
             },
-            onBusy: busy =>
+            busy: busy =>
             {
                 // The spinner's name is set on every busy update, because it is the only thing a
                 // screen reader can announce while busy.
@@ -325,7 +325,7 @@ internal sealed class AgentTaskDetailView
                 _actionButton.Visibility = Visibility.Collapsed;
                 return _actionSpinner;
             },
-            onRetired: () =>
+            retired: () =>
             {
                 _actionButton.Visibility = Visibility.Collapsed;
                 _actionSpinner.IsActive = false;
@@ -464,27 +464,27 @@ internal sealed class AgentTaskDetailView
     }
 
     private FrameworkElement Section(string taskId, AgentDetailBlock block) => block.Section.Match<FrameworkElement>(
-        onTags: rows => Headed(block.Heading, Rows(rows, row => OpenRow(taskId, row.SourceTaskId, row.SourceTitle, row.Spoken, null,
+        tagged: rows => Headed(block.Heading, Rows(rows, row => OpenRow(taskId, row.SourceTaskId, row.SourceTitle, row.Spoken, null,
             Wrapped(row.SourceTitle, size: 14, AgentInkRole.Ink, weight: FontWeights.Medium),
             Selectable(row.Sentence, size: 13, role: AgentInkRole.Soft)), spacing: 10)),
-        onRequests: requests => Inset(Rows(requests, request => Request(taskId, request), spacing: 10)),
-        onBlocked: blocked => Headed(block.Heading, Blocked(taskId, blocked, block.Caption)),
-        onTextOnly: text => Headed(block.Heading, Stack(10, Selectable(text, size: 14, AgentInkRole.Ink))),
-        onLatestProgress: progress => Headed(block.Heading, LatestProgress(progress)),
-        onPhases: rows => Headed(block.Heading, Rows(rows, Phase, spacing: 9)),
-        onUpNext: links => Headed(block.Heading, Rows(links, link => LinkRow(taskId, link, null, showsMark: true), spacing: 10)),
-        onWaitingOn: links => Headed(block.Heading, Rows(links, link => LinkRow(taskId, link, null, showsMark: false), spacing: 10)),
-        onOutputs: outputs => Headed(block.Heading, Stack(10, outputs.Select(output => Output(taskId, output)).ToArray())),
-        onWords: text => Wrapped(text, size: 13, AgentInkRole.Soft),
-        onAssumptions: rows => Headed(block.Heading, Stack(10, rows.Select(row =>
+        requests: requests => Inset(Rows(requests, request => Request(taskId, request), spacing: 10)),
+        blocked: blocked => Headed(block.Heading, Blocked(taskId, blocked, block.Caption)),
+        result: text => Headed(block.Heading, Stack(10, Selectable(text, size: 14, AgentInkRole.Ink))),
+        latestProgress: progress => Headed(block.Heading, LatestProgress(progress)),
+        phases: rows => Headed(block.Heading, Rows(rows, Phase, spacing: 9)),
+        after: links => Headed(block.Heading, Rows(links, link => LinkRow(taskId, link, null, showsMark: true), spacing: 10)),
+        neededBy: links => Headed(block.Heading, Rows(links, link => LinkRow(taskId, link, null, showsMark: false), spacing: 10)),
+        outputs: outputs => Headed(block.Heading, Stack(10, outputs.Select(output => Output(taskId, output)).ToArray())),
+        noOutputs: text => Wrapped(text, size: 13, AgentInkRole.Soft),
+        assumptions: rows => Headed(block.Heading, Stack(10, rows.Select(row =>
             Stack(4, Wrapped(row.Title, size: 14, AgentInkRole.Ink), Wrapped(row.Line, size: 12, AgentInkRole.Soft))).ToArray())),
-        onMessages: rows => Headed(block.Heading, Stack(10, rows.Select(row => Message(taskId, row)).ToArray())));
+        agentMessages: rows => Headed(block.Heading, Stack(10, rows.Select(row => Message(taskId, row)).ToArray())));
 
     private FrameworkElement Request(string taskId, AgentRequest request)
     {
         TextBlock prompt = Selectable(request.Prompt, size: 14, AgentInkRole.Ink);
         FrameworkElement response = request.Action.Match<FrameworkElement>(
-            onRespond: _ =>
+            headsUp: _ =>
             {
                 // Keyed by request id, so focus returns to the same request's button after a
                 // rebuild.
@@ -495,7 +495,7 @@ internal sealed class AgentTaskDetailView
                 respond.Click += (_, _) => RespondRequested?.Invoke(taskId, request.Id);
                 return respond;
             },
-            onUnavailable: reason => Wrapped(reason, size: 12, AgentInkRole.Soft));
+            unavailable: reason => Wrapped(reason, size: 12, AgentInkRole.Soft));
         return Stack(10, prompt, response);
     }
 
@@ -515,9 +515,9 @@ internal sealed class AgentTaskDetailView
             // Each mention, the first included, is set off from the lines above it by a divider.
             lines.Add(Divider());
             lines.Add(mention.Match<FrameworkElement>(
-                onTask: task => OpenRow(taskId, task.Id, task.Title, task.Spoken, task.Caption,
+                task: task => OpenRow(taskId, task.Id, task.Title, task.Spoken, task.Caption,
                     Wrapped(task.Title, size: 14, AgentInkRole.Ink, weight: FontWeights.Medium)),
-                onLatest: text => Wrapped(text, size: 14, AgentInkRole.Ink, weight: FontWeights.Medium)));
+                text: text => Wrapped(text, size: 14, AgentInkRole.Ink, weight: FontWeights.Medium)));
         }
         return Stack(10, lines.ToArray());
     }
@@ -566,7 +566,7 @@ internal sealed class AgentTaskDetailView
     private FrameworkElement LinkRow(string taskId, AgentTaskLink link, string caption, bool showsMark)
     {
         FrameworkElement row = link.Match<FrameworkElement>(
-            onVisible: visible =>
+            visible: visible =>
             {
                 var status = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
                 // The "You" badge appears only for tasks on the Mine board.
@@ -587,7 +587,7 @@ internal sealed class AgentTaskDetailView
                     status);
                 return showsMark ? Marked(open, visible.IsDone) : open;
             },
-            onHidden: displayTitle =>
+            hidden: displayTitle =>
             {
                 var captionBlock = Stack(2);
                 if (caption is not null) { captionBlock.Children.Add(Wrapped(caption, size: 12, AgentInkRole.Soft)); }
@@ -627,7 +627,7 @@ internal sealed class AgentTaskDetailView
     private FrameworkElement Output(string taskId, AgentOutput output)
     {
         List<FrameworkElement> lines = output.Target.Match<List<FrameworkElement>>(
-            onUrl: url =>
+            web: url =>
             {
                 var glyph = Plain("\uE8A7", size: 13, AgentInkRole.Accent);
                 glyph.FontFamily = Icons;
@@ -647,7 +647,7 @@ internal sealed class AgentTaskDetailView
                 link.Click += (_, _) => OutputRequested?.Invoke(taskId, url);
                 return new List<FrameworkElement> { link };
             },
-            onNote: note => new List<FrameworkElement>
+            unavailable: note => new List<FrameworkElement>
             {
                 Wrapped(output.Title, size: 14, AgentInkRole.Ink),
                 Wrapped(note, size: 12, AgentInkRole.Soft)

@@ -146,7 +146,7 @@ internal sealed class TaskSurfaceControls
         Chrome.Clear(_techDebt);
         // The control stays collapsed until UpdateBrief has set _surface, so a click always finds
         // a surface.
-        _techDebt.Click += (_, _) => TechDebtToggled?.Invoke(_surface!);
+        _techDebt.Click += (_, _) => TechDebtToggled?.Invoke(_surface!.Value);
 
         _root = new TaskRowPanel(
             new FrameworkElement[] { switchPill, _chip },
@@ -249,7 +249,7 @@ internal sealed class TaskSurfaceControls
             SprintFilter filter = entry.Filter;
             // _surface is read when the item is clicked, not when it is drawn. The menu is hidden
             // when the surface changes, so it cannot act for the old one.
-            item.Click += (_, _) => SprintChosen?.Invoke(_surface!, filter);
+            item.Click += (_, _) => SprintChosen?.Invoke(_surface!.Value, filter);
             flyout.Items.Add(item);
         }
         _chip.Flyout = flyout;

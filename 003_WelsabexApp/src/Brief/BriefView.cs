@@ -301,7 +301,7 @@ internal sealed class BriefView
             box.Children.Add(BriefFields.Message(message, centre: true));
         }
 
-        foreach (var wait in TheirsWait(edit.TheirsWait))
+        foreach (var wait in TheirsWait(edit.TheirsWait ?? BriefTheirsWait.None))
         {
             box.Children.Add(wait);
         }

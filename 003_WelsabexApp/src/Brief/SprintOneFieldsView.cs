@@ -37,10 +37,10 @@ internal sealed class SprintOneFieldsView
 
         _impact = Chrome.Field(new TextBox
         {
-            PlaceholderText = BriefWords.SectionTitle(Welsabex.SharedApi.BriefSectionName.Do),
+            PlaceholderText = BriefWords.SectionTitle(Welsabex.SharedApi.BriefSectionName.Impact),
             AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinWidth = 240
         });
-        AutomationProperties.SetName(_impact, BriefWords.SectionTitle(Welsabex.SharedApi.BriefSectionName.Do));
+        AutomationProperties.SetName(_impact, BriefWords.SectionTitle(Welsabex.SharedApi.BriefSectionName.Impact));
         _impact.TextChanged += (_, _) => Typed(_impact, _draft?.Impact, text => ImpactChanged?.Invoke(text));
 
         _unfinished = new CheckBox { Content = "Put the unfinished tasks in Sprint 1", FontSize = 13.5, Foreground = Palette.Brush("WelsabexInk") };

@@ -12,6 +12,7 @@ public sealed partial class ShellPresenter
     private bool _syncTicking;
     private bool _syncRequested;
     private bool _localReading;
+    private bool _tickAsked;
     private ITimer? _heldSprintWake;
     private readonly Dictionary<string, Task> _heldSprintSending = new(StringComparer.Ordinal);
 
@@ -48,6 +49,8 @@ public sealed partial class ShellPresenter
 
         if (State.ShowsSharedReads && _syncLoop is not null)
         {
+            // A tick under way turns this read away; it is owed once that tick ends.
+            _tickAsked |= _syncTicking;
             _ = SyncBoardAsync(Time.GetUtcNow());
         }
         else if (!_localReading)
@@ -62,8 +65,15 @@ public sealed partial class ShellPresenter
     /// <summary>The board's retry: the workspace host starts again and the board is read.</summary>
     public Task RetryBoardAsync() => throw new NotImplementedException("fill: Board");
 
-    /// <summary>A write asked for another tick while one was running: it runs now.</summary>
-    private void TickAgainIfAWriteAsked() => throw new NotImplementedException("fill: Sync");
+    /// <summary>A read was asked for while a tick was running: it runs now.</summary>
+    private void TickAgainIfAWriteAsked()
+    {
+        if (_tickAsked)
+        {
+            _tickAsked = false;
+            RequestBoardRead();
+        }
+    }
 
     /// <summary>Sends the task-source write on the shared binding (<see cref="SendBoardWriteAsync"/>).</summary>
     private Task WriteTaskSourceAsync(
@@ -138,7 +148,15 @@ public sealed partial class ShellPresenter
     // MARK: - Board gestures the views raise
 
     /// <summary>Selects a card (null clears the selection); its detail is read.</summary>
-    public void SelectCard(string? cardId) => throw new NotImplementedException("fill: Board");
+    public void SelectCard(string? cardId)
+    {
+        var next = State.Selected(cardId);
+        if (!ReferenceEquals(next, State))
+        {
+            Replace(next);
+            RequestBoardRead();
+        }
+    }
 
     /// <summary>Moves a card to another lane (drag, or the inspector's lane picker).</summary>
     public Task MoveCardAsync(string cardId, WorkLane lane) => throw new NotImplementedException("fill: Board");

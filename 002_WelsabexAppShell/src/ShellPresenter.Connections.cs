@@ -138,7 +138,12 @@ public sealed partial class ShellPresenter
     private Task OpenConsentCallbackAsync() => PromptedReturnAsync();
 
     /// <summary>The consent sheet's end: the flow it showed is over.</summary>
-    internal void ConsentSheetAnswered() => throw new NotImplementedException("fill: Connections");
+    internal void ConsentSheetAnswered()
+    {
+        // Work still running for the flow that was shown drops its answer.
+        _consentRevision++;
+        SetConsent(ConsentFlow.None.Instance);
+    }
 
     /// <summary>A consent link handed to the app: the request is shown and read.</summary>
     public void ReceiveConsentLink(ConsentLink link) => throw new NotImplementedException("fill: Connections");

@@ -138,8 +138,23 @@ public sealed partial record ShellState
     public SprintFilter SprintFilterOf(SprintSurface surface) =>
         surface == SprintSurface.Board ? BoardSprintFilter : AgentsSprintFilter;
 
-    /// <summary>The surface's brief: its sprint picker, drawer, machines, the Brief read and its UI.</summary>
-    public SurfaceBrief BriefOf(SprintSurface surface) => throw new NotImplementedException("fill: Board");
+    /// <summary>
+    /// The surface's brief: its sprint picker and tech-debt drawer (the shared board's for the You board,
+    /// the agents board's for Agents), the machines, the Brief the board read for the active project, and
+    /// the surface's UI. What has not been read yet is null.
+    /// </summary>
+    public SurfaceBrief BriefOf(SprintSurface surface)
+    {
+        var agents = AgentBoard.Ready?.Board;
+        var picker = surface == SprintSurface.Board ? SharedSprints : agents?.Sprints;
+        ImmutableArray<TechDebtRow>? drawer = surface == SprintSurface.Board
+            ? SharedTechDebtDrawer is { } cards ? [.. cards.Select(card => TechDebtRow.Of(card.Id, card.Title, card.Summary))] : null
+            : agents?.TechDebtDrawer is { } agentCards ? [.. agentCards.Select(card => TechDebtRow.Of(card.Id, card.Title, null))] : null;
+        var read = BoardBrief is BoardBriefRead.Read { Value: var value } shown && shown.Target == BriefTarget.Of(ActiveSharedBinding)
+            ? value
+            : null;
+        return new SurfaceBrief(surface, picker!, drawer, agents?.Machines!, read!, Ui(surface));
+    }
 
     /// <summary>
     /// Begins a task-source write on <paramref name="surface"/>: the state that shows it sending, and
@@ -223,8 +238,16 @@ public sealed partial record ShellState
     /// <summary>The draft is held back as a held edit, because the board it was for went away.</summary>
     public ShellState HoldingDraft(DateTimeOffset now) => throw new NotImplementedException("fill: Task");
 
-    /// <summary>The hand-to-agents offer of the task the editor shows, when it has one and no task is being created.</summary>
-    public HandOverOffer? HandOverOffered() => throw new NotImplementedException("fill: Agents");
+    /// <summary>
+    /// The hand-to-agents offer of the task the editor shows, when no task is being created and the card
+    /// offers a route to the agents; it is made under the sprint the board shows.
+    /// </summary>
+    public HandOverOffer? HandOverOffered() =>
+        Creating is null
+        && SelectedCard is { HandToAgents: { } route } card
+        && route is AgentHandOver.AsOwner or AgentHandOver.TakeFirst
+            ? new HandOverOffer(card, new AgentOperationOffer.HandOver(route, BoardSprintFilter))
+            : null;
 
     public ShellState Selected(string? cardId) =>
         SelectedCardId == cardId ? this : this with { SelectedCardId = cardId, TrackingError = null };

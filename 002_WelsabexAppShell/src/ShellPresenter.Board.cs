@@ -83,9 +83,6 @@ public sealed partial class ShellPresenter
         PendingKind? pending = null) =>
         SendBoardWriteAsync(write, pending, send, words);
 
-    /// <summary>Asks the held sprint write once and settles it as landed, to retry, or ended.</summary>
-    private Task AskHeldSprintWriteAsync(HeldSprintWrite held) => throw new NotImplementedException("fill: Brief");
-
     /// <summary>Runs a Brief call with a valid access token; an unauthorized answer renews the session once.</summary>
     private async Task<T> WithBriefTokenAsync<T>(Func<string, Task<T>> call)
     {

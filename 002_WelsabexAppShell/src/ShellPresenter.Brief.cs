@@ -1,4 +1,5 @@
 using Welsabex.Auth;
+using Welsabex.Boundary;
 using Welsabex.SharedApi;
 
 namespace Welsabex.App.Shell;
@@ -315,6 +316,26 @@ public sealed partial class ShellPresenter
             RefreshSprintBoard();
         }
     }
+
+    // MARK: - The tech-debt drawer
+
+    /// <summary>Closes the surface's tech-debt drawer (the drawer's close button).</summary>
+    public void CloseTechDebtDrawer(SprintSurface surface)
+    {
+        if (State.Ui(surface).DrawerOpen)
+        {
+            ToggleTechDebtDrawer(surface);
+        }
+    }
+
+    /// <summary>
+    /// Pulls a task out of the surface's tech-debt drawer into the sprint chosen, or, with none chosen, into
+    /// the only sprint offered (no sprint when none is); with several offered and none chosen nothing is sent.
+    /// </summary>
+    public Task PullFromTechDebtAsync(SprintSurface surface, string taskId, SprintFilter? chosen) =>
+        BoardSprintPresentation.PullTarget(State.BriefOf(surface), chosen) is { } target
+            ? SendBriefHostWriteAsync(surface, new BriefHostWrite.Scope(taskId, AgentScope.PullIn(target)))
+            : Task.CompletedTask;
 
     // MARK: - Heads Up proposals
 

@@ -94,7 +94,13 @@ static class BriefRoutes
             return sprint is null ? null : Started(sprint);
         }));
 
-        // The task itself lives on the host; the server keeps which sprint it is in and its kind.
+        // The task itself lives on the host; the server keeps which sprint it is in and its kind, which the host reads.
+        project.MapGet("/task-sources", (HttpContext context, Guid ws, Guid p) => Read(state, context, ws, p, (found, _, _) =>
+            new JsonObject(found.Tasks.Select(task => KeyValuePair.Create(task.Key, (JsonNode?)new JsonObject
+            {
+                ["sprint_id"] = task.Value.SprintId, ["kind"] = task.Value.Kind,
+            })))));
+
         project.MapPost("/task-sources/{task}", (HttpContext context, Guid ws, Guid p, string task) => Command(state, context, ws, p, false, (body, found, me) =>
         {
             var (sprint, kind) = found.Tasks.GetValueOrDefault(task);
@@ -106,11 +112,12 @@ static class BriefRoutes
                 if (target is { } id) Open(found, id);
                 sprint = target;
             }
-            else if (Body.Text(body, "kind") is { } next && !string.IsNullOrWhiteSpace(next))
+            else if (body.ContainsKey("kind"))
             {
                 if (Body.Text(body, "expected_kind") is { } expected && kind is not null && kind != expected)
                     throw new Refused(409, "KIND_CONFLICT", "This task's kind was changed meanwhile.");
-                kind = next;
+                // A null kind clears it.
+                kind = Body.Text(body, "kind") is { } next && !string.IsNullOrWhiteSpace(next) ? next : null;
             }
             else throw Invalid("Say the task's sprint or its kind.");
             found.Tasks[task] = (sprint, kind);

@@ -1,6 +1,7 @@
 // Stand-in for the Welsabex host process (see Program.cs): the sync session, which binds local projects
 // to shared ones and reads and writes the shared boards, and the directory of shared projects it syncs.
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Welsabex.Boundary;
@@ -114,6 +115,27 @@ internal sealed class SharedDirectory(Store store, string? apiBaseUrl)
         }
 
         return _known;
+    }
+
+    /// <summary>One call on the server with the account's token: its answer, or null without a server or when it did not answer yes.</summary>
+    public JsonNode? Call(HttpMethod method, string path, JsonObject? body = null)
+    {
+        if (apiBaseUrl is null)
+        {
+            return null;
+        }
+
+        using HttpRequestMessage request = new(method, apiBaseUrl.TrimEnd('/') + path) { Content = body is null ? null : JsonContent.Create(body) };
+        request.Headers.Authorization = new("Bearer", Token);
+        try
+        {
+            using HttpResponseMessage response = Http.Send(request);
+            return response.IsSuccessStatusCode ? JsonNode.Parse(response.Content.ReadAsStream()) : null;
+        }
+        catch (Exception failure) when (failure is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
+        {
+            return null;
+        }
     }
 
     /// <summary>
@@ -234,9 +256,13 @@ internal sealed class SyncHost(Store store, SharedDirectory directory) : IHostKi
         if (changed)
         {
             store.Write(store.SharedBoardPath(bound.WorkspaceId, bound.ServerProjectId), board);
+            if (op == "syncAgentScope")
+            {
+                Sprints.PulledIn(request, bound, directory);
+            }
         }
 
-        return View.Reply(board, request, now, bound.ProjectId) with
+        return Sprints.Dressed(View.Reply(board, request, now, bound.ProjectId), request, bound, directory) with
         {
             Sync = Projection(state),
             Changed = extra.Changed,

@@ -26,8 +26,7 @@ namespace Welsabex.App.Shell {
         NotOwner,
         HasHistory,
         CollieBound,
-        Unavailable,
-        TurnedOff
+        Unavailable
     }
 
     public enum AgentReportingTrailing {

@@ -72,4 +72,42 @@ public static class GeneralPane
 
     /// <summary>Whether Windows export is currently available.</summary>
     public static bool ExportIsAvailable => false;
+
+    /// <summary>
+    /// The Updates section for the state the app's update controller last published: the exact
+    /// version (<see cref="BuildVersionText"/>), the line under it, and the button the state offers.
+    /// </summary>
+    public static GeneralUpdates Updates(AppUpdateState state, string informationalVersion)
+    {
+        ArgumentNullException.ThrowIfNull(state);
+        string? line = state switch
+        {
+            { Unavailable: AppUpdateUnavailable.DevelopmentBuild } => "Development builds don't update.",
+            { Unavailable: AppUpdateUnavailable.NoFeed } => "This copy has no update feed.",
+            { Unavailable: AppUpdateUnavailable.NotInstalled } => "Only an installed copy updates.",
+            { Stage: AppUpdateStage.Check } => "Checking for updates…",
+            { Stage: AppUpdateStage.Download } => $"Downloading the update… {state.Progress}%",
+            { Stage: AppUpdateStage.Apply } => "Restarting to update…",
+            { Failure.Stage: AppUpdateStage.Check } => "Couldn't check for updates.",
+            { Failure.Stage: AppUpdateStage.Download } => "Couldn't download the update.",
+            { Failure.Stage: AppUpdateStage.Apply } => "Couldn't apply the update.",
+            { Ready: { } ready } => $"Version {ready} is ready. Restart to update.",
+            { UpToDate: true } => "Welsabex Buzz is up to date.",
+            _ => null,
+        };
+        return new GeneralUpdates(
+            BuildVersionText.For(informationalVersion),
+            line,
+            state.Action,
+            state.Action switch
+            {
+                AppUpdateAction.Check => "Check for Updates",
+                AppUpdateAction.Restart => "Restart to Update",
+                _ => null,
+            },
+            state.Failure?.Detail);
+    }
 }
+
+/// <summary>What the General pane's Updates section shows; <see cref="Action"/> is what its button asks the controller for.</summary>
+public sealed record GeneralUpdates(string Version, string? Line, AppUpdateAction? Action, string? ActionTitle, string? FailureDetail);

@@ -66,20 +66,113 @@ public sealed partial class ShellPresenter
     }
 
     /// <summary>Reads the account's connections into the pane; null when the read did not land.</summary>
-    private Task<ConnectionsListRead?> RefreshConnectionsAsync() => throw new NotImplementedException("fill: Connections");
+    private async Task<ConnectionsListRead?> RefreshConnectionsAsync()
+    {
+        if (AgentConnections is not { } client)
+        {
+            return null;
+        }
 
-    /// <summary>Reads the connection setup of one shared project.</summary>
-    private Task<SetupRead> LoadConnectionSetupAsync(Guid workspaceId, Guid projectId) =>
-        throw new NotImplementedException("fill: Connections");
+        int revision = _connectionsRevision;
+        Replace(State.WithConnections(pane => pane with { Load = ConnectionsLoadState.Loading.Instance }));
+        ConnectionsListRead read;
+        try
+        {
+            read = new(ConnectionsLoadState.Loaded.Instance, await WithConnectionsTokenAsync(
+                (url, token) => client.ListConnectionsAsync(url, token, null)).ConfigureAwait(true));
+        }
+        catch (Exception error)
+        {
+            read = new(ConnectionsLoadState.After(error), State.Connections.Rows);
+        }
+
+        if (revision != _connectionsRevision)
+        {
+            return null;
+        }
+
+        Replace(State.WithConnections(pane => pane with { Rows = ValueList.Create([.. read.Rows]), Load = read.Load }));
+        return read;
+    }
+
+    /// <summary>
+    /// Reads the connection setup of one shared project; a project whose agent reporting is off is
+    /// refused with the reason, so the sheet can offer what turns it on.
+    /// </summary>
+    private async Task<SetupRead> LoadConnectionSetupAsync(Guid workspaceId, Guid projectId)
+    {
+        if (AgentConnections is not { } client)
+        {
+            return new SetupRead.Refused(new ConnectProblem(AgentReportingCopy.SignInLine));
+        }
+
+        try
+        {
+            if (AgentEnablement is { } enablement
+                && AgentReportingState.From(await WithConnectionsTokenAsync(
+                    (url, token) => enablement.GetEnablementAsync(url, token, workspaceId, projectId)).ConfigureAwait(true))
+                    is AgentReportingState.Off { Reason: var off })
+            {
+                return new SetupRead.Refused(new ConnectProblem(AgentReportingOffs.Message(off), off));
+            }
+
+            return new SetupRead.Loaded(await WithConnectionsTokenAsync(
+                (url, token) => client.GetSetupAsync(url, token, workspaceId, projectId)).ConfigureAwait(true));
+        }
+        catch (Exception error)
+        {
+            return new SetupRead.Refused(new ConnectProblem(ConnectionsFailure.Sentence(error)));
+        }
+    }
 
     /// <summary>Waits, re-reading at <see cref="ConnectWaitInterval"/>, for a new connection of that kind on the project.</summary>
-    private Task<ConnectWaitOutcome> AwaitNewConnectionAsync(
+    /// A connection that appeared but is not connected yet counts as approved once the wait times out.
+    private async Task<ConnectWaitOutcome> AwaitNewConnectionAsync(
         AgentConnectionClientKind kind,
         Guid projectId,
         ValueList<Guid> excluding,
         Func<bool> stillCurrent,
-        CancellationToken cancellation) =>
-        throw new NotImplementedException("fill: Connections");
+        CancellationToken cancellation)
+    {
+        HashSet<Guid> known = [.. excluding];
+        DateTimeOffset until = Time.GetUtcNow() + ConnectWaitTimeout;
+        AgentConnection? approved = null;
+        while (stillCurrent())
+        {
+            ConnectionsListRead? read = await RefreshConnectionsAsync().ConfigureAwait(true);
+            if (read?.Load is ConnectionsLoadState.Unavailable)
+            {
+                return ConnectWaitOutcome.Stopped.Instance;
+            }
+
+            if (read?.Load is ConnectionsLoadState.Loaded
+                && AgentConnectionsListPresentation.NewConnection(read.Rows, kind, projectId, known) is { } made)
+            {
+                if (made.Status == AgentConnectionStatus.Connected)
+                {
+                    return new ConnectWaitOutcome.Connected(made);
+                }
+
+                approved = made;
+            }
+
+            if (Time.GetUtcNow() + ConnectWaitInterval > until)
+            {
+                return approved is null ? ConnectWaitOutcome.NothingYet.Instance : new ConnectWaitOutcome.ApprovedAwaitingFirstRequest(approved);
+            }
+
+            try
+            {
+                await Task.Delay(ConnectWaitInterval, Time, cancellation).ConfigureAwait(true);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+        }
+
+        return ConnectWaitOutcome.Stopped.Instance;
+    }
 
     /// <summary>Runs a call with the API base URL and a valid access token of the signed-in account.</summary>
     private async Task<T> WithConnectionsTokenAsync<T>(Func<Uri, string, Task<T>> call)
@@ -107,21 +200,73 @@ public sealed partial class ShellPresenter
     }
 
     /// <summary>Reads the project's reporting state again after a refused turn-on.</summary>
-    private static Task<AgentReportingState> RereadAsync(
-        IAgentEnablementClient client, Uri baseUrl, string token, Guid workspaceId, Guid projectId) =>
-        throw new NotImplementedException("fill: Connections");
+    private static async Task<AgentReportingState> RereadAsync(
+        IAgentEnablementClient client, Uri baseUrl, string token, Guid workspaceId, Guid projectId)
+    {
+        try
+        {
+            return AgentReportingState.From(
+                await client.GetEnablementAsync(baseUrl, token, workspaceId, projectId).ConfigureAwait(true));
+        }
+        catch (Exception failure)
+        {
+            return AgentReportingState.AfterFailedRead((failure as SharedApiException)?.StatusCode);
+        }
+    }
 
     /// <summary>The state to settle on after a refusal: the reread, unless the refusal itself says more.</summary>
     private static AgentReportingState RereadAfterRefusal(SharedApiException? failure, AgentReportingState reread) =>
-        throw new NotImplementedException("fill: Connections");
+        failure?.Code switch
+        {
+            AgentApiCodes.OwnerRequired => new AgentReportingState.Off(AgentReportingOff.NotOwner),
+            AgentApiCodes.EmptyPilotProjectRequired => new AgentReportingState.Off(AgentReportingOff.HasHistory),
+            AgentApiCodes.UnboundPilotProjectRequired => new AgentReportingState.Off(AgentReportingOff.CollieBound),
+            _ => reread,
+        };
 
-    /// <summary>The line a refused turn-on shows.</summary>
+    /// <summary>The line a refused turn-on shows: why it stays off, else what went wrong.</summary>
     private static string TurnOnRefusalMessage(SharedApiException? failure, AgentReportingState settled) =>
-        throw new NotImplementedException("fill: Connections");
+        settled is AgentReportingState.Off { Reason: not (AgentReportingOff.CanTurnOn or AgentReportingOff.Unavailable) } off
+            ? AgentReportingOffs.Message(off.Reason)
+            : failure is null or { IsTransport: true } ? AgentReportingCopy.NetworkLine
+            : failure.StatusCode == 404 ? AgentReportingCopy.ReportingUnavailableLine
+            : AgentReportingCopy.NotTurnedOnLine;
+
+    /// <summary>The Projects pane's Turn On: asks the owner to confirm turning agent reporting on for the project.</summary>
+    public bool AskToTurnOnAgentReporting(Guid workspaceId, Guid projectId)
+    {
+        if (State.Auth.CurrentSession is null || State.ProjectsPane.Reporting.IsTurningOn(projectId))
+        {
+            return false;
+        }
+
+        string name = State.Workspaces.Workspaces.FirstOrDefault(workspace => workspace.Id == workspaceId)?.Name
+            ?? State.BoundSharedProject(projectId)?.Name
+            ?? "this project";
+        return PresentOverlay(new TurnOnAgentReportingOverlay(workspaceId, projectId, name)) is not null;
+    }
 
     /// <summary>Answers the turn-on-agent-reporting confirmation: turns reporting on for the project.</summary>
-    internal Task TurnOnAgentReportingAsync(Guid workspaceId, Guid projectId) =>
-        throw new NotImplementedException("fill: Connections");
+    internal async Task TurnOnAgentReportingAsync(Guid workspaceId, Guid projectId)
+    {
+        if (State.Auth.CurrentSession?.User.Id is not { } account || State.ProjectsPane.Reporting.IsTurningOn(projectId))
+        {
+            return;
+        }
+
+        int generation = _accountGeneration;
+        ReplaceReporting(reads => reads.TurningOnStarted(projectId));
+        Enabled enabled = await EnableAgentAsync(account, workspaceId, projectId).ConfigureAwait(true);
+        if (generation == _accountGeneration)
+        {
+            ReplaceReporting(reads => enabled is Enabled.Refused refused
+                ? reads.TurnOnRefused(projectId, refused.Message, refused.Reread)
+                : reads.TurnedOn(projectId));
+        }
+    }
+
+    private void ReplaceReporting(Func<AgentReportingReads, AgentReportingReads> change) =>
+        Replace(State with { ProjectsPane = State.ProjectsPane with { Reporting = change(State.ProjectsPane.Reporting) } });
 
     // MARK: - Consent
 
@@ -145,6 +290,103 @@ public sealed partial class ShellPresenter
         SetConsent(ConsentFlow.None.Instance);
     }
 
-    /// <summary>A consent link handed to the app: the request is shown and read.</summary>
-    public void ReceiveConsentLink(ConsentLink link) => throw new NotImplementedException("fill: Connections");
+    /// <summary>
+    /// A consent link handed to the app: the request is shown and read; signed out, it waits for the
+    /// sign-in. An invalid link shows the sheet that says so.
+    /// </summary>
+    public void ReceiveConsentLink(ConsentLink link)
+    {
+        ArgumentNullException.ThrowIfNull(link);
+        _consentRevision++;
+        if (link is ConsentLink.Valid { AuthorizationId: var id })
+        {
+            if (State.Auth.CurrentSession is null)
+            {
+                SetConsent(new ConsentFlow.WaitingForSignIn(id));
+            }
+            else
+            {
+                ShowConsent(id);
+            }
+
+            return;
+        }
+
+        SetConsent(ConsentFlow.InvalidLink.Instance);
+        _ = PresentConsentSheetAsync(_consentRevision);
+    }
+
+    /// <summary>Shows the consent sheet loading the request, and reads it.</summary>
+    private void ShowConsent(Guid id)
+    {
+        int revision = ++_consentRevision;
+        SetConsent(new ConsentFlow.Loading(id));
+        _ = PresentConsentSheetAsync(revision);
+        _ = ReadConsentAsync(id, revision, null);
+    }
+
+    /// <summary>Puts the consent sheet up once no other overlay holds the slot, while its flow is current.</summary>
+    private async Task PresentConsentSheetAsync(int revision)
+    {
+        while (!_disposed && revision == _consentRevision
+            && State.Overlay?.Value is not ConsentSheetOverlay && PresentOverlay(ConsentSheetOverlay.Instance) is null)
+        {
+            await Task.Delay(ConsentSlotRetry, Time).ConfigureAwait(true);
+        }
+    }
+
+    /// <summary>The consent sheet's app picker.</summary>
+    public void ChooseConsentApp(AgentConnectionClientKind kind) => EditConsentDraft((draft, consent) => draft with
+    {
+        Kind = kind,
+        // A name still the old app's default follows the new app.
+        Label = draft.Label == ConsentReview.DefaultAgentName(draft.Kind, consent.ProjectName)
+            ? ConsentReview.DefaultAgentName(kind, consent.ProjectName)
+            : draft.Label,
+    });
+
+    /// <summary>The consent sheet's new agent name.</summary>
+    public void EditConsentAgentName(string name) => EditConsentDraft((draft, _) => draft with { Label = name ?? string.Empty });
+
+    /// <summary>The consent sheet's permission toggles.</summary>
+    public void ToggleConsentScope(string scope, bool on) => EditConsentDraft((draft, consent) => draft.Toggling(scope, on, consent));
+
+    private void EditConsentDraft(Func<ConsentDraft, AgentConsent, ConsentDraft> edit)
+    {
+        if (State.Consent is ConsentFlow.Showing showing)
+        {
+            SetConsent(showing with { Draft = edit(showing.Draft, showing.Consent) });
+        }
+    }
+
+    /// <summary>The consent sheet's Approve or Decline: sends the decision, then returns to the requesting app.</summary>
+    public Task AnswerConsentAsync(bool approve)
+    {
+        if (State.Consent is not ConsentFlow.Showing showing || (approve && !showing.CanApprove))
+        {
+            return Task.CompletedTask;
+        }
+
+        AgentConsentDecision decision = approve
+            ? AgentConsentDecision.Approve(showing.Draft.Kind, showing.Draft.Scopes, showing.SentAgentName!)
+            : AgentConsentDecision.Decline.Instance;
+        SetConsent(new ConsentFlow.Deciding(showing.Id, showing.Consent, showing.Draft));
+        return DecideConsentAsync(_consentRevision, showing.Id, decision, new TaskCompletionSource(), showing.Consent, showing.Draft);
+    }
+
+    /// <summary>The consent sheet's Try again: reads the request again, rechecking a decision that may have landed.</summary>
+    public Task RetryConsentAsync()
+    {
+        if (State.Consent is not ConsentFlow.Failed { Retry: ConsentRetry.Reload or ConsentRetry.Recheck } failed)
+        {
+            return Task.CompletedTask;
+        }
+
+        int revision = ++_consentRevision;
+        SetConsent(new ConsentFlow.Loading(failed.Id));
+        return ReadConsentAsync(failed.Id, revision, failed.Retry as ConsentRetry.Recheck);
+    }
+
+    /// <summary>The consent sheet's Return to requesting app.</summary>
+    public Task ReturnToConsentAppAsync() => OpenConsentCallbackAsync();
 }

@@ -42,6 +42,7 @@ public sealed partial class ShellPresenter : IDisposable
         _appliedApiBaseUrl = Uri.TryCreate(apiBaseUrl, UriKind.Absolute, out var url) ? url : null;
         _context = SynchronizationContext.Current;
         _availabilityNow = () => Time.GetUtcNow();
+        _sync = sync;
         _syncLoop = sync is null ? null : new SharedBoardLoop(sync);
         State = ShellState.Initial with
         {

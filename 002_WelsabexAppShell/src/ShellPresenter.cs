@@ -387,9 +387,9 @@ public sealed partial class ShellPresenter : IDisposable
     /// </summary>
     public bool AskToTurnOnReportingFromSheet()
     {
-        // This is offered only when reporting was turned off, the sheet is idle, and the sheet is
+        // This is offered only when reporting is off and can be turned on, the sheet is idle, and the sheet is
         // the current overlay.
-        if (State.Connections.Sheet is not { Flow.Phase: ConnectPhase.ReportingOff { Reason: AgentReportingOff.TurnedOff }, IsWorking: false } sheet
+        if (State.Connections.Sheet is not { Flow.Phase: ConnectPhase.ReportingOff { Reason: AgentReportingOff.CanTurnOn }, IsWorking: false } sheet
             || State.Overlay is not { Value: ConnectSheetOverlay sheetOverlay } overlay)
         {
             return false;

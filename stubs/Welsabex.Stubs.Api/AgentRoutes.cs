@@ -1,6 +1,6 @@
 // Stands in for the product API service's agent routes that AgentConnectionsClient calls: the
 // caller's agent connections and their setup steps, disconnecting one, agent reporting per project,
-// and reading and answering an agent's access request.
+// and reading and answering an agent's access request; and, for tests only, making what agents make.
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Mvc;
 
@@ -144,6 +144,50 @@ static class AgentRoutes
                 state.Connections[connection.Id] = connection;
                 request.Status = "approved";
                 return Callback(request.RedirectUri, "code=" + State.Random(16), expires);
+            }
+        });
+    }
+
+    /// <summary>
+    /// Test-only (<c>--test-agents</c>): what agents make and the app never does. A connection of the
+    /// caller's to a project (pending, <c>awaiting_verification</c>, unless the body names another
+    /// status) and an agent's access request to a project, each answered with its id.
+    /// </summary>
+    public static void MapTest(WebApplication app, State state)
+    {
+        app.MapPost("/test/agents/connections", async (HttpRequest request) =>
+        {
+            var body = await Body.ReadAsync(request);
+            lock (state)
+            {
+                var me = state.Users[state.Bearer(request.Headers.Authorization.FirstOrDefault()).UserId];
+                var project = ApiRoutes.FindProject(state, Body.Id(body, "workspace_id") ?? Guid.Empty, Body.Id(body, "project_id") ?? Guid.Empty, me, out var workspace);
+                var connection = new Connection
+                {
+                    UserId = me.Id, ClientKind = Body.OneOf(body, "client_kind", ClientKinds), Label = Body.RequireText(body, "label"),
+                    WorkspaceId = workspace.Id, ProjectId = project.Id, Scopes = ["welsabex.read"], Status = Body.Text(body, "status") ?? "awaiting_verification",
+                };
+                state.Connections[connection.Id] = connection;
+                return Results.Json(new JsonObject { ["connection_id"] = connection.Id });
+            }
+        });
+
+        app.MapPost("/test/agents/authorizations", async (HttpRequest request) =>
+        {
+            var body = await Body.ReadAsync(request);
+            lock (state)
+            {
+                var workspace = state.Workspaces.GetValueOrDefault(Body.Id(body, "workspace_id") ?? Guid.Empty);
+                var project = workspace?.Projects.Find(project => project.Id == Body.Id(body, "project_id"))
+                    ?? throw new Refused(404, "PROJECT_NOT_FOUND", "This project has no such board.");
+                var authorization = new Authorization
+                {
+                    ClientName = Body.RequireText(body, "client_name"), ClientKind = Body.OneOf(body, "client_kind", ClientKinds),
+                    RedirectUri = new Uri(Body.RequireText(body, "redirect_uri")), WorkspaceId = workspace!.Id, ProjectId = project.Id,
+                    Scopes = [.. (body["scopes"] as JsonArray ?? []).Select(scope => (string)scope!)],
+                };
+                state.Authorizations[authorization.Id] = authorization;
+                return Results.Json(new JsonObject { ["authorization_id"] = authorization.Id });
             }
         });
     }

@@ -2,7 +2,8 @@
 // email-code sign-in (https://localhost:<clerk-port>, a self-signed certificate made at start) and
 // billing, in one process with its state in memory.
 // Arguments: --port <n> (0 picks one), --clerk-port <n> (0 picks one), --cert <file> (where the
-// certificate's public part is written as PEM), --test-billing (lets a test's own call set a paid plan).
+// certificate's public part is written as PEM), --test-billing (lets a test's own call set a paid plan),
+// --test-agents (lets a test's own calls make an agent connection or an agent's access request).
 // Prints "ready api=<url> clerk=<url> cert=<file>" once both listen; each email code is printed too.
 using System.Net;
 using System.Net.Sockets;
@@ -22,6 +23,7 @@ File.WriteAllText(certPath, certificate.ExportCertificatePem());
 
 var api = Build(kestrel => kestrel.Listen(IPAddress.Loopback, port));
 ApiRoutes.Map(api, state, args.Contains("--test-billing"));
+if (args.Contains("--test-agents")) AgentRoutes.MapTest(api, state);
 var clerk = Build(kestrel => kestrel.ListenLocalhost(clerkPort, listen => listen.UseHttps(certificate)));
 ClerkRoutes.Map(clerk, state);
 

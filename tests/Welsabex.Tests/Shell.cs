@@ -30,6 +30,7 @@ internal sealed class Shell : IAsyncDisposable
         Clerk = Own(stand.NewClerk());
         Auth = new AuthSessionStore(Own(new AuthApiClient(stand.Api)), new AuthSessionStoreTests.Tokens(null), Clerk);
         Presenter = new ShellPresenter(Session, Catalog, Auth, stand.Api.ToString(), Sync);
+        Presenter.Clerk = Clerk;
         var connections = Own(new AgentConnectionsClient());
         var workspaces = Own(new WorkspacesClient());
         var teams = Own(new TeamsClient());

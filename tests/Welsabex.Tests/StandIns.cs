@@ -28,7 +28,7 @@ public sealed class StandIns : IAsyncLifetime
     {
         var certificate = Path.Combine(Path.GetTempPath(), $"welsabex-stubs-{Guid.NewGuid():N}.pem");
         var dll = typeof(StandIns).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(meta => meta.Key == "StubsApi").Value!;
-        foreach (var argument in new[] { dll, "--port", "0", "--clerk-port", "0", "--cert", certificate })
+        foreach (var argument in new[] { dll, "--port", "0", "--clerk-port", "0", "--cert", certificate, "--test-agents" })
             _process.StartInfo.ArgumentList.Add(argument);
         _process.OutputDataReceived += (_, line) => { lock (_lines) if (line.Data is not null) _lines.Add(line.Data); };
         _process.Start();

@@ -111,6 +111,82 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         await shell.Until(state => state.SprintsSettings.Settings?.Propose == new AgentRule.Listed([agent]));
     }
 
+    /// <summary>
+    /// A shared project working in sprints, with Sprint 1 open, whose board the presenter reads with the
+    /// <paramref name="titles"/> made on it; answers the sprint and the tasks' ids.
+    /// </summary>
+    private async Task<(Shell Shell, string Sprint, string[] Tasks)> SprintBoardAsync(params string[] titles)
+    {
+        var (shell, _) = await BriefAsync(sprints: true);
+        shell.Presenter.NewBriefSprint();
+        await shell.Presenter.SubmitBriefEditAsync();
+        var sprint = (await shell.Until(state => state.Brief.Read!.SprintsOpen.Length == 1)).Brief.Read!.SprintsOpen[0].Id.ToString();
+        var session = shell.Auth.State.CurrentSession!;
+        SyncCredential me = new(session.Tokens.AccessToken, session.User.Id.ToString());
+        await shell.Sync.OpenAsync(me, "p1");
+        List<string> tasks = [];
+        foreach (var title in titles)
+        {
+            var made = await shell.Sync.DispatchAsync(me, WorkLaneCommands.Create(WorkspaceCommand.NewCommandId(), WorkLane.Backlog, title, "", "")!);
+            tasks.Add(Assert.IsType<SharedWriteOutcome.Written>(made).CreatedItemId!);
+        }
+
+        await shell.Presenter.RetryBoardAsync();
+        await shell.Until(state => BoardSprintPresentation.Strip(state, SprintSurface.Board, DateTimeOffset.UtcNow)?.Chip is not null
+            && tasks.All(task => BoardSprintPresentation.CardBrief(state, task)?.Sprint is not null));
+        return (shell, sprint, [.. tasks]);
+    }
+
+    private static string[] Titles(ShellState state) =>
+        [.. BoardSprintPresentation.Dressed(BoardPresentation.For(state), state).Columns.SelectMany(column => column.ActiveCards).Select(card => card.Title)];
+
+    [Fact(Skip = "Runs once the merge brings Board's shared tick (SharedBoardLoop and the sync client's board options) and Agents' tech-debt moves on the host stand-in.")]
+    public async Task The_card_menu_moves_a_task_to_a_sprint_and_sets_its_kind()
+    {
+        var (shell, sprint, tasks) = await SprintBoardAsync("Write the plan");
+        await using var _ = shell;
+        var presenter = shell.Presenter;
+        var brief = BoardSprintPresentation.CardBrief(shell.State, tasks[0])!;
+        var bug = brief.Kinds.First(entry => entry.Title == "Bug");
+
+        await presenter.MoveTaskToSprintAsync(tasks[0], brief.Sprint.Entries.First(entry => entry.Label == "Sprint 1").Filter);
+        await presenter.SetTaskKindAsync(tasks[0], bug.Choice, bug.Shown);
+
+        presenter.ChooseSprintFilter(SprintSurface.Board, SprintFilter.Sprint(sprint));
+        var shown = await shell.Until(state => BoardSprintPresentation.CardBrief(state, tasks[0]) is { KindTitle: "Bug" } && Titles(state).Contains("Write the plan")
+            && state.SharedSprints?.Pick == SprintFilter.Sprint(sprint));
+        Assert.Null(shown.BoardUi.Notice);
+    }
+
+    [Fact(Skip = "Runs once the merge brings Board's shared tick (SharedBoardLoop and the sync client's board options) and Agents' tech-debt moves on the host stand-in.")]
+    public async Task The_board_shows_the_sprint_picked_and_a_task_is_pulled_out_of_tech_debt_into_it()
+    {
+        var (shell, sprint, tasks) = await SprintBoardAsync("In the sprint", "Someday");
+        await using var _ = shell;
+        var presenter = shell.Presenter;
+        await presenter.MoveTaskToSprintAsync(tasks[0], SprintFilter.Sprint(sprint));
+        await presenter.MoveTaskToTechDebtAsync(tasks[1]);
+
+        presenter.ChooseSprintFilter(SprintSurface.Board, SprintFilter.Sprint(sprint));
+        var picked = await shell.Until(state => Titles(state) is ["In the sprint"] && state.SharedSprints?.Pick == SprintFilter.Sprint(sprint));
+        Assert.Equal("Sprint 1", BoardSprintPresentation.Strip(picked, SprintSurface.Board, DateTimeOffset.UtcNow)!.Chip!.Label);
+
+        presenter.ToggleTechDebtDrawer(SprintSurface.Board);
+        var drawer = BoardSprintPresentation.Strip(shell.State, SprintSurface.Board, DateTimeOffset.UtcNow)!;
+        Assert.True(drawer.TechDebtOpen);
+        Assert.Equal("Someday", Assert.Single(drawer.Drawer).Title);
+
+        // With one sprint offered, the pull needs no choice.
+        await presenter.PullFromTechDebtAsync(SprintSurface.Board, tasks[1], null);
+        await shell.Until(state => Titles(state).Length == 2 && state.SharedTechDebtDrawer is []);
+        presenter.CloseTechDebtDrawer(SprintSurface.Board);
+        Assert.False(shell.State.BoardUi.DrawerOpen);
+
+        // The strip's sprint leads to the Brief.
+        presenter.OpenBriefPage();
+        Assert.True(shell.State.ShowsBrief);
+    }
+
     [Fact]
     public async Task An_edit_that_met_a_colleagues_change_is_rebased_or_held_for_a_choice()
     {

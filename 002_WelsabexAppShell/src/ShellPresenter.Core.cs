@@ -142,9 +142,12 @@ public sealed partial class ShellPresenter : IDisposable
             return;
         }
 
+        next = MomentumGovernedAuthority.Reconcile(State, next);
         var before = State;
         State = next;
         SprintEffects(before, next);
+        HeadsUpEffects(before, next);
+        MomentumEffects(before, next);
         StateChanged?.Invoke(next);
     }
 

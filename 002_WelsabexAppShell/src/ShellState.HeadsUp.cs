@@ -16,9 +16,30 @@ public sealed partial record ShellState
     public ImmutableDictionary<HeadsUpRef, HeadsUpAnswerStatus> HeadsUpAnswers { get; init; } =
         ImmutableDictionary<HeadsUpRef, HeadsUpAnswerStatus>.Empty;
 
+    /// <summary>The task being made to unblock another, from the inbox's "Create a task to unblock".</summary>
+    public UnblockingTaskLink? UnblockingTaskLink { get; init; }
+
     public ShellState HeadsUpFiltered(HeadsUpItemKind? kind) =>
         HeadsUpFilter == kind ? this : this with { HeadsUpFilter = kind };
 
     public ShellState HeadsUpRowSelected(HeadsUpRef? row) =>
         HeadsUpSelected == row ? this : this with { HeadsUpSelected = row };
+
+    /// <summary>Records how the answer sent from <paramref name="row"/> stands; none means it settled.</summary>
+    public ShellState WithHeadsUpAnswer(HeadsUpRef row, HeadsUpAnswerStatus? status) =>
+        this with { HeadsUpAnswers = status is null ? HeadsUpAnswers.Remove(row) : HeadsUpAnswers.SetItem(row, status) };
+
+    /// <summary>Folds the inbox a reread brought into each answer recorded by <paramref name="answeredBeforeRead"/>.</summary>
+    public ShellState HeadsUpReread(long answeredBeforeRead)
+    {
+        var answers = HeadsUpAnswers;
+        foreach (var (row, status) in HeadsUpAnswers)
+        {
+            answers = HeadsUpAnswerStatus.Reread(status, HeadsUpInbox, answeredBeforeRead) is { } folded
+                ? answers.SetItem(row, folded)
+                : answers.Remove(row);
+        }
+
+        return ReferenceEquals(answers, HeadsUpAnswers) ? this : this with { HeadsUpAnswers = answers };
+    }
 }

@@ -77,7 +77,12 @@ public sealed partial record ShellState
         && ready.Catalog.Projects.Any(project => project.Id == projectId)
         && SharedProjects.FirstOrDefault(binding => binding.Id == projectId) is not { IsSwitchable: false };
 
-    public ShellState WithHost(HostCondition host) => Host == host ? this : this with { Host = host };
+    /// <summary>The host's new condition; a local board read that asked for the heads-up inbox brings it.</summary>
+    public ShellState WithHost(HostCondition host) => Host == host ? this : this with
+    {
+        Host = host,
+        HeadsUpInbox = host is HostCondition.Ready { Board.HeadsUp: { } inbox } && !IsActiveProjectShared ? inbox : HeadsUpInbox,
+    };
 
     public ShellState WithCatalog(CatalogCondition catalog) => Catalog == catalog ? this : this with { Catalog = catalog };
 

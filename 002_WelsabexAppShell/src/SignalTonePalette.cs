@@ -23,6 +23,10 @@ public static class SignalTonePalette
             SignalTone.Critical => PaletteTokens.Critical,
             SignalTone.Info => PaletteTokens.Info,
             SignalTone.None => PaletteTokens.InkSoft,
+            SignalTone.Neutral or SignalTone.Basis => PaletteTokens.InkSoft,
+            SignalTone.Waiting => PaletteTokens.Info,
+            SignalTone.Stale or SignalTone.Regression => PaletteTokens.Warning,
+            SignalTone.Blocked => PaletteTokens.Critical,
         };
     }
 
@@ -40,6 +44,10 @@ public static class SignalTonePalette
             SignalTone.Critical => PaletteTokens.CriticalWash,
             SignalTone.Info => PaletteTokens.InfoWash,
             SignalTone.None => PaletteTokens.Quiet,
+            SignalTone.Neutral or SignalTone.Basis => PaletteTokens.Quiet,
+            SignalTone.Waiting => PaletteTokens.InfoWash,
+            SignalTone.Stale or SignalTone.Regression => PaletteTokens.WarningWash,
+            SignalTone.Blocked => PaletteTokens.CriticalWash,
         };
     }
 

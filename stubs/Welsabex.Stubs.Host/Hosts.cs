@@ -42,7 +42,11 @@ internal sealed class ProjectHost(Store store) : IHostKind
                 MomentumTimeRange range = request.Read<MomentumTimeRange?>("range") is { } asked and not MomentumTimeRange.Unknown
                     ? asked
                     : throw new HostFault(HostErrorKind.MissingField, "A momentum read names its range.");
-                return View.Reply(board, request, now, projectId) with { Momentum = View.Momentum(board, range, now) };
+                // A read that names its authority is answered with governed momentum, as the app asks it.
+                HostResponse answer = View.Reply(board, request, now, projectId);
+                return request.Node("momentumAuthority") is System.Text.Json.Nodes.JsonObject authority
+                    ? answer with { MomentumGoverned = View.Governed(board, range, now, authority) }
+                    : answer with { Momentum = View.Momentum(board, range, now) };
             case "momentumPressure":
                 return View.Reply(board, request, now, projectId) with { MomentumPressure = View.Pressure(board, now) };
             default:

@@ -240,6 +240,71 @@ internal static class View
         };
     }
 
+    /// <summary>
+    /// Momentum under the authority the app names: a local board's is factual only; a shared one without
+    /// workspace signals shows no rows; team pressure is refused either way, as no signals are served.
+    /// </summary>
+    public static MomentumGovernedProjection Governed(Board board, MomentumTimeRange range, DateTimeOffset now, JsonObject authority)
+    {
+        bool shared = authority["mode"] is JsonValue mode && mode.GetValue<string>() == "shared";
+        MomentumProjection momentum = Momentum(board, range, now);
+        string? viewer = board.Viewer?.Id;
+        List<Item> stalled = [.. board.Items.Where(item => item.Lane != WorkLane.Done && item.Blocker is not null && viewer is not null)];
+        List<Item> blockingYou = [.. stalled.Where(item => item.AffectedPeople.Contains(viewer!))];
+        List<Item> youreBlocking = [.. stalled.Where(item => item.Blocker!.WhoPersonId == viewer)];
+        return new MomentumGovernedProjection
+        {
+            Availability = shared ? MomentumAvailability.NoSignals : MomentumAvailability.NotApplicable,
+            IsFactualOnly = !shared,
+            Range = range,
+            Banner = new MomentumGovernedNotice
+            {
+                Text = momentum.HeadlineEmphasis + momentum.HeadlineRemainder,
+                Detail = momentum.DeltaSummary,
+                Tone = momentum.DeltaTone == SignalTone.Warning ? SignalTone.Regression : SignalTone.Neutral,
+            },
+            Badges = new MomentumGovernedBadges
+            {
+                TasksBlockingYou = new() { Count = blockingYou.Count, Detail = $"{blockingYou.Count} stalled" },
+                TasksYoureBlocking = new() { Count = youreBlocking.Count, Detail = $"{youreBlocking.Count} waiting on you" },
+            },
+            TasksBlockingYou = Section("Tasks blocking you", "Stalled tasks that hold you up.", blockingYou, board),
+            TasksYoureBlocking = Section("Tasks you're blocking", "Stalled tasks that wait on you.", youreBlocking, board),
+            TeamPressure = new MomentumGovernedTeamSection
+            {
+                Kind = MomentumGovernedTeamKind.Denial,
+                Notice = new() { Text = shared ? "Team pressure needs workspace momentum signals." : "Team pressure shows on shared projects.", Tone = SignalTone.Neutral },
+            },
+        };
+    }
+
+    private static MomentumGovernedTaskSection Section(string title, string detail, List<Item> items, Board board) => new()
+    {
+        Title = title,
+        Detail = detail,
+        List = items.Count == 0
+            ? new() { Kind = MomentumGovernedListKind.Empty, Notice = new() { Text = "Nothing is stalled here.", Tone = SignalTone.Neutral } }
+            : new()
+            {
+                Kind = MomentumGovernedListKind.Rows,
+                Rows =
+                [
+                    .. items.Select(item => new MomentumGovernedTaskRow
+                    {
+                        Id = item.Id,
+                        Title = item.Title,
+                        Detail = item.Blocker!.What,
+                        BandLabel = KindTitle(item.Blocker.Kind),
+                        BandTone = SignalTone.Critical,
+                        CanOpen = true,
+                        OwnerLine = Who(board, item.Blocker) ?? "No one named",
+                        WaitingLabel = $"Waiting since {item.Blocker.Since:d MMM}",
+                        AccessibilityLabel = $"{item.Title}: {KindTitle(item.Blocker.Kind)}",
+                    }),
+                ],
+            },
+    };
+
     private static MomentumFlowRow FlowRow(Board board, Item item, DateTimeOffset firstDay, int days, DateTimeOffset now) => new()
     {
         Id = item.Id,

@@ -60,7 +60,17 @@ public sealed partial class ShellPresenter
     }
 
     /// <summary>Reads the local host's board, with the selected task's detail and the heads-up inbox.</summary>
-    private Task ReadLocalBoardAsync() => throw new NotImplementedException("fill: Board");
+    private async Task ReadLocalBoardAsync()
+    {
+        var context = CurrentBoardContext;
+        var read = await _session.ReadBoardAsync(State.SelectedCardId, headsUp: true).ConfigureAwait(true);
+        if (IsCurrent(context) && read is HostCondition.Ready ready)
+        {
+            Replace(State with { Board = ready.Board, BoardLoad = new BoardLoadState.Ready(context) });
+            AdvanceCreatedTask();
+            RestoreSelectedHeldEdit();
+        }
+    }
 
     /// <summary>The board's retry: the workspace host starts again and the board is read.</summary>
     public Task RetryBoardAsync() => throw new NotImplementedException("fill: Board");

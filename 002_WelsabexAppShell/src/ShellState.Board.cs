@@ -8,7 +8,14 @@ namespace Welsabex.App.Shell;
 public sealed record InspectedBoard(IReadOnlyList<BoardColumn> Columns, TaskDetail? Detail);
 
 /// <summary>The task editor's text edit not yet committed: whose, which item, what was typed, and whether its window has run out.</summary>
-public sealed record TaskEditDraft(string ItemId, TextRun Run, DateTimeOffset EditedAt, bool Due = false);
+public sealed record TaskEditDraft(string ItemId, TextRun Run, DateTimeOffset EditedAt, bool Due = false)
+{
+    /// <summary>The title and summary as typed, the card's own where a field was not edited.</summary>
+    public TaskEditorText Typed => new(Run.Title ?? Run.Base?.Title ?? string.Empty, Run.Summary ?? Run.Base?.Summary ?? string.Empty);
+}
+
+/// <summary>The blocker of a task as last edited in the inspector, sent and not read back yet.</summary>
+public sealed record TaskBlockerDraft(string ItemId, BlockerFields Fields);
 
 /// <summary>A task edit held back, kept until it can be sent or is discarded.</summary>
 public sealed record HeldEdit(HeldEditKey Key, TaskEditorText Text, DateTimeOffset HeldAt)
@@ -86,6 +93,17 @@ public sealed partial record ShellState
     public TaskCreatorDraft? Creating { get; init; }
 
     public CreatedTaskWatch? CreatedTask { get; init; }
+
+    /// <summary>The task the creator's new task is made to unblock.</summary>
+    public UnblockingTaskLink? UnblockingTaskLink { get; init; }
+
+    /// <summary>The assumption rows being written for the selected task.</summary>
+    public TaskAssumptionDrafts? TaskAssumptionDrafts { get; init; }
+
+    public TaskBlockerDraft? BlockerDraft { get; init; }
+
+    /// <summary>The selected task is shown on the expanded stage rather than in the pane.</summary>
+    public bool TaskExpanded { get; init; }
 
     public bool IsTrackingPending { get; init; }
 
@@ -236,7 +254,20 @@ public sealed partial record ShellState
     public TimeSpan EditCommitWindow(TimeSpan localWindow) => SharedEditWindow ?? localWindow;
 
     /// <summary>The draft is held back as a held edit, because the board it was for went away.</summary>
-    public ShellState HoldingDraft(DateTimeOffset now) => throw new NotImplementedException("fill: Task");
+    public ShellState HoldingDraft(DateTimeOffset now) =>
+        Draft is not { } draft ? this
+        : DraftOwes || DraftHandsBack
+            ? this with
+            {
+                HeldEdits = [.. HeldEdits.Where(held => held.Key != EditKey(draft.ItemId)), new HeldEdit(EditKey(draft.ItemId), draft.Typed, now)],
+                Draft = null,
+                DraftOwes = false,
+                DraftHandsBack = false,
+            }
+            : this with { Draft = null };
+
+    /// <summary>The key an edit of <paramref name="itemId"/> is kept under: the signed-in account and the active project.</summary>
+    public HeldEditKey EditKey(string itemId) => new(SignedInAccountId ?? string.Empty, ActiveProjectId ?? string.Empty, itemId);
 
     /// <summary>
     /// The hand-to-agents offer of the task the editor shows, when no task is being created and the card
@@ -250,5 +281,6 @@ public sealed partial record ShellState
             : null;
 
     public ShellState Selected(string? cardId) =>
-        SelectedCardId == cardId ? this : this with { SelectedCardId = cardId, TrackingError = null };
+        SelectedCardId == cardId ? this
+        : this with { SelectedCardId = cardId, TrackingError = null, BlockerDraft = null, TaskExpanded = TaskExpanded && cardId is not null };
 }

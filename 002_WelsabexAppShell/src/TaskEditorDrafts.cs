@@ -5,7 +5,17 @@ using Welsabex.Boundary;
 namespace Welsabex.App.Shell;
 
 /// <summary>A blocker being authored: its kind, who is waited on (typed or chosen) and what for.</summary>
-public sealed record BlockerFields(BlockerKind Kind, string Who, string? WhoPersonId, string What);
+public sealed record BlockerFields(BlockerKind Kind, string Who, string? WhoPersonId, string What)
+{
+    /// <summary>The fields of a task's active blocker as the host read it; none without one.</summary>
+    public static BlockerFields? Of(BlockerDetail? blocker) =>
+        blocker is null ? null : new(blocker.Kind, RefusedEdit.WhoOf(blocker.Who!), blocker.Who?.Person?.Id, blocker.What);
+
+    /// <summary>Who the blocker waits on, as the wire takes it: the chosen person, else the typed words.</summary>
+    public BlockerWho WhoOnWire => WhoPersonId is { } id
+        ? new BlockerWho { Person = new PersonReference { Id = id, DisplayName = Who } }
+        : new BlockerWho { Text = Who.Length > 0 ? new BlockerWhoText { Value = Who } : null };
+}
 
 /// <summary>One assumption row being authored; <see cref="Id"/> is the row's identity while it is edited.</summary>
 public sealed record AssumptionDraftRow(int Id, string Title, string Who, string? WhoPersonId)

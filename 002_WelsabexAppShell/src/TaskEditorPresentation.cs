@@ -59,9 +59,11 @@ public sealed partial record TaskEditorPresentation
         }
 
         var detail = board.Detail is { } read && read.Id == card.Id ? read : null;
-        var draft = state.Draft is { } typed && typed.ItemId == card.Id ? typed : null;
-        var title = draft?.Run.Title ?? card.Title;
-        var summary = draft?.Run.Summary ?? card.Summary;
+        // A sent draft stays shown until the board has moved off the text the edit began from.
+        var draft = state.Draft is { } typed && typed.ItemId == card.Id
+            && (state.DraftOwes || typed.Run.Base == new TaskEditorText(card.Title, card.Summary)) ? typed : null;
+        var title = draft?.Typed.Title ?? card.Title;
+        var summary = draft?.Typed.Summary ?? card.Summary;
         var signals = (card.Signals ?? []).Select(CardSignalPresentation.For).ToList();
         return new TaskEditorPresentation
         {
@@ -76,7 +78,7 @@ public sealed partial record TaskEditorPresentation
                 Explanation = card.Provenance?.Explanation ?? string.Empty,
                 Relationships = TaskEditorRelationships.For(detail, card.Id, state),
                 UnsavedNote = "Not saved yet. Changes autosave as you type.",
-                FooterNote = draft is null ? "Saved." : "Not saved yet.",
+                FooterNote = draft is not null && state.DraftOwes ? "Not saved yet." : "Saved.",
             },
         };
     }
@@ -257,11 +259,19 @@ public sealed record TaskEditorRelationships
         }
 
         var kinds = detail.BlockerKindOptions.Select(BlockerKindChoice.From).ToList();
+        // A blocker edited here and not read back yet shows as typed.
+        var edited = state.BlockerDraft is { } own && own.ItemId == itemId && own.Fields != BlockerFields.Of(detail.Blocker) ? own.Fields : null;
         return new TaskEditorRelationships
         {
             Assumptions = [.. detail.Assumptions.Select(AssumptionPresentation.From)],
+            AssumptionDrafts = state.TaskAssumptionDrafts is { } rows && rows.ItemId == itemId ? rows.Drafts : [],
             OffersAssumptionAuthoring = !state.SelectedTaskIsContext,
-            Blocker = detail.Blocker is { } blocker
+            Blocker = edited is not null
+                ? new BlockerPresentation(
+                    edited.Kind, edited.Who, edited.What,
+                    kinds.FirstOrDefault(kind => kind.Kind == edited.Kind)?.TakesWhat ?? true,
+                    string.Empty, ReasonIsCustom: false, IsUnsaved: true)
+                : detail.Blocker is { } blocker
                 ? new BlockerPresentation(
                     blocker.Kind,
                     blocker.Who?.Person?.DisplayName ?? blocker.Who?.Text?.Value ?? string.Empty,

@@ -284,7 +284,7 @@ internal sealed class Board
                 throw new HostFault(HostErrorKind.PreconditionUnmet, $"There is no person \"{personId}\".");
             }
 
-            return new Blocker { Kind = kind, What = what.Trim(), WhoPersonId = personId, WhoText = who?.Text?.Value, Since = now };
+            return new Blocker { Kind = kind, What = what, WhoPersonId = personId, WhoText = who?.Text?.Value, Since = now };
         }
 
         public (bool, string?) Create(string title, string summary, string recovery, WorkLane lane, Blocker? blocker)

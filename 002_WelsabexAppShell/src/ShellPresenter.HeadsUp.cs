@@ -57,9 +57,8 @@ public sealed partial class ShellPresenter
     public void CreateToUnblock(string itemId)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(itemId);
-        Replace(State with { UnblockingTaskLink = new UnblockingTaskLink.Awaiting(itemId) });
         Navigate(NavigationSection.Work);
-        OpenCreator(WorkLane.Backlog);
+        OpenCreatorToUnblock(itemId);
     }
 
     /// <summary>Answers the selected row's assumption decision (proceed, stop or comment).</summary>
@@ -154,48 +153,12 @@ public sealed partial class ShellPresenter
         }
     }
 
-    /// <summary>What a state change asks of the inbox: a reread folds into the answers, and a task made to unblock is linked.</summary>
+    /// <summary>What a state change asks of the inbox: a reread folds into the answers.</summary>
     private void HeadsUpEffects(ShellState before, ShellState after)
     {
         if (!ReferenceEquals(before.HeadsUpInbox, after.HeadsUpInbox) && _headsUpRereadAsked is { } asked && !after.HeadsUpAnswers.IsEmpty)
         {
             Post(() => Replace(State.HeadsUpReread(asked)));
-        }
-
-        if (after.UnblockingTaskLink is not { } link)
-        {
-            return;
-        }
-
-        // The creator's create names the link's command; the task it made completes it; a creator closed first drops it.
-        UnblockingTaskLink? next = link switch
-        {
-            UnblockingTaskLink.Awaiting when after.Creating?.UnlandedCommandId is { } sent =>
-                new UnblockingTaskLink.Sent(link.BlockedItemId, sent),
-            UnblockingTaskLink.Awaiting when after.Creating is null => null,
-            UnblockingTaskLink.Sent waiting when after.CreatedTask is CreatedTaskWatch.Made made
-                && before.CreatedTask is CreatedTaskWatch.Sent { CommandId: var id } && id == waiting.CommandId =>
-                new UnblockingTaskLink.Made(link.BlockedItemId, made.ItemId),
-            _ => link,
-        };
-        if (next != link)
-        {
-            Post(() => AdvanceUnblockingLink(link, next));
-        }
-    }
-
-    /// <summary>Moves the link on; once the task is made, the link is sent as the answer to the blocker's row.</summary>
-    private void AdvanceUnblockingLink(UnblockingTaskLink link, UnblockingTaskLink? next)
-    {
-        if (State.UnblockingTaskLink != link)
-        {
-            return;
-        }
-
-        Replace(State with { UnblockingTaskLink = next is UnblockingTaskLink.Made ? null : next });
-        if (next is not null && UnblockingTaskLinkRule.Linking(next, NewCommandId().ToString()) is { } command)
-        {
-            _ = SendHeadsUpAnswerAsync(BlockerRow(next.BlockedItemId), command);
         }
     }
 }

@@ -16,9 +16,6 @@ public sealed partial record ShellState
     public ImmutableDictionary<HeadsUpRef, HeadsUpAnswerStatus> HeadsUpAnswers { get; init; } =
         ImmutableDictionary<HeadsUpRef, HeadsUpAnswerStatus>.Empty;
 
-    /// <summary>The task being made to unblock another, from the inbox's "Create a task to unblock".</summary>
-    public UnblockingTaskLink? UnblockingTaskLink { get; init; }
-
     public ShellState HeadsUpFiltered(HeadsUpItemKind? kind) =>
         HeadsUpFilter == kind ? this : this with { HeadsUpFilter = kind };
 

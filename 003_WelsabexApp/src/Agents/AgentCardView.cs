@@ -381,7 +381,7 @@ internal sealed class AgentCardView
     /// (the plate is gone). Only this changes with selection — no brushes, no clone, no reflow.</summary>
     private void SetSelected(bool selected)
     {
-        _fill.BorderBrush = _ink[selected ? AgentInkRole.LineFocused : AgentInkRole.LineSubtle];
+        _fill.BorderBrush = _ink[selected ? AgentInkRole.Selection : AgentInkRole.CardRing];
         _fill.BorderThickness = new Thickness(selected ? 2 : 1);
         // Padding shrinks by exactly what the border grows, so the card's outer size stays the
         // same when selected. Horizontally 1 + 16 = 17 and 2 + 15 = 17; vertically 1 + 14 = 15 and

@@ -91,7 +91,7 @@ internal sealed class AgentTaskDetailView
 
         var head = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         head.HorizontalAlignment = HorizontalAlignment.Right;
-        if (host == AgentDetailHost.Desktop)
+        if (host == AgentDetailHost.Inspector)
         {
             _expand = IconButton("\uE740", ExpandLabel, ExpandKey, AgentInkRole.Accent);
             // Ignored when no task is shown, because there is no id to pass.
@@ -134,7 +134,7 @@ internal sealed class AgentTaskDetailView
         _gone.TextWrapping = TextWrapping.Wrap;
         _gone.Visibility = Visibility.Collapsed;
 
-        _root = new Grid { RowSpacing = host == AgentDetailHost.Desktop ? 12 : 16 };
+        _root = new Grid { RowSpacing = host == AgentDetailHost.Inspector ? 12 : 16 };
         _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         _root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         // The scroll area and the gone line share row 1. Update keeps exactly one of them visible.

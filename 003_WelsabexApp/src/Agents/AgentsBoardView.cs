@@ -218,7 +218,7 @@ internal sealed class AgentsBoardView
         // Match picks one drawing step and the trailing call runs it. The first case shows the
         // bare skeleton with nothing to announce. The second is the board file that could not be
         // read.
-        presentation.Body.Match(
+        presentation.Body.Match<Action>(
             () => () => ShowSkeleton(null),
             () => () => ShowPanel(AgentGlyphs.For(AgentPanelKind.Error), "Agents can't be shown", "Welsabex couldn't read this project's agent work."),
             loading => () => ShowSkeleton(loading.Spoken),
@@ -288,8 +288,8 @@ internal sealed class AgentsBoardView
         }
         var selectedId = board.Selected?.TaskId;
         var lanes = board.Lanes;
-        _titles[0].Update(lanes.Backlog.Title, lanes.Backlog.Count);
-        _titles[1].Update(lanes.InProgress.Title, lanes.InProgress.Count);
+        _titles[0].Update(lanes.Backlog.Title, lanes.Backlog.Count, false);
+        _titles[1].Update(lanes.InProgress.Title, lanes.InProgress.Count, false);
         // The inverse of the skeleton swap: the picker replaces the plain third title.
         _titles[2].Root.Visibility = Visibility.Collapsed;
         _doneTitle.Root.Visibility = Visibility.Visible;
@@ -313,7 +313,7 @@ internal sealed class AgentsBoardView
     {
         // Match returns the drawing step; the trailing call runs it, showing either the cards or
         // the lane's note.
-        content.Match(
+        content.Match<Action>(
             cards => () => lane.ShowCards(cards.Select(line).ToList(), selected, age, brief),
             note => () => lane.ShowNote(note)
         )();

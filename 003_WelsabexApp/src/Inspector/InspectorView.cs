@@ -555,7 +555,7 @@ internal sealed class InspectorView
         _summary.IsReadOnly = creator.IsSubmitted;
         // The creator has no item id yet, so relationships get an empty one and always accept
         // gestures.
-        _relationships.Update(string.Empty, creator.Relationships, interactive: true, editable: !creator.IsSubmitted, unsavedNote: "Not saved yet. Changes autosave as you type.");
+        _relationships.Update(string.Empty, creator.Relationships, acceptsGesture: true, takesEdits: !creator.IsSubmitted, unsavedNote: "Not saved yet. Changes autosave as you type.");
         _footer.Text = creator.FooterText;
         _creatorCancel.Content = creator.CancelTitle;
         _creatorSubmit.Content = creator.SubmitTitle;

@@ -274,7 +274,7 @@ internal sealed class PlanPaneView
             BorderThickness = new Thickness(0),
             Foreground = Palette.Brush("WelsabexAccent"),
         };
-        Chrome.MakeQuiet(buy, wash: "WelsabexAccentWash", hover: "WelsabexInset");
+        Chrome.MakeQuiet(buy, rest: "WelsabexAccentWash", hover: "WelsabexInset");
         buy.Click += (_, _) => OpenBillingRequested?.Invoke(teamId);
         Button manage = new()
         {
@@ -285,7 +285,7 @@ internal sealed class PlanPaneView
             BorderThickness = new Thickness(0),
             Foreground = Palette.Brush("WelsabexInkMeta"),
         };
-        Chrome.MakeQuiet(manage, wash: null, hover: "WelsabexInset");
+        Chrome.MakeQuiet(manage, rest: null, hover: "WelsabexInset");
         // Refund opens the same billing surface as buying more months; the refund itself happens
         // on the website, never in the app.
         manage.Click += (_, _) => OpenBillingRequested?.Invoke(teamId);

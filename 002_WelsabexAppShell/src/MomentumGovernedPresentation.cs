@@ -23,7 +23,7 @@ public sealed record MomentumGovernedPresentation(
     static readonly MomentumGovernedPresentedNotice ErrorNotice = Notice(ErrorText, null, SignalTone.Stale);
     static readonly MomentumGovernedPresentedList ErrorList = new([], null, ErrorNotice);
 
-    internal static MomentumGovernedPresentation ForTeamPressure(ShellState state)
+    public static MomentumGovernedPresentation ForTeamPressure(ShellState state)
     {
         // Context failures are checked before the pending check, so a failed host, an unavailable
         // project or an inspected shared board shows the error rather than the loading notice.
@@ -77,7 +77,7 @@ public sealed record MomentumGovernedPresentation(
         };
     }
 
-    internal static MomentumGovernedBadge? TeamPressureBadgeFor(ShellState state)
+    public static MomentumGovernedBadge? TeamPressureBadgeFor(ShellState state)
     {
         // A team badge appears only for a valid rows section. Denials, invalid data and failed
         // replies get none.

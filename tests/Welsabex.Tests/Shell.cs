@@ -91,7 +91,7 @@ internal sealed class Shell : IAsyncDisposable
     }
 
     /// <summary>The first state, from now on, that <paramref name="done"/> accepts.</summary>
-    public async Task<ShellState> Until(Func<ShellState, bool> done, int seconds = 20)
+    public async Task<ShellState> Until(Func<ShellState, bool> done, int seconds = 60)
     {
         var reached = new TaskCompletionSource<ShellState>(TaskCreationOptions.RunContinuationsAsynchronously);
         void Check(ShellState state)

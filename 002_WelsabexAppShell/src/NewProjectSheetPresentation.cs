@@ -17,6 +17,9 @@ public sealed record NewProjectSheetState
 
     /// <summary>The sheet makes a shared project (one the account's workspaces hold), else a local one.</summary>
     public bool IsShared { get; init; }
+
+    /// <summary>The sheet names the project the introduction is left for, when it was opened to leave it.</summary>
+    public GraduationIntent? Graduates { get; init; }
 }
 
 /// <summary>The new-project sheet: the name, the agents and Sprint One steps, the demo, and the outcome lines.</summary>

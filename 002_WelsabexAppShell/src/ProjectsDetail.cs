@@ -14,6 +14,9 @@ public abstract record ProjectsDetail
     public sealed record Local(ProjectRow Row) : ProjectsDetail;
     public sealed record RecentlyDeleted(RecentlyDeletedPresentation Value) : ProjectsDetail;
 
+    /// <summary>The project invitations addressed to the account, each accepted on its own.</summary>
+    public sealed record Invitations(IReadOnlyList<PendingProjectInvite> Invites) : ProjectsDetail;
+
     public sealed record Empty : ProjectsDetail
     {
         /// <summary>

@@ -18,10 +18,6 @@ public sealed record ProjectsListPresentation
 
     public const string EmptyListLine = "No shared projects yet.";
 
-    public ProjectsStubRow Invitations { get; } = new(
-        "Invitations",
-        "Invitations aren't on Windows yet.");
-
     public required IReadOnlyList<ProjectsListGroup> Groups { get; init; }
 
     /// True until the first shared-project read resolves; the rail says so
@@ -81,7 +77,7 @@ public sealed record ProjectsListPresentation
         DateTimeOffset now,
         CultureInfo culture)
     {
-        ProjectsPaneList list = ProjectsPaneRules.List(workspaces.Workspaces, 0, [], now, culture);
+        ProjectsPaneList list = ProjectsPaneRules.List(workspaces.Workspaces, workspaces.Invitations.Count, [], now, culture);
 
         List<ProjectsPaneSelection> order = [];
         // Local rows are spliced in just before Recently Deleted, so the order runs shared, local,
@@ -175,6 +171,7 @@ public sealed record ProjectsListPresentation
                         viewerUserId,
                         pane,
                         now)),
+                ProjectsPaneDetail.Invitations => new ProjectsDetail.Invitations(workspaces.Invitations),
                 _ => ProjectsDetail.Empty.Instance,
             };
         }

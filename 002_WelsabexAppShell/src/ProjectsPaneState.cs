@@ -75,6 +75,9 @@ public sealed record WorkspacesState
 
     public IReadOnlyList<SharedWorkspaceSummary> Workspaces { get; init; } = [];
 
+    /// <summary>The project invitations addressed to the account, not yet accepted.</summary>
+    public IReadOnlyList<PendingProjectInvite> Invitations { get; init; } = [];
+
     public bool IsRefreshing { get; init; }
 
     public string? Error { get; init; }

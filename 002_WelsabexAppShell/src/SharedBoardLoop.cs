@@ -18,6 +18,9 @@ internal sealed class SharedBoardLoop
         _sync = sync;
     }
 
+    /// <summary>The account's sync session the loop reads through.</summary>
+    public AccountSyncSession Session => _sync;
+
     /// <summary>The shared board of the open project, as last read.</summary>
     public IReadOnlyList<BoardColumn>? Board => _poller?.Board;
 

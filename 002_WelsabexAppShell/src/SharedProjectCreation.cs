@@ -48,8 +48,8 @@ public sealed record SharedProjectRequest
             return new SharedProjectRequestParse.Rejected(SharedProjectCreationCopy.NameTooLong);
         }
 
-        // Guid.Empty is refused only for these two board modes.
-        if (boardMode is SharedBoardMode.TeamOwned or SharedBoardMode.ProposalQueue
+        // Guid.Empty is refused only for the two board modes the server creates.
+        if (boardMode is SharedBoardMode.Personal or SharedBoardMode.Collective
             && ownerTeamId == Guid.Empty)
         {
             return new SharedProjectRequestParse.Rejected(
@@ -57,7 +57,7 @@ public sealed record SharedProjectRequest
         }
 
         // Any board mode other than these two is rejected, including an unset value.
-        if (boardMode is not SharedBoardMode.TeamOwned and not SharedBoardMode.ProposalQueue)
+        if (boardMode is not SharedBoardMode.Personal and not SharedBoardMode.Collective)
         {
             return new SharedProjectRequestParse.Rejected("Choose a board for the project.");
         }

@@ -33,6 +33,8 @@ public sealed partial class ShellPresenter
         {
             Replace(State.Navigated(NavigationSection.Settings));
         }
+
+        _ = ReadAccountTabAsync(tab);
     }
 
     /// <summary>The General pane's Done-clear celebration toggle.</summary>

@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using Welsabex.Boundary;
 using Welsabex.SharedApi;
 
@@ -5,6 +6,16 @@ namespace Welsabex.App.Shell;
 
 /// <summary>The shared project that is open, named as its server knows it.</summary>
 public sealed record OpenProject(Guid WorkspaceId, Guid ProjectId, string Name);
+
+/// <summary>How far each of the introduction's coach runs has come, and the step the person put away.</summary>
+public sealed record IntroductionTourState(ImmutableDictionary<IntroductionCoachRun, int> Ordinals, IntroductionCoachStep? Dismissed)
+{
+    public static IntroductionTourState Start { get; } = new(ImmutableDictionary<IntroductionCoachRun, int>.Empty, null);
+
+    /// <summary>The run moved <paramref name="by"/> steps, never before its first.</summary>
+    public IntroductionTourState Moved(IntroductionCoachRun run, int by) =>
+        this with { Ordinals = Ordinals.SetItem(run, Math.Max(0, Ordinals.GetValueOrDefault(run) + by)) };
+}
 
 // The host and the catalog, the project switch, the account's shared projects and workspaces, the
 // Projects, Teams and Plan panes.
@@ -34,6 +45,44 @@ public sealed partial record ShellState
 
     /// <summary>The new-project sheet, while it is open.</summary>
     public NewProjectSheetState? NewProjectSheet { get; init; }
+
+    /// <summary>Why the last switch did not land, until another switch is asked for.</summary>
+    public FailurePresentation? SwitchFailure { get; init; }
+
+    public IntroductionTourState IntroductionTour { get; init; } = IntroductionTourState.Start;
+
+    /// <summary>The introduction the catalog refused to create, kept so a retry asks for the same project.</summary>
+    public PendingIntroductionCreate? IntroductionCreate { get; init; }
+
+    /// <summary>The graduation the catalog refused, kept so a retry sends the same project.</summary>
+    public GraduationPrompt? GraduationPrompt { get; init; }
+
+    public IntroductionLeaveFailure? IntroductionLeaveFailure { get; init; }
+
+    /// <summary>The active project, when it is the introduction.</summary>
+    public CatalogProject? ActiveIntroduction =>
+        Catalog is CatalogCondition.Ready ready
+        && ready.Catalog.Projects.FirstOrDefault(project => project.Id == ActiveProjectId) is { Introduction: not null } introduction
+            ? introduction
+            : null;
+
+    /// <summary>What the host last said of the active introduction, once no switch is under way.</summary>
+    public IntroductionProjection? Introduction =>
+        ActiveIntroduction is not null && SwitchTarget is null && Host is HostCondition.Ready { Board.Introduction: { } introduction }
+            ? introduction
+            : null;
+
+    /// <summary>The coach step for the screen shown.</summary>
+    public IntroductionCoachStep? CoachStep =>
+        Introduction is { } introduction
+            ? IntroductionCoachSelection.Select(
+                introduction.Coach, Section, Creating is not null, Creating?.HasTitle ?? false, IntroductionTour.Ordinals)
+            : null;
+
+    /// <summary>How the coach step shows; an overlay up (an unblock confirmation among them) hides it.</summary>
+    public IntroductionCoachVisibility CoachVisibility =>
+        IntroductionCoachVisibilityRule.Resolve(
+            CoachStep, IntroductionTour.Dismissed, ShowsSwitcher, NewProjectSheet is not null, Overlay is not null);
 
     /// <summary>The catalog's active project, when the catalog is read and names one.</summary>
     public string? ActiveProjectId =>
@@ -88,7 +137,7 @@ public sealed partial record ShellState
 
     /// <summary>A switch to <paramref name="target"/> has begun: the switcher closes and the old project's board goes.</summary>
     public ShellState SwitchingProject(ProjectSwitchTarget target) =>
-        this with { SwitchTarget = target, ShowsSwitcher = false, ShowsBrief = false };
+        this with { SwitchTarget = target, ShowsSwitcher = false, ShowsBrief = false, SwitchFailure = null };
 
     public ShellState WithRenameRefusal(ProjectRenameRefusal? refusal) =>
         RenameRefusal == refusal ? this : this with { RenameRefusal = refusal };

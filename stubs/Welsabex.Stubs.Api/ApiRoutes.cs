@@ -30,6 +30,10 @@ static class ApiRoutes
         AgentRoutes.Map(signedIn, state);
         BriefRoutes.Map(signedIn, state);
 
+        // The team's billing page the app opens in the browser: billing takes no payment here.
+        app.MapGet("/billing/teams/{team:guid}", (Guid team) => Results.Content(
+            $"<p>Billing is not available here: team {team:D} stays on Free.</p>", "text/html"));
+
         // Only a test's own call sets a paid plan, and only when the process was started for it.
         if (testBilling)
             app.MapPost("/test/billing/teams/{team:guid}", async (HttpRequest request, Guid team) =>

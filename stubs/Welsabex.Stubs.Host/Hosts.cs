@@ -7,6 +7,7 @@ namespace Welsabex.Stubs.Host;
 /// <summary>
 /// The <c>project</c> kind: serves the catalog's active project, read again on every request, so a project
 /// opened through the catalog is the one the next request reads. With no project open, the board is empty.
+/// The board of an introduction project comes with its introduction (see Introduction.cs).
 /// </summary>
 internal sealed class ProjectHost(Store store) : IHostKind
 {
@@ -16,26 +17,32 @@ internal sealed class ProjectHost(Store store) : IHostKind
         string? projectId = catalog.ActiveProjectID is { Length: > 0 } active ? active : null;
         Board board = projectId is null ? new Board() : store.Read<Board>(store.BoardPath(projectId));
         DateTimeOffset now = Clock.Now;
+        // An introduction project's board reads carry where its tour stands.
+        bool introduction = catalog.Projects.FirstOrDefault(project => project.Id == projectId)?.Introduction is not null;
+        HostResponse Reply() => View.Reply(board, request, now, projectId) with
+        {
+            Introduction = introduction ? IntroductionView.For(board) : null,
+        };
+
         switch (op)
         {
             case "board":
-                return View.Reply(board, request, now, projectId);
+                return Reply();
             case "dispatch":
             {
                 (string name, var payload) = request.Command();
                 (bool changed, string? created) = board.Dispatch(name, payload, board.Viewer?.Id ?? "local", now);
                 Save(Open(projectId), board, changed);
-                return View.Reply(board, request, now, projectId) with { Changed = changed, CreatedItemID = created };
+                return Reply() with { Changed = changed, CreatedItemID = created };
             }
 
             case "seedIntroduction":
             {
                 string name = request.Required("viewerDisplayName");
                 string email = request.Required("viewerEmail");
-                bool changed = catalog.Projects.FirstOrDefault(project => project.Id == Open(projectId))?.Introduction is not null
-                    && board.SeedIntroduction(name, email, now);
-                Save(projectId!, board, changed);
-                return View.Reply(board, request, now, projectId) with { Changed = changed };
+                bool changed = Open(projectId).Length > 0 && introduction && board.SeedIntroduction(name, email, now);
+                Save(Open(projectId), board, changed);
+                return Reply() with { Changed = changed };
             }
 
             case "momentum":

@@ -44,7 +44,7 @@ while (input.ReadLine() is { } line)
 {
     bool quit = false;
     HostResponse reply = Answer(line, ref quit);
-    output.WriteLine(JsonSerializer.Serialize(reply, BoundaryJson.Options));
+    output.WriteLine(JsonSerializer.Serialize(reply, IntroductionWriter.Options));
     if (quit) break;
 }
 

@@ -413,33 +413,34 @@ public sealed partial class ShellPresenter
     }
 
     /// <summary>
-    /// Records a server project on this computer: a catalog project under the id the server keeps
-    /// for it, bound by the sync host. Answers the local id, or null when it could not be bound.
+    /// Records a server project on this computer: bound by the sync host, then a catalog project under
+    /// the id the server keeps for it. Answers the local id, or null when it could not be bound.
     /// </summary>
     private async Task<string?> BindHereAsync(SharedWorkspaceSummary workspace, SharedWorkspaceProjectSummary project, AuthSession session)
     {
         var projectId = project.ClientProjectId is { Length: > 0 } local ? local : project.Id.ToString("D");
-        if (State.Catalog is not CatalogCondition.Ready ready || ready.Catalog.Projects.All(each => each.Id != projectId))
-        {
-            if (await _catalog.CreateProjectAsync(projectId, workspace.Name, makeActive: false).ConfigureAwait(true)
-                is not CatalogOutcome.Applied made)
-            {
-                return null;
-            }
-
-            Replace(State.WithCatalog(new CatalogCondition.Ready(made.Snapshot.Catalog)));
-        }
-
         var bound = await _syncLoop!.Session.BindAsync(
             new SyncCredential(session.Tokens.AccessToken, session.User.Id.ToString()),
             workspace.Id.ToString("D"), project.Id.ToString("D"), projectId).ConfigureAwait(true);
-        if (bound is not SyncOutcome.Applied applied)
+        if (bound is not SyncOutcome.Applied applied || applied.Projection.Projects.All(binding => binding.Id != projectId))
         {
             return null;
         }
 
         Replace(State.WithSharedProjects(applied.Projection.Projects));
-        return State.SharedProjects.Any(binding => binding.Id == projectId) ? projectId : null;
+        if (State.Catalog is CatalogCondition.Ready ready && ready.Catalog.Projects.Any(each => each.Id == projectId))
+        {
+            return projectId;
+        }
+
+        var made = await _catalog.CreateProjectAsync(projectId, workspace.Name, makeActive: false).ConfigureAwait(true);
+        if (made is not CatalogOutcome.Applied recorded)
+        {
+            return null;
+        }
+
+        Replace(State.WithCatalog(new CatalogCondition.Ready(recorded.Snapshot.Catalog)));
+        return projectId;
     }
 
     private SharedProjectCreationOutcome Settled(SharedProjectCreationOutcome outcome)

@@ -20,7 +20,7 @@ internal sealed class Shell : IAsyncDisposable
 
     private readonly List<IDisposable> _owned = [];
 
-    private Shell(StandIns stand, WorkspaceLocation location)
+    private Shell(StandIns stand, WorkspaceLocation location, IExternalLinkOpener? opener)
     {
         Stand = stand;
         Location = location;
@@ -29,7 +29,7 @@ internal sealed class Shell : IAsyncDisposable
         Sync = new AccountSyncSession(location, Cleared, ApiBaseUrl.SyncOverride(stand.Api.ToString()));
         Clerk = Own(stand.NewClerk());
         Auth = new AuthSessionStore(Own(new AuthApiClient(stand.Api)), new AuthSessionStoreTests.Tokens(null), Clerk);
-        Presenter = new ShellPresenter(Session, Catalog, Auth, stand.Api.ToString(), Sync);
+        Presenter = new ShellPresenter(Session, Catalog, Auth, stand.Api.ToString(), Sync, opener);
         var connections = Own(new AgentConnectionsClient());
         var workspaces = Own(new WorkspacesClient());
         var teams = Own(new TeamsClient());
@@ -59,9 +59,9 @@ internal sealed class Shell : IAsyncDisposable
 
     /// <summary>
     /// Starts a shell whose workspace holds one project, <paramref name="project"/>, as the app does at
-    /// launch; signed in as a new account unless <paramref name="signIn"/> is false.
+    /// launch; signed in as a new account unless <paramref name="signIn"/> is false; links open through <paramref name="opener"/>.
     /// </summary>
-    public static async Task<Shell> StartAsync(StandIns stand, bool signIn = true, string? project = "Plans")
+    public static async Task<Shell> StartAsync(StandIns stand, bool signIn = true, string? project = "Plans", IExternalLinkOpener? opener = null)
     {
         var location = new WorkspaceLocation(Directory.CreateTempSubdirectory("welsabex-shell-").FullName, Host);
         if (project is not null)
@@ -71,7 +71,7 @@ internal sealed class Shell : IAsyncDisposable
             await catalog.CreateProjectAsync("p1", project, makeActive: true);
         }
 
-        var shell = new Shell(stand, location);
+        var shell = new Shell(stand, location, opener);
         if (signIn)
         {
             await shell.SignInAsync($"ann-{Guid.NewGuid():N}@example.com");

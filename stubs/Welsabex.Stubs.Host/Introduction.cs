@@ -23,7 +23,7 @@ internal static class IntroductionView
             : blocked is null ? new() { ReadyToGraduate = Arm }
             : unblocking is null ? new() { NeedsUnblockingTask = new() { BlockedItemID = blocked.Id } }
             : new() { WorkingOnUnblockingTask = new() { ItemID = unblocking.Id } };
-        return new IntroductionProjection { Stage = stage, Coach = Coach(blocked) };
+        return new IntroductionProjection { Stage = stage, Coach = board.Items.Count == 0 ? [] : Coach(blocked) };
     }
 
     private static IReadOnlyList<IntroductionCoachStep> Coach(Item? blocked) => blocked is null

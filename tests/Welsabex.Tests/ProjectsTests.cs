@@ -129,7 +129,8 @@ public sealed class ProjectsTests(StandIns stand) : IClassFixture<StandIns>
         await shell.Presenter.InviteToTeamAsync(team.Id);
 
         var card = Assert.Single(TeamsPanelPresentation.For(shell.State).Cards);
-        Assert.Equal(["bo@example.com"], card.PendingInvites);
+        Assert.Equal(["bo@example.com"], shell.State.Plan.Teams[0].PendingInviteEmails);
+        Assert.Single(card.PendingInvites);
         Assert.False(shell.State.TeamsPane.IsWorking);
     }
 

@@ -114,6 +114,8 @@ public sealed partial class ShellPresenter
     public void ChooseNewProjectSprintPreset(SprintPreset preset) =>
         ChangeSheetSprint(draft => draft.WithPreset(preset, DeviceDay.From(Time)));
 
+    public void TickNewProjectUnfinishedTasks(bool carried) => ChangeSheetSprint(draft => draft with { WithUnfinishedTasks = carried });
+
     /// <summary>The agents confirmation was declined: the form is back.</summary>
     public void CancelNewProjectAgents()
     {

@@ -31,10 +31,12 @@ public sealed class ProjectsTests(StandIns stand) : IClassFixture<StandIns>
         await shell.Catalog.CreateProjectAsync("p2", "Roadmap", makeActive: false);
         await shell.Until(state => state.CanSwitchToProject("p2"));
 
-        _ = shell.Presenter.SwitchToProjectAsync("p2");
-        Assert.Equal(0, Tasks(await shell.Until(state => Landed(state, "Roadmap"))));
-        _ = shell.Presenter.SwitchToProjectAsync("p1");
-        Assert.True(Tasks(await shell.Until(state => Landed(state, "Plans"))) > 0);
+        Assert.True(await shell.Presenter.SwitchToProjectAsync("p2"));
+        Assert.True(Landed(shell.State, "Roadmap"));
+        Assert.Equal(0, Tasks(shell.State));
+        Assert.True(await shell.Presenter.SwitchToProjectAsync("p1"));
+        Assert.True(Landed(shell.State, "Plans"));
+        Assert.True(Tasks(shell.State) > 0);
     }
 
     [Fact]
@@ -44,10 +46,10 @@ public sealed class ProjectsTests(StandIns stand) : IClassFixture<StandIns>
         shell.Presenter.OpenNewProjectSheet();
         Assert.False(shell.State.NewProjectSheet!.IsShared);
 
-        _ = shell.Presenter.CreateProjectAsync("  Roadmap ");
-        var state = await shell.Until(state => Landed(state, "Roadmap"));
-        Assert.Null(state.NewProjectSheet);
-        Assert.False(state.IsActiveProjectShared);
+        await shell.Presenter.CreateProjectAsync("  Roadmap ");
+        Assert.True(Landed(shell.State, "Roadmap"));
+        Assert.Null(shell.State.NewProjectSheet);
+        Assert.False(shell.State.IsActiveProjectShared);
     }
 
     [Fact]
@@ -60,10 +62,11 @@ public sealed class ProjectsTests(StandIns stand) : IClassFixture<StandIns>
         await shell.Presenter.CreateProjectAsync("Launch");
         Assert.Equal(SharedProjectCreationCopy.NotBound, shell.State.NewProjectSheet!.Failure!.Body);
         await shell.Sync.StartAsync();
-        _ = shell.Presenter.CreateProjectAsync("Launch");
+        await shell.Presenter.CreateProjectAsync("Launch");
 
-        var state = await shell.Until(state => state.IsActiveProjectShared && Landed(state, "Launch"));
-        Assert.Equal("Launch", state.ActiveSharedBinding!.WorkspaceName);
+        Assert.True(Landed(shell.State, "Launch"));
+        Assert.Null(shell.State.NewProjectSheet);
+        Assert.Equal("Launch", shell.State.ActiveSharedBinding!.WorkspaceName);
         var (_, token) = await WorkspaceAsync(shell, "Other");
         using var client = new WorkspacesClient();
         Assert.Single(await client.ListWorkspacesAsync(stand.Api, token), workspace => workspace.Name == "Launch");
@@ -174,16 +177,16 @@ public sealed class ProjectsTests(StandIns stand) : IClassFixture<StandIns>
         shell.Presenter.OpenNewProjectSheet();
         Assert.True(shell.State.NewProjectSheet!.OffersDemo);
 
-        _ = shell.Presenter.StartIntroductionAsync();
-        var touring = await shell.Until(state => state.CoachStep is not null && state.SwitchTarget is null);
+        await shell.Presenter.StartIntroductionAsync();
+        var touring = shell.State;
         Assert.Equal(IntroductionCoachVisibility.Coach, touring.CoachVisibility);
         Assert.NotNull(touring.Introduction!.Stage.WorkingOnUnblockingTask);
         await shell.Presenter.InvokeCoachActionAsync(touring.CoachStep!.PrimaryAction);
         Assert.Equal(1, shell.State.CoachStep!.Ordinal);
 
-        _ = shell.Presenter.LeaveIntroductionAsync();
-        var left = await shell.Until(state => Landed(state, "Plans"));
-        Assert.DoesNotContain(((CatalogCondition.Ready)left.Catalog).Catalog.Projects, project => project.Introduction is not null);
+        await shell.Presenter.LeaveIntroductionAsync();
+        Assert.True(Landed(shell.State, "Plans"));
+        Assert.DoesNotContain(((CatalogCondition.Ready)shell.State.Catalog).Catalog.Projects, project => project.Introduction is not null);
     }
 
     [Fact]
@@ -191,15 +194,17 @@ public sealed class ProjectsTests(StandIns stand) : IClassFixture<StandIns>
     {
         await using var shell = await Shell.StartAsync(stand, project: null);
         await shell.Presenter.StartIntroductionAsync();
-        var seeded = Tasks(await shell.Until(state => state.CoachStep is not null));
+        Assert.NotNull(shell.State.CoachStep);
+        var seeded = Tasks(shell.State);
 
         await shell.Presenter.LeaveIntroductionAsync();
         Assert.Equal(GraduationIntent.Skip, shell.State.NewProjectSheet!.Graduates);
-        _ = shell.Presenter.CreateProjectAsync("Mine");
+        await shell.Presenter.CreateProjectAsync("Mine");
 
-        var graduated = await shell.Until(state => ActiveName(state) == "Mine" && state.NewProjectSheet is null);
-        Assert.Null(graduated.ActiveIntroduction);
-        Assert.Equal(seeded, Tasks(graduated));
+        Assert.Equal("Mine", ActiveName(shell.State));
+        Assert.Null(shell.State.NewProjectSheet);
+        Assert.Null(shell.State.ActiveIntroduction);
+        Assert.Equal(seeded, Tasks(shell.State));
     }
 
     [Fact]

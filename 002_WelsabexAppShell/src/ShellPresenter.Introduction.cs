@@ -100,6 +100,7 @@ public sealed partial class ShellPresenter
                 await _session.DispatchAsync(WorkspaceCommand.ForClearBlocker(
                     NewCommandId().ToString("D"), action.ClearBlocker!.Value)).ConfigureAwait(true);
                 Replace(State.WithHost(_session.Condition));
+                RequestBoardRead();
                 break;
             case IntroductionTourEffect.CreateProject:
                 Replace(IntroductionExitSheet(GraduationIntent.Complete));

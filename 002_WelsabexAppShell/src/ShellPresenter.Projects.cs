@@ -290,12 +290,12 @@ public sealed partial class ShellPresenter
         Replace(State.WithCatalog(new CatalogCondition.Ready(snapshot.Catalog)));
         // The project host serves the catalog's active project, so this read is the opened one's board.
         var host = await _session.ReadBoardAsync().ConfigureAwait(true);
-        if (generation != _accountGeneration || State.SwitchTarget?.ProjectId != opened.Id)
+        Replace(State.WithHost(host) with { SwitchTarget = State.SwitchTarget?.ProjectId == opened.Id ? null : State.SwitchTarget });
+        if (generation != _accountGeneration)
         {
             return false;
         }
 
-        Replace(State.WithHost(host) with { SwitchTarget = null });
         await FollowIntroductionAsync().ConfigureAwait(true);
         RequestBoardRead();
         return true;

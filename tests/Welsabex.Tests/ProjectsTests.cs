@@ -37,6 +37,12 @@ public sealed class ProjectsTests(StandIns stand) : IClassFixture<StandIns>
         Assert.True(await shell.Presenter.SwitchToProjectAsync("p1"));
         Assert.True(Landed(shell.State, "Plans"));
         Assert.True(Tasks(shell.State) > 0);
+
+        // A switch the catalog refuses ends, and says why.
+        await shell.Catalog.DisposeAsync();
+        Assert.False(await shell.Presenter.SwitchToProjectAsync("p2"));
+        Assert.Null(shell.State.SwitchTarget);
+        Assert.NotNull(shell.State.SwitchFailure);
     }
 
     [Fact]
@@ -183,6 +189,9 @@ public sealed class ProjectsTests(StandIns stand) : IClassFixture<StandIns>
         Assert.NotNull(touring.Introduction!.Stage.WorkingOnUnblockingTask);
         await shell.Presenter.InvokeCoachActionAsync(touring.CoachStep!.PrimaryAction);
         Assert.Equal(1, shell.State.CoachStep!.Ordinal);
+        shell.Presenter.DismissCoach(shell.State.CoachStep);
+        Assert.Equal(IntroductionCoachVisibility.RestoreControl, shell.State.CoachVisibility);
+        shell.Presenter.RestoreCoach();
 
         await shell.Presenter.LeaveIntroductionAsync();
         Assert.True(Landed(shell.State, "Plans"));

@@ -105,35 +105,51 @@ public sealed class AccountSyncSession : ISyncSession, IAsyncDisposable
         return new SyncOutcome.Applied(sync);
     }
 
-    /// <summary>Opens the shared board bound to <paramref name="projectId"/>.</summary>
+    /// <summary>Opens the shared board bound to <paramref name="projectId"/>, with what <paramref name="options"/> asks for.</summary>
     public async Task<SharedBoardOutcome> OpenAsync(
-        SyncCredential credential, string projectId, string? itemId = null, CancellationToken cancellationToken = default)
+        SyncCredential credential, string projectId, BoardRequestOptions? options = null, CancellationToken cancellationToken = default)
     {
         SharedBoardOutcome outcome = await BoardAsync(HostOp.Open, credential,
-            (client, ct) => client.OpenAsync(credential, projectId, itemId!, ct), cancellationToken).ConfigureAwait(false);
+            (client, ct) => client.OpenAsync(credential, projectId, options, ct), cancellationToken).ConfigureAwait(false);
         if (outcome is SharedBoardOutcome.Loaded) OpenProjectId = projectId;
         return outcome;
     }
 
-    /// <summary>One read of the open shared board; the options' item asks for its detail.</summary>
+    /// <summary>One read of the open shared board, with what <paramref name="options"/> asks for.</summary>
     public Task<SharedBoardOutcome> PollAsync(SyncCredential credential, BoardRequestOptions? options, CancellationToken cancellationToken) =>
-        BoardAsync(HostOp.Read, credential, (client, ct) => client.PollAsync(credential, options?.ItemId!, ct), cancellationToken);
+        BoardAsync(HostOp.Read, credential, (client, ct) => client.PollAsync(credential, options, ct), cancellationToken);
 
     /// <summary>
     /// Sends one command to the open shared board: written, or kept by the host to send again when it was not
     /// delivered, or refused.
     /// </summary>
     public async Task<SharedWriteOutcome> DispatchAsync(
-        SyncCredential credential, WorkspaceCommand command, string? itemId = null, CancellationToken cancellationToken = default)
+        SyncCredential credential, WorkspaceCommand command, BoardRequestOptions? options = null, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(command);
         (SharedBoardSnapshot? snapshot, BoundaryError? error) = await CallAsync(HostOp.Read, credential,
-            (client, ct) => client.DispatchAsync(credential, command, itemId!, ct), cancellationToken).ConfigureAwait(false);
+            (client, ct) => client.DispatchAsync(credential, command, options, ct), cancellationToken).ConfigureAwait(false);
         if (snapshot is null) return new SharedWriteOutcome.Refused(error!);
         Projection = snapshot.Sync;
         return snapshot.Delivered is false
             ? new SharedWriteOutcome.NotDelivered(snapshot, "Saved on this device; it is sent when the server answers again.")
             : new SharedWriteOutcome.Written(snapshot);
+    }
+
+    /// <summary>
+    /// Sends one agent operation on the open shared board, built from the request id and the credential: what
+    /// the host answered, its refusal, or that the host could not be reached.
+    /// </summary>
+    public async Task<AgentOperationResult> OperateAsync(
+        SyncCredential credential, Func<string, SyncCredential, HostRequest> build, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(build);
+        (AgentOperationSnapshot? reply, BoundaryError? error) = await CallAsync(HostOp.Read, credential,
+            (client, ct) => client.OperateAsync(id => build(id, credential), ct), cancellationToken).ConfigureAwait(false);
+        if (reply?.Snapshot is { } snapshot) Projection = snapshot.Sync;
+        return reply is not null ? new AgentOperationResult.Replied(reply)
+            : error!.Treatment == BoundaryFailureTreatment.HostUnavailable ? new AgentOperationResult.Unreached(error)
+            : new AgentOperationResult.Refused(error);
     }
 
     /// <summary>The members of the open project's workspace, or null when the host knows none.</summary>

@@ -25,11 +25,11 @@ public sealed record BoardPresentation(IReadOnlyList<BoardColumnPresentation> Co
             .Select(column => BoardColumnPresentation.For(column, mayMutate, notSharedYet))]);
     }
 
-    /// <summary>The board the state shows: the shared board when there is one, else the local one.</summary>
+    /// <summary>The board the state shows: the shared board with its drawn moves when there is one, else the local one.</summary>
     public static BoardPresentation For(ShellState state)
     {
         ArgumentNullException.ThrowIfNull(state);
-        var columns = state.SharedBoard ?? state.Board?.Columns;
+        var columns = state.SharedBoard is { } shared ? DrawnMove.Over(shared, state.DrawnMoves) : state.Board?.Columns;
         return columns is null
             ? Empty
             : BoardSprintPresentation.Dressed(For(columns, state.AcceptsGesture), state);

@@ -12,6 +12,7 @@ public sealed partial class ShellPresenter
     private bool _syncTicking;
     private bool _syncRequested;
     private bool _localReading;
+    private bool _localReadOwed;
     private bool _tickAsked;
     private ITimer? _heldSprintWake;
     private readonly Dictionary<string, Task> _heldSprintSending = new(StringComparer.Ordinal);
@@ -39,7 +40,10 @@ public sealed partial class ShellPresenter
         Detail = detail,
     };
 
-    /// <summary>Reads the board: the shared board's tick for a shared project, else the local host's board.</summary>
+    /// <summary>
+    /// Reads the board: the shared board's tick while someone is signed in (it also learns which projects are
+    /// shared, and rests on a local one), and the local host's board for a local project.
+    /// </summary>
     private void RequestBoardRead()
     {
         if (_boardDisposed)
@@ -47,23 +51,116 @@ public sealed partial class ShellPresenter
             return;
         }
 
-        if (State.ShowsSharedReads && _syncLoop is not null)
+        if (_syncLoop is not null && State.SignedInAccountId is not null)
         {
             // A tick under way turns this read away; it is owed once that tick ends.
             _tickAsked |= _syncTicking;
             _ = SyncBoardAsync(Time.GetUtcNow());
         }
-        else if (!_localReading)
+
+        if (State.ShowsSharedReads)
+        {
+            return;
+        }
+
+        // A read under way turns this one away; it is owed once that read ends.
+        _localReadOwed |= _localReading;
+        if (!_localReading)
         {
             _ = ReadLocalBoardAsync();
         }
     }
 
     /// <summary>Reads the local host's board, with the selected task's detail and the heads-up inbox.</summary>
-    private Task ReadLocalBoardAsync() => throw new NotImplementedException("fill: Board");
+    private async Task ReadLocalBoardAsync()
+    {
+        _localReading = true;
+        try
+        {
+            do
+            {
+                _localReadOwed = false;
+                var context = CurrentBoardContext;
+                var read = await _session.ReadBoardAsync(
+                    State.SelectedCardId,
+                    State.Section == NavigationSection.HeadsUp,
+                    State.Creating is not null || State.SelectedCardId is not null).ConfigureAwait(true);
+                if (!IsCurrent(context))
+                {
+                    continue;
+                }
 
-    /// <summary>The board's retry: the workspace host starts again and the board is read.</summary>
-    public Task RetryBoardAsync() => throw new NotImplementedException("fill: Board");
+                AdoptHost();
+                // A refused read leaves the board that stands, its refresh failed.
+                if (read is HostCondition.Failed && State.Host is HostCondition.Ready && !State.ShowsSharedReads)
+                {
+                    Replace(State with { BoardLoad = new BoardLoadState.Ready(context, BoardRefreshStatus.Failed) });
+                }
+            }
+            while (_localReadOwed && !_boardDisposed);
+        }
+        finally
+        {
+            _localReading = false;
+        }
+    }
+
+    /// <summary>
+    /// Takes the workspace host's condition as it stands now (a notice may arrive after a later one): its board
+    /// is the local board, and a local project's board load follows it. A host that has just become ready has
+    /// the board read, so the account's shared projects are learned too.
+    /// </summary>
+    private void AdoptHost()
+    {
+        var condition = _session.Condition;
+        var started = State.Host is not HostCondition.Ready && condition is HostCondition.Ready;
+        var next = State.WithHost(condition);
+        if (condition is HostCondition.Ready { Board: var board } && !ReferenceEquals(board, next.Board))
+        {
+            next = next with
+            {
+                Board = board,
+                HeadsUpInbox = next.ShowsSharedReads ? next.HeadsUpInbox : board.HeadsUp ?? next.HeadsUpInbox,
+            };
+        }
+
+        var load = LocalBoardLoad(condition, CurrentBoardContext);
+        Replace(next.ShowsSharedReads || next.BoardLoad == load ? next : next with { BoardLoad = load });
+        if (started)
+        {
+            RequestBoardRead();
+        }
+    }
+
+    /// <summary>A local project's board load under the host's condition.</summary>
+    private static BoardLoadState LocalBoardLoad(HostCondition host, BoardLoadContext context) =>
+        host.Match<BoardLoadState>(
+            () => new BoardLoadState.Awaiting(context),
+            _ => new BoardLoadState.Ready(context),
+            error => new BoardLoadState.Unavailable(context, ReadFailure(error.UserMessage, error.Detail)));
+
+    /// <summary>
+    /// The board's retry: a workspace host that is not running starts again and the board is read; a shared
+    /// project reads the account's projects and its board again.
+    /// </summary>
+    public async Task RetryBoardAsync()
+    {
+        if (_boardDisposed)
+        {
+            return;
+        }
+
+        _syncLoop?.RequestProjectRefresh();
+        if (State.ShowsSharedReads || State.Host is HostCondition.Ready)
+        {
+            RequestBoardRead();
+            return;
+        }
+
+        Replace(State with { BoardLoad = new BoardLoadState.Awaiting(CurrentBoardContext) });
+        await _session.StartAsync().ConfigureAwait(true);
+        AdoptHost();
+    }
 
     /// <summary>A read was asked for while a tick was running: it runs now.</summary>
     private void TickAgainIfAWriteAsked()
@@ -112,9 +209,29 @@ public sealed partial class ShellPresenter
 
     /// <summary>Whether a write landed after the tick's read began, so what the tick read is already behind.</summary>
     private static bool Overtaken(SharedBoardTick tick, long writesLanded, long drawn) =>
-        throw new NotImplementedException("fill: Sync");
+        Polled(tick) is not null && drawn > writesLanded;
 
-    /// <summary>What of the tick the state takes, and whether the agent board it carried stands.</summary>
+    /// <summary>The snapshot a tick read, when it read one.</summary>
+    private static SharedBoardSnapshot? Polled(SharedBoardTick tick) =>
+        (tick as SharedBoardTick.Stepped)?.Tick is PollTick.Polled { Snapshot: var snapshot } ? snapshot : null;
+
+    /// <summary>
+    /// Whether the tick says the active project is no shared one to read (no account, no project, a local
+    /// project): what came of shared reads goes.
+    /// </summary>
+    private static bool RestsOffShared(SharedBoardTick tick) =>
+        tick is SharedBoardTick.Resting { Reason: not SharedBoardRest.NotShowing };
+
+    /// <summary>The reply of a shared snapshot, drawn after <paramref name="writesLanded"/> landed writes.</summary>
+    private static SharedReply ReplyOf(SharedBoardSnapshot snapshot, long writesLanded) => new(
+        snapshot.FocusedBoard, snapshot.Detail, snapshot.HeadsUp, snapshot.TechDebtDrawer, snapshot.Sprints,
+        snapshot.Vocabulary, snapshot.Viewer, writesLanded);
+
+    /// <summary>
+    /// What of the tick the state takes, and whether the agent board it carried stands. A fresh read is taken
+    /// unless a write or a filter change overtook it; a pass that read nothing keeps the board shown; a pass
+    /// that finds no shared project to read drops it.
+    /// </summary>
     private static (SharedReply reply, SharedReplyFate fate) SharedReplyAfter(
         SharedBoardTick tick,
         ShellState state,
@@ -123,23 +240,71 @@ public sealed partial class ShellPresenter
         long writesAnswered,
         bool abandoned,
         bool hasBoard,
-        SprintFilter readingFilter) =>
-        throw new NotImplementedException("fill: Sync");
+        SprintFilter readingFilter)
+    {
+        if (RestsOffShared(tick) || !hasBoard)
+        {
+            return (SharedReply.None, SharedReplyFate.Dropped);
+        }
 
+        if (Polled(tick) is { } snapshot && !abandoned)
+        {
+            return (ReplyOf(snapshot, writesLanded), SharedReplyFate.Read);
+        }
+
+        return (new SharedReply(state.SharedBoard, state.SharedDetail, null, state.SharedTechDebtDrawer, state.SharedSprints,
+            null, state.SharedViewer, state.SharedWriteDrawn), SharedReplyFate.Kept);
+    }
+
+    /// <summary>How fresh the shared board is: as a read says, or the trouble a failed pass met.</summary>
     private static SyncFreshness? FreshnessAfter(SharedBoardTick tick, SyncFreshness? before) =>
-        throw new NotImplementedException("fill: Sync");
+        tick.Match(
+            rest => rest == SharedBoardRest.NotShowing ? before : null,
+            poll => poll.Match(snapshot => snapshot.Sync.Freshness, Trouble, _ => before, _ => before),
+            Trouble);
+
+    private static SyncFreshness Trouble(BoundaryError error) =>
+        error.Treatment == BoundaryFailureTreatment.SignInRequired
+            ? new SyncFreshness.AuthorizationRejected(error.UserMessage)
+            : new SyncFreshness.OfflineRetrying(error.UserMessage);
 
     private static int? AvailableAfter(SharedBoardTick tick, int? before, bool abandoned) =>
-        throw new NotImplementedException("fill: Sync");
+        RestsOffShared(tick) ? null
+        : Polled(tick) is { } snapshot && !abandoned ? snapshot.Sync.AvailableOnFocusedBoard
+        : before;
 
     private static SyncDiagnostics? DiagnosticsAfter(SharedBoardTick tick, SyncDiagnostics? before) =>
-        throw new NotImplementedException("fill: Sync");
+        Polled(tick) is { } snapshot ? SyncDiagnostics.From(snapshot.Sync) : before;
 
     private static TimeSpan? SharedEditWindowAfter(SharedBoardTick tick, TimeSpan? before) =>
-        throw new NotImplementedException("fill: Sync");
+        RestsOffShared(tick) ? null
+        : Polled(tick) is { } snapshot ? snapshot.Sync.Cadence.SharedEditCommitWindow
+        : before;
 
-    private static BoardLoadState BoardLoadAfter(SharedBoardTick tick, ShellState next, BoardLoadState before, BoardLoadContext context) =>
-        throw new NotImplementedException("fill: Sync");
+    /// <summary>
+    /// The shared board's load after the tick: ready once read; a failed pass leaves a board that stands with
+    /// its refresh failed, and without one the board is unavailable, offering a retry. A local project's load
+    /// is the local read's.
+    /// </summary>
+    private static BoardLoadState BoardLoadAfter(SharedBoardTick tick, ShellState next, BoardLoadState before, BoardLoadContext context)
+    {
+        BoardLoadState Failing(BoundaryError error) =>
+            !next.ShowsSharedReads ? before
+            : next.SharedBoard is not null ? new BoardLoadState.Ready(context, BoardRefreshStatus.Failed)
+            : new BoardLoadState.Unavailable(context, ReadFailure(error.UserMessage, error.Detail));
+
+        return tick.Match(
+            rest => rest == SharedBoardRest.Unavailable && next.ShowsSharedReads
+                ? new BoardLoadState.Unavailable(context, ReadFailure(
+                    "This shared project is not available to you any more.", "The sync host lists it as not switchable."))
+                : before,
+            poll => poll.Match<BoardLoadState>(
+                _ => new BoardLoadState.Ready(context),
+                Failing,
+                _ => next.SharedBoard is not null && before is not BoardLoadState.Ready ? new BoardLoadState.Ready(context) : before,
+                _ => before),
+            Failing);
+    }
 
     /// <summary>Folds the agent board the tick carried, when it answers the query that drove it.</summary>
     private static ShellState AgentBoardAfterTick(ShellState next, SharedBoardTick tick, AgentBoardQuery? driven, bool abandoned) =>
@@ -158,20 +323,190 @@ public sealed partial class ShellPresenter
         }
     }
 
-    /// <summary>Moves a card to another lane (drag, or the inspector's lane picker).</summary>
-    public Task MoveCardAsync(string cardId, WorkLane lane) => throw new NotImplementedException("fill: Board");
+    /// <summary>Moves a card to another lane (drag, or the inspector's lane picker); on a shared board the move is drawn until it lands.</summary>
+    public Task MoveCardAsync(string cardId, WorkLane lane)
+    {
+        if (State.Inspected is not { } board || TaskEditorPresentation.LaneOf(board.Columns, cardId) is not { } from || from == lane)
+        {
+            return Task.CompletedTask;
+        }
+
+        var commandId = WorkspaceCommand.NewCommandId();
+        return SendBoardGestureAsync(
+            "The move of " + WaitingGesture.Quoted(TaskEditorPresentation.Card(board.Columns, cardId)?.Title),
+            cardId,
+            _ => WorkLaneCommands.Move(commandId, cardId, lane),
+            drawn: State.EditsGoToSharedBoard ? new DrawnMove(commandId, cardId, from, lane) : null);
+    }
 
     /// <summary>Deletes a done card.</summary>
-    public Task DeleteCardAsync(string cardId) => throw new NotImplementedException("fill: Board");
+    public Task DeleteCardAsync(string cardId)
+    {
+        if (State.Inspected is not { } board || TaskEditorPresentation.LaneOf(board.Columns, cardId) != WorkLane.Done)
+        {
+            return Task.CompletedTask;
+        }
+
+        var commandId = WorkspaceCommand.NewCommandId();
+        return SendBoardGestureAsync(
+            "The deletion of " + WaitingGesture.Quoted(TaskEditorPresentation.Card(board.Columns, cardId)?.Title),
+            cardId,
+            _ => WorkspaceCommand.ForDeleteCompletedWorkItem(commandId, cardId),
+            begin: state => state.Selected(state.SelectedCardId == cardId ? null : state.SelectedCardId));
+    }
 
     /// <summary>Clears the Done column (the celebration plays when the board answers).</summary>
-    public Task ClearDoneAsync() => throw new NotImplementedException("fill: Board");
+    public async Task ClearDoneAsync()
+    {
+        if (State.Inspected?.Columns.FirstOrDefault(column => column.Id == WorkLane.Done) is not { } done
+            || done.ActiveItems.Count + done.BlockedItems.Count == 0)
+        {
+            return;
+        }
+
+        // The clear is expected from the moment it is sent, so the board that answers it plays the celebration.
+        var commandId = WorkspaceCommand.NewCommandId();
+        var expected = new DoneClearArming.Expected(commandId);
+        await SendBoardGestureAsync(
+            "Clearing the Done tasks",
+            null,
+            _ => WorkspaceCommand.ForClearCompletedWorkItems(commandId),
+            begin: state => state with { DoneClear = expected }).ConfigureAwait(true);
+        if (State.DoneClear == expected)
+        {
+            Replace(State with { DoneClear = DoneClearArming.Idle.Instance });
+        }
+    }
 
     /// <summary>Takes or releases the card's responsibility capsule.</summary>
-    public Task InvokeCapsuleActionAsync(string cardId) => throw new NotImplementedException("fill: Board");
+    public Task InvokeCapsuleActionAsync(string cardId)
+    {
+        if (State.Inspected is not { } board
+            || TaskEditorPresentation.Card(board.Columns, cardId) is not { Collective: CollectiveCard.Readable { Action: { } action } } card)
+        {
+            return Task.CompletedTask;
+        }
 
-    /// <summary>Moves a task to the tech-debt drawer from the card's menu.</summary>
-    public Task MoveTaskToTechDebtAsync(string taskId) => throw new NotImplementedException("fill: Board");
+        var commandId = WorkspaceCommand.NewCommandId();
+        var quoted = WaitingGesture.Quoted(card.Title);
+        return action switch
+        {
+            CollectiveCardAction.Take => SendBoardGestureAsync(
+                "Taking " + quoted, cardId, _ => WorkspaceCommand.ForClaimWorkItem(commandId, cardId)),
+            CollectiveCardAction.Release => SendBoardGestureAsync(
+                "Releasing " + quoted, cardId, _ => WorkspaceCommand.ForReleaseWorkItem(commandId, cardId)),
+            _ => Task.CompletedTask,
+        };
+    }
+
+    /// <summary>Moves a task to the tech-debt drawer from the card's menu: the sync host relegates it out of the sprints.</summary>
+    public Task MoveTaskToTechDebtAsync(string taskId)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(taskId);
+        return SendBriefHostWriteAsync(SprintSurface.Board, new BriefHostWrite.Scope(taskId, AgentScope.Relegate));
+    }
+
+    /// <summary>
+    /// Sends one board gesture's command, built against the state it is sent from. On a shared board it goes
+    /// through the sync host once Welsabex knows who makes it: a gesture whose account, project or card went
+    /// while it waited is not made, and says so. Else it goes to the workspace host. The board it leaves is
+    /// shown, and read again.
+    /// </summary>
+    private async Task SendBoardGestureAsync(
+        string named,
+        string? cardId,
+        Func<ShellState, WorkspaceCommand?> build,
+        DrawnMove? drawn = null,
+        Func<ShellState, ShellState>? begin = null)
+    {
+        // A shared project's gestures wait for its shared board: they never go to the local one.
+        if (!State.AcceptsGesture || (State.ShowsSharedReads && !State.EditsGoToSharedBoard) || build(State) is not { } command)
+        {
+            return;
+        }
+
+        var context = CurrentBoardContext;
+        var started = (begin?.Invoke(State) ?? State) with { Write = new WriteCondition.Saving(command) };
+        if (!State.EditsGoToSharedBoard || _syncLoop is not { } loop)
+        {
+            Replace(started);
+            var applied = await _session.DispatchAsync(command, State.SelectedCardId, State.Section == NavigationSection.HeadsUp)
+                .ConfigureAwait(true);
+            if (_boardDisposed)
+            {
+                return;
+            }
+
+            AdoptHost();
+            Replace(State with
+            {
+                Write = applied is DispatchOutcome.Refused { Error: var refusal }
+                    ? new WriteCondition.Refused(command, FailurePresentation.For(refusal))
+                    : WriteCondition.Idle.Instance,
+            });
+            return;
+        }
+
+        if (WaitingGesture.In(State, named, state => build(state)!, drawn) is not { } gesture)
+        {
+            return;
+        }
+
+        Replace(started with
+        {
+            WaitingGesture = gesture,
+            GestureNotice = null,
+            UnsureMove = null,
+            DrawnMoves = drawn is null ? started.DrawnMoves : [.. started.DrawnMoves, drawn],
+        });
+        var known = await loop.CredentialAsync(Time.GetUtcNow()).ConfigureAwait(true) is not null;
+        if (_boardDisposed)
+        {
+            return;
+        }
+
+        var withoutDrawn = State.DrawnMoves.Where(move => !ReferenceEquals(move, drawn)).ToList();
+        if (!known || !IsCurrent(context) || !State.EditsGoToSharedBoard || build(State) is null
+            || (cardId is not null && State.Inspected is { } board && TaskEditorPresentation.Card(board.Columns, cardId) is null))
+        {
+            Replace(State with
+            {
+                WaitingGesture = null,
+                GestureNotice = gesture.NoLongerApplies(),
+                DrawnMoves = withoutDrawn,
+                Write = WriteCondition.Idle.Instance,
+            });
+            return;
+        }
+
+        command = gesture.Rebuild(State);
+        Replace(State with { WaitingGesture = null });
+        var outcome = await loop.DispatchAsync(command, Time.GetUtcNow()).ConfigureAwait(true);
+        if (_boardDisposed)
+        {
+            return;
+        }
+
+        var said = SharedWritePresentation.From(outcome);
+        var next = State with
+        {
+            Write = outcome is SharedWriteOutcome.Refused { Error: var error }
+                ? new WriteCondition.Refused(command, FailurePresentation.For(error))
+                : WriteCondition.Idle.Instance,
+            // A move the sync host kept to send again stays drawn until a read shows it.
+            DrawnMoves = outcome is SharedWriteOutcome.NotDelivered ? State.DrawnMoves : withoutDrawn,
+            UnsureMove = drawn is not null && said.IsUnsure ? UnsureMove.After(drawn, said) : null,
+        };
+        if (outcome is SharedWriteOutcome.Written { Snapshot: var snapshot } && IsCurrent(context))
+        {
+            var landed = next.SharedWritesLanded + 1;
+            next = (next with { SharedWritesLanded = landed }).WithSharedReply(ReplyOf(snapshot, landed));
+        }
+
+        Replace(next);
+        loop.RefreshNow();
+        RequestBoardRead();
+    }
 
     /// <summary>Chooses the sprint the board (or agents board) shows.</summary>
     public void ChooseSprintFilter(SprintSurface surface, SprintFilter filter)

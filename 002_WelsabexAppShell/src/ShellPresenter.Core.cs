@@ -42,7 +42,7 @@ public sealed partial class ShellPresenter : IDisposable
         _appliedApiBaseUrl = Uri.TryCreate(apiBaseUrl, UriKind.Absolute, out var url) ? url : null;
         _context = SynchronizationContext.Current;
         _availabilityNow = () => Time.GetUtcNow();
-        _syncLoop = sync is null ? null : new SharedBoardLoop(sync);
+        _syncLoop = sync is null ? null : new SharedBoardLoop(sync, auth);
         State = ShellState.Initial with
         {
             HasAuthStore = auth is not null,
@@ -163,7 +163,7 @@ public sealed partial class ShellPresenter : IDisposable
     }
 
     private void OnHostConditionChanged(object? sender, HostCondition condition) =>
-        Post(() => Replace(State.WithHost(condition)));
+        Post(AdoptHost);
 
     private void OnCatalogConditionChanged(object? sender, CatalogCondition condition) =>
         Post(() => Replace(State.WithCatalog(condition)));

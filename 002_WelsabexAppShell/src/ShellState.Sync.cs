@@ -61,6 +61,18 @@ public sealed partial record ShellState
     /// <summary>The count of landed writes the shown shared board was drawn after.</summary>
     public long SharedWriteDrawn { get; init; }
 
+    /// <summary>Moves sent to the shared board that its reads do not show yet, drawn over it.</summary>
+    public IReadOnlyList<DrawnMove> DrawnMoves { get; init; } = [];
+
+    /// <summary>The last shared move whose lane the board could not confirm.</summary>
+    public UnsureMove? UnsureMove { get; init; }
+
+    /// <summary>The board gesture held while Welsabex works out who makes it.</summary>
+    public WaitingGesture? WaitingGesture { get; init; }
+
+    /// <summary>The board gesture that was not made, said for the account and project it was made under.</summary>
+    public GestureNotice? GestureNotice { get; init; }
+
     /// <summary>Edits go to the shared board rather than the local host.</summary>
     public bool EditsGoToSharedBoard => IsActiveProjectShared && SharedBoard is not null;
 
@@ -88,7 +100,10 @@ public sealed partial record ShellState
     public ShellState WithSharedDetail(TaskDetail? detail) =>
         SharedDetail == detail ? this : this with { SharedDetail = detail };
 
-    /// <summary>Takes what a shared reply brought; its heads-up inbox replaces the one shown.</summary>
+    /// <summary>
+    /// Takes what a shared reply brought; its heads-up inbox replaces the one shown. A drawn move stays while
+    /// the board shows its card still where the move left it, and goes once it landed or the card went.
+    /// </summary>
     public ShellState WithSharedReply(SharedReply reply)
     {
         ArgumentNullException.ThrowIfNull(reply);
@@ -102,6 +117,9 @@ public sealed partial record ShellState
             SharedViewer = reply.Viewer,
             HeadsUpInbox = reply.Board is null ? HeadsUpInbox : reply.HeadsUp ?? HeadsUpInbox,
             SharedWriteDrawn = reply.WritesLanded,
+            DrawnMoves = reply.Board is { } board
+                ? [.. DrawnMoves.Where(move => TaskEditorPresentation.LaneOf(board, move.ItemId) is { } lane && lane != move.To && move.Finds(lane))]
+                : [],
         };
     }
 }

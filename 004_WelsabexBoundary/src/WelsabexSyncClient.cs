@@ -141,20 +141,20 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
     }
 
     /// <summary>
-    /// Opens the project and answers the shared snapshot for it.
+    /// Opens the project and answers the shared snapshot for it, with what <paramref name="options"/> asks for.
     /// </summary>
     public async Task<SharedBoardSnapshot> OpenAsync(
-        SyncCredential credential, string projectId, string itemId = null,
+        SyncCredential credential, string projectId, BoardRequestOptions? options = null,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(credential);
         ArgumentException.ThrowIfNullOrWhiteSpace(credential.AccessToken);
         ArgumentException.ThrowIfNullOrWhiteSpace(credential.AuthUserId);
-        // Only the project id is checked here; itemId may be null and is sent as it is.
+        // Only the project id is checked here; the options may be null and are sent as they are.
         ArgumentException.ThrowIfNullOrWhiteSpace(projectId, nameof(projectId));
 
         return Snapshot(await SendAsync(
-            id => HostRequest.SyncOpen(id, credential, projectId, BoardRequestOptions.ForItem(itemId)), cancellationToken)
+            id => HostRequest.SyncOpen(id, credential, projectId, options), cancellationToken)
             .ConfigureAwait(false));
     }
 
@@ -162,14 +162,14 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
     /// One poll and an answer: the same snapshot shape, for keeping an open board current.
     /// </summary>
     public async Task<SharedBoardSnapshot> PollAsync(
-        SyncCredential credential, string itemId = null, CancellationToken cancellationToken = default)
+        SyncCredential credential, BoardRequestOptions? options = null, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(credential);
         ArgumentException.ThrowIfNullOrWhiteSpace(credential.AccessToken);
         ArgumentException.ThrowIfNullOrWhiteSpace(credential.AuthUserId);
 
         return Snapshot(await SendAsync(
-            id => HostRequest.SyncPoll(id, credential, BoardRequestOptions.ForItem(itemId)), cancellationToken).ConfigureAwait(false));
+            id => HostRequest.SyncPoll(id, credential, options), cancellationToken).ConfigureAwait(false));
     }
 
     /// <summary>
@@ -183,7 +183,7 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
     /// detail names what the server did.
     /// </summary>
     public async Task<SharedBoardSnapshot> DispatchAsync(
-        SyncCredential credential, WorkspaceCommand command, string itemId = null,
+        SyncCredential credential, WorkspaceCommand command, BoardRequestOptions? options = null,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(credential);
@@ -192,8 +192,20 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
         ArgumentException.ThrowIfNullOrWhiteSpace(credential.AuthUserId);
 
         return Snapshot(await SendAsync(
-            id => HostRequest.SyncDispatch(id, credential, command, BoardRequestOptions.ForItem(itemId)), cancellationToken)
+            id => HostRequest.SyncDispatch(id, credential, command, options), cancellationToken)
             .ConfigureAwait(false));
+    }
+
+    /// <summary>
+    /// Sends one agent operation on the open shared board (the request <paramref name="build"/> makes from its
+    /// id: a route, scope, stop, reopen, enroll or release): the board it leaves and what the host said of it.
+    /// </summary>
+    public async Task<AgentOperationSnapshot> OperateAsync(
+        Func<string, HostRequest> build, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(build);
+        HostResponse response = await SendAsync(build, cancellationToken).ConfigureAwait(false);
+        return new AgentOperationSnapshot(Snapshot(response), response.AgentOperation!);
     }
 
     /// <summary>
@@ -374,8 +386,9 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
     }
 
     /// <summary>
-    /// Every snapshot requires a sync projection; Board, Delivered, CreatedItemId and Detail are
-    /// copied as they are and may be null.
+    /// Every snapshot requires a sync projection; the board and what rode with it (the detail, the
+    /// vocabulary, the agent board, the viewer, the heads-up inbox, the sprint picks and the tech-debt
+    /// drawer) are copied as they are and may be null.
     /// </summary>
     internal static SharedBoardSnapshot Snapshot(HostResponse response) => new()
     {
@@ -383,7 +396,13 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
         Board = response.Board,
         Delivered = response.Delivered,
         CreatedItemId = response.CreatedItemID,
-        Detail = response.Detail
+        Detail = response.Detail,
+        Vocabulary = response.Vocabulary,
+        AgentBoard = response.AgentBoard,
+        Viewer = response.Viewer,
+        HeadsUp = response.HeadsUp,
+        Sprints = SprintPickEcho.From(response.SprintPick, response.SprintPicker),
+        TechDebtDrawer = response.TechDebtDrawer,
     };
 
     /// <summary>

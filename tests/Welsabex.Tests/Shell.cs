@@ -59,9 +59,10 @@ internal sealed class Shell : IAsyncDisposable
 
     /// <summary>
     /// Starts a shell whose workspace holds one project, <paramref name="project"/>, as the app does at
-    /// launch; signed in as a new account unless <paramref name="signIn"/> is false.
+    /// launch; signed in as a new account unless <paramref name="signIn"/> is false; the workspace and
+    /// catalog are left for the test to start when <paramref name="launch"/> is false.
     /// </summary>
-    public static async Task<Shell> StartAsync(StandIns stand, bool signIn = true, string? project = "Plans")
+    public static async Task<Shell> StartAsync(StandIns stand, bool signIn = true, string? project = "Plans", bool launch = true)
     {
         var location = new WorkspaceLocation(Directory.CreateTempSubdirectory("welsabex-shell-").FullName, Host);
         if (project is not null)
@@ -77,8 +78,12 @@ internal sealed class Shell : IAsyncDisposable
             await shell.SignInAsync($"ann-{Guid.NewGuid():N}@example.com");
         }
 
-        await ShellPresenter.StartWorkspaceAtLaunchAsync(shell.Catalog, shell.Session);
-        await shell.Until(state => state.Host is HostCondition.Ready && state.Catalog is CatalogCondition.Ready);
+        if (launch)
+        {
+            await ShellPresenter.StartWorkspaceAtLaunchAsync(shell.Catalog, shell.Session);
+            await shell.Until(state => state.Host is HostCondition.Ready && state.Catalog is CatalogCondition.Ready);
+        }
+
         return shell;
     }
 

@@ -13,6 +13,7 @@ public sealed partial class ShellPresenter
     private bool _syncRequested;
     private bool _localReading;
     private bool _localReadOwed;
+    private readonly object _replacing = new();
     private bool _tickAsked;
     private ITimer? _heldSprintWake;
     private readonly Dictionary<string, Task> _heldSprintSending = new(StringComparer.Ordinal);
@@ -90,12 +91,10 @@ public sealed partial class ShellPresenter
                     continue;
                 }
 
-                AdoptHost();
                 // A refused read leaves the board that stands, its refresh failed.
-                if (read is HostCondition.Failed && State.Host is HostCondition.Ready && !State.ShowsSharedReads)
-                {
-                    Replace(State with { BoardLoad = new BoardLoadState.Ready(context, BoardRefreshStatus.Failed) });
-                }
+                AdoptHost(state => read is HostCondition.Failed && state.Host is HostCondition.Ready && !state.ShowsSharedReads
+                    ? state with { BoardLoad = new BoardLoadState.Ready(context, BoardRefreshStatus.Failed) }
+                    : state);
             }
             while (_localReadOwed && !_boardDisposed);
         }
@@ -106,29 +105,51 @@ public sealed partial class ShellPresenter
     }
 
     /// <summary>
-    /// Takes the workspace host's condition as it stands now (a notice may arrive after a later one): its board
-    /// is the local board, and a local project's board load follows it. A host that has just become ready has
-    /// the board read, so the account's shared projects are learned too.
+    /// Takes the workspace host's condition as it stands now (a notice may arrive after a later one), and then
+    /// <paramref name="then"/>: the host's board is the local board, and a local project's board load follows
+    /// it. A host that has just become ready has the board read, so the account's shared projects are learned too.
     /// </summary>
-    private void AdoptHost()
+    private void AdoptHost(Func<ShellState, ShellState>? then = null)
     {
-        var condition = _session.Condition;
-        var started = State.Host is not HostCondition.Ready && condition is HostCondition.Ready;
-        var next = State.WithHost(condition);
-        if (condition is HostCondition.Ready { Board: var board } && !ReferenceEquals(board, next.Board))
+        var started = false;
+        ReplaceWith(state =>
         {
-            next = next with
+            var condition = _session.Condition;
+            started = state.Host is not HostCondition.Ready && condition is HostCondition.Ready;
+            var next = state.WithHost(condition);
+            if (condition is HostCondition.Ready { Board: var board } && !ReferenceEquals(board, next.Board))
             {
-                Board = board,
-                HeadsUpInbox = next.ShowsSharedReads ? next.HeadsUpInbox : board.HeadsUp ?? next.HeadsUpInbox,
-            };
-        }
+                next = next with
+                {
+                    Board = board,
+                    HeadsUpInbox = next.ShowsSharedReads ? next.HeadsUpInbox : board.HeadsUp ?? next.HeadsUpInbox,
+                };
+            }
 
-        var load = LocalBoardLoad(condition, CurrentBoardContext);
-        Replace(next.ShowsSharedReads || next.BoardLoad == load ? next : next with { BoardLoad = load });
+            var load = LocalBoardLoad(condition, CurrentBoardContext);
+            next = next.ShowsSharedReads || next.BoardLoad == load ? next : next with { BoardLoad = load };
+            return then?.Invoke(next) ?? next;
+        });
         if (started)
         {
             RequestBoardRead();
+        }
+    }
+
+    /// <summary>
+    /// Replaces the state with <paramref name="change"/> of the state as it stands, one such change at a time:
+    /// the host's notices are posted, and without the app's context they run beside the board's own changes.
+    /// </summary>
+    private void ReplaceWith(Func<ShellState, ShellState> change)
+    {
+        lock (_replacing)
+        {
+            var before = State;
+            var next = change(before);
+            if (!ReferenceEquals(next, before))
+            {
+                Replace(next);
+            }
         }
     }
 
@@ -372,10 +393,7 @@ public sealed partial class ShellPresenter
             null,
             _ => WorkspaceCommand.ForClearCompletedWorkItems(commandId),
             begin: state => state with { DoneClear = expected }).ConfigureAwait(true);
-        if (State.DoneClear == expected)
-        {
-            Replace(State with { DoneClear = DoneClearArming.Idle.Instance });
-        }
+        ReplaceWith(state => state.DoneClear == expected ? state with { DoneClear = DoneClearArming.Idle.Instance } : state);
     }
 
     /// <summary>Takes or releases the card's responsibility capsule.</summary>
@@ -437,8 +455,7 @@ public sealed partial class ShellPresenter
                 return;
             }
 
-            AdoptHost();
-            Replace(State with
+            AdoptHost(state => state with
             {
                 Write = applied is DispatchOutcome.Refused { Error: var refusal }
                     ? new WriteCondition.Refused(command, FailurePresentation.For(refusal))
@@ -465,15 +482,14 @@ public sealed partial class ShellPresenter
             return;
         }
 
-        var withoutDrawn = State.DrawnMoves.Where(move => !ReferenceEquals(move, drawn)).ToList();
         if (!known || !IsCurrent(context) || !State.EditsGoToSharedBoard || build(State) is null
             || (cardId is not null && State.Inspected is { } board && TaskEditorPresentation.Card(board.Columns, cardId) is null))
         {
-            Replace(State with
+            ReplaceWith(state => state with
             {
                 WaitingGesture = null,
                 GestureNotice = gesture.NoLongerApplies(),
-                DrawnMoves = withoutDrawn,
+                DrawnMoves = Without(state.DrawnMoves, drawn),
                 Write = WriteCondition.Idle.Instance,
             });
             return;
@@ -488,25 +504,32 @@ public sealed partial class ShellPresenter
         }
 
         var said = SharedWritePresentation.From(outcome);
-        var next = State with
+        var current = IsCurrent(context);
+        ReplaceWith(state =>
         {
-            Write = outcome is SharedWriteOutcome.Refused { Error: var error }
-                ? new WriteCondition.Refused(command, FailurePresentation.For(error))
-                : WriteCondition.Idle.Instance,
-            // A move the sync host kept to send again stays drawn until a read shows it.
-            DrawnMoves = outcome is SharedWriteOutcome.NotDelivered ? State.DrawnMoves : withoutDrawn,
-            UnsureMove = drawn is not null && said.IsUnsure ? UnsureMove.After(drawn, said) : null,
-        };
-        if (outcome is SharedWriteOutcome.Written { Snapshot: var snapshot } && IsCurrent(context))
-        {
-            var landed = next.SharedWritesLanded + 1;
-            next = (next with { SharedWritesLanded = landed }).WithSharedReply(ReplyOf(snapshot, landed));
-        }
+            var next = state with
+            {
+                Write = outcome is SharedWriteOutcome.Refused { Error: var error }
+                    ? new WriteCondition.Refused(command, FailurePresentation.For(error))
+                    : WriteCondition.Idle.Instance,
+                // A move the sync host kept to send again stays drawn until a read shows it.
+                DrawnMoves = outcome is SharedWriteOutcome.NotDelivered ? state.DrawnMoves : Without(state.DrawnMoves, drawn),
+                UnsureMove = drawn is not null && said.IsUnsure ? UnsureMove.After(drawn, said) : null,
+            };
+            if (outcome is not SharedWriteOutcome.Written { Snapshot: var snapshot } || !current)
+            {
+                return next;
+            }
 
-        Replace(next);
+            var landed = next.SharedWritesLanded + 1;
+            return (next with { SharedWritesLanded = landed }).WithSharedReply(ReplyOf(snapshot, landed));
+        });
         loop.RefreshNow();
         RequestBoardRead();
     }
+
+    private static List<DrawnMove> Without(IReadOnlyList<DrawnMove> moves, DrawnMove? drawn) =>
+        [.. moves.Where(move => !ReferenceEquals(move, drawn))];
 
     /// <summary>Chooses the sprint the board (or agents board) shows.</summary>
     public void ChooseSprintFilter(SprintSurface surface, SprintFilter filter)

@@ -163,7 +163,7 @@ public sealed partial class ShellPresenter : IDisposable
     }
 
     private void OnHostConditionChanged(object? sender, HostCondition condition) =>
-        Post(AdoptHost);
+        Post(() => AdoptHost());
 
     private void OnCatalogConditionChanged(object? sender, CatalogCondition condition) =>
         Post(() => Replace(State.WithCatalog(condition)));

@@ -427,8 +427,8 @@ public sealed partial class ShellPresenter
     /// <summary>
     /// Sends one board gesture's command, built against the state it is sent from. On a shared board it goes
     /// through the sync host once Welsabex knows who makes it: a gesture whose account, project or card went
-    /// while it waited is not made, and says so. Else it goes to the workspace host. The board it leaves is
-    /// shown, and read again.
+    /// while it waited is not made, and says so, and the shared board is read again. Else it goes to the
+    /// workspace host. Either way the board it leaves is shown.
     /// </summary>
     private async Task SendBoardGestureAsync(
         string named,

@@ -64,7 +64,8 @@ public sealed class ProjectsTests(StandIns stand) : IClassFixture<StandIns>
         await using var shell = await Shell.StartAsync(stand);
         shell.Presenter.OpenNewProjectSheet(shared: true);
 
-        // Signing in started the sync host, so the project made on the server is bound at once.
+        // Signing in started the sync host, so once it has answered, the project made on the server is bound at once.
+        await shell.Until(state => state.Bindings == BindingKnowledge.Answered);
         await shell.Presenter.CreateProjectAsync("Launch");
 
         Assert.True(Landed(shell.State, "Launch"));

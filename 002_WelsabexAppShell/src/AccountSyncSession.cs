@@ -105,19 +105,19 @@ public sealed class AccountSyncSession : ISyncSession, IAsyncDisposable
         return new SyncOutcome.Applied(sync);
     }
 
-    /// <summary>Opens the shared board bound to <paramref name="projectId"/>.</summary>
+    /// <summary>Opens the shared board bound to <paramref name="projectId"/>, with what <paramref name="options"/> ask for beside it.</summary>
     public async Task<SharedBoardOutcome> OpenAsync(
-        SyncCredential credential, string projectId, string? itemId = null, CancellationToken cancellationToken = default)
+        SyncCredential credential, string projectId, BoardRequestOptions? options = null, CancellationToken cancellationToken = default)
     {
         SharedBoardOutcome outcome = await BoardAsync(HostOp.Open, credential,
-            (client, ct) => client.OpenAsync(credential, projectId, itemId!, ct), cancellationToken).ConfigureAwait(false);
+            (client, ct) => client.OpenAsync(credential, projectId, options ?? new BoardRequestOptions(), ct), cancellationToken).ConfigureAwait(false);
         if (outcome is SharedBoardOutcome.Loaded) OpenProjectId = projectId;
         return outcome;
     }
 
-    /// <summary>One read of the open shared board; the options' item asks for its detail.</summary>
+    /// <summary>One read of the open shared board, with what the options ask for beside it.</summary>
     public Task<SharedBoardOutcome> PollAsync(SyncCredential credential, BoardRequestOptions? options, CancellationToken cancellationToken) =>
-        BoardAsync(HostOp.Read, credential, (client, ct) => client.PollAsync(credential, options?.ItemId!, ct), cancellationToken);
+        BoardAsync(HostOp.Read, credential, (client, ct) => client.PollAsync(credential, options ?? new BoardRequestOptions(), ct), cancellationToken);
 
     /// <summary>
     /// Sends one command to the open shared board: written, or kept by the host to send again when it was not
@@ -134,6 +134,40 @@ public sealed class AccountSyncSession : ISyncSession, IAsyncDisposable
         return snapshot.Delivered is false
             ? new SharedWriteOutcome.NotDelivered(snapshot, "Saved on this device; it is sent when the server answers again.")
             : new SharedWriteOutcome.Written(snapshot);
+    }
+
+    /// <summary>The open shared project's agent board for <paramref name="query"/>.</summary>
+    public async Task<AgentBoardOutcome> AgentBoardAsync(
+        SyncCredential credential, AgentBoardQuery query, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(query);
+        (AgentBoardReply? reply, BoundaryError? error) = await CallAsync(HostOp.Read, credential,
+            (client, ct) => client.AgentBoardAsync(credential, query, null, ct), cancellationToken).ConfigureAwait(false);
+        return reply is not null ? new AgentBoardOutcome.Loaded(reply) : new AgentBoardOutcome.Refused(error!);
+    }
+
+    /// <summary>Sends one agent operation (stop, reopen, hand-over, drop-request answer) on the open shared board.</summary>
+    public Task<AgentOperationResult> AgentOperationAsync(
+        SyncCredential credential, AgentOperationRequest request, BoardRequestOptions? options, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        return OperateAsync(credential, (client, ct) => request.Match(
+            stop => client.StopAgentAsync(credential, stop.TaskId, stop.AttemptId, options!, ct),
+            reopen => client.ReopenAgentAsync(credential, reopen.TaskId, reopen.Note, options!, ct),
+            enroll => client.EnrollAgentAsync(credential, enroll.TaskId, enroll.HandOver, options!, ct),
+            release => client.ReleaseAgentAsync(credential, release.TaskId, release.Answer, release.Shown, options!, ct)),
+            cancellationToken);
+    }
+
+    /// <summary>Sends a task's route (the machine it runs on) or scope move (to tech debt, or back) on the open shared board.</summary>
+    public Task<AgentOperationResult> BriefHostWriteAsync(
+        SyncCredential credential, BriefHostWrite write, BoardRequestOptions? options, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(write);
+        return OperateAsync(credential, (client, ct) => write.Match(
+            route => client.RouteAgentAsync(credential, route.TaskId, route.Machine, options!, ct),
+            scope => client.ScopeAgentAsync(credential, scope.TaskId, scope.Change, options!, ct)),
+            cancellationToken);
     }
 
     /// <summary>The members of the open project's workspace, or null when the host knows none.</summary>
@@ -164,6 +198,23 @@ public sealed class AccountSyncSession : ISyncSession, IAsyncDisposable
         if (snapshot is null) return new SharedBoardOutcome.Refused(error!);
         Projection = snapshot.Sync;
         return new SharedBoardOutcome.Loaded(snapshot);
+    }
+
+    /// <summary>An agent operation's reply; a host that could not be reached is told apart from one that refused.</summary>
+    private async Task<AgentOperationResult> OperateAsync(
+        SyncCredential credential, Func<WelsabexSyncClient, CancellationToken, Task<AgentOperationSnapshot>> call, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(credential);
+        (AgentOperationSnapshot? reply, BoundaryError? error) = await CallAsync(HostOp.Read, credential, call, cancellationToken).ConfigureAwait(false);
+        if (reply is null)
+        {
+            return error!.Treatment == BoundaryFailureTreatment.HostUnavailable
+                ? new AgentOperationResult.Unreached(error)
+                : new AgentOperationResult.Refused(error);
+        }
+
+        Projection = reply.Snapshot?.Sync ?? Projection;
+        return new AgentOperationResult.Replied(reply);
     }
 
     /// <summary>

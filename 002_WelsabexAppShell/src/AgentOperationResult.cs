@@ -50,4 +50,40 @@ public sealed record AgentOperationAnswer(string Message, bool IsProblem, bool R
         return error.Kind is HostErrorKind.MalformedRequest or HostErrorKind.MissingCommand or HostErrorKind.MissingField
             or HostErrorKind.UnsupportedOperation or HostErrorKind.PreconditionUnmet or HostErrorKind.CommandRejected;
     }
+
+    /// <summary>
+    /// What the person is told of <paramref name="request"/>: the host's own words when it answered this
+    /// very operation coherently or refused it before acting, the failure when the host was not reached,
+    /// and otherwise that the outcome is not known.
+    /// </summary>
+    public static AgentOperationAnswer Of(AgentOperationRequest request, AgentOperationResult result)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        ArgumentNullException.ThrowIfNull(result);
+        AgentOperationAnswer unconfirmed = Unconfirmed(request);
+        return result.Match(
+            replied => replied.Reply.Operation?.Match(
+                operation => Carries(request, operation.Outcome) && operation.IsCoherent()
+                    ? new AgentOperationAnswer(operation.Message, operation.Presentation == AgentOperationPresentation.Problem,
+                        operation.Control == AgentOperationControl.Retire)
+                    : unconfirmed,
+                (_, _) => unconfirmed) ?? unconfirmed,
+            refused => SaysNothingWent(refused) || refused is { Kind: HostErrorKind.Refused, Treatment: BoundaryFailureTreatment.Definite }
+                ? new AgentOperationAnswer(refused.UserMessage, true, false)
+                : unconfirmed,
+            unreached => new AgentOperationAnswer(unreached.UserMessage, true, false));
+    }
+
+    /// <summary>The answer when what became of <paramref name="request"/> is not known: it may have happened.</summary>
+    internal static AgentOperationAnswer Unconfirmed(AgentOperationRequest request) => new(request.Match(
+        _ => BoardWords.RouteCouldntConfirm,
+        _ => BoardWords.RouteCouldntConfirm,
+        _ => HandToAgentsWords.Unconfirmed,
+        _ => DropRequestWords.Unconfirmed), true, false);
+
+    private static bool Carries(AgentOperationRequest request, AgentOperationOutcome outcome) => request.Match(
+        _ => outcome is AgentOperationOutcome.Stop,
+        _ => outcome is AgentOperationOutcome.Reopen,
+        _ => outcome is AgentOperationOutcome.Enroll,
+        _ => outcome is AgentOperationOutcome.Release);
 }

@@ -47,7 +47,8 @@ public sealed partial class ShellPresenter
             return;
         }
 
-        if (State.ShowsSharedReads && _syncLoop is not null)
+        // The account's projects, owed a read, are learned through a tick too: they say whether the project is shared.
+        if (_syncLoop is not null && (State.ShowsSharedReads || (_syncLoop.ProjectRefreshOwed && State.SignedInAccountId is not null)))
         {
             // A tick under way turns this read away; it is owed once that tick ends.
             _tickAsked |= _syncTicking;
@@ -112,9 +113,13 @@ public sealed partial class ShellPresenter
 
     /// <summary>Whether a write landed after the tick's read began, so what the tick read is already behind.</summary>
     private static bool Overtaken(SharedBoardTick tick, long writesLanded, long drawn) =>
-        throw new NotImplementedException("fill: Sync");
+        Polled(tick) is not null && drawn > writesLanded;
 
     /// <summary>What of the tick the state takes, and whether the agent board it carried stands.</summary>
+    /// <remarks>
+    /// A fresh read is taken; an abandoned, waiting or failed one keeps what is shown; a tick that rests
+    /// (no account, no shared project) shows no shared board and withdraws the agent board.
+    /// </remarks>
     private static (SharedReply reply, SharedReplyFate fate) SharedReplyAfter(
         SharedBoardTick tick,
         ShellState state,
@@ -123,27 +128,58 @@ public sealed partial class ShellPresenter
         long writesAnswered,
         bool abandoned,
         bool hasBoard,
-        SprintFilter readingFilter) =>
-        throw new NotImplementedException("fill: Sync");
+        SprintFilter readingFilter)
+    {
+        var shown = new SharedReply(state.SharedBoard, state.SharedDetail, state.HeadsUpInbox, state.SharedTechDebtDrawer,
+            state.SharedSprints, state.SharedVocabulary, state.SharedViewer, state.SharedWriteDrawn);
+        return tick is SharedBoardTick.Resting ? (SharedReply.None, SharedReplyFate.Dropped)
+            : Polled(tick) is not { } read || abandoned ? (shown, SharedReplyFate.Kept)
+            : (new SharedReply(read.Board, read.Detail, read.HeadsUp, read.TechDebtDrawer, read.Sprints, read.Vocabulary,
+                read.Viewer, writesLanded), SharedReplyFate.Read);
+    }
 
     private static SyncFreshness? FreshnessAfter(SharedBoardTick tick, SyncFreshness? before) =>
-        throw new NotImplementedException("fill: Sync");
+        tick is SharedBoardTick.Resting ? null : Polled(tick)?.Sync.Freshness ?? before;
 
     private static int? AvailableAfter(SharedBoardTick tick, int? before, bool abandoned) =>
-        throw new NotImplementedException("fill: Sync");
+        tick is SharedBoardTick.Resting ? null
+        : Polled(tick) is { } read && !abandoned ? read.Sync.AvailableCount : before;
 
     private static SyncDiagnostics? DiagnosticsAfter(SharedBoardTick tick, SyncDiagnostics? before) =>
-        throw new NotImplementedException("fill: Sync");
+        Polled(tick) is { } read ? SyncDiagnostics.From(read.Sync) : before;
 
     private static TimeSpan? SharedEditWindowAfter(SharedBoardTick tick, TimeSpan? before) =>
-        throw new NotImplementedException("fill: Sync");
+        tick is SharedBoardTick.Resting ? null : Polled(tick)?.Sync.Cadence.SharedEditCommitWindow ?? before;
 
+    /// <summary>A read makes the shared board ready; a refused one, with no board standing, makes it unavailable.</summary>
     private static BoardLoadState BoardLoadAfter(SharedBoardTick tick, ShellState next, BoardLoadState before, BoardLoadContext context) =>
-        throw new NotImplementedException("fill: Sync");
+        tick.Match(
+            _ => before,
+            step => step is PollTick.Polled ? new BoardLoadState.Ready(context)
+                : step is PollTick.Failed failed && before is not BoardLoadState.Ready
+                    ? new BoardLoadState.Unavailable(context, ReadFailure("Tasks could not be loaded.", failed.Error.Detail))
+                    : before,
+            error => before is BoardLoadState.Ready
+                ? before
+                : new BoardLoadState.Unavailable(context, ReadFailure(error.UserMessage, error.Detail)));
+
+    /// <summary>The snapshot a tick read, when it read one.</summary>
+    private static SharedBoardSnapshot? Polled(SharedBoardTick tick) =>
+        tick is SharedBoardTick.Stepped { Tick: PollTick.Polled { Snapshot: var snapshot } } ? snapshot : null;
 
     /// <summary>Folds the agent board the tick carried, when it answers the query that drove it.</summary>
+    /// <remarks>
+    /// An abandoned tick folds nothing (another read follows). A refused one leaves a board that stands,
+    /// and faults the ask that has none yet.
+    /// </remarks>
     private static ShellState AgentBoardAfterTick(ShellState next, SharedBoardTick tick, AgentBoardQuery? driven, bool abandoned) =>
-        throw new NotImplementedException("fill: Agents");
+        abandoned ? next
+        : tick.Match(
+            _ => next,
+            step => step is PollTick.Polled polled ? next.AgentBoardFolded(driven, polled.Snapshot.AgentBoard) : next,
+            error => driven is not null && driven == next.AgentQuery() && next.AgentBoard is not AppliedAgentBoard.Applied
+                ? next with { AgentBoard = new AppliedAgentBoard.Fault(error.UserMessage, AgentBoardSource.SyncSession) }
+                : next);
 
     // MARK: - Board gestures the views raise
 
@@ -171,7 +207,11 @@ public sealed partial class ShellPresenter
     public Task InvokeCapsuleActionAsync(string cardId) => throw new NotImplementedException("fill: Board");
 
     /// <summary>Moves a task to the tech-debt drawer from the card's menu.</summary>
-    public Task MoveTaskToTechDebtAsync(string taskId) => throw new NotImplementedException("fill: Board");
+    /// <remarks>The move is the sync host's scope write, on the surface whose card asked for it.</remarks>
+    public Task MoveTaskToTechDebtAsync(string taskId) =>
+        SendBriefHostWriteAsync(
+            State.TaskSurface == TaskSurface.Agents ? SprintSurface.Agents : SprintSurface.Board,
+            new BriefHostWrite.Scope(taskId, AgentScope.Relegate));
 
     /// <summary>Chooses the sprint the board (or agents board) shows.</summary>
     public void ChooseSprintFilter(SprintSurface surface, SprintFilter filter)
@@ -188,11 +228,17 @@ public sealed partial class ShellPresenter
     public void ToggleTechDebtDrawer(SprintSurface surface) =>
         Replace(State.WithUi(surface, State.Ui(surface) with { DrawerOpen = !State.Ui(surface).DrawerOpen }));
 
-    /// <summary>Switches between the You and Agents boards.</summary>
-    public void SwitchTaskSurface() =>
+    /// <summary>Switches between the You and Agents boards; the Agents board is read as it shows.</summary>
+    public void SwitchTaskSurface()
+    {
         Replace(State.CanSwitchTaskSurface
             ? State with { TaskSurface = State.TaskSurface == TaskSurface.You ? TaskSurface.Agents : TaskSurface.You }
             : State);
+        if (State.TaskSurface == TaskSurface.Agents)
+        {
+            _ = ReadAgentBoardAsync();
+        }
+    }
 
     /// <summary>Dismisses the board's write notice.</summary>
     public void DismissBoardNotice(SprintSurface surface) =>

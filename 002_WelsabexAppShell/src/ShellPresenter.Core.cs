@@ -42,7 +42,7 @@ public sealed partial class ShellPresenter : IDisposable
         _appliedApiBaseUrl = Uri.TryCreate(apiBaseUrl, UriKind.Absolute, out var url) ? url : null;
         _context = SynchronizationContext.Current;
         _availabilityNow = () => Time.GetUtcNow();
-        _syncLoop = sync is null ? null : new SharedBoardLoop(sync);
+        _syncLoop = sync is null ? null : new SharedBoardLoop(sync, SyncCredentialAsync);
         State = ShellState.Initial with
         {
             HasAuthStore = auth is not null,
@@ -162,11 +162,12 @@ public sealed partial class ShellPresenter : IDisposable
         }
     }
 
+    // Posted work may run out of order without a context, so each takes the session's condition as it is then.
     private void OnHostConditionChanged(object? sender, HostCondition condition) =>
-        Post(() => Replace(State.WithHost(condition)));
+        Post(() => Replace(State.WithHost(_session.Condition)));
 
     private void OnCatalogConditionChanged(object? sender, CatalogCondition condition) =>
-        Post(() => Replace(State.WithCatalog(condition)));
+        Post(() => Replace(State.WithCatalog(_catalog.Condition)));
 
     private void OnAuthStateChanged(object? sender, AuthSessionState auth) =>
         Post(() => AdoptAuth(auth));

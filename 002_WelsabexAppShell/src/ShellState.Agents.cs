@@ -24,9 +24,9 @@ public sealed partial record ShellState
     /// <summary>Counts agent queries, so the host can tell a newer one from an older.</summary>
     public long AgentQueryGeneration { get; init; }
 
-    /// <summary>The task a hand-over just sent to the agents, which the notice offers to show.</summary>
+    /// <summary>The task a hand-over just sent to the agents, which the notice offers to show (not one that failed).</summary>
     public bool CanShowHandedOverTask =>
-        AgentNotice is { Request: AgentOperationRequest.Enroll } && CanSwitchTaskSurface && SwitchTarget is null;
+        AgentNotice is { Request: AgentOperationRequest.Enroll, Answer.IsProblem: false } && CanSwitchTaskSurface && SwitchTarget is null;
 
     /// <summary>
     /// The agent board the shared reads ask for: the project's done window, provider and selection,
@@ -46,6 +46,15 @@ public sealed partial record ShellState
         ReferenceEquals(AgentBoard, AppliedAgentBoard.NotAsked) ? this : this with { AgentBoard = AppliedAgentBoard.NotAsked };
 
     /// <summary>Folds the agent board an operation's answer carried, when it answers the query shown.</summary>
+    /// <remarks>
+    /// A reply to another ask than the one the state makes now, or a board of another generation or
+    /// project, changes nothing; an unreadable board is a fault.
+    /// </remarks>
     public ShellState AgentBoardFolded(AgentBoardQuery? query, AgentBoardReply? reply) =>
-        throw new NotImplementedException("fill: Agents");
+        query is null || reply is null || query != AgentQuery() ? this
+        : reply.Match<ShellState>(
+            board => board.Generation == query.Generation && (board.ProjectId is null || board.ProjectId == ActiveProjectId)
+                ? this with { AgentBoard = new AppliedAgentBoard.Applied(board, AgentBoardSource.SyncSession) }
+                : this,
+            (defect, detail) => this with { AgentBoard = new AppliedAgentBoard.Fault($"{defect}: {detail}", AgentBoardSource.SyncSession) });
 }

@@ -173,6 +173,29 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
     }
 
     /// <summary>
+    /// Opens the project and answers the shared snapshot with what <paramref name="options"/> ask for beside
+    /// the board (the item's detail, the heads-up inbox, the agent board, the drawers).
+    /// </summary>
+    public Task<SharedBoardSnapshot> OpenAsync(
+        SyncCredential credential, string projectId, BoardRequestOptions options, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(credential);
+        ArgumentException.ThrowIfNullOrWhiteSpace(projectId, nameof(projectId));
+        return BoardAsync(id => HostRequest.SyncOpen(id, credential, projectId, options), cancellationToken);
+    }
+
+    /// <summary>One poll with what <paramref name="options"/> ask for beside the board.</summary>
+    public Task<SharedBoardSnapshot> PollAsync(
+        SyncCredential credential, BoardRequestOptions options, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(credential);
+        return BoardAsync(id => HostRequest.SyncPoll(id, credential, options), cancellationToken);
+    }
+
+    private async Task<SharedBoardSnapshot> BoardAsync(Func<string, HostRequest> build, CancellationToken cancellationToken) =>
+        Snapshot(await SendAsync(build, cancellationToken).ConfigureAwait(false));
+
+    /// <summary>
     /// The workspace roster.
     /// </summary>
     public async Task<SharedRoster> RosterAsync(CancellationToken cancellationToken = default) =>
@@ -195,6 +218,55 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
             id => HostRequest.SyncDispatch(id, credential, command, BoardRequestOptions.ForItem(itemId)), cancellationToken)
             .ConfigureAwait(false));
     }
+
+    /// <summary>
+    /// The open project's agent board for <paramref name="query"/>; a reply without one is a Bug error.
+    /// </summary>
+    public async Task<AgentBoardReply> AgentBoardAsync(
+        SyncCredential credential, AgentBoardQuery query, BoardRequestOptions options = null,
+        CancellationToken cancellationToken = default)
+    {
+        var response = await SendAsync(
+            id => HostRequest.SyncAgentBoard(id, credential, query, options), cancellationToken).ConfigureAwait(false);
+        return response.AgentBoard ?? throw new WelsabexHostException(
+            BoundaryError.Bug("The sync session answered an agent board read without an agent board."));
+    }
+
+    /// <summary>Stops the agent's attempt <paramref name="attemptId"/> on the task.</summary>
+    public Task<AgentOperationSnapshot> StopAgentAsync(
+        SyncCredential credential, string agentTaskId, string attemptId, BoardRequestOptions options = null,
+        CancellationToken cancellationToken = default) =>
+        OperationAsync(id => HostRequest.SyncAgentStop(id, credential, agentTaskId, attemptId, options), cancellationToken);
+
+    /// <summary>Reopens a done agent task, with the note the agent works from (none when empty).</summary>
+    public Task<AgentOperationSnapshot> ReopenAgentAsync(
+        SyncCredential credential, string agentTaskId, string note, BoardRequestOptions options = null,
+        CancellationToken cancellationToken = default) =>
+        OperationAsync(id => HostRequest.SyncAgentReopen(id, credential, agentTaskId, note, options), cancellationToken);
+
+    /// <summary>Names the machine the agent task runs on, or none.</summary>
+    public Task<AgentOperationSnapshot> RouteAgentAsync(
+        SyncCredential credential, string agentTaskId, AgentRoute route, BoardRequestOptions options = null,
+        CancellationToken cancellationToken = default) =>
+        OperationAsync(id => HostRequest.SyncAgentRoute(id, credential, agentTaskId, route, options), cancellationToken);
+
+    /// <summary>Moves the task to tech debt, or pulls it back into a sprint.</summary>
+    public Task<AgentOperationSnapshot> ScopeAgentAsync(
+        SyncCredential credential, string agentTaskId, AgentScope scope, BoardRequestOptions options = null,
+        CancellationToken cancellationToken = default) =>
+        OperationAsync(id => HostRequest.SyncAgentScope(id, credential, agentTaskId, scope, options), cancellationToken);
+
+    /// <summary>Hands the board task to the agents.</summary>
+    public Task<AgentOperationSnapshot> EnrollAgentAsync(
+        SyncCredential credential, string agentTaskId, AgentHandOver handOver, BoardRequestOptions options = null,
+        CancellationToken cancellationToken = default) =>
+        OperationAsync(id => HostRequest.SyncAgentEnroll(id, credential, agentTaskId, handOver, options), cancellationToken);
+
+    /// <summary>Answers an agent's drop request, echoing the request as it was shown.</summary>
+    public Task<AgentOperationSnapshot> ReleaseAgentAsync(
+        SyncCredential credential, string agentTaskId, AgentReleaseAnswer answer, HeadsUpDropRequest shown,
+        BoardRequestOptions options = null, CancellationToken cancellationToken = default) =>
+        OperationAsync(id => HostRequest.SyncAgentRelease(id, credential, agentTaskId, answer, options, shown), cancellationToken);
 
     /// <summary>
     /// Asks the host to quit, closes its input and waits for it to exit (bounded), then disposes it —
@@ -374,8 +446,8 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
     }
 
     /// <summary>
-    /// Every snapshot requires a sync projection; Board, Delivered, CreatedItemId and Detail are
-    /// copied as they are and may be null.
+    /// Every snapshot requires a sync projection; the board and what was asked for beside it (detail,
+    /// agent board, heads-up inbox, vocabulary, viewer, tech-debt drawer) are copied as they are and may be null.
     /// </summary>
     internal static SharedBoardSnapshot Snapshot(HostResponse response) => new()
     {
@@ -383,8 +455,23 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
         Board = response.Board,
         Delivered = response.Delivered,
         CreatedItemId = response.CreatedItemID,
-        Detail = response.Detail
+        Detail = response.Detail,
+        AgentBoard = response.AgentBoard,
+        HeadsUp = response.HeadsUp,
+        Vocabulary = response.Vocabulary,
+        Viewer = response.Viewer,
+        TechDebtDrawer = response.TechDebtDrawer
     };
+
+    /// <summary>
+    /// One agent operation: the board the host answered with and what it said of the operation
+    /// (null when the reply named none).
+    /// </summary>
+    private async Task<AgentOperationSnapshot> OperationAsync(Func<string, HostRequest> build, CancellationToken cancellationToken)
+    {
+        var response = await SendAsync(build, cancellationToken).ConfigureAwait(false);
+        return new AgentOperationSnapshot(Snapshot(response), response.AgentOperation);
+    }
 
     /// <summary>
     /// Ids count up from 1 in invariant culture, for example "1", "2", and so on; Interlocked keeps

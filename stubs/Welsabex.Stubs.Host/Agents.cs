@@ -58,7 +58,8 @@ internal static class Agents
                 Lane("In progress", shown.Where(task => task.Lane == WorkLane.InProgress), "No agent is working."),
                 new AgentDoneLane("Done", done.Count, new AgentDoneWindowChoice(window, DoneWindows),
                     done.Count == 0 ? new AgentLaneContent<AgentDoneCard>.Empty("Nothing finished in this window.") : new AgentLaneContent<AgentDoneCard>.Cards(done))),
-            selected!);
+            selected!,
+            TechDebtDrawer: [.. board.Agents.Where(task => task.Relegated).Select(Card)]);
         return new AgentBoardReply.Readable(new AgentBoard(generation, now, new AgentBoardAvailability.Ready(projectId, now.AddSeconds(30), ready)));
     }
 
@@ -79,7 +80,9 @@ internal static class Agents
                 ? (new AgentOperationOutcome.Reopen(new AgentReopenOutcome.NoLongerDone()), false, "The task is not done any more.")
                 : (new AgentOperationOutcome.Reopen(new AgentReopenOutcome.Reopened()), Report(task, WorkLane.Backlog, request.Text("reopenNote") ?? "Reopened.", now), "Reopened."),
             "syncAgentRoute" => Move(task, true, request.Node("agentRoute") as JsonObject, now),
-            "syncAgentScope" => Move(task, false, request.Node("agentScope") as JsonObject, now),
+            "syncAgentScope" => task is null && board.Items.Find(item => item.Id == taskId) is { } item
+                ? Relegate(item, request.Node("agentScope") as JsonObject)
+                : Move(task, false, request.Node("agentScope") as JsonObject, now),
             "syncAgentRelease" => Release(board, task, request.Read<AgentReleaseAnswer>("agentRelease")),
             _ => throw new HostFault(HostErrorKind.UnsupportedOperation, $"\"{op}\" is not an agent operation."),
         };
@@ -88,13 +91,14 @@ internal static class Agents
             board.EventCount++;
         }
 
-        bool answered = changed || outcome is AgentOperationOutcome.Enroll { Outcome: AgentEnrollOutcome.Changed };
+        // The offer retires exactly when the operation did what it asked; a changed hand-over is an answer that keeps it.
+        bool done = changed && outcome is not AgentOperationOutcome.Enroll { Outcome: AgentEnrollOutcome.Changed };
         return (new AgentOperation(outcome, message,
-            answered ? AgentOperationPresentation.Answer : AgentOperationPresentation.Problem,
-            answered ? AgentOperationControl.Retire : AgentOperationControl.Keep), changed);
+            done || outcome is AgentOperationOutcome.Enroll { Outcome: AgentEnrollOutcome.Changed } ? AgentOperationPresentation.Answer : AgentOperationPresentation.Problem,
+            done ? AgentOperationControl.Retire : AgentOperationControl.Keep), changed);
     }
 
-    /// <summary>A board task handed over: as owner it waits in the agents' backlog; taken first, an attempt starts at once.</summary>
+    /// <summary>A board task handed over keeps its lane; in progress, an agent's attempt starts at once.</summary>
     private static (AgentOperationOutcome, bool, string) Enroll(Board board, string taskId, AgentTask? task, AgentHandOver handOver, DateTimeOffset now)
     {
         if (handOver is AgentHandOver.Unknown || board.Items.Find(item => item.Id == taskId) is not { } item)
@@ -109,16 +113,16 @@ internal static class Agents
             return (new AgentOperationOutcome.Enroll(new AgentEnrollOutcome.Changed()), differs, "The hand-over changed.");
         }
 
-        bool first = handOver == AgentHandOver.TakeFirst;
+        bool working = item.Lane == WorkLane.InProgress;
         board.Agents.Add(new AgentTask
         {
             Id = item.Id,
             Title = item.Title,
             Summary = item.Summary,
             HandOver = handOver,
-            Lane = first ? WorkLane.InProgress : WorkLane.Backlog,
-            AttemptId = first ? Guid.NewGuid().ToString("D") : null,
-            LastReportText = first ? "An agent took it." : "Waiting for an agent.",
+            Lane = item.Lane,
+            AttemptId = working ? Guid.NewGuid().ToString("D") : null,
+            LastReportText = working ? "An agent took it." : "Waiting for an agent.",
             LastReportAt = now,
         });
         return (new AgentOperationOutcome.Enroll(new AgentEnrollOutcome.HandedOver(true)), true, "Handed to agents.");
@@ -145,6 +149,20 @@ internal static class Agents
             : Set(task.Relegated, key == "relegate", value => task.Relegated = value);
         task.LastReportAt = changed ? now : task.LastReportAt;
         return changed ? (Of(new AgentMoveOutcome.Changed()), true, "Changed.") : (Of(new AgentMoveOutcome.NotSent()), false, "Nothing to change.");
+    }
+
+    /// <summary>A board task's scope: relegated to tech debt, or pulled back in.</summary>
+    private static (AgentOperationOutcome, bool, string) Relegate(Item item, JsonObject? choice)
+    {
+        if (choice is null || choice.Count != 1)
+        {
+            throw new HostFault(HostErrorKind.MissingField, "The scope names no choice.");
+        }
+
+        bool changed = Set(item.TechDebt, choice.First().Key == "relegate", value => item.TechDebt = value);
+        return changed
+            ? (new AgentOperationOutcome.Scope(new AgentMoveOutcome.Changed()), true, item.TechDebt ? "Moved to Tech Debt." : "Back on the board.")
+            : (new AgentOperationOutcome.Scope(new AgentMoveOutcome.NotSent()), false, "Nothing to change.");
     }
 
     private static (AgentOperationOutcome, bool, string) Release(Board board, AgentTask? task, AgentReleaseAnswer answer)
@@ -203,8 +221,9 @@ internal static class Agents
             new AgentChatLine(AgentProvider.Unspecified, "Agent", new AgentChatName.Unreported("The agent has not named its chat."),
                 new AgentChatApp.None(), "No chat reported", "Where the agent works is not reported."),
             state, null!, null!, null!, $"{task.Title}, {state.Word}",
-            TechDebt: task.TechDebt ? true : null,
-            ReportedMachine: task.MachineId is { } machine ? new AgentReportedMachine(machine, machine) : null);
+            TechDebt: task.TechDebt || task.Relegated ? true : null,
+            ReportedMachine: task.MachineId is { } machine ? new AgentReportedMachine(machine, machine) : null,
+            MoveToTechDebt: task.Relegated || task.Lane == WorkLane.Done ? null : TechDebtMoveOffer.Allowed);
     }
 
     /// <summary>The selected task's detail, its times told in the reader's time zone.</summary>

@@ -95,6 +95,7 @@ internal sealed class Item
     public string? UnblocksItemId { get; set; }
     public List<string> AffectedPeople { get; set; } = [];
     public string? ClaimedBy { get; set; }
+    public bool TechDebt { get; set; }
     public DateTimeOffset CreatedAt { get; set; }
     public DateTimeOffset? UnblockedAt { get; set; }
     public List<Mark> History { get; set; } = [];

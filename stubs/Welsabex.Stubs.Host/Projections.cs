@@ -30,7 +30,10 @@ internal static class View
     /// <summary>The board bundle: columns and event count, and what the request asked for beside them.</summary>
     public static HostResponse Reply(Board board, Req request, DateTimeOffset now, string? projectId) => new()
     {
-        Board = Columns(board, now),
+        Board = Columns(board, now, request),
+        TechDebtDrawer = request.Flag("showsTechDebtDrawer")
+            ? [.. board.Items.Where(item => item.TechDebt && OnBoard(board, item)).Select(item => Card(board, item, now, null))]
+            : null,
         EventCount = board.EventCount,
         Detail = Detail(board, request.Text("itemID")),
         HeadsUp = request.Flag("headsUp") ? HeadsUp(board) : null,
@@ -39,19 +42,31 @@ internal static class View
         AgentBoard = projectId is not null && request.Node("agentBoardQuery") is JsonObject query ? Agents.Board(board, projectId, query, now) : null,
     };
 
-    public static IReadOnlyList<BoardColumn> Columns(Board board, DateTimeOffset now) =>
+    /// <summary>
+    /// The board's columns: its tasks, less those handed to agents and those in tech debt. Asked for, a card
+    /// offers the move to tech debt and the hand-over (as its owner when the viewer holds it, else taken first).
+    /// </summary>
+    public static IReadOnlyList<BoardColumn> Columns(Board board, DateTimeOffset now, Req? request = null) =>
     [
         .. Lanes.Select(lane => new BoardColumn
         {
             Id = lane.Lane,
             Title = lane.Title,
-            ActiveItems = [.. board.Items.Where(item => item.Lane == lane.Lane && item.Blocker is null).Select(item => Card(board, item, now))],
-            BlockedItems = [.. board.Items.Where(item => item.Lane == lane.Lane && item.Blocker is not null).Select(item => Card(board, item, now))],
+            ActiveItems = [.. board.Items.Where(item => item.Lane == lane.Lane && item.Blocker is null && !item.TechDebt && OnBoard(board, item)).Select(item => Card(board, item, now, request))],
+            BlockedItems = [.. board.Items.Where(item => item.Lane == lane.Lane && item.Blocker is not null && !item.TechDebt && OnBoard(board, item)).Select(item => Card(board, item, now, request))],
         }),
     ];
 
-    private static WorkItemCard Card(Board board, Item item, DateTimeOffset now) => new()
+    /// <summary>A task not handed to agents stays on the board.</summary>
+    private static bool OnBoard(Board board, Item item) => board.Agents.All(task => task.Id != item.Id);
+
+    private static WorkItemCard Card(Board board, Item item, DateTimeOffset now, Req? request) => new()
     {
+        TechDebt = item.TechDebt ? true : null,
+        CanMoveToTechDebt = request?.Flag("showsTechDebtDrawer") == true && !item.TechDebt && item.Lane != WorkLane.Done ? true : null,
+        HandToAgents = request?.Flag("showsHandToAgents") == true && !item.TechDebt && item.Lane != WorkLane.Done
+            ? item.ClaimedBy is { } holder && holder == board.ViewerPersonId ? AgentHandOver.AsOwner : AgentHandOver.TakeFirst
+            : null,
         Id = item.Id,
         Title = item.Title,
         Summary = item.Summary,

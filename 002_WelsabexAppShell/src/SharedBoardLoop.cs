@@ -1,3 +1,4 @@
+using Welsabex.Auth;
 using Welsabex.Boundary;
 
 namespace Welsabex.App.Shell;
@@ -9,17 +10,18 @@ namespace Welsabex.App.Shell;
 internal sealed class SharedBoardLoop
 {
     private readonly AccountSyncSession _sync;
-    private readonly Func<CancellationToken, Task<SyncCredential?>> _credential;
+    private readonly IAuthSessionStore? _auth;
     private SharedBoardPoller? _poller;
     private bool _projectRefreshOwed = true;
 
-    /// <param name="credential">The signed-in account's credential, or null when no one is signed in.</param>
-    public SharedBoardLoop(AccountSyncSession sync, Func<CancellationToken, Task<SyncCredential?>> credential)
+    /// <summary>What the last read asked the sync host for; writes ask for the same.</summary>
+    private BoardRequestOptions? _asked;
+
+    public SharedBoardLoop(AccountSyncSession sync, IAuthSessionStore? auth)
     {
         ArgumentNullException.ThrowIfNull(sync);
-        ArgumentNullException.ThrowIfNull(credential);
         _sync = sync;
-        _credential = credential;
+        _auth = auth;
     }
 
     /// <summary>The shared board of the open project, as last read.</summary>
@@ -34,11 +36,8 @@ internal sealed class SharedBoardLoop
     /// <summary>Access to the open project was asked for and not granted yet.</summary>
     public bool MembershipPending { get; private set; }
 
-    /// <summary>The open project is to be opened again on the next pass (none is open at first).</summary>
-    public bool ReopenOwed { get; private set; } = true;
-
-    /// <summary>The account's projects are to be read again, so the next read ticks even off a shared project.</summary>
-    public bool ProjectRefreshOwed => _projectRefreshOwed;
+    /// <summary>The open project is to be opened again on the next pass.</summary>
+    public bool ReopenOwed { get; private set; }
 
     /// <summary>Makes the next pass read the board now rather than at its cadence.</summary>
     public void RefreshNow() => _poller?.MakeDue();
@@ -59,11 +58,29 @@ internal sealed class SharedBoardLoop
         ReopenOwed = true;
     }
 
+    /// <summary>Who works on the shared board: the signed-in account's credential, or null when no one is signed in.</summary>
+    public async Task<SyncCredential?> CredentialAsync(DateTimeOffset now, CancellationToken cancellationToken = default)
+    {
+        if (_auth is null)
+        {
+            return null;
+        }
+
+        try
+        {
+            AuthSession? session = await _auth.ValidSessionAsync(now, null, cancellationToken).ConfigureAwait(true);
+            return session is null ? null : new SyncCredential(session.Tokens.AccessToken, session.User.Id.ToString());
+        }
+        catch (AuthException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>
     /// One pass: opens the active project's shared board when it is not open, else polls it when due,
     /// asking for the selected task's detail, the agent board and the sprint reading of the board.
     /// </summary>
-    /// <remarks>The account's projects are read first when a refresh is owed; the movement log has no wire of its own.</remarks>
     public async Task<SharedBoardTick> TickAsync(
         string? activeProjectId,
         bool showsSharedReads,
@@ -75,28 +92,48 @@ internal sealed class SharedBoardLoop
         SprintFilter sprintFilter,
         bool asksVocabulary)
     {
-        if (await _credential(cancellationToken).ConfigureAwait(false) is not { } credential)
+        ReopenOwed = false;
+        if (await CredentialAsync(now, cancellationToken).ConfigureAwait(true) is not { } credential)
         {
             return new SharedBoardTick.Resting(SharedBoardRest.SignedOut);
         }
 
-        // The account's projects are read once per owed refresh; a refusal fails a shared read, and only rests a local one.
-        if (_projectRefreshOwed || _sync.Projection is null)
+        if (_projectRefreshOwed)
         {
-            _projectRefreshOwed = false;
-            if (await _sync.ReconcileAsync(credential, cancellationToken).ConfigureAwait(false) is SyncOutcome.Refused refused)
+            if (await _sync.ReconcileAsync(credential, cancellationToken).ConfigureAwait(true) is SyncOutcome.Refused refused)
             {
-                return showsSharedReads ? new SharedBoardTick.Refused(refused.Error) : new SharedBoardTick.Resting(SharedBoardRest.Unavailable);
+                return new SharedBoardTick.Refused(refused.Error);
             }
+
+            _projectRefreshOwed = false;
         }
 
-        // Whether the project is shared is what the account's projects say now, which the state learns from this pass.
-        if (activeProjectId is null) return new SharedBoardTick.Resting(SharedBoardRest.NoActiveProject);
-        if (Projects?.Any(project => project.Id == activeProjectId) != true) return new SharedBoardTick.Resting(SharedBoardRest.NotShared);
-        BoardRequestOptions options = Options(selectedItemId, agentQuery, sprintFilter) with { Vocabulary = asksVocabulary };
+        if (activeProjectId is null)
+        {
+            return new SharedBoardTick.Resting(SharedBoardRest.NoActiveProject);
+        }
+
+        if (Projects?.FirstOrDefault(project => project.Id == activeProjectId) is not { } binding)
+        {
+            return new SharedBoardTick.Resting(SharedBoardRest.NotShared);
+        }
+
+        if (binding.IsSwitchable is false)
+        {
+            return new SharedBoardTick.Resting(SharedBoardRest.Unavailable);
+        }
+
+        if (!showsSharedReads)
+        {
+            // The shell learns from this pass that the project is shared; the next pass opens it.
+            ReopenOwed = true;
+            return new SharedBoardTick.Resting(SharedBoardRest.NotShowing);
+        }
+
+        BoardRequestOptions options = Options(selectedItemId, agentQuery, sprintFilter, asksVocabulary);
         if (_poller is null || _sync.OpenProjectId != activeProjectId)
         {
-            SharedBoardOutcome opened = await _sync.OpenAsync(credential, activeProjectId, options, cancellationToken).ConfigureAwait(false);
+            SharedBoardOutcome opened = await _sync.OpenAsync(credential, activeProjectId, options, cancellationToken).ConfigureAwait(true);
             if (opened is not SharedBoardOutcome.Loaded { Snapshot: var snapshot })
             {
                 return new SharedBoardTick.Refused(((SharedBoardOutcome.Refused)opened).Error);
@@ -104,64 +141,103 @@ internal sealed class SharedBoardLoop
 
             _poller = new SharedBoardPoller(_sync, snapshot.Sync);
             _poller.Seed(snapshot, now);
-            ReopenOwed = false;
-            Roster = await _sync.RosterAsync(cancellationToken).ConfigureAwait(false);
+            _asked = options;
+            Roster = await _sync.RosterAsync(cancellationToken).ConfigureAwait(true);
             return new SharedBoardTick.Stepped(new PollTick.Polled(snapshot));
         }
 
-        return new SharedBoardTick.Stepped(await _poller.TickAsync(credential, now, options, cancellationToken).ConfigureAwait(false));
+        // A read that asks for something else than the last one (another task, query or sprint) is due now.
+        if (options != _asked)
+        {
+            _poller.MakeDue();
+        }
+
+        _asked = options;
+        return new SharedBoardTick.Stepped(await _poller.TickAsync(credential, now, options, cancellationToken).ConfigureAwait(true));
     }
 
     /// <summary>Sends a Brief write that the sync host carries (a route or a scope move) and answers what came back.</summary>
-    public Task<AgentOperationResult> BriefHostWriteAsync(
+    public async Task<AgentOperationResult> BriefHostWriteAsync(
         BriefHostWrite write,
         DateTimeOffset now,
         string? selectedItemId,
         AgentBoardQuery? agentQuery,
-        SprintFilter sprintFilter) =>
-        OperateAsync(credential => _sync.BriefHostWriteAsync(credential, write, Options(selectedItemId, agentQuery, sprintFilter)));
+        SprintFilter sprintFilter)
+    {
+        ArgumentNullException.ThrowIfNull(write);
+        if (await CredentialAsync(now).ConfigureAwait(true) is not { } credential)
+        {
+            return new AgentOperationResult.Refused(SignedOut);
+        }
+
+        BoardRequestOptions options = Options(selectedItemId, agentQuery, sprintFilter, _asked?.Vocabulary ?? false);
+        return await _sync.OperateAsync(credential, (id, who) => write.Match(
+            route => HostRequest.SyncAgentRoute(id, who, route.TaskId, route.Machine, options),
+            scope => HostRequest.SyncAgentScope(id, who, scope.TaskId, scope.Change, options))).ConfigureAwait(true);
+    }
 
     /// <summary>Sends an agent operation (stop, reopen, hand-over, drop-request answer) and answers what came back.</summary>
-    public Task<AgentOperationResult> AgentOperationAsync(
+    public async Task<AgentOperationResult> AgentOperationAsync(
         AgentOperationRequest request,
         DateTimeOffset now,
         string? selectedItemId,
         AgentBoardQuery? agentQuery,
-        SprintFilter sprintFilter) =>
-        OperateAsync(credential => _sync.AgentOperationAsync(credential, request, Options(selectedItemId, agentQuery, sprintFilter)));
+        SprintFilter sprintFilter)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        if (await CredentialAsync(now).ConfigureAwait(true) is not { } credential)
+        {
+            return new AgentOperationResult.Refused(SignedOut);
+        }
+
+        BoardRequestOptions options = Options(selectedItemId, agentQuery, sprintFilter, _asked?.Vocabulary ?? false);
+        return await _sync.OperateAsync(credential, (id, who) => request.Match(
+            stop => HostRequest.SyncAgentStop(id, who, stop.TaskId, stop.AttemptId, options),
+            reopen => HostRequest.SyncAgentReopen(id, who, reopen.TaskId, reopen.Note, options),
+            enroll => HostRequest.SyncAgentEnroll(id, who, enroll.TaskId, enroll.HandOver, options),
+            release => HostRequest.SyncAgentRelease(id, who, release.TaskId, release.Answer, options, release.Shown))).ConfigureAwait(true);
+    }
 
     /// <summary>The open project's agent board for <paramref name="query"/>.</summary>
-    public async Task<AgentBoardOutcome> AgentBoardAsync(AgentBoardQuery query, CancellationToken cancellationToken = default) =>
-        await _credential(cancellationToken).ConfigureAwait(false) is { } credential
-            ? await _sync.AgentBoardAsync(credential, query, cancellationToken).ConfigureAwait(false)
+    public async Task<AgentBoardOutcome> AgentBoardAsync(AgentBoardQuery query, DateTimeOffset now) =>
+        await CredentialAsync(now).ConfigureAwait(true) is { } credential
+            ? await _sync.AgentBoardAsync(credential, query).ConfigureAwait(true)
             : new AgentBoardOutcome.Refused(SignedOut);
 
     /// <summary>Sends one board command on the shared board.</summary>
-    public async Task<SharedWriteOutcome> DispatchAsync(WorkspaceCommand command, DateTimeOffset now, CancellationToken cancellationToken = default) =>
-        await _credential(cancellationToken).ConfigureAwait(false) is { } credential
-            ? await _sync.DispatchAsync(credential, command, null, cancellationToken).ConfigureAwait(false)
+    public async Task<SharedWriteOutcome> DispatchAsync(WorkspaceCommand command, DateTimeOffset now, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(command);
+        return await CredentialAsync(now, cancellationToken).ConfigureAwait(true) is { } credential
+            ? await _sync.DispatchAsync(credential, command, _asked, cancellationToken).ConfigureAwait(true)
             : new SharedWriteOutcome.Refused(SignedOut);
+    }
 
     private static BoundaryError SignedOut => new()
     {
         Treatment = BoundaryFailureTreatment.SignInRequired,
-        UserMessage = "Sign in to Welsabex to work on shared projects.",
-        Detail = "No account is signed in; nothing was sent.",
+        UserMessage = "Sign in to change a shared project's tasks.",
+        Detail = "No account is signed in, so the sync host was not asked.",
     };
 
-    /// <summary>What a shared read or write asks for beside the board.</summary>
-    private static BoardRequestOptions Options(string? selectedItemId, AgentBoardQuery? agentQuery, SprintFilter sprintFilter) => new()
+    /// <summary>
+    /// What a shared read asks for beside the board: the task's detail, the agent board, the vocabulary while it
+    /// is worded with, the heads-up inbox, the tech-debt drawer and the sprint shown. An unreadable sprint pick
+    /// has no spelling: the pick asked before it goes instead.
+    /// </summary>
+    private BoardRequestOptions Options(string? itemId, AgentBoardQuery? agentQuery, SprintFilter sprintFilter, bool vocabulary) => new()
     {
-        ItemId = selectedItemId,
+        ItemId = itemId,
         AgentBoardQuery = agentQuery!,
-        SprintFilter = sprintFilter,
         HeadsUp = true,
-        ShowsHandToAgents = true,
+        Vocabulary = vocabulary,
         ShowsTechDebtDrawer = true,
+        ShowsBriefHeadsUp = true,
+        ShowsDropRequestDetails = true,
+        ShowsBriefProposals = true,
+        ShowsHandToAgents = true,
+        SprintFilter = sprintFilter.Match(() => false, () => false, _ => false, _ => true)
+            ? _asked?.SprintFilter ?? SprintFilter.All
+            : sprintFilter,
     };
-
-    private async Task<AgentOperationResult> OperateAsync(Func<SyncCredential, Task<AgentOperationResult>> send) =>
-        await _credential(CancellationToken.None).ConfigureAwait(false) is { } credential
-            ? await send(credential).ConfigureAwait(false)
-            : new AgentOperationResult.Refused(SignedOut);
 }

@@ -1,4 +1,3 @@
-using Welsabex.Auth;
 using Welsabex.Boundary;
 
 namespace Welsabex.App.Shell;
@@ -181,7 +180,7 @@ public sealed partial class ShellPresenter
             return;
         }
 
-        AgentBoardOutcome outcome = await _syncLoop.AgentBoardAsync(query).ConfigureAwait(true);
+        AgentBoardOutcome outcome = await _syncLoop.AgentBoardAsync(query, Time.GetUtcNow()).ConfigureAwait(true);
         if (!_boardDisposed)
         {
             Replace(outcome.Match(
@@ -314,20 +313,5 @@ public sealed partial class ShellPresenter
         Replace(settled);
         _syncLoop.RefreshNow();
         RequestBoardRead();
-    }
-
-    /// <summary>The sync host's credential for the signed-in account, or null when no one is signed in.</summary>
-    private async Task<SyncCredential?> SyncCredentialAsync(CancellationToken cancellationToken)
-    {
-        try
-        {
-            return _auth is not null && await _auth.ValidSessionAsync(Time.GetUtcNow(), null, cancellationToken).ConfigureAwait(false) is { } session
-                ? new SyncCredential(session.Tokens.AccessToken, session.User.Id.ToString())
-                : null;
-        }
-        catch (AuthException)
-        {
-            return null;
-        }
     }
 }

@@ -42,7 +42,7 @@ public sealed partial class ShellPresenter : IDisposable
         _appliedApiBaseUrl = Uri.TryCreate(apiBaseUrl, UriKind.Absolute, out var url) ? url : null;
         _context = SynchronizationContext.Current;
         _availabilityNow = () => Time.GetUtcNow();
-        _syncLoop = sync is null ? null : new SharedBoardLoop(sync, SyncCredentialAsync);
+        _syncLoop = sync is null ? null : new SharedBoardLoop(sync, auth);
         State = ShellState.Initial with
         {
             HasAuthStore = auth is not null,
@@ -162,10 +162,10 @@ public sealed partial class ShellPresenter : IDisposable
         }
     }
 
-    // Posted work may run out of order without a context, so each takes the session's condition as it is then.
     private void OnHostConditionChanged(object? sender, HostCondition condition) =>
-        Post(() => Replace(State.WithHost(_session.Condition)));
+        Post(() => AdoptHost());
 
+    // Posted work may run out of order without a context, so the catalog's condition is taken as it is then.
     private void OnCatalogConditionChanged(object? sender, CatalogCondition condition) =>
         Post(() => Replace(State.WithCatalog(_catalog.Condition)));
 

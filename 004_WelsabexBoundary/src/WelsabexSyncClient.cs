@@ -141,20 +141,20 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
     }
 
     /// <summary>
-    /// Opens the project and answers the shared snapshot for it.
+    /// Opens the project and answers the shared snapshot for it, with what <paramref name="options"/> asks for.
     /// </summary>
     public async Task<SharedBoardSnapshot> OpenAsync(
-        SyncCredential credential, string projectId, string itemId = null,
+        SyncCredential credential, string projectId, BoardRequestOptions? options = null,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(credential);
         ArgumentException.ThrowIfNullOrWhiteSpace(credential.AccessToken);
         ArgumentException.ThrowIfNullOrWhiteSpace(credential.AuthUserId);
-        // Only the project id is checked here; itemId may be null and is sent as it is.
+        // Only the project id is checked here; the options may be null and are sent as they are.
         ArgumentException.ThrowIfNullOrWhiteSpace(projectId, nameof(projectId));
 
         return Snapshot(await SendAsync(
-            id => HostRequest.SyncOpen(id, credential, projectId, BoardRequestOptions.ForItem(itemId)), cancellationToken)
+            id => HostRequest.SyncOpen(id, credential, projectId, options), cancellationToken)
             .ConfigureAwait(false));
     }
 
@@ -162,38 +162,15 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
     /// One poll and an answer: the same snapshot shape, for keeping an open board current.
     /// </summary>
     public async Task<SharedBoardSnapshot> PollAsync(
-        SyncCredential credential, string itemId = null, CancellationToken cancellationToken = default)
+        SyncCredential credential, BoardRequestOptions? options = null, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(credential);
         ArgumentException.ThrowIfNullOrWhiteSpace(credential.AccessToken);
         ArgumentException.ThrowIfNullOrWhiteSpace(credential.AuthUserId);
 
         return Snapshot(await SendAsync(
-            id => HostRequest.SyncPoll(id, credential, BoardRequestOptions.ForItem(itemId)), cancellationToken).ConfigureAwait(false));
+            id => HostRequest.SyncPoll(id, credential, options), cancellationToken).ConfigureAwait(false));
     }
-
-    /// <summary>
-    /// Opens the project and answers the shared snapshot with what <paramref name="options"/> ask for beside
-    /// the board (the item's detail, the heads-up inbox, the agent board, the drawers).
-    /// </summary>
-    public Task<SharedBoardSnapshot> OpenAsync(
-        SyncCredential credential, string projectId, BoardRequestOptions options, CancellationToken cancellationToken = default)
-    {
-        ArgumentNullException.ThrowIfNull(credential);
-        ArgumentException.ThrowIfNullOrWhiteSpace(projectId, nameof(projectId));
-        return BoardAsync(id => HostRequest.SyncOpen(id, credential, projectId, options), cancellationToken);
-    }
-
-    /// <summary>One poll with what <paramref name="options"/> ask for beside the board.</summary>
-    public Task<SharedBoardSnapshot> PollAsync(
-        SyncCredential credential, BoardRequestOptions options, CancellationToken cancellationToken = default)
-    {
-        ArgumentNullException.ThrowIfNull(credential);
-        return BoardAsync(id => HostRequest.SyncPoll(id, credential, options), cancellationToken);
-    }
-
-    private async Task<SharedBoardSnapshot> BoardAsync(Func<string, HostRequest> build, CancellationToken cancellationToken) =>
-        Snapshot(await SendAsync(build, cancellationToken).ConfigureAwait(false));
 
     /// <summary>
     /// The workspace roster.
@@ -206,7 +183,7 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
     /// detail names what the server did.
     /// </summary>
     public async Task<SharedBoardSnapshot> DispatchAsync(
-        SyncCredential credential, WorkspaceCommand command, string itemId = null,
+        SyncCredential credential, WorkspaceCommand command, BoardRequestOptions? options = null,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(credential);
@@ -215,7 +192,7 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
         ArgumentException.ThrowIfNullOrWhiteSpace(credential.AuthUserId);
 
         return Snapshot(await SendAsync(
-            id => HostRequest.SyncDispatch(id, credential, command, BoardRequestOptions.ForItem(itemId)), cancellationToken)
+            id => HostRequest.SyncDispatch(id, credential, command, options), cancellationToken)
             .ConfigureAwait(false));
     }
 
@@ -223,7 +200,7 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
     /// The open project's agent board for <paramref name="query"/>; a reply without one is a Bug error.
     /// </summary>
     public async Task<AgentBoardReply> AgentBoardAsync(
-        SyncCredential credential, AgentBoardQuery query, BoardRequestOptions options = null,
+        SyncCredential credential, AgentBoardQuery query, BoardRequestOptions? options = null,
         CancellationToken cancellationToken = default)
     {
         var response = await SendAsync(
@@ -232,41 +209,17 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
             BoundaryError.Bug("The sync session answered an agent board read without an agent board."));
     }
 
-    /// <summary>Stops the agent's attempt <paramref name="attemptId"/> on the task.</summary>
-    public Task<AgentOperationSnapshot> StopAgentAsync(
-        SyncCredential credential, string agentTaskId, string attemptId, BoardRequestOptions options = null,
-        CancellationToken cancellationToken = default) =>
-        OperationAsync(id => HostRequest.SyncAgentStop(id, credential, agentTaskId, attemptId, options), cancellationToken);
-
-    /// <summary>Reopens a done agent task, with the note the agent works from (none when empty).</summary>
-    public Task<AgentOperationSnapshot> ReopenAgentAsync(
-        SyncCredential credential, string agentTaskId, string note, BoardRequestOptions options = null,
-        CancellationToken cancellationToken = default) =>
-        OperationAsync(id => HostRequest.SyncAgentReopen(id, credential, agentTaskId, note, options), cancellationToken);
-
-    /// <summary>Names the machine the agent task runs on, or none.</summary>
-    public Task<AgentOperationSnapshot> RouteAgentAsync(
-        SyncCredential credential, string agentTaskId, AgentRoute route, BoardRequestOptions options = null,
-        CancellationToken cancellationToken = default) =>
-        OperationAsync(id => HostRequest.SyncAgentRoute(id, credential, agentTaskId, route, options), cancellationToken);
-
-    /// <summary>Moves the task to tech debt, or pulls it back into a sprint.</summary>
-    public Task<AgentOperationSnapshot> ScopeAgentAsync(
-        SyncCredential credential, string agentTaskId, AgentScope scope, BoardRequestOptions options = null,
-        CancellationToken cancellationToken = default) =>
-        OperationAsync(id => HostRequest.SyncAgentScope(id, credential, agentTaskId, scope, options), cancellationToken);
-
-    /// <summary>Hands the board task to the agents.</summary>
-    public Task<AgentOperationSnapshot> EnrollAgentAsync(
-        SyncCredential credential, string agentTaskId, AgentHandOver handOver, BoardRequestOptions options = null,
-        CancellationToken cancellationToken = default) =>
-        OperationAsync(id => HostRequest.SyncAgentEnroll(id, credential, agentTaskId, handOver, options), cancellationToken);
-
-    /// <summary>Answers an agent's drop request, echoing the request as it was shown.</summary>
-    public Task<AgentOperationSnapshot> ReleaseAgentAsync(
-        SyncCredential credential, string agentTaskId, AgentReleaseAnswer answer, HeadsUpDropRequest shown,
-        BoardRequestOptions options = null, CancellationToken cancellationToken = default) =>
-        OperationAsync(id => HostRequest.SyncAgentRelease(id, credential, agentTaskId, answer, options, shown), cancellationToken);
+    /// <summary>
+    /// Sends one agent operation on the open shared board (the request <paramref name="build"/> makes from its
+    /// id: a route, scope, stop, reopen, enroll or release): the board it leaves and what the host said of it.
+    /// </summary>
+    public async Task<AgentOperationSnapshot> OperateAsync(
+        Func<string, HostRequest> build, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(build);
+        HostResponse response = await SendAsync(build, cancellationToken).ConfigureAwait(false);
+        return new AgentOperationSnapshot(Snapshot(response), response.AgentOperation!);
+    }
 
     /// <summary>
     /// Asks the host to quit, closes its input and waits for it to exit (bounded), then disposes it —
@@ -446,8 +399,9 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
     }
 
     /// <summary>
-    /// Every snapshot requires a sync projection; the board and what was asked for beside it (detail,
-    /// agent board, heads-up inbox, vocabulary, viewer, tech-debt drawer) are copied as they are and may be null.
+    /// Every snapshot requires a sync projection; the board and what rode with it (the detail, the
+    /// vocabulary, the agent board, the viewer, the heads-up inbox, the sprint picks and the tech-debt
+    /// drawer) are copied as they are and may be null.
     /// </summary>
     internal static SharedBoardSnapshot Snapshot(HostResponse response) => new()
     {
@@ -456,22 +410,13 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
         Delivered = response.Delivered,
         CreatedItemId = response.CreatedItemID,
         Detail = response.Detail,
-        AgentBoard = response.AgentBoard,
-        HeadsUp = response.HeadsUp,
         Vocabulary = response.Vocabulary,
+        AgentBoard = response.AgentBoard,
         Viewer = response.Viewer,
-        TechDebtDrawer = response.TechDebtDrawer
+        HeadsUp = response.HeadsUp,
+        Sprints = SprintPickEcho.From(response.SprintPick, response.SprintPicker),
+        TechDebtDrawer = response.TechDebtDrawer,
     };
-
-    /// <summary>
-    /// One agent operation: the board the host answered with and what it said of the operation
-    /// (null when the reply named none).
-    /// </summary>
-    private async Task<AgentOperationSnapshot> OperationAsync(Func<string, HostRequest> build, CancellationToken cancellationToken)
-    {
-        var response = await SendAsync(build, cancellationToken).ConfigureAwait(false);
-        return new AgentOperationSnapshot(Snapshot(response), response.AgentOperation);
-    }
 
     /// <summary>
     /// Ids count up from 1 in invariant culture, for example "1", "2", and so on; Interlocked keeps

@@ -141,9 +141,10 @@ public sealed class AgentsTests(StandIns stand) : IClassFixture<StandIns>
         string id = Assert.IsType<SharedWriteOutcome.Written>(written).CreatedItemId!;
         if (handedOver)
         {
-            await shell.Sync.AgentOperationAsync(credential, new AgentOperationRequest.Enroll(id, AgentHandOver.TakeFirst, SprintFilter.All), null);
+            await shell.Sync.OperateAsync(credential, (request, who) => HostRequest.SyncAgentEnroll(request, who, id, AgentHandOver.TakeFirst));
         }
 
+        // Any read will do: the first learns that p1 is shared, and the next opens its board.
         shell.Presenter.Navigate(NavigationSection.HeadsUp);
         await shell.Until(state => state.SharedBoard is not null);
         return (shell, id);

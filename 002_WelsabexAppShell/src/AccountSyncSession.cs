@@ -136,6 +136,16 @@ public sealed class AccountSyncSession : ISyncSession, IAsyncDisposable
             : new SharedWriteOutcome.Written(snapshot);
     }
 
+    /// <summary>The open shared project's agent board for <paramref name="query"/>.</summary>
+    public async Task<AgentBoardOutcome> AgentBoardAsync(
+        SyncCredential credential, AgentBoardQuery query, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(query);
+        (AgentBoardReply? reply, BoundaryError? error) = await CallAsync(HostOp.Read, credential,
+            (client, ct) => client.AgentBoardAsync(credential, query, null, ct), cancellationToken).ConfigureAwait(false);
+        return reply is not null ? new AgentBoardOutcome.Loaded(reply) : new AgentBoardOutcome.Refused(error!);
+    }
+
     /// <summary>
     /// Sends one agent operation on the open shared board, built from the request id and the credential: what
     /// the host answered, its refusal, or that the host could not be reached.

@@ -179,6 +179,34 @@ internal sealed class SharedBoardLoop
             scope => HostRequest.SyncAgentScope(id, who, scope.TaskId, scope.Change, options))).ConfigureAwait(true);
     }
 
+    /// <summary>Sends an agent operation (stop, reopen, hand-over, drop-request answer) and answers what came back.</summary>
+    public async Task<AgentOperationResult> AgentOperationAsync(
+        AgentOperationRequest request,
+        DateTimeOffset now,
+        string? selectedItemId,
+        AgentBoardQuery? agentQuery,
+        SprintFilter sprintFilter)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        if (await CredentialAsync(now).ConfigureAwait(true) is not { } credential)
+        {
+            return new AgentOperationResult.Refused(SignedOut);
+        }
+
+        BoardRequestOptions options = Options(selectedItemId, agentQuery, sprintFilter, _asked?.Vocabulary ?? false);
+        return await _sync.OperateAsync(credential, (id, who) => request.Match(
+            stop => HostRequest.SyncAgentStop(id, who, stop.TaskId, stop.AttemptId, options),
+            reopen => HostRequest.SyncAgentReopen(id, who, reopen.TaskId, reopen.Note, options),
+            enroll => HostRequest.SyncAgentEnroll(id, who, enroll.TaskId, enroll.HandOver, options),
+            release => HostRequest.SyncAgentRelease(id, who, release.TaskId, release.Answer, options, release.Shown))).ConfigureAwait(true);
+    }
+
+    /// <summary>The open project's agent board for <paramref name="query"/>.</summary>
+    public async Task<AgentBoardOutcome> AgentBoardAsync(AgentBoardQuery query, DateTimeOffset now) =>
+        await CredentialAsync(now).ConfigureAwait(true) is { } credential
+            ? await _sync.AgentBoardAsync(credential, query).ConfigureAwait(true)
+            : new AgentBoardOutcome.Refused(SignedOut);
+
     /// <summary>Sends one board command on the shared board.</summary>
     public async Task<SharedWriteOutcome> DispatchAsync(WorkspaceCommand command, DateTimeOffset now, CancellationToken cancellationToken = default)
     {

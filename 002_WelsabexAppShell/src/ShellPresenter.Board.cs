@@ -332,8 +332,18 @@ public sealed partial class ShellPresenter
     }
 
     /// <summary>Folds the agent board the tick carried, when it answers the query that drove it.</summary>
+    /// <remarks>
+    /// An abandoned tick folds nothing (another read follows). A refused one leaves a board that stands,
+    /// and faults the ask that has none yet.
+    /// </remarks>
     private static ShellState AgentBoardAfterTick(ShellState next, SharedBoardTick tick, AgentBoardQuery? driven, bool abandoned) =>
-        throw new NotImplementedException("fill: Agents");
+        abandoned ? next
+        : tick.Match(
+            _ => next,
+            step => step is PollTick.Polled polled ? next.AgentBoardFolded(driven, polled.Snapshot.AgentBoard) : next,
+            error => driven is not null && driven == next.AgentQuery() && next.AgentBoard is not AppliedAgentBoard.Applied
+                ? next with { AgentBoard = new AppliedAgentBoard.Fault(error.UserMessage, AgentBoardSource.SyncSession) }
+                : next);
 
     // MARK: - Board gestures the views raise
 
@@ -421,11 +431,16 @@ public sealed partial class ShellPresenter
         };
     }
 
-    /// <summary>Moves a task to the tech-debt drawer from the card's menu: the sync host relegates it out of the sprints.</summary>
+    /// <summary>
+    /// Moves a task to the tech-debt drawer from the card's menu (on the You or the Agents board, whichever
+    /// shows it): the sync host relegates it out of the sprints.
+    /// </summary>
     public Task MoveTaskToTechDebtAsync(string taskId)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(taskId);
-        return SendBriefHostWriteAsync(SprintSurface.Board, new BriefHostWrite.Scope(taskId, AgentScope.Relegate));
+        return SendBriefHostWriteAsync(
+            State.TaskSurface == TaskSurface.Agents ? SprintSurface.Agents : SprintSurface.Board,
+            new BriefHostWrite.Scope(taskId, AgentScope.Relegate));
     }
 
     /// <summary>
@@ -550,11 +565,17 @@ public sealed partial class ShellPresenter
     public void ToggleTechDebtDrawer(SprintSurface surface) =>
         Replace(State.WithUi(surface, State.Ui(surface) with { DrawerOpen = !State.Ui(surface).DrawerOpen }));
 
-    /// <summary>Switches between the You and Agents boards.</summary>
-    public void SwitchTaskSurface() =>
+    /// <summary>Switches between the You and Agents boards; the Agents board is read as it shows.</summary>
+    public void SwitchTaskSurface()
+    {
         Replace(State.CanSwitchTaskSurface
             ? State with { TaskSurface = State.TaskSurface == TaskSurface.You ? TaskSurface.Agents : TaskSurface.You }
             : State);
+        if (State.TaskSurface == TaskSurface.Agents)
+        {
+            _ = ReadAgentBoardAsync();
+        }
+    }
 
     /// <summary>Dismisses the board's write notice.</summary>
     public void DismissBoardNotice(SprintSurface surface) =>

@@ -169,8 +169,9 @@ public sealed partial class ShellPresenter : IDisposable
     private void OnHostConditionChanged(object? sender, HostCondition condition) =>
         Post(() => AdoptHost());
 
+    // Posted work may run out of order without a context, so the catalog's condition is taken as it is then.
     private void OnCatalogConditionChanged(object? sender, CatalogCondition condition) =>
-        Post(() => Replace(State.WithCatalog(condition)));
+        Post(() => Replace(State.WithCatalog(_catalog.Condition)));
 
     private void OnAuthStateChanged(object? sender, AuthSessionState auth) =>
         Post(() => AdoptAuth(auth));

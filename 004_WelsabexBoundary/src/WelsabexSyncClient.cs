@@ -197,6 +197,19 @@ public sealed class WelsabexSyncClient : IAsyncDisposable
     }
 
     /// <summary>
+    /// The open project's agent board for <paramref name="query"/>; a reply without one is a Bug error.
+    /// </summary>
+    public async Task<AgentBoardReply> AgentBoardAsync(
+        SyncCredential credential, AgentBoardQuery query, BoardRequestOptions? options = null,
+        CancellationToken cancellationToken = default)
+    {
+        var response = await SendAsync(
+            id => HostRequest.SyncAgentBoard(id, credential, query, options), cancellationToken).ConfigureAwait(false);
+        return response.AgentBoard ?? throw new WelsabexHostException(
+            BoundaryError.Bug("The sync session answered an agent board read without an agent board."));
+    }
+
+    /// <summary>
     /// Sends one agent operation on the open shared board (the request <paramref name="build"/> makes from its
     /// id: a route, scope, stop, reopen, enroll or release): the board it leaves and what the host said of it.
     /// </summary>

@@ -74,7 +74,7 @@ public sealed class BoardTests(StandIns stand) : IClassFixture<StandIns>
         await shell.Until(state => state.BoardLoad is BoardLoadState.Ready && state.Host is HostCondition.Ready);
     }
 
-    [Fact(Skip = "Runs once the merge fills what the shared tick calls of Task (AdvanceCreatedTask, RestoreSelectedHeldEdit, ArmAutosave), Agents (AgentBoardAfterTick) and Projects (RefreshWorkspacesAsync).")]
+    [Fact]
     public async Task A_bound_shared_project_shows_its_board_and_a_move_lands_on_it()
     {
         await using var shell = await Shell.StartAsync(stand);

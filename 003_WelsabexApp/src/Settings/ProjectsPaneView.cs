@@ -55,6 +55,9 @@ internal sealed class ProjectsPaneView
 
     internal event Action? RenameRefusalDismissed;
 
+    /// <summary>Accept on one of the pending project invitations.</summary>
+    internal event Action<Guid>? InvitationAccepted;
+
     internal ProjectsPaneView()
     {
         _list = new StackPanel { Spacing = 4, Width = 260 };
@@ -110,6 +113,15 @@ internal sealed class ProjectsPaneView
             case ProjectsDetail.RecentlyDeleted { Value: var deleted }:
                 Deleted(deleted);
                 break;
+            case ProjectsDetail.Invitations { Invites: var invites }:
+                _detail.Children.Add(BriefFields.Line("Invitations", 17, "WelsabexInk", true));
+                foreach (Welsabex.SharedApi.PendingProjectInvite invite in invites)
+                {
+                    _detail.Children.Add(BriefFields.Line(invite.InvitedEmail, 13, "WelsabexInkSoft"));
+                    _detail.Children.Add(BriefFields.Buttons(BriefFields.Accent("Accept", true, () => InvitationAccepted?.Invoke(invite.Id))));
+                }
+
+                break;
             default:
                 _detail.Children.Add(BriefFields.Line(ProjectsDetail.Empty.Title, 17, "WelsabexInk", true));
                 _detail.Children.Add(BriefFields.Line(ProjectsDetail.Empty.Message, 13, "WelsabexInkSoft"));
@@ -133,9 +145,11 @@ internal sealed class ProjectsPaneView
     private void List(ProjectsListPresentation list)
     {
         _list.Children.Clear();
-        var invitations = BriefFields.Line($"{list.Invitations.Title}: {list.Invitations.Reason}", 12.5, "WelsabexInkMeta");
-        AutomationProperties.SetName(invitations, list.Invitations.AccessibleName);
-        _list.Children.Add(invitations);
+        if (list.Order.Contains(ProjectsPaneSelection.Invitations.Instance))
+        {
+            var invitations = new ProjectsListRow(ProjectsPaneSelection.Invitations.Instance, "Invitations", null, false, null, list.Selected == ProjectsPaneSelection.Invitations.Instance);
+            _list.Children.Add(Row(invitations));
+        }
         if (list.IsLoadingShared)
         {
             _list.Children.Add(BriefFields.Line("Loading shared projects…", 12.5, "WelsabexInkSoft"));

@@ -105,6 +105,7 @@ public sealed partial class ShellPresenter
             Replace(State.Navigated(NavigationSection.Settings));
         }
 
+        _ = ReadAccountTabAsync(tab);
         _ = RefreshSprintsSettingsAsync();
     }
 

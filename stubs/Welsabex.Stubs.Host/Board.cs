@@ -95,6 +95,7 @@ internal sealed class Item
     public string? UnblocksItemId { get; set; }
     public List<string> AffectedPeople { get; set; } = [];
     public string? ClaimedBy { get; set; }
+    public bool TechDebt { get; set; }
     public DateTimeOffset CreatedAt { get; set; }
     public DateTimeOffset? UnblockedAt { get; set; }
     public List<Mark> History { get; set; } = [];
@@ -284,7 +285,7 @@ internal sealed class Board
                 throw new HostFault(HostErrorKind.PreconditionUnmet, $"There is no person \"{personId}\".");
             }
 
-            return new Blocker { Kind = kind, What = what.Trim(), WhoPersonId = personId, WhoText = who?.Text?.Value, Since = now };
+            return new Blocker { Kind = kind, What = what, WhoPersonId = personId, WhoText = who?.Text?.Value, Since = now };
         }
 
         public (bool, string?) Create(string title, string summary, string recovery, WorkLane lane, Blocker? blocker)

@@ -30,7 +30,10 @@ internal static class View
     /// <summary>The board bundle: columns and event count, and what the request asked for beside them.</summary>
     public static HostResponse Reply(Board board, Req request, DateTimeOffset now, string? projectId) => new()
     {
-        Board = Columns(board, now),
+        Board = Columns(board, now, request),
+        TechDebtDrawer = request.Flag("showsTechDebtDrawer")
+            ? [.. board.Items.Where(item => item.TechDebt && OnBoard(board, item)).Select(item => Card(board, item, now, null))]
+            : null,
         EventCount = board.EventCount,
         Detail = Detail(board, request.Text("itemID")),
         HeadsUp = request.Flag("headsUp") ? HeadsUp(board) : null,
@@ -39,19 +42,31 @@ internal static class View
         AgentBoard = projectId is not null && request.Node("agentBoardQuery") is JsonObject query ? Agents.Board(board, projectId, query, now) : null,
     };
 
-    public static IReadOnlyList<BoardColumn> Columns(Board board, DateTimeOffset now) =>
+    /// <summary>
+    /// The board's columns: its tasks, less those handed to agents and those in tech debt. Asked for, a card
+    /// offers the move to tech debt and the hand-over (as its owner when the viewer holds it, else taken first).
+    /// </summary>
+    public static IReadOnlyList<BoardColumn> Columns(Board board, DateTimeOffset now, Req? request = null) =>
     [
         .. Lanes.Select(lane => new BoardColumn
         {
             Id = lane.Lane,
             Title = lane.Title,
-            ActiveItems = [.. board.Items.Where(item => item.Lane == lane.Lane && item.Blocker is null).Select(item => Card(board, item, now))],
-            BlockedItems = [.. board.Items.Where(item => item.Lane == lane.Lane && item.Blocker is not null).Select(item => Card(board, item, now))],
+            ActiveItems = [.. board.Items.Where(item => item.Lane == lane.Lane && item.Blocker is null && !item.TechDebt && OnBoard(board, item)).Select(item => Card(board, item, now, request))],
+            BlockedItems = [.. board.Items.Where(item => item.Lane == lane.Lane && item.Blocker is not null && !item.TechDebt && OnBoard(board, item)).Select(item => Card(board, item, now, request))],
         }),
     ];
 
-    private static WorkItemCard Card(Board board, Item item, DateTimeOffset now) => new()
+    /// <summary>A task not handed to agents stays on the board.</summary>
+    private static bool OnBoard(Board board, Item item) => board.Agents.All(task => task.Id != item.Id);
+
+    private static WorkItemCard Card(Board board, Item item, DateTimeOffset now, Req? request) => new()
     {
+        TechDebt = item.TechDebt ? true : null,
+        CanMoveToTechDebt = request?.Flag("showsTechDebtDrawer") == true && !item.TechDebt && item.Lane != WorkLane.Done ? true : null,
+        HandToAgents = request?.Flag("showsHandToAgents") == true && !item.TechDebt && item.Lane != WorkLane.Done
+            ? item.ClaimedBy is { } holder && holder == board.ViewerPersonId ? AgentHandOver.AsOwner : AgentHandOver.TakeFirst
+            : null,
         Id = item.Id,
         Title = item.Title,
         Summary = item.Summary,
@@ -239,6 +254,71 @@ internal static class View
             ],
         };
     }
+
+    /// <summary>
+    /// Momentum under the authority the app names: a local board's is factual only; a shared one without
+    /// workspace signals shows no rows; team pressure is refused either way, as no signals are served.
+    /// </summary>
+    public static MomentumGovernedProjection Governed(Board board, MomentumTimeRange range, DateTimeOffset now, JsonObject authority)
+    {
+        bool shared = authority["mode"] is JsonValue mode && mode.GetValue<string>() == "shared";
+        MomentumProjection momentum = Momentum(board, range, now);
+        string? viewer = board.Viewer?.Id;
+        List<Item> stalled = [.. board.Items.Where(item => item.Lane != WorkLane.Done && item.Blocker is not null && viewer is not null)];
+        List<Item> blockingYou = [.. stalled.Where(item => item.AffectedPeople.Contains(viewer!))];
+        List<Item> youreBlocking = [.. stalled.Where(item => item.Blocker!.WhoPersonId == viewer)];
+        return new MomentumGovernedProjection
+        {
+            Availability = shared ? MomentumAvailability.NoSignals : MomentumAvailability.NotApplicable,
+            IsFactualOnly = !shared,
+            Range = range,
+            Banner = new MomentumGovernedNotice
+            {
+                Text = momentum.HeadlineEmphasis + momentum.HeadlineRemainder,
+                Detail = momentum.DeltaSummary,
+                Tone = momentum.DeltaTone == SignalTone.Warning ? SignalTone.Regression : SignalTone.Neutral,
+            },
+            Badges = new MomentumGovernedBadges
+            {
+                TasksBlockingYou = new() { Count = blockingYou.Count, Detail = $"{blockingYou.Count} stalled" },
+                TasksYoureBlocking = new() { Count = youreBlocking.Count, Detail = $"{youreBlocking.Count} waiting on you" },
+            },
+            TasksBlockingYou = Section("Tasks blocking you", "Stalled tasks that hold you up.", blockingYou, board),
+            TasksYoureBlocking = Section("Tasks you're blocking", "Stalled tasks that wait on you.", youreBlocking, board),
+            TeamPressure = new MomentumGovernedTeamSection
+            {
+                Kind = MomentumGovernedTeamKind.Denial,
+                Notice = new() { Text = shared ? "Team pressure needs workspace momentum signals." : "Team pressure shows on shared projects.", Tone = SignalTone.Neutral },
+            },
+        };
+    }
+
+    private static MomentumGovernedTaskSection Section(string title, string detail, List<Item> items, Board board) => new()
+    {
+        Title = title,
+        Detail = detail,
+        List = items.Count == 0
+            ? new() { Kind = MomentumGovernedListKind.Empty, Notice = new() { Text = "Nothing is stalled here.", Tone = SignalTone.Neutral } }
+            : new()
+            {
+                Kind = MomentumGovernedListKind.Rows,
+                Rows =
+                [
+                    .. items.Select(item => new MomentumGovernedTaskRow
+                    {
+                        Id = item.Id,
+                        Title = item.Title,
+                        Detail = item.Blocker!.What,
+                        BandLabel = KindTitle(item.Blocker.Kind),
+                        BandTone = SignalTone.Critical,
+                        CanOpen = true,
+                        OwnerLine = Who(board, item.Blocker) ?? "No one named",
+                        WaitingLabel = $"Waiting since {item.Blocker.Since:d MMM}",
+                        AccessibilityLabel = $"{item.Title}: {KindTitle(item.Blocker.Kind)}",
+                    }),
+                ],
+            },
+    };
 
     private static MomentumFlowRow FlowRow(Board board, Item item, DateTimeOffset firstDay, int days, DateTimeOffset now) => new()
     {

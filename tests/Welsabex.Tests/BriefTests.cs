@@ -140,7 +140,7 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
     private static string[] Titles(ShellState state) =>
         [.. BoardSprintPresentation.Dressed(BoardPresentation.For(state), state).Columns.SelectMany(column => column.ActiveCards).Select(card => card.Title)];
 
-    [Fact(Skip = "Runs once the merge brings Board's shared tick (SharedBoardLoop and the sync client's board options) and Agents' tech-debt moves on the host stand-in.")]
+    [Fact]
     public async Task The_card_menu_moves_a_task_to_a_sprint_and_sets_its_kind()
     {
         var (shell, sprint, tasks) = await SprintBoardAsync("Write the plan");
@@ -158,7 +158,7 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         Assert.Null(shown.BoardUi.Notice);
     }
 
-    [Fact(Skip = "Runs once the merge brings Board's shared tick (SharedBoardLoop and the sync client's board options) and Agents' tech-debt moves on the host stand-in.")]
+    [Fact]
     public async Task The_board_shows_the_sprint_picked_and_a_task_is_pulled_out_of_tech_debt_into_it()
     {
         var (shell, sprint, tasks) = await SprintBoardAsync("In the sprint", "Someday");

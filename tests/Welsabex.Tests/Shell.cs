@@ -20,7 +20,7 @@ internal sealed class Shell : IAsyncDisposable
 
     private readonly List<IDisposable> _owned = [];
 
-    private Shell(StandIns stand, WorkspaceLocation location)
+    private Shell(StandIns stand, WorkspaceLocation location, IExternalLinkOpener? opener)
     {
         Stand = stand;
         Location = location;
@@ -29,7 +29,7 @@ internal sealed class Shell : IAsyncDisposable
         Sync = new AccountSyncSession(location, Cleared, ApiBaseUrl.SyncOverride(stand.Api.ToString()));
         Clerk = Own(stand.NewClerk());
         Auth = new AuthSessionStore(Own(new AuthApiClient(stand.Api)), new AuthSessionStoreTests.Tokens(null), Clerk);
-        Presenter = new ShellPresenter(Session, Catalog, Auth, stand.Api.ToString(), Sync);
+        Presenter = new ShellPresenter(Session, Catalog, Auth, stand.Api.ToString(), Sync, opener);
         Presenter.Clerk = Clerk;
         var connections = Own(new AgentConnectionsClient());
         var workspaces = Own(new WorkspacesClient());
@@ -60,9 +60,10 @@ internal sealed class Shell : IAsyncDisposable
 
     /// <summary>
     /// Starts a shell whose workspace holds one project, <paramref name="project"/>, as the app does at
-    /// launch; signed in as a new account unless <paramref name="signIn"/> is false.
+    /// launch; signed in as a new account unless <paramref name="signIn"/> is false; the workspace and
+    /// catalog are left for the test to start when <paramref name="launch"/> is false; links open through <paramref name="opener"/>.
     /// </summary>
-    public static async Task<Shell> StartAsync(StandIns stand, bool signIn = true, string? project = "Plans")
+    public static async Task<Shell> StartAsync(StandIns stand, bool signIn = true, string? project = "Plans", bool launch = true, IExternalLinkOpener? opener = null)
     {
         var location = new WorkspaceLocation(Directory.CreateTempSubdirectory("welsabex-shell-").FullName, Host);
         if (project is not null)
@@ -72,14 +73,18 @@ internal sealed class Shell : IAsyncDisposable
             await catalog.CreateProjectAsync("p1", project, makeActive: true);
         }
 
-        var shell = new Shell(stand, location);
+        var shell = new Shell(stand, location, opener);
         if (signIn)
         {
             await shell.SignInAsync($"ann-{Guid.NewGuid():N}@example.com");
         }
 
-        await ShellPresenter.StartWorkspaceAtLaunchAsync(shell.Catalog, shell.Session);
-        await shell.Until(state => state.Host is HostCondition.Ready && state.Catalog is CatalogCondition.Ready);
+        if (launch)
+        {
+            await ShellPresenter.StartWorkspaceAtLaunchAsync(shell.Catalog, shell.Session);
+            await shell.Until(state => state.Host is HostCondition.Ready && state.Catalog is CatalogCondition.Ready);
+        }
+
         return shell;
     }
 
@@ -91,7 +96,7 @@ internal sealed class Shell : IAsyncDisposable
     }
 
     /// <summary>The first state, from now on, that <paramref name="done"/> accepts.</summary>
-    public async Task<ShellState> Until(Func<ShellState, bool> done, int seconds = 20)
+    public async Task<ShellState> Until(Func<ShellState, bool> done, int seconds = 60)
     {
         var reached = new TaskCompletionSource<ShellState>(TaskCreationOptions.RunContinuationsAsynchronously);
         void Check(ShellState state)

@@ -35,7 +35,7 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
     private static BriefPagePresentation Page(ShellState state) => BriefPagePresentation.From(state.Brief, DateTimeOffset.UtcNow);
 
     [Fact]
-    public async Task The_Brief_page_reads_and_a_section_is_edited()
+    public Task The_Brief_page_reads_and_a_section_is_edited() => Shell.OnOneThread(async () =>
     {
         var (shell, _) = await BriefAsync(sprints: false);
         await using var _ = shell;
@@ -52,10 +52,10 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         var section = Page(read).Section!;
         Assert.Equal("Small changes", Assert.Single(((BriefSection.HouseRules)section.Read!).Rules));
         Assert.True(section.CanEdit);
-    }
+    });
 
     [Fact]
-    public async Task A_sprint_is_started_edited_ended_and_reopened()
+    public Task A_sprint_is_started_edited_ended_and_reopened() => Shell.OnOneThread(async () =>
     {
         var (shell, _) = await BriefAsync(sprints: true);
         await using var _ = shell;
@@ -84,10 +84,10 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         presenter.ChangeReopenEnd(sprint.Ends);
         await presenter.ConfirmSprintAsync();
         await shell.Until(state => state.Brief.Confirm is null && state.Brief.Read!.Open(sprint.Id)?.Ends == sprint.Ends);
-    }
+    });
 
     [Fact]
-    public async Task Work_in_sprints_is_turned_on_with_Sprint_One_and_an_agent_may_propose()
+    public Task Work_in_sprints_is_turned_on_with_Sprint_One_and_an_agent_may_propose() => Shell.OnOneThread(async () =>
     {
         await using var shell = await Shell.StartAsync(stand);
         await ShareAsync(shell);
@@ -109,7 +109,7 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         Assert.True(shell.State.SprintsSettings.ChoosingProposers);
         await presenter.TickRuleAgentAsync(false, agent, true);
         await shell.Until(state => state.SprintsSettings.Settings?.Propose == new AgentRule.Listed([agent]));
-    }
+    });
 
     /// <summary>
     /// A shared project working in sprints, with Sprint 1 open, whose board the presenter reads with the
@@ -141,7 +141,7 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         [.. BoardSprintPresentation.Dressed(BoardPresentation.For(state), state).Columns.SelectMany(column => column.ActiveCards).Select(card => card.Title)];
 
     [Fact]
-    public async Task The_card_menu_moves_a_task_to_a_sprint_and_sets_its_kind()
+    public Task The_card_menu_moves_a_task_to_a_sprint_and_sets_its_kind() => Shell.OnOneThread(async () =>
     {
         var (shell, sprint, tasks) = await SprintBoardAsync("Write the plan");
         await using var _ = shell;
@@ -156,10 +156,10 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         var shown = await shell.Until(state => BoardSprintPresentation.CardBrief(state, tasks[0]) is { KindTitle: "Bug" } && Titles(state).Contains("Write the plan")
             && state.SharedSprints?.Pick == SprintFilter.Sprint(sprint));
         Assert.Null(shown.BoardUi.Notice);
-    }
+    });
 
     [Fact]
-    public async Task The_board_shows_the_sprint_picked_and_a_task_is_pulled_out_of_tech_debt_into_it()
+    public Task The_board_shows_the_sprint_picked_and_a_task_is_pulled_out_of_tech_debt_into_it() => Shell.OnOneThread(async () =>
     {
         var (shell, sprint, tasks) = await SprintBoardAsync("In the sprint", "Someday");
         await using var _ = shell;
@@ -185,10 +185,10 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         // The strip's sprint leads to the Brief.
         presenter.OpenBriefPage();
         Assert.True(shell.State.ShowsBrief);
-    }
+    });
 
     [Fact]
-    public async Task An_edit_that_met_a_colleagues_change_is_rebased_or_held_for_a_choice()
+    public Task An_edit_that_met_a_colleagues_change_is_rebased_or_held_for_a_choice() => Shell.OnOneThread(async () =>
     {
         var (shell, target) = await BriefAsync(sprints: false);
         await using var _ = shell;
@@ -217,10 +217,10 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         presenter.ChooseBriefConflict(BriefSectionKey.Impact, BriefConflictChoice.Mine);
         await presenter.SubmitBriefEditAsync();
         await shell.Until(state => state.Brief.Edit is null && state.Brief.Read!.Sections.Impact.Text == "Mine");
-    }
+    });
 
     [Fact]
-    public async Task A_refused_sprint_write_is_told_where_it_was_made()
+    public Task A_refused_sprint_write_is_told_where_it_was_made() => Shell.OnOneThread(async () =>
     {
         var (shell, target) = await BriefAsync(sprints: true);
         await using var _ = shell;
@@ -255,7 +255,7 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         var refused = await shell.Until(state => state.Brief.Confirm is { IsSending: false, Message: not null });
         Assert.NotEqual(asked, refused.Brief.Confirm!.CommandId);
         Assert.NotNull(refused.Brief.Read!.Closed(first));
-    }
+    });
 
     [Fact]
     public void A_held_sprint_write_waits_longer_each_time_and_ends_when_its_task_stays_gone()

@@ -102,11 +102,36 @@ public sealed partial class ShellPresenter : IDisposable
     /// <summary>Opens a consent callback in the browser.</summary>
     public IRawLinkOpener? ConsentLinkOpener { get; set; }
 
-    /// <summary>The device's memory of sprint picks; none keeps them for the session only.</summary>
-    public SprintPickStore? SprintPickStore { get; set; }
+    /// <summary>The device's memory of sprint picks, read when it is handed over; none keeps them for the session only.</summary>
+    public SprintPickStore? SprintPickStore
+    {
+        get => _sprintPickStore;
+        set
+        {
+            _sprintPickStore = value;
+            if (value is not null)
+            {
+                Replace((State with { SprintPicks = value.Load() }).SprintsPicked());
+            }
+        }
+    }
 
-    /// <summary>The device's memory of sprint writes still to confirm.</summary>
-    public HeldSprintWriteStore? HeldSprintWriteStore { get; set; }
+    /// <summary>The device's memory of sprint writes still to confirm, read when it is handed over.</summary>
+    public HeldSprintWriteStore? HeldSprintWriteStore
+    {
+        get => _heldSprintWriteStore;
+        set
+        {
+            _heldSprintWriteStore = value;
+            if (value is not null)
+            {
+                Replace(State with { HeldSprintWrites = value.Load() });
+            }
+        }
+    }
+
+    private SprintPickStore? _sprintPickStore;
+    private HeldSprintWriteStore? _heldSprintWriteStore;
 
     // MARK: - Launch
 

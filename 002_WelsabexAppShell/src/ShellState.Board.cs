@@ -216,14 +216,26 @@ public sealed partial record ShellState
             return this;
         }
 
+        // The choice is remembered for this account, project and surface.
+        var picks = SignedInAccountId is { } account && ActiveProjectId is { } project
+            ? SprintPicks.With(new SprintPickKey(account, project, surface), filter)
+            : SprintPicks;
         return surface == SprintSurface.Board
             ? this with
             {
                 BoardSprintFilter = filter,
+                SprintPicks = picks,
                 Creating = Creating is { Unlanded: not null } creating ? creating with { BoardSprintChosenAfterSubmit = true } : Creating,
             }
-            : this with { AgentsSprintFilter = filter };
+            : this with { AgentsSprintFilter = filter, SprintPicks = picks };
     }
+
+    /// <summary>The sprints this account last picked on the active project's surfaces (All where it picked none).</summary>
+    public ShellState SprintsPicked() => this with
+    {
+        BoardSprintFilter = SprintPicks.For(SignedInAccountId!, ActiveProjectId!, SprintSurface.Board),
+        AgentsSprintFilter = SprintPicks.For(SignedInAccountId!, ActiveProjectId!, SprintSurface.Agents),
+    };
 
     /// <summary>The Brief the board's sprint strip needs read, when the shared project's has not been.</summary>
     public BoardBriefNeed? BoardBriefWanted =>

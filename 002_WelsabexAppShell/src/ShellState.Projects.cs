@@ -133,7 +133,10 @@ public sealed partial record ShellState
         HeadsUpInbox = host is HostCondition.Ready { Board.HeadsUp: { } inbox } && !IsActiveProjectShared ? inbox : HeadsUpInbox,
     };
 
-    public ShellState WithCatalog(CatalogCondition catalog) => Catalog == catalog ? this : this with { Catalog = catalog };
+    /// <summary>The catalog as read; another active project shows the sprints this account last picked on it.</summary>
+    public ShellState WithCatalog(CatalogCondition catalog) =>
+        Catalog == catalog ? this
+        : this with { Catalog = catalog } is var next && next.ActiveProjectId != ActiveProjectId ? next.SprintsPicked() : next;
 
     public ShellState WithSharedProjects(IReadOnlyList<SharedProjectSync>? projects) =>
         projects is null || ReferenceEquals(projects, SharedProjects) ? this : this with { SharedProjects = projects };

@@ -1,4 +1,3 @@
-using System.Collections.Immutable;
 using Welsabex.App.Shell;
 using Welsabex.Boundary;
 using Welsabex.SharedApi;
@@ -255,6 +254,19 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         var refused = await shell.Until(state => state.Brief.Confirm is { IsSending: false, Message: not null });
         Assert.NotEqual(asked, refused.Brief.Confirm!.CommandId);
         Assert.NotNull(refused.Brief.Read!.Closed(first));
+    });
+
+    [Fact]
+    public Task An_answer_to_a_proposal_no_longer_there_is_refused_in_words() => Shell.OnOneThread(async () =>
+    {
+        await using var shell = await Shell.StartAsync(stand);
+        var target = await ShareAsync(shell);
+        var proposal = Guid.NewGuid();
+
+        await shell.Presenter.AnswerProposalAsync(proposal, ProposalAnswer.Accept);
+
+        var refused = Assert.IsType<ProposalAnswerState.Refused>(shell.State.ProposalAnswers.For(target, proposal));
+        Assert.Equal("This proposal is no longer there.", refused.Message);
     });
 
     [Fact]

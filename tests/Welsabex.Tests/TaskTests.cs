@@ -115,7 +115,8 @@ public sealed class TaskTests(StandIns stand) : IClassFixture<StandIns>
         presenter.EditTaskText("Mine", string.Empty);
         await shell.Session.DispatchAsync(WorkspaceCommand.ForUpdateWorkItemText(WorkspaceCommand.NewCommandId(), id, "Theirs", string.Empty));
         presenter.Navigate(NavigationSection.HeadsUp);
-        await shell.Until(state => state.SelectedCard?.Title == "Theirs");
+        // The retitle's board comes without the task's detail; the read the Heads Up page asks brings it.
+        await shell.Until(state => state.SelectedCard?.Title == "Theirs" && Relationships(state) is { IsAwaitingDetail: false });
         await presenter.LeaveEditorAsync();
         var handedBack = Assert.Single(shell.State.RefusedEdits);
         Assert.Equal(("Mine", true), (handedBack.Text, handedBack.Overtaken));

@@ -30,6 +30,7 @@ internal sealed partial class MainWindow
         _newProject.SprintOne.ImpactChanged += _presenter.ChangeNewProjectSprintImpact;
         _newProject.SprintOne.DatesChanged += _presenter.ChangeNewProjectSprintDates;
         _newProject.SprintOne.PresetChosen += _presenter.ChooseNewProjectSprintPreset;
+        _newProject.SprintOne.UnfinishedToggled += _presenter.TickNewProjectUnfinishedTasks;
 
         _settings.Projects.RowSelected += _presenter.SelectProjectsRow;
         _settings.Projects.ActionChosen += (workspaceId, kind) => _ = _presenter.ChooseProjectActionAsync(workspaceId, kind);

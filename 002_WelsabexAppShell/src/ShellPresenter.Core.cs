@@ -43,7 +43,7 @@ public sealed partial class ShellPresenter : IDisposable
         _context = SynchronizationContext.Current;
         _availabilityNow = () => Time.GetUtcNow();
         _sync = sync;
-        _syncLoop = sync is null ? null : new SharedBoardLoop(sync);
+        _syncLoop = sync is null ? null : new SharedBoardLoop(sync, auth);
         State = ShellState.Initial with
         {
             HasAuthStore = auth is not null,
@@ -167,10 +167,11 @@ public sealed partial class ShellPresenter : IDisposable
     }
 
     private void OnHostConditionChanged(object? sender, HostCondition condition) =>
-        Post(() => Replace(State.WithHost(condition)));
+        Post(() => AdoptHost());
 
+    // Posted work may run out of order without a context, so the catalog's condition is taken as it is then.
     private void OnCatalogConditionChanged(object? sender, CatalogCondition condition) =>
-        Post(() => Replace(State.WithCatalog(condition)));
+        Post(() => Replace(State.WithCatalog(_catalog.Condition)));
 
     private void OnAuthStateChanged(object? sender, AuthSessionState auth) =>
         Post(() => AdoptAuth(auth));

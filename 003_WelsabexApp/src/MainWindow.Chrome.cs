@@ -17,7 +17,19 @@ internal sealed partial class MainWindow
 
         _switcher.ProjectChosen += id => _ = _presenter.SwitchToProjectAsync(id);
         _switcher.Dismissed += () => _presenter.ShowSwitcher(false);
+        _switcher.RetryRequested += () => _ = _presenter.RetryCatalogAsync();
         _newProject.ConfirmSubmitted += name => _ = _presenter.CreateProjectAsync(name);
+        _newProject.Dismissed += _presenter.DismissNewProjectSheet;
+        _newProject.DemoRequested += () => _ = _presenter.StartIntroductionAsync();
+        _newProject.AgentsToggled += _presenter.SetNewProjectAgents;
+        _newProject.SprintsToggled += _presenter.SetNewProjectSprints;
+        _newProject.AgentsConfirmed += () => _ = _presenter.ConfirmNewProjectAgentsAsync();
+        _newProject.AgentsCancelled += _presenter.CancelNewProjectAgents;
+        _newProject.SprintOne.GoalChanged += _presenter.ChangeNewProjectSprintGoal;
+        _newProject.SprintOne.ImpactChanged += _presenter.ChangeNewProjectSprintImpact;
+        _newProject.SprintOne.DatesChanged += _presenter.ChangeNewProjectSprintDates;
+        _newProject.SprintOne.PresetChosen += _presenter.ChooseNewProjectSprintPreset;
+        _newProject.SprintOne.UnfinishedToggled += _presenter.TickNewProjectUnfinishedTasks;
 
         _overlay.Register<AgentTaskSheetOverlay, AgentTaskSheetPresentation>(AgentTaskSheetPresentation.For, _agentSheet);
         _overlay.Register<ConnectSheetOverlay, ConnectSheetPresentation>(ConnectSheetPresentation.For, _connectSheet);

@@ -14,7 +14,13 @@ internal sealed partial class MainWindow
         _spotlight.UseTargetElements(TargetElement);
         _spotlight.UseTargets(TargetFrame);
         _spotlight.TrapFocusWithin(_root);
+        _spotlight.Invoked += action => _ = _presenter.InvokeCoachActionAsync(action);
+        _spotlight.DismissRequested += _presenter.DismissCoach;
+        _spotlight.RestoreRequested += _presenter.RestoreCoach;
+        _spotlight.LeaveRequested += () => _ = _presenter.LeaveIntroductionAsync();
     }
+
+    private void RenderIntroduction(ShellState state) => _spotlight.Render(state.CoachStep, state.CoachVisibility);
 
     /// <summary>
     /// The live element a coach step points at: the sidebar's rows, the board, the inspector (the task's story

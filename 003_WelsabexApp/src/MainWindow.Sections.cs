@@ -46,7 +46,15 @@ internal sealed partial class MainWindow
         _settings.Profile.SignIn.CodeSubmitted += code => _ = _presenter.VerifySignInCodeAsync(code);
         _settings.General.CelebrateDoneClearToggled += _presenter.SetCelebrateDoneClear;
         _settings.General.UpdateActionRequested += action => _ = _updates.RequestAsync(action);
+        _settings.Projects.RowSelected += _presenter.SelectProjectsRow;
         _settings.Projects.SwitchRequested += projectId => _ = _presenter.SwitchToProjectAsync(projectId);
+        _settings.Projects.ActionChosen += (workspaceId, kind) => _ = _presenter.ChooseProjectActionAsync(workspaceId, kind);
+        _settings.Projects.ActionConfirmed += (_, _, choice) => _ = _presenter.ConfirmProjectActionAsync(choice);
+        _settings.Projects.ActionCancelled += _presenter.CancelProjectAction;
+        _settings.Projects.InviteRequested += (workspaceId, email) => _ = _presenter.InviteToProjectAsync(workspaceId, email);
+        _settings.Projects.RestoreRequested += workspaceId => _ = _presenter.RestoreProjectAsync(workspaceId);
+        _settings.Projects.InvitationAccepted += inviteId => _ = _presenter.AcceptProjectInvitationAsync(inviteId);
+        _settings.Projects.NewProjectRequested += () => _presenter.OpenNewProjectSheet(shared: true);
         _settings.Projects.ReportingTurnOnRequested += workspaceId =>
         {
             // The pane's reporting group is the workspace's first project's.

@@ -95,8 +95,17 @@ internal sealed partial class MainWindow
         _agents.DoneWindowChosen += _presenter.ChooseAgentDoneWindow;
         _agents.NoticeDismissed += _presenter.DismissAgentNotice;
         _agents.MoveToTechDebtRequested += taskId => _ = _presenter.MoveTaskToTechDebtAsync(taskId);
+        _agents.RouteRequested += (taskId, machine) => _ = _presenter.RouteAgentTaskAsync(taskId, machine);
         _agents.Inspector.ExpandRequested += _presenter.ExpandAgentTask;
         _agents.Inspector.CloseDetailsRequested += () => _presenter.SelectAgentTask(null);
+        _agents.Inspector.ActionRequested += taskId => _presenter.RequestAgentAction(taskId);
+        _agentSheet.Detail.ActionRequested += taskId => _presenter.RequestAgentAction(taskId, fromSheet: true);
+        foreach (var detail in new[] { _agents.Inspector, _agentSheet.Detail })
+        {
+            detail.RespondRequested += _presenter.RespondToAgentRequest;
+            detail.OpenRequested += _presenter.OpenAgentDetailTarget;
+            detail.OutputRequested += (taskId, url) => _ = _presenter.OpenAgentOutputAsync(taskId, url);
+        }
     }
 
     /// <summary>The task editor's events, the same from the pane and the expanded stage; the creator's

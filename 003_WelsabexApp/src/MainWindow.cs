@@ -227,7 +227,7 @@ internal sealed partial class MainWindow : Window
         RenderChrome(state, now);
         RenderWork(state, now);
         RenderSections(state, now);
-        RenderPending(state);
+        RenderIntroduction(state);
         if (AgentNoticePresentation.For(state) is { } notice)
         {
             _announcer.Observe(notice);
@@ -251,7 +251,4 @@ internal sealed partial class MainWindow : Window
     /// <summary>Joins the views' events to presenter entry points the domain partials are still adding
     /// (MainWindow.Pending.cs, kept out of the build until they land).</summary>
     partial void JoinPending();
-
-    /// <summary>Draws what reads state members the domain partials are still adding.</summary>
-    partial void RenderPending(ShellState state);
 }

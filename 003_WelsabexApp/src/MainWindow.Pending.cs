@@ -1,0 +1,13 @@
+namespace Welsabex.App;
+
+// The joins to presenter entry points that the brief work is adding (named as on its branch). Kept out of the
+// build (Welsabex.App.csproj) until those entry points are on this branch.
+internal sealed partial class MainWindow
+{
+    /// <summary>Brief: the tech-debt drawer's close and pull, on the surface it is open over.</summary>
+    partial void JoinPending()
+    {
+        _drawer.CloseRequested += () => _presenter.CloseTechDebtDrawer(SprintSurfaceOf(_presenter.State));
+        _drawer.PullRequested += (taskId, sprint) => _ = _presenter.PullFromTechDebtAsync(SprintSurfaceOf(_presenter.State), taskId, sprint);
+    }
+}

@@ -164,6 +164,15 @@ public sealed partial class ShellPresenter
             : State with { SignIn = State.SignIn with { IsWorking = false, Error = new AuthException(error).Message } });
     }
 
+    /// <summary>Goes back to the email step from the code step, keeping the typed address.</summary>
+    public void StartSignInOver()
+    {
+        if (State.SignIn is { Stage: SignInStage.CollectingCode, IsWorking: false })
+        {
+            Replace(State with { SignIn = State.SignIn with { Stage = SignInStage.CollectingEmail.Instance, Code = string.Empty, Error = null } });
+        }
+    }
+
     /// <summary>
     /// The session restore the app started at launch: its error, if any, is shown. A fresh install
     /// has no stored session, which reads as signed out with nothing to say.

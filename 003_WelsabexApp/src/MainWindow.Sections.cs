@@ -44,6 +44,7 @@ internal sealed partial class MainWindow
         _settings.Profile.SaveRequested += () => _ = _presenter.SaveProfileNameAsync();
         _settings.Profile.SignIn.CodeRequested += email => _ = _presenter.StartSignInAsync(email);
         _settings.Profile.SignIn.CodeSubmitted += code => _ = _presenter.VerifySignInCodeAsync(code);
+        _settings.Profile.SignIn.StartOverRequested += _presenter.StartSignInOver;
         _settings.General.CelebrateDoneClearToggled += _presenter.SetCelebrateDoneClear;
         _settings.General.UpdateActionRequested += action => _ = _updates.RequestAsync(action);
         _settings.Projects.RowSelected += _presenter.SelectProjectsRow;

@@ -34,7 +34,7 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
     private static BriefPagePresentation Page(ShellState state) => BriefPagePresentation.From(state.Brief, DateTimeOffset.UtcNow);
 
     [Fact]
-    public Task The_Brief_page_reads_and_a_section_is_edited() => Shell.OnOneThread(async () =>
+    public async Task The_Brief_page_reads_and_a_section_is_edited()
     {
         var (shell, _) = await BriefAsync(sprints: false);
         await using var _ = shell;
@@ -51,10 +51,10 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         var section = Page(read).Section!;
         Assert.Equal("Small changes", Assert.Single(((BriefSection.HouseRules)section.Read!).Rules));
         Assert.True(section.CanEdit);
-    });
+    }
 
     [Fact]
-    public Task A_sprint_is_started_edited_ended_and_reopened() => Shell.OnOneThread(async () =>
+    public async Task A_sprint_is_started_edited_ended_and_reopened()
     {
         var (shell, _) = await BriefAsync(sprints: true);
         await using var _ = shell;
@@ -83,10 +83,10 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         presenter.ChangeReopenEnd(sprint.Ends);
         await presenter.ConfirmSprintAsync();
         await shell.Until(state => state.Brief.Confirm is null && state.Brief.Read!.Open(sprint.Id)?.Ends == sprint.Ends);
-    });
+    }
 
     [Fact]
-    public Task Work_in_sprints_is_turned_on_with_Sprint_One_and_an_agent_may_propose() => Shell.OnOneThread(async () =>
+    public async Task Work_in_sprints_is_turned_on_with_Sprint_One_and_an_agent_may_propose()
     {
         await using var shell = await Shell.StartAsync(stand);
         await ShareAsync(shell);
@@ -108,7 +108,7 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         Assert.True(shell.State.SprintsSettings.ChoosingProposers);
         await presenter.TickRuleAgentAsync(false, agent, true);
         await shell.Until(state => state.SprintsSettings.Settings?.Propose == new AgentRule.Listed([agent]));
-    });
+    }
 
     /// <summary>
     /// A shared project working in sprints, with Sprint 1 open, whose board the presenter reads with the
@@ -140,7 +140,7 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         [.. BoardSprintPresentation.Dressed(BoardPresentation.For(state), state).Columns.SelectMany(column => column.ActiveCards).Select(card => card.Title)];
 
     [Fact]
-    public Task The_card_menu_moves_a_task_to_a_sprint_and_sets_its_kind() => Shell.OnOneThread(async () =>
+    public async Task The_card_menu_moves_a_task_to_a_sprint_and_sets_its_kind()
     {
         var (shell, sprint, tasks) = await SprintBoardAsync("Write the plan");
         await using var _ = shell;
@@ -155,10 +155,10 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         var shown = await shell.Until(state => BoardSprintPresentation.CardBrief(state, tasks[0]) is { KindTitle: "Bug" } && Titles(state).Contains("Write the plan")
             && state.SharedSprints?.Pick == SprintFilter.Sprint(sprint));
         Assert.Null(shown.BoardUi.Notice);
-    });
+    }
 
     [Fact]
-    public Task The_board_shows_the_sprint_picked_and_a_task_is_pulled_out_of_tech_debt_into_it() => Shell.OnOneThread(async () =>
+    public async Task The_board_shows_the_sprint_picked_and_a_task_is_pulled_out_of_tech_debt_into_it()
     {
         var (shell, sprint, tasks) = await SprintBoardAsync("In the sprint", "Someday");
         await using var _ = shell;
@@ -184,10 +184,10 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         // The strip's sprint leads to the Brief.
         presenter.OpenBriefPage();
         Assert.True(shell.State.ShowsBrief);
-    });
+    }
 
     [Fact]
-    public Task An_edit_that_met_a_colleagues_change_is_rebased_or_held_for_a_choice() => Shell.OnOneThread(async () =>
+    public async Task An_edit_that_met_a_colleagues_change_is_rebased_or_held_for_a_choice()
     {
         var (shell, target) = await BriefAsync(sprints: false);
         await using var _ = shell;
@@ -216,10 +216,10 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         presenter.ChooseBriefConflict(BriefSectionKey.Impact, BriefConflictChoice.Mine);
         await presenter.SubmitBriefEditAsync();
         await shell.Until(state => state.Brief.Edit is null && state.Brief.Read!.Sections.Impact.Text == "Mine");
-    });
+    }
 
     [Fact]
-    public Task A_refused_sprint_write_is_told_where_it_was_made() => Shell.OnOneThread(async () =>
+    public async Task A_refused_sprint_write_is_told_where_it_was_made()
     {
         var (shell, target) = await BriefAsync(sprints: true);
         await using var _ = shell;
@@ -254,10 +254,10 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         var refused = await shell.Until(state => state.Brief.Confirm is { IsSending: false, Message: not null });
         Assert.NotEqual(asked, refused.Brief.Confirm!.CommandId);
         Assert.NotNull(refused.Brief.Read!.Closed(first));
-    });
+    }
 
     [Fact]
-    public Task An_answer_to_a_proposal_no_longer_there_is_refused_in_words() => Shell.OnOneThread(async () =>
+    public async Task An_answer_to_a_proposal_no_longer_there_is_refused_in_words()
     {
         await using var shell = await Shell.StartAsync(stand);
         var target = await ShareAsync(shell);
@@ -267,7 +267,7 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
 
         var refused = Assert.IsType<ProposalAnswerState.Refused>(shell.State.ProposalAnswers.For(target, proposal));
         Assert.Equal("This proposal is no longer there.", refused.Message);
-    });
+    }
 
     [Fact]
     public void A_held_sprint_write_waits_longer_each_time_and_ends_when_its_task_stays_gone()

@@ -132,37 +132,4 @@ internal sealed class Shell : IAsyncDisposable
         _owned.Add(owned);
         return owned;
     }
-
-    /// <summary>
-    /// Runs <paramref name="test"/> on one thread of its own, as the app runs the presenter on its UI thread:
-    /// the presenter made there posts to it, and every await in the test comes back to it.
-    /// </summary>
-    public static Task OnOneThread(Func<Task> test)
-    {
-        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        new Thread(() =>
-        {
-            var thread = new OneThread();
-            SynchronizationContext.SetSynchronizationContext(thread);
-            var run = test();
-            run.ContinueWith(_ => thread.Work.CompleteAdding(), TaskScheduler.Default);
-            foreach (var (work, state) in thread.Work.GetConsumingEnumerable())
-                work(state);
-            if (run.Exception is { } failed) done.SetException(failed.InnerExceptions);
-            else done.SetResult();
-        }) { IsBackground = true }.Start();
-        return done.Task;
-    }
-
-    private sealed class OneThread : SynchronizationContext
-    {
-        public System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> Work { get; } = [];
-
-        // What is posted once the test has ended goes nowhere: its presenter is disposed.
-        public override void Post(SendOrPostCallback work, object? state)
-        {
-            try { Work.Add((work, state)); }
-            catch (InvalidOperationException) { }
-        }
-    }
 }

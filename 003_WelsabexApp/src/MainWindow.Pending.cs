@@ -1,7 +1,6 @@
 namespace Welsabex.App;
 
-// The joins to presenter entry points that the brief work is adding (named as on its branch). Kept out of the
-// build (Welsabex.App.csproj) until those entry points are on this branch.
+// The joins to the presenter entry points the Brief work added.
 internal sealed partial class MainWindow
 {
     /// <summary>Brief: the tech-debt drawer's close and pull, on the surface it is open over.</summary>

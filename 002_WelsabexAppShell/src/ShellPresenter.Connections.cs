@@ -199,6 +199,37 @@ public sealed partial class ShellPresenter
         };
     }
 
+    /// <summary>
+    /// Reads agent reporting for each listed project the Projects pane shows (its first project, as the
+    /// pane does); the pane's Retry reads them again. An answer from an earlier read no longer lands.
+    /// </summary>
+    public async Task ReadAgentReportingAsync()
+    {
+        if (AgentEnablement is not { } client || State.Auth.CurrentSession is null)
+        {
+            return;
+        }
+
+        int generation = State.ProjectsPane.Reporting.Generation + 1;
+        ReplaceReporting(reads => reads.Started(generation));
+        Dictionary<Guid, AgentReportingState> batch = [];
+        foreach (SharedWorkspaceSummary workspace in State.Workspaces.Workspaces.Where(workspace => workspace.Projects.Count > 0))
+        {
+            Guid projectId = workspace.Projects[0].Id;
+            try
+            {
+                batch[projectId] = await WithConnectionsTokenAsync((baseUrl, token) =>
+                    RereadAsync(client, baseUrl, token, workspace.Id, projectId)).ConfigureAwait(true);
+            }
+            catch (AuthException)
+            {
+                return;
+            }
+        }
+
+        ReplaceReporting(reads => reads.Landed(generation, batch));
+    }
+
     /// <summary>Reads the project's reporting state again after a refused turn-on.</summary>
     private static async Task<AgentReportingState> RereadAsync(
         IAgentEnablementClient client, Uri baseUrl, string token, Guid workspaceId, Guid projectId)

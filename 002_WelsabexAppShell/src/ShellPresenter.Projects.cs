@@ -513,6 +513,11 @@ public sealed partial class ShellPresenter
             await RefreshWorkspacesAsync().ConfigureAwait(true);
             await RefreshPlanAsync().ConfigureAwait(true);
         }
+
+        if (tab is SettingsTab.Projects)
+        {
+            await ReadAgentReportingAsync().ConfigureAwait(true);
+        }
     }
 
     // MARK: - The Projects pane

@@ -64,6 +64,7 @@ internal sealed partial class MainWindow
                 _presenter.AskToTurnOnAgentReporting(workspaceId, project.Id);
             }
         };
+        _settings.Projects.ReportingRetryRequested += workspaceId => _ = _presenter.ReadAgentReportingAsync();
         _settings.Projects.ManageConnectionsRequested += () => _presenter.OpenSettings(SettingsTab.Connections);
         _settings.Projects.RenameRefusalDismissed += _presenter.DismissRenameRefusal;
         _settings.Teams.NewTeamRequested += _presenter.OpenTeamCreate;

@@ -62,6 +62,9 @@ public sealed class ConnectionsTests(StandIns stand) : IClassFixture<StandIns>
         await using var shell = await Shell.StartAsync(stand);
         (Guid workspace, Guid project) = await AccountTests.ShareP1Async(shell);
 
+        // The Projects pane reads each project's reporting when it opens.
+        shell.Presenter.OpenSettings(SettingsTab.Projects);
+        await shell.Until(state => state.ProjectsPane.Reporting.State(project) is AgentReportingState.Off { Reason: AgentReportingOff.CanTurnOn });
         Assert.True(shell.Presenter.AskToTurnOnAgentReporting(workspace, project));
         Assert.Equal("Turn on agent reporting for “Roadmap”?", Assert.IsType<TurnOnAgentReportingOverlay>(shell.State.Overlay?.Value).Prompt.Title);
         shell.Presenter.AnswerOverlay(shell.State.Overlay!, new OverlayAnswer.Confirmed(""));

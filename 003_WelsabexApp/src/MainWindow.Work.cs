@@ -65,6 +65,8 @@ internal sealed partial class MainWindow
         _strip.BriefRequested += _presenter.OpenBriefPage;
         _strip.NoticeDismissed += () => _presenter.DismissBoardNotice(SprintSurfaceOf(_presenter.State));
         _drawer.FocusLeft += _surface.FocusTechDebt;
+        _drawer.CloseRequested += () => _presenter.CloseTechDebtDrawer(SprintSurfaceOf(_presenter.State));
+        _drawer.PullRequested += (taskId, sprint) => _ = _presenter.PullFromTechDebtAsync(SprintSurfaceOf(_presenter.State), taskId, sprint);
 
         _board.MoveRequested += (cardId, lane) => _ = _presenter.MoveCardAsync(cardId, lane);
         _board.CreateRequested += _presenter.OpenCreator;

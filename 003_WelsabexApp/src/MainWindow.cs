@@ -124,7 +124,6 @@ internal sealed partial class MainWindow : Window
         JoinWork();
         JoinSections();
         JoinIntroduction();
-        JoinPending();
 
         _presenter.StateChanged += OnStateChanged;
         _updates.StateChanged += OnUpdatesChanged;
@@ -247,8 +246,4 @@ internal sealed partial class MainWindow : Window
         _loading.Dispose();
         _clients.ForEach(client => client.Dispose());
     }
-
-    /// <summary>Joins the views' events to presenter entry points the domain partials are still adding
-    /// (MainWindow.Pending.cs, kept out of the build until they land).</summary>
-    partial void JoinPending();
 }

@@ -2,6 +2,7 @@
 // folder, and one board with every WorkspaceCommand applied to it for real.
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 using Welsabex.Boundary;
 
 namespace Welsabex.Stubs.Host;
@@ -149,6 +150,9 @@ internal sealed class Board
     public List<AgentTask> Agents { get; set; } = [];
     public string? ViewerPersonId { get; set; }
     public ViewerResolution ViewerBy { get; set; } = ViewerResolution.FirstWorkspacePerson;
+
+    /// <summary>A collective shared project's board, whose cards carry who holds them (set as it is read, not kept).</summary>
+    [JsonIgnore] public bool Collective { get; set; }
 
     /// <summary>Every applied command's id, with the item it created: a resent command is not applied twice.</summary>
     public Dictionary<string, string?> Applied { get; set; } = [];

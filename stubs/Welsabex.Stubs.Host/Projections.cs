@@ -79,6 +79,18 @@ internal static class View
             SourceItemIDs = [.. UnblockedBy(board, item).Select(task => task.Id).Concat(item.UnblocksItemId is { } id ? [id] : [])],
         },
         Signals = Signals(board, item),
+        Collective = board.Collective ? Capsule(board, item) : null,
+    };
+
+    /// <summary>
+    /// A collective board's capsule as the viewer reads it: a task no one holds is available, taken before it is
+    /// changed; one the viewer holds is theirs to change and release; a teammate's is context for the viewer only.
+    /// </summary>
+    private static CollectiveCard Capsule(Board board, Item item) => item.ClaimedBy switch
+    {
+        null => CollectiveCard.Readable.TryCreate(CollectiveCard.Readable.AvailableLabel, CollectiveCardAction.Take, null, isContextOnly: false, mayEdit: false)!,
+        var holder when holder == board.ViewerPersonId => CollectiveCard.Readable.TryCreate("You", CollectiveCardAction.Release, holder, isContextOnly: false, mayEdit: true)!,
+        var holder => CollectiveCard.Readable.TryCreate(board.People.Find(person => person.Id == holder)?.Name ?? "A teammate", null, null, isContextOnly: true, mayEdit: false)!,
     };
 
     private static List<CardSignal> Signals(Board board, Item item)

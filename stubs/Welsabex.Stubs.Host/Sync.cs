@@ -320,6 +320,7 @@ internal sealed class SyncHost(Store store, SharedDirectory directory) : IHostKi
             ?? throw new HostFault(HostErrorKind.AuthorizationRejected, "This account no longer belongs to the project's workspace.");
         Board board = store.Read<Board>(store.SharedBoardPath(bound.WorkspaceId, bound.ServerProjectId));
         (board.ViewerPersonId, board.ViewerBy) = (_user, ViewerResolution.AccountMember);
+        board.Collective = workspace.Projects.Find(project => project.ServerProjectId == bound.ServerProjectId)?.BoardMode == ProjectBoardMode.Collective;
         return (bound, board, workspace);
     }
 

@@ -1,9 +1,10 @@
 using Welsabex.App.Shell;
 using Welsabex.Boundary;
+using Welsabex.SharedApi;
 
 namespace Welsabex.Tests;
 
-/// <summary>Jobs 8, 10, 11 and 12: creating a task, its detail, its text and its relationships, as the inspector drives them.</summary>
+/// <summary>Jobs 8, 10, 11, 12 and 13: creating a task, its detail, its text, its relationships, taking and tracking, as the inspector drives them.</summary>
 public sealed class TaskTests(StandIns stand) : IClassFixture<StandIns>
 {
     private static TaskEditorRelationships? Relationships(ShellState state) => state.EditorView.Fields?.Relationships;
@@ -128,6 +129,61 @@ public sealed class TaskTests(StandIns stand) : IClassFixture<StandIns>
         await presenter.ChooseBlockerPersonAsync(new PersonPresentation("person-404", "Nobody"));
         Assert.IsType<WriteCondition.Refused>(shell.State.Write);
         Assert.Equal(string.Empty, Relationships(shell.State)!.Blocker!.Who);
+    }
+
+    [Fact]
+    public async Task On_a_collective_board_a_free_task_is_taken_and_released_and_a_teammates_is_tracked()
+    {
+        await using var shell = await Shell.StartAsync(stand);
+        var presenter = shell.Presenter;
+        var me = shell.Auth.State.CurrentSession!;
+        await shell.Until(state => state.Bindings == BindingKnowledge.Answered);
+
+        // Bo shares a collective project with this account, makes two tasks on it and holds the second.
+        string token = await stand.TokenAsync($"bo-{Guid.NewGuid():N}@example.com");
+        using WorkspacesClient workspaces = new();
+        var created = await workspaces.CreateAsync(stand.Api, token, new WorkspaceCreateRequest(Guid.NewGuid(), "Roadmap", SharedBoardMode.Collective, null));
+        await workspaces.InviteAsync(stand.Api, token, created.Workspace.Id, me.User.Email);
+        await workspaces.AcceptProjectInviteAsync(stand.Api, me.Tokens.AccessToken, Assert.Single(await workspaces.ListPendingProjectInvitesAsync(stand.Api, me.Tokens.AccessToken)).Id);
+        SyncCredential bo = new(token, created.Workspace.Members[0].UserId.ToString("D"));
+        await shell.Sync.BindAsync(bo, created.Workspace.Id.ToString(), created.Projects[0].Id.ToString(), "p1");
+        // Bo works through this computer's sync host, which a read of the presenter's may reconcile to this account
+        // between two calls: a command is sent again (once only applied) until it is written.
+        async Task<string?> AsBoAsync(WorkspaceCommand command)
+        {
+            for (var attempt = 0; ; attempt++)
+            {
+                await shell.Sync.OpenAsync(bo, "p1");
+                var outcome = await shell.Sync.DispatchAsync(bo, command);
+                if (outcome is SharedWriteOutcome.Written || attempt == 5)
+                    return Assert.IsType<SharedWriteOutcome.Written>(outcome).CreatedItemId;
+            }
+        }
+
+        string free = (await AsBoAsync(WorkLaneCommands.Create(WorkspaceCommand.NewCommandId(), WorkLane.Backlog, "Free", "", "")!))!;
+        string held = (await AsBoAsync(WorkLaneCommands.Create(WorkspaceCommand.NewCommandId(), WorkLane.Backlog, "Bo's", "", "")!))!;
+        await AsBoAsync(WorkspaceCommand.ForClaimWorkItem(WorkspaceCommand.NewCommandId(), held));
+        CollectiveCapsulePresentation? Capsule(ShellState state, string id) =>
+            BoardPresentation.For(state).Columns.SelectMany(column => column.ActiveCards).FirstOrDefault(card => card.Id == id)?.Collective;
+
+        // The free task is taken from the inspector before it can be changed, and released from its capsule.
+        await presenter.RefreshSyncAsync();
+        presenter.SelectCard(free);
+        var offered = await shell.Until(state => Capsule(state, free) is { MayTake: true } && Capsule(state, held) is { IsTeammateOwned: true });
+        Assert.Equal((true, false), (offered.SelectedTaskOwnerOnly?.OffersTake, InspectorGates.For(offered).TakesEdits));
+        await presenter.TakeTaskAsync();
+        var taken = await shell.Until(state => Capsule(state, free) is { MayRelease: true, Label: "You" });
+        Assert.True(InspectorGates.For(taken).TakesEdits);
+        await presenter.InvokeCapsuleActionAsync(free);
+        await shell.Until(state => Capsule(state, free) is { MayTake: true });
+
+        // Bo's task is context here: read only, and tracked on this project's board or not.
+        presenter.SelectCard(held);
+        Assert.True((await shell.Until(state => state.SelectedTaskIsContext)).EditorView.Fields is { OffersLanePicker: false });
+        await presenter.SetContextTrackingAsync(true);
+        Assert.Contains(held, shell.State.TrackedContextIds);
+        await presenter.SetContextTrackingAsync(false);
+        Assert.DoesNotContain(held, shell.State.TrackedContextIds);
     }
 
     [Fact]

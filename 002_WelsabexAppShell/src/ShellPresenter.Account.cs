@@ -33,7 +33,7 @@ public sealed partial class ShellPresenter
             {
                 // Signed out: the account's shared projects, and what was read of them, go.
                 _syncLoop?.InvalidateContext();
-                Replace(State.WithSharedReply(SharedReply.None) with
+                Replace(State.WithSharedReply(SharedReply.None).AgentsLeft() with
                 {
                     SharedProjects = [],
                     Bindings = BindingKnowledge.Unread,

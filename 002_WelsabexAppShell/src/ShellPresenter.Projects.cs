@@ -269,7 +269,7 @@ public sealed partial class ShellPresenter
     private void LeaveProject()
     {
         EndOverlay(OverlayEnd.ProjectSwitch);
-        Replace(State.WithSharedReply(SharedReply.None) with
+        Replace(State.WithSharedReply(SharedReply.None).AgentsLeft() with
         {
             Board = null,
             SelectedCardId = null,

@@ -45,6 +45,14 @@ public sealed partial record ShellState
     public ShellState AgentBoardWithdrawn() =>
         ReferenceEquals(AgentBoard, AppliedAgentBoard.NotAsked) ? this : this with { AgentBoard = AppliedAgentBoard.NotAsked };
 
+    /// <summary>The agents board and what was chosen on it go with the project or account they belonged to.</summary>
+    public ShellState AgentsLeft() => AgentBoardWithdrawn() with
+    {
+        AgentSelection = AgentTaskSelection.None,
+        AgentOperation = AgentOpState.Idle.Instance,
+        AgentNotice = null,
+    };
+
     /// <summary>Folds the agent board an operation's answer carried, when it answers the query shown.</summary>
     /// <remarks>
     /// A reply to another ask than the one the state makes now, or a board of another generation or

@@ -22,6 +22,11 @@ public sealed class AgentsTests(StandIns stand) : IClassFixture<StandIns>
         shell.Presenter.SelectAgentTask(id);
         var open = await shell.Until(state => AgentTaskDetailPresentation.For(state)?.Body is not null);
         Assert.IsType<AgentOperationOffer.Stop>(AgentTaskActionPresentation.For(open)!.Offer);
+
+        // Signing out takes the account's agents board and the task opened on it away.
+        await shell.Presenter.SignOutAsync();
+        var gone = await shell.Until(state => state.Auth is AuthSessionState.SignedOut);
+        Assert.Equal((AppliedAgentBoard.NotAsked, AgentTaskSelection.None), (gone.AgentBoard, gone.AgentSelection));
     }
 
     [Fact]

@@ -121,6 +121,12 @@ public sealed partial class ShellPresenter
         }
 
         string typed = (email ?? string.Empty).Trim();
+        if (typed.Length == 0)
+        {
+            Replace(State with { SignIn = State.SignIn with { Email = typed, Error = "Enter your email address." } });
+            return;
+        }
+
         Replace(State with { SignIn = State.SignIn with { Email = typed, IsWorking = true, Error = null } });
         string? error = null;
         try
@@ -149,6 +155,12 @@ public sealed partial class ShellPresenter
         }
 
         string typed = (code ?? string.Empty).Trim();
+        if (typed.Length == 0)
+        {
+            Replace(State with { SignIn = State.SignIn with { Code = typed, Error = "Enter the code from the email." } });
+            return;
+        }
+
         Replace(State with { SignIn = State.SignIn with { Code = typed, IsWorking = true, Error = null } });
         AuthError? error;
         try

@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
+using Microsoft.Win32;
 using Microsoft.Windows.AppLifecycle;
 using Velopack;
 using Welsabex.App.Shell;
@@ -22,6 +23,7 @@ internal static partial class Program
         WinRT.ComWrappersSupport.InitializeComWrappers();
         // Velopack's install, update and uninstall hooks run first, and may end the process.
         VelopackApp.Build().Run();
+        RegisterProtocol();
 
         AppInstance first = AppInstance.FindOrRegisterForKey(InstanceKey);
         if (!first.IsCurrent)
@@ -42,6 +44,38 @@ internal static partial class Program
             // Application.Current holds the app from here on.
             new App(link);
         });
+    }
+
+    /// <summary>
+    /// Registers the duzzybuzz:// scheme for the current user, so a consent link opened in the browser
+    /// reaches the app: only where <see cref="ProtocolRegistration.StubFor"/> finds a Velopack install's
+    /// activation stub, writing only the values that differ, and leaving a scheme whose opener is another
+    /// program's as it is.
+    /// </summary>
+    private static void RegisterProtocol()
+    {
+        if (ProtocolRegistration.StubFor(AppContext.BaseDirectory, File.Exists) is not { } stub)
+        {
+            return;
+        }
+
+        using RegistryKey key = Registry.CurrentUser.CreateSubKey(ProtocolRegistration.KeyPath);
+        string? Current(ProtocolRegistryValue value)
+        {
+            using RegistryKey? sub = key.OpenSubKey(value.SubKey);
+            return sub?.GetValue(value.Name) as string;
+        }
+
+        if (Current(ProtocolRegistration.CommandFor(stub)) is { } registered && !ProtocolRegistration.IsOurs(registered, stub))
+        {
+            return;
+        }
+
+        foreach (ProtocolRegistryValue value in ProtocolRegistration.Changes(ProtocolRegistration.For(stub), Current))
+        {
+            using RegistryKey sub = key.CreateSubKey(value.SubKey);
+            sub.SetValue(value.Name, value.Data);
+        }
     }
 
     [LibraryImport("user32.dll")]

@@ -44,6 +44,23 @@ public sealed class AccountTests(StandIns stand) : IClassFixture<StandIns>
     }
 
     [Fact]
+    public async Task A_blank_email_or_code_is_told_in_the_form_and_the_next_entry_signs_in()
+    {
+        await using var shell = await Shell.StartAsync(stand, signIn: false, launch: false);
+        string email = $"cy-{Guid.NewGuid():N}@example.com";
+        await shell.Presenter.StartSignInAsync(" ");
+        Assert.Equal((SignInStage.CollectingEmail.Instance, false, "Enter your email address."), (shell.State.SignIn.Stage, shell.State.SignIn.IsWorking, shell.State.SignIn.Error));
+
+        await shell.Presenter.StartSignInAsync(email);
+        await shell.Presenter.VerifySignInCodeAsync("");
+        Assert.Equal((new SignInStage.CollectingCode(email), false, "Enter the code from the email."), (shell.State.SignIn.Stage, shell.State.SignIn.IsWorking, shell.State.SignIn.Error));
+
+        await shell.Presenter.VerifySignInCodeAsync(await stand.CodeAsync(email));
+        var state = await shell.Until(s => AccountPresentation.For(s).IsSignedIn);
+        Assert.Equal((email, SignInForm.Empty), (AccountPresentation.For(state).Email, state.SignIn));
+    }
+
+    [Fact]
     public async Task Restoring_at_launch_keeps_the_session_and_says_why_one_ended()
     {
         await using var shell = await Shell.StartAsync(stand);

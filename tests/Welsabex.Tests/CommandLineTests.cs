@@ -21,4 +21,21 @@ public sealed class CommandLineTests
         Assert.Same(ConsentLink.Invalid.Instance, ConsentLink.FromArguments(["Welsabex.exe", $"DUZZYBUZZ://connect/{id:D}", $"duzzybuzz://connect/{id:D}"]));
         Assert.Null(ConsentLink.FromArguments(CommandLine.Split("Welsabex.exe")));
     }
+
+    [Fact]
+    public void The_scheme_is_registered_only_from_a_Velopack_install_and_only_what_differs()
+    {
+        string root = Path.GetFullPath("Welsabex"), stub = Path.Combine(root, ProtocolRegistration.StubFileName);
+        string[] files = [Path.Combine(root, "Update.exe"), stub];
+        Assert.Equal(stub, ProtocolRegistration.StubFor(Path.Combine(root, "current") + Path.DirectorySeparatorChar, files.Contains));
+        Assert.Null(ProtocolRegistration.StubFor(root, files.Contains));
+        Assert.Null(ProtocolRegistration.StubFor(Path.Combine(root, "current"), files[1..].Contains));
+
+        // A registration whose opener is the stub is ours, and only its other values are written; another opener is not.
+        var command = ProtocolRegistration.CommandFor(stub);
+        Assert.True(ProtocolRegistration.IsOurs(command.Data.ToUpperInvariant(), stub));
+        Assert.False(ProtocolRegistration.IsOurs("\"other.exe\" \"%1\"", stub));
+        Assert.Equal(3, ProtocolRegistration.Changes(ProtocolRegistration.For(stub), value => value == command ? command.Data : null).Count);
+        Assert.Throws<ArgumentException>(() => ProtocolRegistration.For("Welsabex Buzz.exe"));
+    }
 }

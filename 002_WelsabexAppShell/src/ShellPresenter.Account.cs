@@ -95,7 +95,7 @@ public sealed partial class ShellPresenter
     public void OpenSettings(SettingsTab tab)
     {
         Replace(State.SettingsTabChosen(tab));
-        if (tab == SettingsTab.Connections)
+        if (tab is SettingsTab.Connections or SettingsTab.Projects)
         {
             RequestConnectionsRefresh();
         }

@@ -9,6 +9,7 @@ internal sealed partial class MainWindow
     private void JoinChrome()
     {
         _sidebar.SectionChosen += _presenter.Navigate;
+        _sidebar.BriefChosen += _presenter.OpenBriefPage;
         _sidebar.SwitcherRequested += () => _presenter.ShowSwitcher(true);
         _sidebar.SignOutRequested += () => _ = _presenter.SignOutAsync();
         _sidebar.RenameRequested += name => _ = _presenter.RenameProjectAsync(name);
@@ -63,7 +64,9 @@ internal sealed partial class MainWindow
             state.Section,
             HeadsUpPresentation.For(state) is HeadsUpPresentation.Waiting { AllRows.Count: > 0 and var waiting } ? waiting : null,
             state.Auth.CurrentSession is not null,
-            state.RenameRefusal?.Failure);
+            state.RenameRefusal?.Failure,
+            state.IsActiveProjectShared,
+            state.ShowsBrief);
         if (state.ShowsBrief)
         {
             _header.UpdateBrief();

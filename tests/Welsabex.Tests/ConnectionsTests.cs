@@ -37,6 +37,18 @@ public sealed class ConnectionsTests(StandIns stand) : IClassFixture<StandIns>
     }
 
     [Fact]
+    public async Task The_Sprints_group_lists_the_projects_agents_on_a_first_visit_of_the_Projects_tab()
+    {
+        await using var shell = await Shell.StartAsync(stand);
+        (Guid workspace, Guid project) = await AccountTests.ShareP1Async(shell);
+        await MakeAsync(shell, "connections", new { workspace_id = workspace, project_id = project, client_kind = "codex", label = "Codex", status = "connected" });
+
+        shell.Presenter.OpenSettings(SettingsTab.Projects);
+        var state = await shell.Until(state => AccountTests.Settings(state).Sprints?.Agents.Length == 1);
+        Assert.Equal("Codex", AccountTests.Settings(state).Sprints.Agents[0].Label);
+    }
+
+    [Fact]
     public async Task The_connect_sheet_turns_reporting_on_and_sees_the_new_connection()
     {
         await using var shell = await Shell.StartAsync(stand);

@@ -80,7 +80,7 @@ internal sealed class ProjectsPaneView
         };
     }
 
-    internal FrameworkElement Root => _root;
+    internal StackPanel Root => _root;
 
     internal void Update(ProjectsPanelPresentation projects)
     {

@@ -7,7 +7,7 @@ namespace Welsabex.App.Settings;
 
 /// <summary>
 /// The Settings page: the tabs across the top and the chosen tab's pane below them. The Connections pane and the
-/// Sprints group (under General) talk to the presenter themselves; every other pane's events are raised for the
+/// Sprints group (under Projects) talk to the presenter themselves; every other pane's events are raised for the
 /// window to join.
 /// </summary>
 internal sealed partial class SettingsView
@@ -32,7 +32,7 @@ internal sealed partial class SettingsView
         Plan = new PlanPaneView();
         Sync = new SyncPaneView();
         Sprints = new SprintsGroupView(presenter);
-        General.Root.Children.Add(Sprints.Root);
+        Projects.Root.Children.Add(Sprints.Root);
         _unavailableTitle = BriefFields.Line(string.Empty, 14, "WelsabexInk", true);
         _unavailableLine = BriefFields.Line(string.Empty, 13, "WelsabexInkSoft");
         _unavailable = new StackPanel { Spacing = 14, Children = { _unavailableTitle, Chrome.ShellCard(_unavailableLine) } };
@@ -86,7 +86,6 @@ internal sealed partial class SettingsView
                 break;
             case SettingsTab.General:
                 General.Update(settings.CelebrateDoneClear, updates);
-                Sprints.Update(settings.Sprints);
                 pane = General.Root;
                 break;
             case SettingsTab.Connections:
@@ -95,6 +94,7 @@ internal sealed partial class SettingsView
                 break;
             case SettingsTab.Projects:
                 Projects.Update(settings.Projects);
+                Sprints.Update(settings.Sprints);
                 pane = Projects.Root;
                 break;
             case SettingsTab.Teams:

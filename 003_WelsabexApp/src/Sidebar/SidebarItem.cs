@@ -25,11 +25,16 @@ internal sealed class SidebarItem
     int? _badgeValue;
 
     internal SidebarItem(Welsabex.App.Shell.NavigationSection section)
+        : this(Welsabex.App.Shell.NavigationSections.Title(section), Welsabex.App.Shell.NavigationSections.Glyph(section))
     {
-        _title = Welsabex.App.Shell.NavigationSections.Title(section);
+    }
+
+    internal SidebarItem(string title, string glyph)
+    {
+        _title = title;
         _icon = new()
         {
-            Glyph = Welsabex.App.Shell.NavigationSections.Glyph(section),
+            Glyph = glyph,
             FontFamily = new FontFamily("Segoe Fluent Icons"),
             FontSize = 15,
             Width = 18,
@@ -90,7 +95,7 @@ internal sealed class SidebarItem
     /// <summary>
     /// The host pushes selection and badge together; every call repaints.
     /// </summary>
-    internal void Update(bool isSelected, int? badge)
+    internal void Update(bool isSelected, int? badge = null)
     {
         _isSelected = isSelected;
         _badgeValue = badge;

@@ -65,7 +65,7 @@ internal sealed class SidebarView
         };
         // The button hides through Opacity rather than Visibility, so it stays focusable by
         // keyboard and keeps its column width. The title therefore does not shift when it appears.
-        Chrome.MakeQuiet(_rename, resting: null, pressed: "WelsabexInset");
+        Chrome.MakeQuiet(_rename, rest: null, hover: "WelsabexInset");
         AutomationProperties.SetName(_rename, "Rename project");
         ToolTipService.SetToolTip(_rename, "Rename project");
         _rename.Click += (_, _) => BeginRename();
@@ -129,12 +129,12 @@ internal sealed class SidebarView
             // Brief is not stored here. Update drives it separately, and RowFor never returns it.
             _sections[section] = row;
             _items.Children.Add(row.Root);
-            // Brief sits directly under "At the pass" rather than owning a
+            // Brief sits directly under "Tasks" rather than owning a
             // slot of its own, and stays hidden until it is offered.
-            if (section == NavigationSection.Pass)
+            if (section == NavigationSection.Work)
             {
                 _brief.Invoked += () => BriefChosen?.Invoke();
-                // Brief is inserted straight after the Pass row so it appears beneath it, and it
+                // Brief is inserted straight after the Tasks row so it appears beneath it, and it
                 // stays collapsed until offersBrief is true.
                 _brief.Root.Visibility = Visibility.Collapsed;
                 _items.Children.Add(_brief.Root);
@@ -169,7 +169,7 @@ internal sealed class SidebarView
             HorizontalContentAlignment = HorizontalAlignment.Left,
             BorderThickness = new Thickness(0),
         };
-        Chrome.MakeQuiet(_account, resting: null, pressed: "WelsabexInset");
+        Chrome.MakeQuiet(_account, rest: null, hover: "WelsabexInset");
         ToolTipService.SetToolTip(_account, "Switch project");
         _account.Click += (_, _) => SwitcherRequested?.Invoke();
 
@@ -184,7 +184,7 @@ internal sealed class SidebarView
             Foreground = Palette.Brush("WelsabexInkMeta"),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        Chrome.MakeQuiet(_signOut, resting: "WelsabexQuiet", pressed: "WelsabexInset");
+        Chrome.MakeQuiet(_signOut, rest: "WelsabexQuiet", hover: "WelsabexInset");
         AutomationProperties.SetName(_signOut, "Log out");
         ToolTipService.SetToolTip(_signOut, "Log out");
         _signOut.Click += (_, _) => SignOutRequested?.Invoke();

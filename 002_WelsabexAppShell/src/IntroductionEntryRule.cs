@@ -5,7 +5,7 @@ namespace Welsabex.App.Shell;
 /// <summary>Decides when the introduction hands over to the work queue.</summary>
 public static class IntroductionEntryRule
 {
-    /// <summary>Whether the work queue should be opened. This is true when the introduction's stage needs an unblocking task.</summary>
+    /// <summary>Whether the work queue should be opened. This is true when the introduction's stage needs or works on an unblocking task.</summary>
     public static bool ShouldOpenWork(IntroductionProjection? introduction)
-        => introduction?.Stage?.NeedsUnblockingTask is not null;
+        => introduction?.Stage is { NeedsUnblockingTask: not null } or { WorkingOnUnblockingTask: not null };
 }

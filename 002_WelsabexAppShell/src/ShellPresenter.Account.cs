@@ -29,6 +29,16 @@ public sealed partial class ShellPresenter
         {
             _accountGeneration++;
             ResetConnectionsForAccount();
+            _projectsRevision++;
+            _teamsRevision++;
+            Replace(State with
+            {
+                Workspaces = WorkspacesState.Empty,
+                ProjectsPane = ProjectsPaneState.Empty,
+                TeamsPane = TeamsPaneState.Initial,
+                Plan = PlanState.Empty,
+                Availability = new AvailabilityState(),
+            });
             if (after is null)
             {
                 // Signed out: the account's shared projects, and what was read of them, go.

@@ -165,14 +165,19 @@ public sealed partial class ShellPresenter
             error => new BoardLoadState.Unavailable(context, ReadFailure(error.UserMessage, error.Detail)));
 
     /// <summary>
-    /// The board's retry: a workspace host that is not running starts again and the board is read; a shared
-    /// project reads the account's projects and its board again.
+    /// The board's retry: a failed catalog starts again; a workspace host that is not running starts again and
+    /// the board is read; a shared project reads the account's projects and its board again.
     /// </summary>
     public async Task RetryBoardAsync()
     {
         if (_boardDisposed)
         {
             return;
+        }
+
+        if (State.Catalog is CatalogCondition.Failed)
+        {
+            await RetryCatalogAsync().ConfigureAwait(true);
         }
 
         _syncLoop?.RequestProjectRefresh();

@@ -68,7 +68,7 @@ public sealed partial class ShellPresenter
             NewProjectSheet = new NewProjectSheetState
             {
                 IsShared = isShared,
-                OffersDemo = !isShared && State.Catalog is CatalogCondition.Ready ready
+                OffersDemo = State.Catalog is CatalogCondition.Ready ready
                     && ready.Catalog.Projects.All(project => project.Introduction is null),
             },
         });
@@ -215,7 +215,7 @@ public sealed partial class ShellPresenter
             : State with { NewProjectSheet = State.NewProjectSheet is { } sheet ? sheet with { IsWorking = false, Agents = sheet.Agents.At(without) } : null });
     }
 
-    /// <summary>Starts the new project's Sprint One; answers why it could not, or null.</summary>
+    /// <summary>Turns sprints on for the new project with its Sprint One; answers why it could not, or null.</summary>
     private async Task<string?> StartSprintOneAsync(SharedProjectCreationOutcome.Created project, SprintOneDraft draft)
     {
         var (start, problem) = draft.ToStart(DeviceDay.From(Time));
@@ -226,8 +226,8 @@ public sealed partial class ShellPresenter
 
         try
         {
-            await WithBriefTokenAsync(token => client.StartSprintAsync(
-                url, token, project.WorkspaceId, project.ServerProjectId, NewCommandId(), start)).ConfigureAwait(true);
+            await WithBriefTokenAsync(token => client.WriteSettingsAsync(url, token, project.WorkspaceId, project.ServerProjectId,
+                NewCommandId(), new BriefSettingsWrite { WorksInSprints = true, Start = start })).ConfigureAwait(true);
             return null;
         }
         catch (SharedApiException error)

@@ -61,17 +61,19 @@ public sealed class BoardTests(StandIns stand) : IClassFixture<StandIns>
     public async Task A_workspace_host_that_could_not_start_is_started_again_by_the_retry()
     {
         await using var shell = await Shell.StartAsync(stand, signIn: false, launch: false);
-        // The workspace is open in another window, so this one's host cannot start.
+        // The workspace is open in another window, so this one's host and catalog cannot start.
         WorkspaceSession other = new(shell.Location, Cleared);
-        await other.StartAsync();
+        CatalogSession otherCatalog = new(shell.Location, Cleared);
+        await Task.WhenAll(other.StartAsync(), otherCatalog.StartAsync());
         await ShellPresenter.StartWorkspaceAtLaunchAsync(shell.Catalog, shell.Session);
-        var failed = await shell.Until(state => state.BoardLoad is BoardLoadState.Unavailable);
+        var failed = await shell.Until(state => state.BoardLoad is BoardLoadState.Unavailable && state.Catalog is CatalogCondition.Failed);
         Assert.True(((BoardLoadState.Unavailable)failed.BoardLoad).Failure.OffersRetry);
 
         await other.DisposeAsync();
+        await otherCatalog.DisposeAsync();
         await shell.Presenter.RetryBoardAsync();
 
-        await shell.Until(state => state.BoardLoad is BoardLoadState.Ready && state.Host is HostCondition.Ready);
+        await shell.Until(state => state.BoardLoad is BoardLoadState.Ready && state.Host is HostCondition.Ready && state.Catalog is CatalogCondition.Ready);
     }
 
     [Fact]

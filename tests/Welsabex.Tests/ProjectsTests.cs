@@ -77,6 +77,24 @@ public sealed class ProjectsTests(StandIns stand) : IClassFixture<StandIns>
     }
 
     [Fact]
+    public async Task A_shared_project_made_with_agents_works_in_sprints_with_Sprint_One()
+    {
+        await using var shell = await Shell.StartAsync(stand);
+        shell.Presenter.OpenNewProjectSheet(shared: true);
+        await shell.Until(state => state.Bindings == BindingKnowledge.Answered);
+        shell.Presenter.SetNewProjectAgents(true);
+        shell.Presenter.SetNewProjectSprints(true);
+        shell.Presenter.ChangeNewProjectSprintGoal("Ship the beta");
+        await shell.Presenter.CreateProjectAsync("Beta");
+        await shell.Presenter.ConfirmNewProjectAgentsAsync();
+        Assert.Null(shell.State.NewProjectSheet);
+
+        shell.Presenter.OpenBriefPage();
+        var read = (await shell.Until(state => state.Brief.Read is not null)).Brief.Read!;
+        Assert.Equal((true, "Ship the beta"), (read.WorksInSprints, Assert.Single(read.SprintsOpen).Goal));
+    }
+
+    [Fact]
     public async Task Renaming_changes_the_catalog_and_a_refusal_shows_until_dismissed()
     {
         await using var shell = await Shell.StartAsync(stand);
@@ -118,6 +136,12 @@ public sealed class ProjectsTests(StandIns stand) : IClassFixture<StandIns>
         Assert.Empty(invited.State.Workspaces.Invitations);
         Assert.Equal(new ProjectsPaneSelection.Project(workspace), invited.State.ProjectsPane.Selection);
         Assert.Equal(2, Atlas(invited.State).Members.Count);
+
+        // Another account signed in here finds none of the invited account's pane.
+        await invited.Presenter.SignOutAsync();
+        var other = $"cy-{Guid.NewGuid():N}@example.com";
+        await invited.SignInAsync(other);
+        await invited.Until(state => state.Auth.CurrentSession?.User.Email == other && state.ProjectsPane.Message(workspace) is null);
     }
 
     [Fact]
@@ -178,12 +202,13 @@ public sealed class ProjectsTests(StandIns stand) : IClassFixture<StandIns>
     public async Task The_tour_starts_on_a_seeded_sample_and_leaving_opens_the_other_project()
     {
         await using var shell = await Shell.StartAsync(stand);
-        shell.Presenter.OpenNewProjectSheet();
+        shell.Presenter.OpenSettings(SettingsTab.Projects);
+        shell.Presenter.OpenNewProjectSheet(shared: true);
         Assert.True(shell.State.NewProjectSheet!.OffersDemo);
 
         await shell.Presenter.StartIntroductionAsync();
         var touring = shell.State;
-        Assert.Equal(IntroductionCoachVisibility.Coach, touring.CoachVisibility);
+        Assert.Equal((NavigationSection.Work, IntroductionCoachVisibility.Coach), (touring.Section, touring.CoachVisibility));
         Assert.NotNull(touring.Introduction!.Stage.WorkingOnUnblockingTask);
         await shell.Presenter.InvokeCoachActionAsync(touring.CoachStep!.PrimaryAction);
         Assert.Equal(1, shell.State.CoachStep!.Ordinal);

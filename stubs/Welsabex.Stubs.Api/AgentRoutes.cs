@@ -1,6 +1,7 @@
 // Stands in for the product API service's agent routes that AgentConnectionsClient calls: the
 // caller's agent connections and their setup steps, disconnecting one, agent reporting per project,
-// and reading and answering an agent's access request; and, for tests only, making what agents make.
+// reading and answering an agent's access request, and what agents reported on their tasks; and, for tests
+// only, making what agents make (connections, access requests, proposals, coordination, reports).
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Mvc;
 
@@ -43,6 +44,12 @@ static class AgentRoutes
                         ["claude"] = new JsonArray($"claude mcp add --transport http welsabex {url}"),
                         ["chatgpt"] = new JsonArray($"Add a connector with the URL {url}"),
                         ["codex"] = new JsonArray($"codex mcp add welsabex --url {url}"),
+                    },
+                    // The link that adds the connector in Claude, named as the app names it.
+                    ["install_links"] = new JsonObject
+                    {
+                        ["claude"] = "https://claude.ai/settings/connectors?modal=add-custom-connector&connectorName="
+                            + Uri.EscapeDataString("Welsabex · " + workspace.Name) + "&connectorUrl=" + Uri.EscapeDataString(url),
                     },
                 });
             }
@@ -90,6 +97,16 @@ static class AgentRoutes
                     project.AgentReporting = true;
                 }
                 return Results.Json(new JsonObject { ["event_contract_version"] = 5 });
+            }
+        });
+
+        // What agents reported on the project's tasks, which the sync host carries into the agents' board.
+        api.MapGet("/workspaces/{ws:guid}/projects/{p:guid}/agent-reports", (HttpContext context, Guid ws, Guid p) =>
+        {
+            lock (state)
+            {
+                var project = ApiRoutes.FindProject(state, ws, p, ApiRoutes.Me(context), out _);
+                return Results.Json(new JsonObject { ["reports"] = ApiRoutes.Array(project.Reports.Select(report => report.DeepClone())) });
             }
         });
 
@@ -151,7 +168,8 @@ static class AgentRoutes
     /// <summary>
     /// Test-only (<c>--test-agents</c>): what agents make and the app never does. A connection of the
     /// caller's to a project (pending, <c>awaiting_verification</c>, unless the body names another
-    /// status) and an agent's access request to a project, each answered with its id.
+    /// status) and an agent's access request to a project, each answered with its id; a brief proposal,
+    /// an agent coordinating the open sprint, and a report on a task, on a project the caller is in.
     /// </summary>
     public static void MapTest(WebApplication app, State state)
     {
@@ -190,7 +208,60 @@ static class AgentRoutes
                 return Results.Json(new JsonObject { ["authorization_id"] = authorization.Id });
             }
         });
+
+        // A brief change an agent proposes (its sections as the brief takes them), for the owner to answer.
+        app.MapPost("/test/agents/proposals", async (HttpRequest request) =>
+        {
+            var body = await Body.ReadAsync(request);
+            lock (state)
+            {
+                var project = Caller(state, request, body);
+                var sections = body["sections"] as JsonObject is { Count: > 0 } given ? given : throw Body.Invalid("'sections' is required.");
+                foreach (var (key, value) in sections) BriefRoutes.Check(project, key, value);
+                var id = Guid.NewGuid();
+                project.Proposals[id] = new Proposal { Sections = (JsonObject)sections.DeepClone(), BaseRevision = Body.Number(body, "base_revision") ?? project.Revision };
+                return Results.Json(new JsonObject { ["proposal_id"] = id });
+            }
+        });
+
+        // An agent takes up coordinating the open sprint, as the project's coordinate rule allows it.
+        app.MapPost("/test/agents/coordinator", async (HttpRequest request) =>
+        {
+            var body = await Body.ReadAsync(request);
+            lock (state)
+            {
+                var project = Caller(state, request, body);
+                var agent = Body.Id(body, "agent_id") ?? throw Body.Invalid("'agent_id' is required.");
+                if (Body.Text(project.Coordinate, "rule") == "listed" && project.Coordinate["agent_ids"]!.AsArray().All(id => (string?)id != agent.ToString("D")))
+                    throw new Refused(403, "NOT_A_COORDINATOR", "This agent may not coordinate this project.");
+                if (project.Sprints.All(sprint => sprint.ClosedAt is not null)) throw new Refused(409, "NO_OPEN_SPRINT", "No sprint is open to coordinate.");
+                project.Coordinator = agent;
+                return Results.NoContent();
+            }
+        });
+
+        // What an agent reports on a task handed to it (task_id): its lane (backlog, inProgress, done), provider,
+        // text, a drop request, a request to the caller, an output link, the tasks it waits after. Answers its sequence.
+        app.MapPost("/test/agents/reports", async (HttpRequest request) =>
+        {
+            var body = await Body.ReadAsync(request);
+            lock (state)
+            {
+                var project = Caller(state, request, body);
+                Body.RequireText(body, "task_id");
+                var report = (JsonObject)body.DeepClone();
+                report["sequence"] = project.Reports.Count + 1;
+                report["to"] = state.Bearer(request.Headers.Authorization.FirstOrDefault()).UserId;
+                project.Reports.Add(report);
+                return Results.Json(new JsonObject { ["sequence"] = project.Reports.Count });
+            }
+        });
     }
+
+    /// <summary>The project the body names, as the caller's bearer token sees it.</summary>
+    private static Project Caller(State state, HttpRequest request, JsonObject body) =>
+        ApiRoutes.FindProject(state, Body.Id(body, "workspace_id") ?? Guid.Empty, Body.Id(body, "project_id") ?? Guid.Empty,
+            state.Users[state.Bearer(request.Headers.Authorization.FirstOrDefault()).UserId], out _);
 
     private static string McpUrl(HttpRequest request, Guid project) => $"{request.Scheme}://{request.Host}/mcp/{project:D}";
 
@@ -235,6 +306,8 @@ static class AgentRoutes
     {
         if (!state.Authorizations.TryGetValue(id, out var request))
             throw new Refused(404, "AUTHORIZATION_NOT_FOUND", "This connection request isn't there.");
+        if (state.Workspaces.GetValueOrDefault(request.WorkspaceId)?.Roles.ContainsKey(me.Id) != true)
+            throw new Refused(403, "PROJECT_ACCESS_REQUIRED", "You don't have access to this project.");
         ApiRoutes.FindProject(state, request.WorkspaceId, request.ProjectId, me, out workspace);
         if (request.Status == "pending" && request.ExpiresAt <= DateTimeOffset.UtcNow)
             throw new Refused(410, "AUTHORIZATION_EXPIRED", "This connection request has expired.");

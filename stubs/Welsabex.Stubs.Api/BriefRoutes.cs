@@ -1,6 +1,6 @@
 // Stands in for the product API service's project brief routes that BriefClient and
 // BriefProposalsClient call: the brief and its sections written compare-and-set against a revision,
-// the sprint life cycle, sprint settings, task placement and kind, and answers to proposals. Every
+// the sprint life cycle, sprint settings, task placement and kind, the open proposals and answers to them. Every
 // write carries a command id; a retried command is answered as before, another body under it refused.
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -91,7 +91,11 @@ static class BriefRoutes
             var sprint = body["start"] is JsonObject start ? NewSprint(found, start, me, works) : null;
             (found.Coordinate, found.Propose, found.WorksInSprints) = (coordinate, propose, works);
             if (sprint is not null) found.Sprints.Add(sprint);
-            return sprint is null ? null : Started(sprint);
+            // Clear vacates the coordinator; its receipt holds one fact when there was one to clear.
+            if (Body.Flag(body, "clear_coordinator") != true) return sprint is null ? null : Started(sprint);
+            var facts = found.Coordinator is null ? new JsonArray() : new JsonArray(Guid.NewGuid().ToString("D"));
+            found.Coordinator = null;
+            return sprint is null ? new JsonObject { ["receipt"] = new JsonObject { ["fact_ids"] = facts } } : Started(sprint);
         }));
 
         // The task itself lives on the host; the server keeps which sprint it is in and its kind, which the host reads.
@@ -122,6 +126,13 @@ static class BriefRoutes
             else throw Invalid("Say the task's sprint or its kind.");
             found.Tasks[task] = (sprint, kind);
             return null;
+        }));
+
+        // The open proposals, which the host lists in its owner's Heads Up; a member who is no owner has none to answer.
+        project.MapGet("/brief-proposals", (HttpContext context, Guid ws, Guid p) => Read(state, context, ws, p, (found, workspace, me) => new JsonObject
+        {
+            ["proposals"] = ApiRoutes.Array(found.Proposals.Where(open => open.Value.Status == "open" && workspace.Roles[me.Id] == "owner")
+                .Select(open => new JsonObject { ["id"] = open.Key, ["sections"] = open.Value.Sections.DeepClone(), ["filed_at"] = open.Value.FiledAt })),
         }));
 
         project.MapPost("/brief-proposals/{proposal:guid}", (HttpContext context, Guid ws, Guid p, Guid proposal) => Command(state, context, ws, p, true, (body, found, me) =>
@@ -210,6 +221,7 @@ static class BriefRoutes
             row["work_week"] = new JsonArray("mon", "tue", "wed", "thu", "fri");
             row["started_by"] = sprint.StartedBy;
             row["dates_changed_by"] = sprint.DatesChangedBy;
+            if (sprint.CarriesUnfinished) row["unfinished_tasks_since"] = sprint.StartedAt;
         }
         return row;
     }
@@ -241,7 +253,11 @@ static class BriefRoutes
         if (start["impact"] is { } impact) WriteSections(project, Body.Number(start, "base_revision"), new JsonObject { ["impact"] = impact.DeepClone() });
         var goal = Body.Text(start, "goal");
         if (goal is not null) project.SectionRevisions["sprint"] = project.Revision + 1;
-        return new Sprint { Number = project.Sprints.Count + 1, Starts = starts, Ends = ends, TimeZone = zone, Goal = goal, StartedBy = me.Name };
+        return new Sprint
+        {
+            Number = project.Sprints.Count + 1, Starts = starts, Ends = ends, TimeZone = zone, Goal = goal, StartedBy = me.Name,
+            CarriesUnfinished = Body.Flag(start, "with_unfinished_tasks") == true,
+        };
     }
 
     private static JsonObject Rule(JsonNode? node) => node is JsonObject rule && Body.Text(rule, "rule") switch
@@ -294,7 +310,7 @@ static class BriefRoutes
     private static bool Rows(JsonNode? node, Func<JsonObject, bool> row) => node is JsonArray rows && rows.All(item => item is JsonObject one && row(one));
 
     /// <summary>A writable section in its wire shape; rows name only ids the server gave, machines have distinct names.</summary>
-    private static void Check(Project project, string key, JsonNode? value)
+    internal static void Check(Project project, string key, JsonNode? value)
     {
         var valid = key switch
         {

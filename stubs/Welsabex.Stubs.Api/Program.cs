@@ -3,7 +3,8 @@
 // billing, in one process with its state in memory.
 // Arguments: --port <n> (0 picks one), --clerk-port <n> (0 picks one), --cert <file> (where the
 // certificate's public part is written as PEM), --test-billing (lets a test's own call set a paid plan),
-// --test-agents (lets a test's own calls make an agent connection or an agent's access request).
+// --test-agents (lets a test's own calls make what agents make: a connection, an access request, a brief
+// proposal, a sprint's coordinator, a report on a task).
 // Prints "ready api=<url> clerk=<url> cert=<file>" once both listen; each email code is printed too.
 using System.Net;
 using System.Net.Sockets;

@@ -1,5 +1,6 @@
 // Stand-in for the Welsabex host process (see Program.cs): the agents' board of a shared project (the
-// tasks handed to agents, kept with the shared board) and the agent operations that change it.
+// tasks handed to agents, kept with the shared board), the agent operations that change it, and what
+// agents report on their tasks (read from the server by the sync session, see Reports.cs).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Welsabex.Boundary;
@@ -22,12 +23,29 @@ internal sealed class AgentTask
     public string LastReportText { get; set; } = "";
     public DateTimeOffset LastReportAt { get; set; }
     public DateTimeOffset? DoneAt { get; set; }
+    public AgentProvider Provider { get; set; } = AgentProvider.Unspecified;
+
+    /// <summary>The sequence of the last agent report carried in.</summary>
+    public int ReportedThrough { get; set; }
+
+    /// <summary>The assumptions the agent's requests to the person were filed as.</summary>
+    public List<string> Requests { get; set; } = [];
+
+    public List<ReportedOutput> Outputs { get; set; } = [];
+
+    /// <summary>The tasks the agent reported it waits after.</summary>
+    public List<string> After { get; set; } = [];
 }
+
+internal sealed record ReportedOutput(string Title, string Url);
 
 internal static class Agents
 {
     private static readonly AgentDoneWindowOption[] DoneWindows =
         [new(AgentDoneWindow.Day, "Last 24 hours"), new(AgentDoneWindow.TwoDays, "Last 48 hours"), new(AgentDoneWindow.Week, "Last 7 days")];
+
+    public static readonly AgentProviderOption[] Providers =
+        [new(AgentProvider.Claude, "Claude"), new(AgentProvider.Codex, "Codex"), new(AgentProvider.Other, "Other")];
 
     /// <summary>The agents' board the query asks for: its lanes, done window and selected task.</summary>
     public static AgentBoardReply Board(Board board, string projectId, JsonObject query, DateTimeOffset now)
@@ -42,17 +60,19 @@ internal static class Agents
         AgentDoneWindow window = query["doneWindow"]?.Deserialize<AgentDoneWindow>(BoundaryJson.Options) is { } asked and not AgentDoneWindow.Unknown
             ? asked : AgentDoneWindow.Day;
         TimeSpan kept = window switch { AgentDoneWindow.Week => TimeSpan.FromDays(7), AgentDoneWindow.TwoDays => TimeSpan.FromDays(2), _ => TimeSpan.FromDays(1) };
-        List<AgentTask> shown = [.. board.Agents.Where(task => !task.Relegated)];
+        AgentProvider? provider = query["provider"]?.Deserialize<AgentProvider>(BoundaryJson.Options) is { } named && Providers.Any(option => option.Provider == named)
+            ? named : null;
+        List<AgentTask> shown = [.. board.Agents.Where(task => !task.Relegated && (provider is null || task.Provider == provider))];
         List<AgentDoneCard> done =
         [
             .. shown.Where(task => task.Lane == WorkLane.Done && now - task.DoneAt <= kept)
                 .Select(task => new AgentDoneCard(Card(task), new AgentEvidence.None("The agent reported no evidence."))),
         ];
         AgentSelection? selected = query["selectedTaskID"]?.GetValue<string>() is { } id && board.Agents.Find(task => task.Id == id) is { } chosen
-            ? new AgentSelection(chosen.Id, Detail(chosen, timeZone))
+            ? new AgentSelection(chosen.Id, Detail(chosen, board, timeZone))
             : null;
         AgentReadyBoard ready = new(
-            now, null, null!,
+            now, null, new AgentProviderFilter(provider, Providers),
             new AgentLanes(
                 Lane("Backlog", shown.Where(task => task.Lane == WorkLane.Backlog), "Nothing waits for an agent."),
                 Lane("In progress", shown.Where(task => task.Lane == WorkLane.InProgress), "No agent is working."),
@@ -182,7 +202,7 @@ internal static class Agents
         _ = answer switch
         {
             AgentReleaseAnswer.FreeIt => board.Agents.Remove(task),
-            AgentReleaseAnswer.MoveToTechDebt => task.TechDebt = true,
+            AgentReleaseAnswer.MoveToTechDebt => task.Relegated = true,
             _ => true,
         };
         return (Of(new AgentReleaseOutcome.Decided(answer)), true, "Answered.");
@@ -218,7 +238,7 @@ internal static class Agents
             _ => new(AgentStateGlyph.Waiting, "Waiting", null!, null!, AgentTone.Subdued),
         };
         return new AgentCard(task.Id, task.Title, task.LastReportAt, task.LastReportText,
-            new AgentChatLine(AgentProvider.Unspecified, "Agent", new AgentChatName.Unreported("The agent has not named its chat."),
+            new AgentChatLine(task.Provider, AgentLabel(task), new AgentChatName.Unreported("The agent has not named its chat."),
                 new AgentChatApp.None(), "No chat reported", "Where the agent works is not reported."),
             state, null!, null!, null!, $"{task.Title}, {state.Word}",
             TechDebt: task.TechDebt || task.Relegated ? true : null,
@@ -226,8 +246,13 @@ internal static class Agents
             MoveToTechDebt: task.Relegated || task.Lane == WorkLane.Done ? null : TechDebtMoveOffer.Allowed);
     }
 
-    /// <summary>The selected task's detail, its times told in the reader's time zone.</summary>
-    private static AgentTaskDetail Detail(AgentTask task, TimeZoneInfo timeZone) => new(
+    public static string AgentLabel(AgentTask task) => Providers.FirstOrDefault(option => option.Provider == task.Provider)?.Title ?? "Agent";
+
+    /// <summary>
+    /// The selected task's detail, its times told in the reader's time zone: the agent's open requests (each
+    /// answered from its Heads Up row), the tasks it waits after, and its outputs.
+    /// </summary>
+    private static AgentTaskDetail Detail(AgentTask task, Board board, TimeZoneInfo timeZone) => new(
         task.Summary, null!,
         task.Lane == WorkLane.Done
             ? new AgentStateSlot.Reopen("The agent finished this task.", new AgentReopenAction("Reopen", "Reopen this task?",
@@ -236,5 +261,39 @@ internal static class Agents
         task is { Lane: WorkLane.InProgress, AttemptId: { } attempt }
             ? new AgentStopAction(attempt, "An attempt is under way.", "Stop", "Stop this attempt?", "The agent stops working on it.", "Stop")
             : null!,
-        null!, [], new AgentFooter($"Last report {TimeZoneInfo.ConvertTime(task.LastReportAt, timeZone):d MMM HH:mm}", "When the agent last reported."));
+        null!, Sections(task, board), new AgentFooter($"Last report {TimeZoneInfo.ConvertTime(task.LastReportAt, timeZone):d MMM HH:mm}", "When the agent last reported."));
+
+    private static List<AgentDetailSection> Sections(AgentTask task, Board board)
+    {
+        List<AgentDetailSection> sections = [];
+        List<Assumption> open = [.. task.Requests.Select(id => board.Assumptions.Find(a => a.Id == id)).OfType<Assumption>().Where(a => a.State != "resolved")];
+        if (open.Count > 0)
+        {
+            sections.Add(new AgentDetailSection.Requests([.. open.Select(a => new AgentRequest(a.Id, a.Title, new AgentRequestAction.HeadsUp("assumption-" + a.Id)))]));
+        }
+
+        if (task.After.Count > 0)
+        {
+            sections.Add(new AgentDetailSection.After([.. task.After.Select(id => Link(board, id))]));
+        }
+
+        if (task.Outputs.Count > 0)
+        {
+            sections.Add(new AgentDetailSection.Outputs([.. task.Outputs.Select(output => new AgentOutput(output.Title, "Link", new AgentOutputTarget.Web(output.Url)))]));
+        }
+        else if (task.Lane == WorkLane.Done)
+        {
+            sections.Add(new AgentDetailSection.NoOutputs("The agent finished without reporting an output."));
+        }
+
+        return sections;
+    }
+
+    /// <summary>A task a detail links to, on the board that shows it: the agents' when handed over, else the person's.</summary>
+    private static AgentTaskLink Link(Board board, string id) =>
+        board.Agents.Find(task => task.Id == id) is { } agents
+            ? new AgentTaskLink.Visible(id, agents.Title, AgentTaskBoard.Agents, agents.Lane.ToString(), agents.Lane == WorkLane.Done, agents.Title)
+            : board.Items.Find(item => item.Id == id) is { } item
+                ? new AgentTaskLink.Visible(id, item.Title, AgentTaskBoard.You, item.Lane.ToString(), item.Lane == WorkLane.Done, item.Title)
+                : new AgentTaskLink.Hidden("A task this board does not show");
 }

@@ -1,6 +1,7 @@
 // Stand-in for the Welsabex host process (see Program.cs): a shared board's sprints. The server keeps the
 // project's sprints and each task's sprint and kind; the sync session reads them from it, shows the board of
-// the sprint picked with the picker beside it, and has the server place a task pulled out of tech debt.
+// the sprint picked with the picker beside it, and has the server place a task pulled out of tech debt and the
+// unfinished tasks a sprint was started with.
 using System.Text.Json.Nodes;
 using Welsabex.Boundary;
 
@@ -20,9 +21,10 @@ internal static class Sprints
 
     /// <summary>
     /// The reply with each card's kind, and, while the project works in sprints, the board of the sprint the
-    /// request picks and the picker. Without a server it is as it was.
+    /// request picks and the picker. Without a server it is as it was. An open sprint started with the unfinished
+    /// tasks takes those the board held then that the server has not placed yet: the server places them.
     /// </summary>
-    public static HostResponse Dressed(HostResponse reply, Req request, SyncBinding bound, SharedDirectory directory)
+    public static HostResponse Dressed(HostResponse reply, Board board, Req request, SyncBinding bound, SharedDirectory directory)
     {
         if (reply.Board is null || directory.Call(HttpMethod.Get, Project(bound) + "/brief") is not JsonObject brief
             || directory.Call(HttpMethod.Get, Project(bound) + "/task-sources") is not JsonObject sources)
@@ -32,6 +34,19 @@ internal static class Sprints
 
         Dictionary<string, (string? Sprint, string? Kind)> placed = sources.ToDictionary(
             task => task.Key, task => ((string?)task.Value?["sprint_id"], (string?)task.Value?["kind"]));
+        if (brief["sprints_open"]?.AsArray().FirstOrDefault(sprint => sprint?["unfinished_tasks_since"] is not null) is { } carrying)
+        {
+            DateTimeOffset since = carrying["unfinished_tasks_since"]!.GetValue<DateTimeOffset>();
+            foreach (Item item in board.Items.Where(item => item.Lane != WorkLane.Done && !item.TechDebt && item.CreatedAt <= since && !placed.ContainsKey(item.Id)))
+            {
+                JsonObject place = new() { ["command_id"] = Guid.NewGuid().ToString("D"), ["sprint_id"] = (string?)carrying["id"] };
+                if (directory.Call(HttpMethod.Post, $"{Project(bound)}/task-sources/{Uri.EscapeDataString(item.Id)}", place) is not null)
+                {
+                    placed[item.Id] = ((string?)carrying["id"], null);
+                }
+            }
+        }
+
         WorkItemCard Dress(WorkItemCard card)
         {
             string? kind = placed.GetValueOrDefault(card.Id).Kind;

@@ -225,6 +225,11 @@ internal sealed class SyncHost(Store store, SharedDirectory directory) : IHostKi
         }
 
         (SyncBinding bound, Board board, _) = Opened(state);
+        if (Reports.Pull(board, bound, directory, now))
+        {
+            store.Write(store.SharedBoardPath(bound.WorkspaceId, bound.ServerProjectId), board);
+        }
+
         HostResponse extra = new();
         bool changed;
         switch (op)
@@ -262,7 +267,7 @@ internal sealed class SyncHost(Store store, SharedDirectory directory) : IHostKi
             }
         }
 
-        return Sprints.Dressed(View.Reply(board, request, now, bound.ProjectId), request, bound, directory) with
+        return Reports.HeadsUp(Sprints.Dressed(View.Reply(board, request, now, bound.ProjectId), board, request, bound, directory), board, request, bound, directory) with
         {
             Sync = Projection(state),
             Changed = extra.Changed,

@@ -87,6 +87,72 @@ public sealed class AgentsTests(StandIns stand) : IClassFixture<StandIns>
     }
 
     [Fact]
+    public async Task A_task_its_agent_reports_done_shows_in_the_Done_lane_under_its_provider_and_is_reopened()
+    {
+        var (shell, id) = await SharedAsync(handedOver: true);
+        await using var _ = shell;
+        await shell.AgentAsync("reports", new { task_id = id, provider = "claude", lane = "done", text = "Shipped." });
+        shell.Presenter.SwitchTaskSurface();
+        shell.Presenter.ChooseAgentProvider(AgentProvider.Claude);
+        shell.Presenter.ChooseAgentDoneWindow(AgentDoneWindow.Week);
+        await shell.Until(state => state.AgentBoard.Ready?.Board is { Filter.Selected: AgentProvider.Claude, Lanes.Done: { Count: 1, DoneWindow.Selected: AgentDoneWindow.Week } });
+        shell.Presenter.ChooseAgentProvider(AgentProvider.Codex);
+        await shell.Until(state => state.AgentBoard.Ready?.Board is { Filter.Selected: AgentProvider.Codex, Lanes.Done.Count: 0 });
+
+        shell.Presenter.ChooseAgentProvider(null);
+        shell.Presenter.SelectAgentTask(id);
+        await shell.Until(state => AgentTaskActionPresentation.For(state)?.Offer is AgentOperationOffer.Reopen);
+        shell.Presenter.RequestAgentAction(id);
+        shell.Presenter.AnswerOverlay(shell.State.Overlay!, new OverlayAnswer.Confirmed("Once more"));
+        var reopened = await shell.Until(state => state.AgentNotice is not null);
+        Assert.Equal("Reopened.", AgentNoticePresentation.For(reopened)!.Message);
+    }
+
+    [Fact]
+    public async Task An_agents_drop_request_waits_in_Heads_Up_and_freeing_the_task_puts_it_back_on_the_board()
+    {
+        var (shell, id) = await SharedAsync(handedOver: true);
+        await using var _ = shell;
+        await shell.AgentAsync("reports", new { task_id = id, provider = "claude", drop_request = true });
+        await shell.Presenter.RetryBoardAsync();
+        var inbox = await shell.Until(state => HeadsUpPresentation.For(state) is HeadsUpPresentation.Waiting { AllRows: [{ DropRequest: not null }] });
+
+        shell.Presenter.SelectHeadsUpRow(((HeadsUpPresentation.Waiting)HeadsUpPresentation.For(inbox)).AllRows[0]);
+        shell.Presenter.AnswerDropRequest(AgentReleaseAnswer.FreeIt);
+        Assert.Equal("Free “Write the plan”?", Assert.IsType<AgentOperationConfirmation>(shell.State.Overlay!.Value).Prompt.Title);
+        shell.Presenter.AnswerOverlay(shell.State.Overlay!, new OverlayAnswer.Confirmed(""));
+        await shell.Until(state => state.SharedBoard!.Any(column => column.ActiveItems.Any(card => card.Id == id)));
+    }
+
+    [Fact]
+    public async Task An_agents_output_task_link_and_request_open_from_the_tasks_detail()
+    {
+        LinkOpener opener = new();
+        var (shell, id) = await SharedAsync(handedOver: true, opener);
+        await using var _ = shell;
+        var session = shell.Auth.State.CurrentSession!;
+        var made = await shell.Sync.DispatchAsync(new(session.Tokens.AccessToken, session.User.Id.ToString()),
+            WorkLaneCommands.Create(WorkspaceCommand.NewCommandId(), WorkLane.Backlog, "Pick a database", "", "")!);
+        string other = Assert.IsType<SharedWriteOutcome.Written>(made).CreatedItemId!;
+        const string url = "https://example.com/pull/1";
+        await shell.AgentAsync("reports", new { task_id = id, request = "Which database?", output = new { title = "Pull request", url }, after = new[] { other } });
+        await shell.Presenter.RetryBoardAsync();
+        shell.Presenter.SwitchTaskSurface();
+        shell.Presenter.SelectAgentTask(id);
+        var shown = await shell.Until(state => AgentTaskDetailPresentation.For(state)?.Body?.Sections.Count == 3
+            && state.HeadsUpInbox?.WaitingOn?.Items.Count == 1);
+
+        await shell.Presenter.OpenAgentOutputAsync(id, url);
+        Assert.Equal(url, Assert.Single(opener.Opened).AbsoluteUri);
+        var request = AgentTaskDetailPresentation.For(shown)!.Body!.Sections.Select(block => block.Section).OfType<AgentDetailSection.Requests>().Single().Items.Single();
+        shell.Presenter.RespondToAgentRequest(id, request.Id);
+        Assert.Equal((NavigationSection.HeadsUp, "Which database?"), (shell.State.Section, HeadsUpDetail.For(shell.State).Row?.Item.Sentence.Runs[0].Text));
+        shell.Presenter.Navigate(NavigationSection.Work);
+        shell.Presenter.OpenAgentDetailTarget(id, other);
+        Assert.Equal((TaskSurface.You, other), (shell.State.TaskSurface, shell.State.SelectedCardId));
+    }
+
+    [Fact]
     public void An_operations_answer_is_the_hosts_only_when_the_host_answered_that_operation()
     {
         var stop = new AgentOperationRequest.Stop("t1", "a1");
@@ -130,9 +196,9 @@ public sealed class AgentsTests(StandIns stand) : IClassFixture<StandIns>
     /// A shell whose project p1 is shared on the API stand-in, with one task in progress (handed to the agents
     /// when asked); the presenter's first read learns that p1 is shared and opens its board.
     /// </summary>
-    private async Task<(Shell Shell, string TaskId)> SharedAsync(bool handedOver)
+    private async Task<(Shell Shell, string TaskId)> SharedAsync(bool handedOver, IExternalLinkOpener? opener = null)
     {
-        var shell = await Shell.StartAsync(stand);
+        var shell = await Shell.StartAsync(stand, opener: opener);
         AuthSession me = shell.Auth.State.CurrentSession!;
         using WorkspacesClient workspaces = new();
         var created = await workspaces.CreateAsync(stand.Api, me.Tokens.AccessToken,

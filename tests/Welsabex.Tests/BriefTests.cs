@@ -110,6 +110,33 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         await shell.Until(state => state.SprintsSettings.Settings?.Propose == new AgentRule.Listed([agent]));
     }
 
+    [Fact]
+    public async Task Sprint_One_takes_the_unfinished_tasks_and_Clear_vacates_the_agent_coordinating()
+    {
+        await using var shell = await Shell.StartAsync(stand);
+        await ShareAsync(shell);
+        var session = shell.Auth.State.CurrentSession!;
+        SyncCredential me = new(session.Tokens.AccessToken, session.User.Id.ToString());
+        await shell.Sync.OpenAsync(me, "p1");
+        foreach (var (lane, title) in new[] { (WorkLane.Backlog, "Open work"), (WorkLane.Done, "Finished") })
+            await shell.Sync.DispatchAsync(me, WorkLaneCommands.Create(WorkspaceCommand.NewCommandId(), lane, title, "", "")!);
+        var presenter = shell.Presenter;
+        presenter.OpenSettings(SettingsTab.Projects);
+        await shell.Until(state => state.SprintsSettings.Read is not null);
+
+        presenter.TickSprintOne(true);
+        presenter.TickUnfinishedTasks(true);
+        await presenter.SwitchWorkInSprintsAsync(true);
+        var on = await shell.Until(state => state.SprintsSettings.Read is { WorksInSprints: true } && !state.SprintsSettings.IsWriting);
+        await shell.AgentAsync("coordinator", new { agent_id = Guid.NewGuid() });
+        await presenter.ClearCoordinatorAsync();
+        await shell.Until(state => state.SprintsSettings.Message == "The coordinator was cleared.");
+
+        var sprint = SprintFilter.Sprint(on.SprintsSettings.Read!.SprintsOpen[0].Id.ToString());
+        presenter.ChooseSprintFilter(SprintSurface.Board, sprint);
+        await shell.Until(state => Titles(state) is ["Open work"] && state.SharedSprints?.Pick == sprint);
+    }
+
     /// <summary>
     /// A shared project working in sprints, with Sprint 1 open, whose board the presenter reads with the
     /// <paramref name="titles"/> made on it; answers the sprint and the tasks' ids.

@@ -128,6 +128,41 @@ public sealed class ConnectionsTests(StandIns stand) : IClassFixture<StandIns>
         Assert.Equal((ConsentCopy.Unavailable, false), (sheet.Line, sheet.ShowsTryAgain));
     }
 
+    [Fact]
+    public async Task The_connect_sheets_Add_opens_the_Claude_connector_link()
+    {
+        LinkOpener opener = new();
+        await using var shell = await Shell.StartAsync(stand, opener: opener);
+        (Guid workspace, Guid project) = await AccountTests.ShareP1Async(shell);
+        using (AgentConnectionsClient agents = new())
+        {
+            await agents.EnableAsync(stand.Api, shell.Auth.State.CurrentSession!.Tokens.AccessToken, workspace, project);
+        }
+
+        Assert.True(shell.Presenter.OpenConnectSheet(AgentConnectionClientKind.Claude));
+        await shell.Until(state => state.Connections.Sheet?.Flow.Phase is ConnectPhase.Guidance);
+        Assert.True(await shell.Presenter.OpenConnectSheetRouteAsync());
+        Assert.Equal("claude.ai", Assert.Single(opener.Opened).Host);
+    }
+
+    [Fact]
+    public async Task A_consent_link_to_a_project_the_account_is_not_in_offers_no_retry()
+    {
+        await using var shell = await Shell.StartAsync(stand);
+        string owner = await stand.TokenAsync($"ow-{Guid.NewGuid():N}@example.com");
+        using WorkspacesClient client = new();
+        var theirs = await client.CreateAsync(stand.Api, owner, new WorkspaceCreateRequest(Guid.NewGuid(), "Theirs", SharedBoardMode.Personal, null));
+        var made = await stand.AgentAsync(owner, "authorizations", new JsonObject
+        {
+            ["workspace_id"] = theirs.Workspace.Id, ["project_id"] = theirs.Projects[0].Id, ["client_name"] = "Claude Code", ["client_kind"] = "claude",
+            ["redirect_uri"] = "https://client.example/callback", ["scopes"] = new JsonArray("welsabex.read"),
+        });
+
+        shell.Presenter.ReceiveConsentLink(new ConsentLink.Valid((Guid)made["authorization_id"]!));
+        var sheet = ConsentSheetPresentation.For(await shell.Until(state => state.Consent is ConsentFlow.Failed && state.Overlay is not null));
+        Assert.Equal((ConsentCopy.LoadProblem("PROJECT_ACCESS_REQUIRED").Line, false), (sheet.Line, sheet.ShowsTryAgain));
+    }
+
     /// <summary>Makes what an agent makes, through the API stand-in's test-only routes; answers its id.</summary>
     private static async Task<Guid> MakeAsync(Shell shell, string what, object body)
     {

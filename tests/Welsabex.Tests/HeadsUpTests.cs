@@ -45,6 +45,22 @@ public sealed class HeadsUpTests(StandIns stand) : IClassFixture<StandIns>
         Assert.Equal("This assumption is settled already.", HeadsUpDetail.For(shell.State).Answer?.Text);
     }
 
+    [Fact]
+    public async Task A_brief_change_an_agent_proposed_is_accepted_from_Heads_Up()
+    {
+        await using var shell = await Shell.StartAsync(stand);
+        var (workspace, project) = await AccountTests.ShareP1Async(shell);
+        var filed = await shell.AgentAsync("proposals", new { sections = new { impact = new { text = "Teams ship weekly" } } });
+        shell.Presenter.Navigate(NavigationSection.HeadsUp);
+        var row = Assert.Single(await InboxAsync(shell, rows => rows.Count == 1));
+
+        shell.Presenter.SelectHeadsUpRow(row);
+        Assert.Equal(["Accept", "Reject"], HeadsUpDetail.For(shell.State).Proposal!.Buttons.Select(button => button.Title));
+        await shell.Presenter.AnswerHeadsUpProposalAsync(ProposalAnswer.Accept);
+        Assert.IsType<ProposalAnswerState.Answered>(shell.State.ProposalAnswers.For(new BriefTarget(workspace, project), (Guid)filed["proposal_id"]!));
+        await InboxAsync(shell, rows => rows.Count == 0);
+    }
+
     /// <summary>Loads the sample board; answers the viewer and the id of its unblocked backlog task.</summary>
     private static async Task<(string Viewer, string Sketch)> SampleAsync(Shell shell)
     {

@@ -1,3 +1,5 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using Welsabex.App.Shell;
 using Welsabex.Auth;
 using Welsabex.Boundary;
@@ -117,6 +119,16 @@ internal sealed class Shell : IAsyncDisposable
         }
     }
 
+    /// <summary>Makes what an agent makes on the open shared project (see <see cref="StandIns.AgentAsync"/>), as the signed-in account.</summary>
+    public Task<JsonObject> AgentAsync(string what, object body)
+    {
+        var target = BriefTarget.Of(State.ActiveSharedBinding)!;
+        var json = JsonSerializer.SerializeToNode(body)!.AsObject();
+        json["workspace_id"] = target.WorkspaceId;
+        json["project_id"] = target.ProjectId;
+        return Stand.AgentAsync(Auth.State.CurrentSession!.Tokens.AccessToken, what, json);
+    }
+
     public async ValueTask DisposeAsync()
     {
         Presenter.Dispose();
@@ -131,5 +143,17 @@ internal sealed class Shell : IAsyncDisposable
     {
         _owned.Add(owned);
         return owned;
+    }
+}
+
+/// <summary>Records the links the presenter opens in the browser.</summary>
+internal sealed class LinkOpener : IExternalLinkOpener
+{
+    public List<Uri> Opened { get; } = [];
+
+    public Task<bool> OpenAsync(Uri url)
+    {
+        Opened.Add(url);
+        return Task.FromResult(true);
     }
 }

@@ -1,7 +1,10 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Welsabex.Auth;
 
@@ -63,6 +66,15 @@ public sealed class StandIns : IAsyncLifetime
         using var api = new AuthApiClient(Api);
         await clerk.StartEmailCodeSignInAsync(email);
         return (await api.ExchangeAsync(await clerk.VerifyEmailCodeAsync(await CodeAsync(email)))).Tokens.AccessToken;
+    }
+
+    /// <summary>Makes what an agent makes, through the test-only route <c>/test/agents/&lt;what&gt;</c> with <paramref name="token"/>; answers its reply.</summary>
+    public async Task<JsonObject> AgentAsync(string token, string what, JsonObject body)
+    {
+        using HttpClient http = new();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        var reply = (await http.PostAsJsonAsync(new Uri(Api, "/test/agents/" + what), body)).EnsureSuccessStatusCode();
+        return reply.StatusCode == HttpStatusCode.NoContent ? [] : (await reply.Content.ReadFromJsonAsync<JsonObject>())!;
     }
 
     private async Task<Match> LineAsync(string pattern)

@@ -105,6 +105,7 @@ internal sealed partial class MainWindow : Window
         _presenter.Teams = teams;
         _presenter.TeamWrites = teams;
         _presenter.Availability = Own(new AvailabilityClient());
+        _presenter.MomentumClient = Own(new WorldModelMomentumClient());
 
         AgentBoardInk ink = new();
         _surface = new TaskSurfaceControls(ink);

@@ -1,7 +1,8 @@
 // Stands in for the product API service's project brief routes that BriefClient and
 // BriefProposalsClient call: the brief and its sections written compare-and-set against a revision,
-// the sprint life cycle, sprint settings, task placement and kind, and answers to proposals. Every
-// write carries a command id; a retried command is answered as before, another body under it refused.
+// the sprint life cycle, sprint settings, task placement and kind, and answers to proposals, and the
+// project's momentum report that WorldModelMomentumClient reads. Every write carries a command id; a
+// retried command is answered as before, another body under it refused.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -122,6 +123,22 @@ static class BriefRoutes
             else throw Invalid("Say the task's sprint or its kind.");
             found.Tasks[task] = (sprint, kind);
             return null;
+        }));
+
+        // The project's momentum report as of the instant asked: its members, and the time away each declared for that day.
+        project.MapGet("/world-model/momentum", (HttpContext context, Guid ws, Guid p, DateTimeOffset? as_of) => Read(state, context, ws, p, (found, workspace, _) =>
+        {
+            var day = DateOnly.FromDateTime((as_of ?? DateTimeOffset.UtcNow).UtcDateTime);
+            return new JsonObject
+            {
+                ["project_id"] = found.Id,
+                ["members"] = ApiRoutes.Array(workspace.Roles.Keys.Select(user => (JsonNode)new JsonObject
+                {
+                    ["user_id"] = user,
+                    ["display_name"] = state.Users[user].Name,
+                    ["away"] = state.Declarations.FirstOrDefault(away => away.UserId == user && away.StartsOn <= day && day <= away.EndsOn)?.Kind,
+                })),
+            };
         }));
 
         project.MapPost("/brief-proposals/{proposal:guid}", (HttpContext context, Guid ws, Guid p, Guid proposal) => Command(state, context, ws, p, true, (body, found, me) =>

@@ -52,13 +52,26 @@ internal sealed class ProjectHost(Store store) : IHostKind
                 // A read that names its authority is answered with governed momentum, as the app asks it.
                 HostResponse answer = View.Reply(board, request, now, projectId);
                 return request.Node("momentumAuthority") is System.Text.Json.Nodes.JsonObject authority
-                    ? answer with { MomentumGoverned = View.Governed(board, range, now, authority) }
+                    ? answer with { MomentumGoverned = View.Governed(Shared(authority) ?? board, range, now, authority) }
                     : answer with { Momentum = View.Momentum(board, range, now) };
             case "momentumPressure":
                 return View.Reply(board, request, now, projectId) with { MomentumPressure = View.Pressure(board, now) };
             default:
                 throw new HostFault(HostErrorKind.UnsupportedOperation, $"A project session does not serve \"{op}\".");
         }
+    }
+
+    /// <summary>The shared board an authority names, as its account sees it; null when it names none.</summary>
+    private Board? Shared(System.Text.Json.Nodes.JsonObject authority)
+    {
+        if ((string?)authority["workspaceID"] is not { } workspace || (string?)authority["serverProjectID"] is not { } project)
+        {
+            return null;
+        }
+
+        Board board = store.Read<Board>(store.SharedBoardPath(workspace, project));
+        (board.ViewerPersonId, board.ViewerBy) = ((string?)authority["accountUserID"], ViewerResolution.AccountMember);
+        return board;
     }
 
     private static string Open(string? projectId) =>

@@ -269,11 +269,27 @@ internal static class View
 
     /// <summary>
     /// Momentum under the authority the app names: a local board's is factual only; a shared one without
-    /// workspace signals shows no rows; team pressure is refused either way, as no signals are served.
+    /// workspace signals shows no rows and refuses team pressure; with the momentum report the authority
+    /// carries, team pressure shows the project's members who hold stalled tasks, and whether they are away.
     /// </summary>
     public static MomentumGovernedProjection Governed(Board board, MomentumTimeRange range, DateTimeOffset now, JsonObject authority)
     {
         bool shared = authority["mode"] is JsonValue mode && mode.GetValue<string>() == "shared";
+        Dictionary<string, JsonNode>? members = shared && (string?)authority["facadeResponse"] is { } report
+            ? JsonNode.Parse(report)?["members"]?.AsArray().OfType<JsonNode>().ToDictionary(member => (string)member["user_id"]!)
+            : null;
+        List<MomentumGovernedTeamRow> team =
+        [
+            .. Pressure(board, now).PersonRows.Where(row => members?.ContainsKey(row.PersonID) == true).Select(row => new MomentumGovernedTeamRow
+            {
+                Name = (string)members![row.PersonID]["display_name"]!,
+                BandLabel = row.BandTitle,
+                BandTone = row.BandTone,
+                TrendLabel = row.TrendLabel,
+                Tags = [.. row.ReasonLabels, .. members[row.PersonID]["away"] is null ? [] : new[] { "Away" }],
+                AccessibilityLabel = $"{members[row.PersonID]["display_name"]}: {row.TrendLabel}",
+            }),
+        ];
         MomentumProjection momentum = Momentum(board, range, now);
         string? viewer = board.Viewer?.Id;
         List<Item> stalled = [.. board.Items.Where(item => item.Lane != WorkLane.Done && item.Blocker is not null && viewer is not null)];
@@ -281,7 +297,7 @@ internal static class View
         List<Item> youreBlocking = [.. stalled.Where(item => item.Blocker!.WhoPersonId == viewer)];
         return new MomentumGovernedProjection
         {
-            Availability = shared ? MomentumAvailability.NoSignals : MomentumAvailability.NotApplicable,
+            Availability = members is not null ? MomentumAvailability.Available : shared ? MomentumAvailability.NoSignals : MomentumAvailability.NotApplicable,
             IsFactualOnly = !shared,
             Range = range,
             Banner = new MomentumGovernedNotice
@@ -294,14 +310,23 @@ internal static class View
             {
                 TasksBlockingYou = new() { Count = blockingYou.Count, Detail = $"{blockingYou.Count} stalled" },
                 TasksYoureBlocking = new() { Count = youreBlocking.Count, Detail = $"{youreBlocking.Count} waiting on you" },
+                TeamPressure = team.Count > 0 ? new() { Count = team.Count, Detail = $"{team.Count} holding stalled work" } : null!,
             },
             TasksBlockingYou = Section("Tasks blocking you", "Stalled tasks that hold you up.", blockingYou, board),
             TasksYoureBlocking = Section("Tasks you're blocking", "Stalled tasks that wait on you.", youreBlocking, board),
-            TeamPressure = new MomentumGovernedTeamSection
-            {
-                Kind = MomentumGovernedTeamKind.Denial,
-                Notice = new() { Text = shared ? "Team pressure needs workspace momentum signals." : "Team pressure shows on shared projects.", Tone = SignalTone.Neutral },
-            },
+            TeamPressure = members is not null
+                ? new MomentumGovernedTeamSection
+                {
+                    Kind = MomentumGovernedTeamKind.Rows,
+                    Rows = team,
+                    SummaryLabels = [],
+                    EmptyNotice = team.Count == 0 ? new() { Text = "No one on the team holds stalled work.", Tone = SignalTone.Neutral } : null,
+                }
+                : new MomentumGovernedTeamSection
+                {
+                    Kind = MomentumGovernedTeamKind.Denial,
+                    Notice = new() { Text = shared ? "Team pressure needs workspace momentum signals." : "Team pressure shows on shared projects.", Tone = SignalTone.Neutral },
+                },
         };
     }
 

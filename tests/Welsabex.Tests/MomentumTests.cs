@@ -29,6 +29,35 @@ public sealed class MomentumTests(StandIns stand) : IClassFixture<StandIns>
     }
 
     [Fact]
+    public async Task Team_pressure_shows_the_members_holding_stalled_tasks_on_a_shared_project_only()
+    {
+        await using var shell = await Shell.StartAsync(stand);
+        shell.Presenter.Navigate(NavigationSection.Momentum);
+        shell.Presenter.ChooseMomentumTab(MomentumTab.TeamPressure);
+        await shell.Until(state => MomentumGovernedPresentation.ForTeamPressure(state).Banner.Text == "Team pressure shows on shared projects.");
+
+        // Bo shares his project with this account; each holds up a task of the other's on it.
+        var me = shell.Auth.State.CurrentSession!;
+        string boEmail = $"bo-{Guid.NewGuid():N}@example.com", token = await stand.TokenAsync(boEmail);
+        using WorkspacesClient workspaces = new();
+        var created = await workspaces.CreateAsync(stand.Api, token, new WorkspaceCreateRequest(Guid.NewGuid(), "Roadmap", SharedBoardMode.Collective, null));
+        await workspaces.InviteAsync(stand.Api, token, created.Workspace.Id, me.User.Email);
+        await workspaces.AcceptProjectInviteAsync(stand.Api, me.Tokens.AccessToken, Assert.Single(await workspaces.ListPendingProjectInvitesAsync(stand.Api, me.Tokens.AccessToken)).Id);
+        SyncCredential bo = new(token, created.Workspace.Members[0].UserId.ToString("D")), ann = new(me.Tokens.AccessToken, me.User.Id.ToString("D"));
+        foreach (var member in new[] { bo, ann })
+            await shell.Sync.BindAsync(member, created.Workspace.Id.ToString(), created.Projects[0].Id.ToString(), "p1");
+        await shell.Sync.OpenAsync(ann, "p1");
+        foreach (var (title, on) in new[] { ("Price", bo), ("Copy", ann) })
+            await shell.Sync.DispatchAsync(ann, WorkLaneCommands.CreateWithBlocker(WorkspaceCommand.NewCommandId(), WorkLane.InProgress, title, "", "",
+                BlockerKind.Review, new BlockerWho { Person = new PersonReference { Id = on.AuthUserId } }, "Look it over")!);
+
+        await shell.Presenter.RefreshSyncAsync();
+        shell.Presenter.Navigate(NavigationSection.Work);
+        shell.Presenter.Navigate(NavigationSection.Momentum);
+        await shell.Until(state => MomentumGovernedPresentation.ForTeamPressure(state).TeamPressure!.Rows.Select(row => row.Name).Order().SequenceEqual([me.User.Email, boEmail]));
+    }
+
+    [Fact]
     public async Task Time_away_is_declared_edited_and_removed()
     {
         await using var shell = await Shell.StartAsync(stand);

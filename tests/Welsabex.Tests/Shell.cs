@@ -46,6 +46,7 @@ internal sealed class Shell : IAsyncDisposable
         Presenter.Teams = teams;
         Presenter.TeamWrites = teams;
         Presenter.Availability = Own(new AvailabilityClient());
+        Presenter.MomentumClient = Own(new WorldModelMomentumClient());
     }
 
     public StandIns Stand { get; }

@@ -1,7 +1,8 @@
 // Stands in for the product API service's project brief routes that BriefClient and
 // BriefProposalsClient call: the brief and its sections written compare-and-set against a revision,
-// the sprint life cycle, sprint settings, task placement and kind, the open proposals and answers to them. Every
-// write carries a command id; a retried command is answered as before, another body under it refused.
+// the sprint life cycle, sprint settings, task placement and kind, the open proposals and answers to them, and
+// the project's momentum report that WorldModelMomentumClient reads. Every write carries a command id; a
+// retried command is answered as before, another body under it refused.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -133,6 +134,22 @@ static class BriefRoutes
         {
             ["proposals"] = ApiRoutes.Array(found.Proposals.Where(open => open.Value.Status == "open" && workspace.Roles[me.Id] == "owner")
                 .Select(open => new JsonObject { ["id"] = open.Key, ["sections"] = open.Value.Sections.DeepClone(), ["filed_at"] = open.Value.FiledAt })),
+        }));
+
+        // The project's momentum report as of the instant asked: its members, and the time away each declared for that day.
+        project.MapGet("/world-model/momentum", (HttpContext context, Guid ws, Guid p, DateTimeOffset? as_of) => Read(state, context, ws, p, (found, workspace, _) =>
+        {
+            var day = DateOnly.FromDateTime((as_of ?? DateTimeOffset.UtcNow).UtcDateTime);
+            return new JsonObject
+            {
+                ["project_id"] = found.Id,
+                ["members"] = ApiRoutes.Array(workspace.Roles.Keys.Select(user => (JsonNode)new JsonObject
+                {
+                    ["user_id"] = user,
+                    ["display_name"] = state.Users[user].Name,
+                    ["away"] = state.Declarations.FirstOrDefault(away => away.UserId == user && away.StartsOn <= day && day <= away.EndsOn)?.Kind,
+                })),
+            };
         }));
 
         project.MapPost("/brief-proposals/{proposal:guid}", (HttpContext context, Guid ws, Guid p, Guid proposal) => Command(state, context, ws, p, true, (body, found, me) =>

@@ -2,6 +2,7 @@
 // BriefProposalsClient call: the brief and its sections written compare-and-set against a revision,
 // the sprint life cycle, sprint settings, task placement and kind, and answers to proposals. Every
 // write carries a command id; a retried command is answered as before, another body under it refused.
+// Beside them, the shared board the host stand-in's sync sessions read and write back whole.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -94,7 +95,15 @@ static class BriefRoutes
             return sprint is null ? null : Started(sprint);
         }));
 
-        // The task itself lives on the host; the server keeps which sprint it is in and its kind, which the host reads.
+        // The shared board every member's sync host reads, and writes back whole after a change.
+        project.MapGet("/board", (HttpContext context, Guid ws, Guid p) => Read(state, context, ws, p, (found, _, _) => found.Board.DeepClone()));
+        project.MapPut("/board", async (HttpContext context, Guid ws, Guid p) =>
+        {
+            var board = await Body.ReadAsync(context.Request);
+            return Read(state, context, ws, p, (found, _, _) => found.Board = board);
+        });
+
+        // The task itself is on that board; the server also keeps which sprint it is in and its kind, which the host reads.
         project.MapGet("/task-sources", (HttpContext context, Guid ws, Guid p) => Read(state, context, ws, p, (found, _, _) =>
             new JsonObject(found.Tasks.Select(task => KeyValuePair.Create(task.Key, (JsonNode?)new JsonObject
             {

@@ -13,7 +13,7 @@ namespace Welsabex.Stubs.Host;
 /// </summary>
 internal sealed class Store(string root)
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
 
     public string Root => root;
 

@@ -139,6 +139,34 @@ internal sealed class SharedDirectory(Store store, string? apiBaseUrl)
     }
 
     /// <summary>
+    /// A shared project's board: with a server, the one it keeps for every member's sync host, kept in the workspace
+    /// folder as the last answer to show while the server cannot be reached; without one, the workspace folder's.
+    /// </summary>
+    public Board BoardOf(string workspaceId, string serverProjectId)
+    {
+        string path = store.SharedBoardPath(workspaceId, serverProjectId);
+        if (Call(HttpMethod.Get, BoardRoute(workspaceId, serverProjectId)) is { } kept)
+        {
+            store.Write(path, kept);
+        }
+
+        return store.Read<Board>(path);
+    }
+
+    /// <summary>Keeps a changed shared board: on the server when there is one, and in the workspace folder.</summary>
+    public void Keep(string workspaceId, string serverProjectId, Board board)
+    {
+        if (apiBaseUrl is not null && Call(HttpMethod.Put, BoardRoute(workspaceId, serverProjectId), JsonSerializer.SerializeToNode(board, Store.Json)!.AsObject()) is null)
+        {
+            throw new HostFault(HostErrorKind.WriteFailed, "The server did not take the shared board.");
+        }
+
+        store.Write(store.SharedBoardPath(workspaceId, serverProjectId), board);
+    }
+
+    private static string BoardRoute(string workspaceId, string serverProjectId) => $"/api/v1/workspaces/{workspaceId}/projects/{serverProjectId}/board";
+
+    /// <summary>
     /// Binding to a project the directory does not hold yet creates it: in a new workspace the binder owns, or
     /// in a workspace the binder belongs to. A workspace the binder is no member of refuses. A server's
     /// projects are the server's to create: binding to one it does not list refuses.
@@ -169,8 +197,9 @@ internal sealed class SharedDirectory(Store store, string? apiBaseUrl)
 }
 
 /// <summary>
-/// The <c>sync</c> kind. The bindings and the shared boards are on disk; the account it works for and the
-/// project it has open live in this process only, as the credential does: a new session is reconciled again.
+/// The <c>sync</c> kind. The bindings and the shared boards are on disk (a server keeps its shared boards too); the
+/// account it works for and the project it has open live in this process only, as the credential does: a new session
+/// is reconciled again.
 /// </summary>
 internal sealed class SyncHost(Store store, SharedDirectory directory) : IHostKind
 {
@@ -255,7 +284,7 @@ internal sealed class SyncHost(Store store, SharedDirectory directory) : IHostKi
 
         if (changed)
         {
-            store.Write(store.SharedBoardPath(bound.WorkspaceId, bound.ServerProjectId), board);
+            directory.Keep(bound.WorkspaceId, bound.ServerProjectId, board);
             if (op == "syncAgentScope")
             {
                 Sprints.PulledIn(request, bound, directory);
@@ -296,12 +325,11 @@ internal sealed class SyncHost(Store store, SharedDirectory directory) : IHostKi
 
         string name = store.Read<ProjectCatalog>(store.CatalogPath).Projects.FirstOrDefault(p => p.Id == projectId)?.Name ?? projectId;
         SharedWorkspace workspace = directory.Ensure(workspaceId, serverProjectId, name, user);
-        string path = store.SharedBoardPath(workspaceId, serverProjectId);
-        Board board = store.Read<Board>(path);
+        Board board = directory.BoardOf(workspaceId, serverProjectId);
         if (board.People.All(person => person.Id != user))
         {
             board.People.Add(new Person { Id = user, Name = workspace.Members.Find(m => m.UserId == user)?.DisplayName ?? user, Role = "Member" });
-            store.Write(path, board);
+            directory.Keep(workspaceId, serverProjectId, board);
         }
 
         if (state.Bindings.All(b => b.ProjectId != projectId))
@@ -318,7 +346,7 @@ internal sealed class SyncHost(Store store, SharedDirectory directory) : IHostKi
             ?? throw new HostFault(HostErrorKind.PreconditionUnmet, "No shared project is open.");
         SharedWorkspace workspace = directory.Workspaces().FirstOrDefault(ws => ws.Id == bound.WorkspaceId && ws.Members.Any(m => m.UserId == _user))
             ?? throw new HostFault(HostErrorKind.AuthorizationRejected, "This account no longer belongs to the project's workspace.");
-        Board board = store.Read<Board>(store.SharedBoardPath(bound.WorkspaceId, bound.ServerProjectId));
+        Board board = directory.BoardOf(bound.WorkspaceId, bound.ServerProjectId);
         (board.ViewerPersonId, board.ViewerBy) = (_user, ViewerResolution.AccountMember);
         board.Collective = workspace.Projects.Find(project => project.ServerProjectId == bound.ServerProjectId)?.BoardMode == ProjectBoardMode.Collective;
         return (bound, board, workspace);
@@ -354,7 +382,7 @@ internal sealed class SyncHost(Store store, SharedDirectory directory) : IHostKi
                 }))),
         ];
         SharedProjectSync? open = projects.Find(project => project.Id == _open);
-        Board? board = open is null ? null : store.Read<Board>(store.SharedBoardPath(open.WorkspaceId, open.ServerProjectId));
+        Board? board = open is null ? null : directory.BoardOf(open.WorkspaceId, open.ServerProjectId);
         return new SyncSession
         {
             Projects = projects,

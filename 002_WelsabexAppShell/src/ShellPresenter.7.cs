@@ -168,6 +168,7 @@ public sealed partial class ShellPresenter
                 _syncTicking = false;
                 if (_syncRequested) { _syncRequested = false; RequestBoardRead(); }
                 TickAgainIfAWriteAsked();
+                ArmSyncTick();
             }
         }
     }

@@ -88,6 +88,10 @@ public sealed partial class ShellPresenter
                 .WithSyncFreshness(sync.Freshness)
                 .WithSyncDiagnostics(SyncDiagnostics.From(sync)) with { Bindings = BindingKnowledge.Answered });
             _syncLoop?.RequestProjectRefresh();
+            if (State.ShowsSharedReads)
+            {
+                RequestBoardRead();
+            }
         }
     }
 

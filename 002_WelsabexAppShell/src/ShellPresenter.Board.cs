@@ -16,7 +16,11 @@ public sealed partial class ShellPresenter
     private readonly object _replacing = new();
     private bool _tickAsked;
     private ITimer? _heldSprintWake;
+    private ITimer? _syncTick;
     private readonly Dictionary<string, Task> _heldSprintSending = new(StringComparer.Ordinal);
+
+    /// <summary>How often the shared-board loop ticks when the sync session gives no cadence: the code's own, conservative.</summary>
+    private static readonly TimeSpan SyncTickDefault = TimeSpan.FromSeconds(30);
 
     /// <summary>Whether shared reads ask the host for the wide movement log (the Momentum surface reads it).</summary>
     private bool WidenMovementLog => State.Section == NavigationSection.Momentum;
@@ -195,6 +199,24 @@ public sealed partial class ShellPresenter
             _tickAsked = false;
             RequestBoardRead();
         }
+    }
+
+    /// <summary>
+    /// While a shared project is open, the loop ticks again after the sync session's tick interval (its own default
+    /// without one), on the presenter's context; whether the tick reads the board is the poller's to decide.
+    /// </summary>
+    private void ArmSyncTick()
+    {
+        _syncTick?.Dispose();
+        _syncTick = _boardDisposed || !State.ShowsSharedReads ? null : Time.CreateTimer(
+            _ => Post(() =>
+            {
+                if (State.ShowsSharedReads)
+                {
+                    RequestBoardRead();
+                }
+            }),
+            null, _sync?.Projection?.Cadence.TickInterval ?? SyncTickDefault, Timeout.InfiniteTimeSpan);
     }
 
     /// <summary>Sends the task-source write on the shared binding (<see cref="SendBoardWriteAsync"/>).</summary>

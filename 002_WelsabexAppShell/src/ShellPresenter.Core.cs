@@ -335,6 +335,7 @@ public sealed partial class ShellPresenter : IDisposable
         _connectRun = null;
         _heldSprintWake?.Dispose();
         _heldSprintWake = null;
+        _syncTick?.Dispose();
         _autosave?.Dispose();
         _autosave = null;
         _disposed = true;

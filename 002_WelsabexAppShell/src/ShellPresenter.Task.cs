@@ -514,7 +514,9 @@ public sealed partial class ShellPresenter
     /// </summary>
     public async Task SubmitCreatorAsync()
     {
-        if (State.Creating is not { Unlanded: null, HasTitle: true } creating || !State.AcceptsGesture)
+        // A shared project's task waits for its shared board: it never goes to the local one.
+        if (State.Creating is not { Unlanded: null, HasTitle: true } creating || !State.AcceptsGesture
+            || (State.ShowsSharedReads && !State.EditsGoToSharedBoard))
         {
             return;
         }

@@ -102,6 +102,19 @@ public sealed class BoardTests(StandIns stand) : IClassFixture<StandIns>
     }
 
     [Fact]
+    public async Task A_teammates_write_appears_on_the_shared_board_with_no_action()
+    {
+        await using var bo = await Shell.StartAsync(stand);
+        await using var shell = await Shell.StartAsync(stand);
+        var asBo = await TaskTests.ShareAsync(bo, shell);
+        await TaskTests.JoinAsync(shell);
+        await shell.Until(state => state.ShowsSharedBoard, 90);
+
+        await asBo(Create(WorkLane.Backlog, "Teammate's"));
+        await shell.Until(state => Lane(state, WorkLane.Backlog).Contains("Teammate's"), 90);
+    }
+
+    [Fact]
     public void A_drawn_move_stands_until_the_shared_board_shows_it_landed_or_moved_elsewhere()
     {
         static BoardColumn Column(WorkLane lane, params string[] ids) => new()

@@ -186,6 +186,73 @@ public sealed class TaskTests(StandIns stand) : IClassFixture<StandIns>
         Assert.DoesNotContain(held, shell.State.TrackedContextIds);
     }
 
+    /// <summary>
+    /// <paramref name="owner"/> shares its "p1" as a collective project and invites the account of <paramref name="shell"/>;
+    /// answers what writes on it as the owner, through the owner's own sync host.
+    /// </summary>
+    internal static async Task<Func<WorkspaceCommand, Task<string?>>> ShareAsync(Shell owner, Shell shell)
+    {
+        var (workspace, _) = await AccountTests.ShareP1Async(owner);
+        var session = owner.Auth.State.CurrentSession!;
+        SyncCredential bo = new(session.Tokens.AccessToken, session.User.Id.ToString("D"));
+        using (WorkspacesClient workspaces = new())
+            await workspaces.InviteAsync(owner.Stand.Api, bo.AccessToken, workspace, shell.State.Auth.CurrentSession!.User.Email);
+        await owner.Sync.OpenAsync(bo, "p1");
+        return async command => Assert.IsType<SharedWriteOutcome.Written>(await owner.Sync.DispatchAsync(bo, command)).CreatedItemId;
+    }
+
+    /// <summary>The invited account accepts in Settings → Projects and opens the project.</summary>
+    internal static async Task JoinAsync(Shell shell)
+    {
+        await shell.Until(state => state.Bindings == BindingKnowledge.Answered);
+        shell.Presenter.OpenSettings(SettingsTab.Projects);
+        var invitation = Assert.Single((await shell.Until(state => state.Workspaces.Invitations.Count > 0)).Workspaces.Invitations);
+        await shell.Presenter.AcceptProjectInvitationAsync(invitation.Id);
+        Assert.True(await shell.Presenter.SwitchToProjectAsync(Assert.Single(shell.State.SharedProjects).Id));
+    }
+
+    [Fact]
+    public async Task On_a_joined_collective_project_a_task_taken_shows_on_the_teammates_board_and_one_is_tracked()
+    {
+        await using var bo = await Shell.StartAsync(stand);
+        await using var shell = await Shell.StartAsync(stand);
+        var asBo = await ShareAsync(bo, shell);
+        string free = (await asBo(WorkLaneCommands.Create(WorkspaceCommand.NewCommandId(), WorkLane.Backlog, "Free", "", "")!))!;
+        string held = (await asBo(WorkLaneCommands.Create(WorkspaceCommand.NewCommandId(), WorkLane.Backlog, "Bo's", "", "")!))!;
+        await asBo(WorkspaceCommand.ForClaimWorkItem(WorkspaceCommand.NewCommandId(), held));
+        CollectiveCapsulePresentation? Capsule(ShellState state, string id) =>
+            BoardPresentation.For(state).Columns.SelectMany(column => column.ActiveCards).FirstOrDefault(card => card.Id == id)?.Collective;
+
+        // The tasks Bo wrote before the invitation was accepted show with their capsules.
+        await JoinAsync(shell);
+        shell.Presenter.SelectCard(free);
+        await shell.Until(state => Capsule(state, free) is { MayTake: true } && Capsule(state, held) is { IsTeammateOwned: true }, 90);
+        await shell.Presenter.TakeTaskAsync();
+        string me = shell.State.Auth.CurrentSession!.User.Email;
+        await bo.Until(state => Capsule(state, free) is { IsTeammateOwned: true, Label: var who } && who == me, 90);
+
+        shell.Presenter.SelectCard(held);
+        await shell.Until(state => state.SelectedTaskIsContext, 90);
+        await shell.Presenter.SetContextTrackingAsync(true);
+        Assert.Contains(held, shell.State.TrackedContextIds);
+    }
+
+    [Fact]
+    public async Task A_task_made_before_the_shared_board_arrives_waits_for_it()
+    {
+        await using var shell = await Shell.StartAsync(stand);
+        await AccountTests.ShareP1Async(shell);
+        Assert.Null(shell.State.SharedBoard);
+        shell.Presenter.OpenCreator(WorkLane.Backlog);
+        shell.Presenter.EditCreatorText("Ship", string.Empty);
+        await shell.Presenter.SubmitCreatorAsync();
+        Assert.Empty(Assert.IsType<HostCondition.Ready>(await shell.Session.ReadBoardAsync()).Board.Columns.SelectMany(column => column.ActiveItems));
+
+        await shell.Until(state => state.EditsGoToSharedBoard, 90);
+        await shell.Presenter.SubmitCreatorAsync();
+        await shell.Until(state => state.SharedBoard!.Any(column => column.ActiveItems.Any(card => card.Title == "Ship")), 90);
+    }
+
     [Fact]
     public void An_owed_draft_commits_by_its_timing_and_is_held_when_its_board_goes()
     {

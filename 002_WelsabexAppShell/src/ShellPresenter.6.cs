@@ -42,7 +42,11 @@ public sealed partial class ShellPresenter : IDisposable
 			await RefreshBriefAsync().ConfigureAwait(true);
 		// Sync is reread only when the write landed or its refusal still means it landed.
 		if (refusal is null || BriefRefusals.MeansLanded(refusal))
+		{
+			Replace(State with { BoardBrief = BoardBriefRead.NotAsked.Instance });
+			RefreshSprintBoard();
 			await RereadSyncAfterWriteAsync().ConfigureAwait(true);
+		}
 	}
 
 	public async Task SetContextTrackingAsync(bool tracked)

@@ -122,10 +122,8 @@ public sealed partial class ShellPresenter
         }
 
         Navigate(NavigationSection.HeadsUp);
-        if (State.HeadsUpInbox?.WaitingOn?.Items.FirstOrDefault(item => item.Id == rowId) is { } item)
-        {
-            Replace(State.HeadsUpRowSelected(item.Ref));
-        }
+        _headsUpRowWanted = rowId;
+        Replace(WantedHeadsUpRowSelected(State));
     }
 
     /// <summary>A task the open detail links to: opened on the board that shows it.</summary>

@@ -272,9 +272,9 @@ public sealed partial class ShellPresenter
         tick is SharedBoardTick.Resting { Reason: not SharedBoardRest.NotShowing };
 
     /// <summary>The reply of a shared snapshot, drawn after <paramref name="writesLanded"/> landed writes.</summary>
-    private static SharedReply ReplyOf(SharedBoardSnapshot snapshot, long writesLanded) => new(
+    private static SharedReply ReplyOf(SharedBoardSnapshot snapshot, long writesLanded, SharedRoster? roster) => new(
         snapshot.FocusedBoard, snapshot.Detail, snapshot.HeadsUp, snapshot.TechDebtDrawer, snapshot.Sprints,
-        snapshot.Vocabulary, snapshot.Viewer, writesLanded);
+        snapshot.Vocabulary, snapshot.Viewer, writesLanded, roster);
 
     /// <summary>
     /// What of the tick the state takes, and whether the agent board it carried stands. A fresh read is taken
@@ -298,11 +298,11 @@ public sealed partial class ShellPresenter
 
         if (Polled(tick) is { } snapshot && !abandoned)
         {
-            return (ReplyOf(snapshot, writesLanded), SharedReplyFate.Read);
+            return (ReplyOf(snapshot, writesLanded, roster), SharedReplyFate.Read);
         }
 
         return (new SharedReply(state.SharedBoard, state.SharedDetail, null, state.SharedTechDebtDrawer, state.SharedSprints,
-            null, state.SharedViewer, state.SharedWriteDrawn), SharedReplyFate.Kept);
+            null, state.SharedViewer, state.SharedWriteDrawn, roster), SharedReplyFate.Kept);
     }
 
     /// <summary>How fresh the shared board is: as a read says, or the trouble a failed pass met.</summary>
@@ -565,7 +565,7 @@ public sealed partial class ShellPresenter
             }
 
             var landed = next.SharedWritesLanded + 1;
-            return (next with { SharedWritesLanded = landed }).WithSharedReply(ReplyOf(snapshot, landed));
+            return (next with { SharedWritesLanded = landed }).WithSharedReply(ReplyOf(snapshot, landed, loop.Roster));
         });
         loop.RefreshNow();
         RequestBoardRead();

@@ -8,6 +8,9 @@ public sealed partial class ShellPresenter
     /// <summary>When the last reread after an unconfirmed answer was asked for; answers recorded before it fold into the inbox it brings.</summary>
     private long? _headsUpRereadAsked;
 
+    /// <summary>The row an agent's request was answered from, selected once the inbox holds it.</summary>
+    private string? _headsUpRowWanted;
+
     /// <summary>The row the detail shows.</summary>
     private HeadsUpRow? SelectedHeadsUpRow =>
         HeadsUpDetail.For(HeadsUpPresentation.For(State), State.HeadsUpSelected, State.AcceptsGesture).Row;
@@ -17,6 +20,7 @@ public sealed partial class ShellPresenter
     public void SelectHeadsUpRow(HeadsUpRow row)
     {
         ArgumentNullException.ThrowIfNull(row);
+        _headsUpRowWanted = null;
         Replace(State.HeadsUpRowSelected(row.Key));
     }
 
@@ -160,5 +164,22 @@ public sealed partial class ShellPresenter
         {
             Post(() => Replace(State.HeadsUpReread(asked)));
         }
+
+        if (!ReferenceEquals(before.HeadsUpInbox, after.HeadsUpInbox) && _headsUpRowWanted is not null)
+        {
+            Post(() => Replace(WantedHeadsUpRowSelected(State)));
+        }
+    }
+
+    /// <summary>Selects the wanted row when the inbox holds it.</summary>
+    private ShellState WantedHeadsUpRowSelected(ShellState state)
+    {
+        if (state.HeadsUpInbox?.WaitingOn?.Items.FirstOrDefault(item => item.Id == _headsUpRowWanted) is not { } item)
+        {
+            return state;
+        }
+
+        _headsUpRowWanted = null;
+        return state.HeadsUpRowSelected(item.Ref);
     }
 }

@@ -68,7 +68,7 @@ public sealed partial class ShellPresenter
             NewProjectSheet = new NewProjectSheetState
             {
                 IsShared = isShared,
-                OffersDemo = State.Catalog is CatalogCondition.Ready ready
+                OffersDemo = State.Auth.CurrentSession is not null && State.Catalog is CatalogCondition.Ready ready
                     && ready.Catalog.Projects.All(project => project.Introduction is null),
             },
         });
@@ -228,6 +228,8 @@ public sealed partial class ShellPresenter
         {
             await WithBriefTokenAsync(token => client.WriteSettingsAsync(url, token, project.WorkspaceId, project.ServerProjectId,
                 NewCommandId(), new BriefSettingsWrite { WorksInSprints = true, Start = start })).ConfigureAwait(true);
+            Replace(State with { BoardBrief = BoardBriefRead.NotAsked.Instance });
+            RefreshSprintBoard();
             return null;
         }
         catch (SharedApiException error)

@@ -11,7 +11,8 @@ public sealed record SharedReply(
     SprintPickEcho? Sprints,
     WorkspaceVocabularyProjection? Vocabulary,
     ViewerProjection? Viewer,
-    long WritesLanded)
+    long WritesLanded,
+    SharedRoster? Roster = null)
 {
     /// <summary>A reply that brought nothing: the shared board is not shown.</summary>
     public static SharedReply None { get; } = new(null, null, null, null, null, null, null, 0);
@@ -115,6 +116,7 @@ public sealed partial record ShellState
             SharedSprints = reply.Sprints,
             SharedVocabulary = reply.Vocabulary ?? SharedVocabulary,
             SharedViewer = reply.Viewer,
+            SharedRoster = reply.Roster,
             HeadsUpInbox = reply.Board is null ? HeadsUpInbox : reply.HeadsUp ?? HeadsUpInbox,
             SharedWriteDrawn = reply.WritesLanded,
             DrawnMoves = reply.Board is { } board

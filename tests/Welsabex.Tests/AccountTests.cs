@@ -121,6 +121,8 @@ public sealed class AccountTests(StandIns stand) : IClassFixture<StandIns>
         await shell.Presenter.RefreshSyncAsync();
         var pane = Settings(shell.State).Sync;
         Assert.Equal(("Updated just now", session.User.Email, session.User.Id.ToString("D")), (pane.LastRefresh, pane.Account, pane.ViewerPersonId));
+        await shell.Until(state => Settings(state).Sync.WorkspaceMembers is not null, 10);
+        Assert.Equal("1 of 1 named", Settings(shell.State).Sync.WorkspaceMembers);
     }
 
     internal static SettingsPresentation Settings(ShellState state) =>

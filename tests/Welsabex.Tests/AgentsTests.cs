@@ -136,17 +136,17 @@ public sealed class AgentsTests(StandIns stand) : IClassFixture<StandIns>
         string other = Assert.IsType<SharedWriteOutcome.Written>(made).CreatedItemId!;
         const string url = "https://example.com/pull/1";
         await shell.AgentAsync("reports", new { task_id = id, request = "Which database?", output = new { title = "Pull request", url }, after = new[] { other } });
-        await shell.Presenter.RetryBoardAsync();
         shell.Presenter.SwitchTaskSurface();
         shell.Presenter.SelectAgentTask(id);
-        var shown = await shell.Until(state => AgentTaskDetailPresentation.For(state)?.Body?.Sections.Count == 3
-            && state.HeadsUpInbox?.WaitingOn?.Items.Count == 1);
+        var shown = await shell.Until(state => AgentTaskDetailPresentation.For(state)?.Body?.Sections.Count == 3);
 
         await shell.Presenter.OpenAgentOutputAsync(id, url);
         Assert.Equal(url, Assert.Single(opener.Opened).AbsoluteUri);
+        // Pressed before the inbox holds the request's row, Respond selects it once the read brings it.
         var request = AgentTaskDetailPresentation.For(shown)!.Body!.Sections.Select(block => block.Section).OfType<AgentDetailSection.Requests>().Single().Items.Single();
         shell.Presenter.RespondToAgentRequest(id, request.Id);
-        Assert.Equal((NavigationSection.HeadsUp, "Which database?"), (shell.State.Section, HeadsUpDetail.For(shell.State).Row?.Item.Sentence.Runs[0].Text));
+        var answering = await shell.Until(state => HeadsUpDetail.For(state).Row is not null);
+        Assert.Equal((NavigationSection.HeadsUp, "Which database?"), (answering.Section, HeadsUpDetail.For(answering).Row!.Item.Sentence.Runs[0].Text));
         shell.Presenter.Navigate(NavigationSection.Work);
         shell.Presenter.OpenAgentDetailTarget(id, other);
         Assert.Equal((TaskSurface.You, other), (shell.State.TaskSurface, shell.State.SelectedCardId));

@@ -54,6 +54,22 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
     }
 
     [Fact]
+    public async Task Sprint_One_started_from_the_settings_shows_on_the_boards_sprint_strip()
+    {
+        await using var shell = await Shell.StartAsync(stand);
+        await ShareAsync(shell);
+        await shell.Until(state => state.BoardBrief is BoardBriefRead.Read);
+        shell.Presenter.OpenSettings(SettingsTab.Projects);
+        await shell.Until(state => state.SprintsSettings.Read is not null);
+        shell.Presenter.TickSprintOne(true);
+        await shell.Presenter.SwitchWorkInSprintsAsync(true);
+
+        // The board reads its Brief again: the chip shows from the read that says sprints are worked in.
+        await shell.Until(state => state.BoardBrief is BoardBriefRead.Read { Value.WorksInSprints: true }
+            && BoardSprintPresentation.Strip(state, SprintSurface.Board, DateTimeOffset.UtcNow)?.Chip is not null);
+    }
+
+    [Fact]
     public async Task A_sprint_is_started_edited_ended_and_reopened()
     {
         var (shell, _) = await BriefAsync(sprints: true);

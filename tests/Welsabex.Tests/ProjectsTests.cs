@@ -199,6 +199,14 @@ public sealed class ProjectsTests(StandIns stand) : IClassFixture<StandIns>
     }
 
     [Fact]
+    public async Task Signed_out_the_new_project_sheet_offers_no_sample_it_could_not_seed()
+    {
+        await using var shell = await Shell.StartAsync(stand, signIn: false);
+        shell.Presenter.OpenNewProjectSheet();
+        Assert.False(shell.State.NewProjectSheet!.OffersDemo);
+    }
+
+    [Fact]
     public async Task The_tour_starts_on_a_seeded_sample_and_leaving_opens_the_other_project()
     {
         await using var shell = await Shell.StartAsync(stand);

@@ -53,7 +53,7 @@ public sealed record AgentCardBrief
     /// This hashes a subset of what Equals compares, so equal briefs still hash alike.
     /// </summary>
     public override int GetHashCode() =>
-        HashCode.Combine(KindIcon, Machine, MoveToTechDebt, RunsOn.Length);
+        HashCode.Combine(KindIcon, Machine, MoveToTechDebt, RunsOn.AsSpan().Length);
 
     /// <summary>
     /// Busy is left out here. It can only be set through an initializer.

@@ -94,7 +94,7 @@ public sealed record HeldSprintWrite(
     /// meaning is known.
     /// </summary>
     public static ImmutableHashSet<BriefCode> EndsForGood { get; } =
-        [BriefCode.WelsabexTaskReadOnly, BriefCode.TaskNotFound];
+        [BriefCode.WelsabexTaskReadOnly];
 }
 
 /// <summary>What a retry attempt's refusal made of a held write.</summary>

@@ -330,9 +330,8 @@ public sealed class BriefTests(StandIns stand) : IClassFixture<StandIns>
         var signedOut = Retry(unreached, BriefRefusal.From(BriefTokens.NotSignedInFailure()), now);
         Assert.Equal((1, now.AddMinutes(1)), (signedOut.Attempts, signedOut.NextAttemptAt));
 
-        // A task the server no longer finds is gone for good; one answered 404 alone is so after six hours.
-        Assert.IsType<HeldSprintFate.Ended>(held.After(Refusal("TASK_NOT_FOUND", 404), now));
-        var missing = Retry(held, Refusal(null, 404), now);
+        // A task the server does not find is held, and ends once it has been missing six hours.
+        var missing = Retry(held, Refusal("TASK_NOT_FOUND", 404), now);
         Assert.IsType<HeldSprintFate.Retry>(missing.After(Refusal(null, 404), now.AddHours(5)));
         Assert.IsType<HeldSprintFate.Ended>(missing.After(Refusal(null, 404), now.AddHours(6)));
     }

@@ -53,7 +53,11 @@ public sealed partial class ShellPresenter : IDisposable
             // The session may belong to a different user than the one this save was started for.
             // In that case nothing is sent.
             if (!IsCurrent() || session.User.Id != account)
+            {
+                if (IsCurrent())
+                    Replace(State with { Availability = State.Availability with { IsSaving = false } });
                 return;
+            }
 
             AvailabilityDeclaration? saved = null;
             if (removeId is Guid id)
@@ -239,7 +243,11 @@ public sealed partial class ShellPresenter : IDisposable
             Uri baseUrl = _appliedApiBaseUrl ?? throw new SharedApiException("The API endpoint is not valid.", null, null, false, null);
             AuthSession session = await _auth.ValidSessionAsync(_availabilityNow(), null, default).ConfigureAwait(true);
             if (!IsCurrent() || session.User.Id != account)
+            {
+                if (IsCurrent())
+                    Replace(State with { Availability = State.Availability with { IsRefreshing = false } });
                 return;
+            }
 
             IReadOnlyList<AvailabilityDeclaration> mine = await _availabilityClient.ListMineAsync(baseUrl, session.Tokens.AccessToken, default).ConfigureAwait(true);
             if (!IsCurrent())

@@ -78,6 +78,6 @@ public sealed class ValueListConverterFactory : JsonConverterFactory
 
         public override void Write(
             Utf8JsonWriter writer, ValueList<T> value, JsonSerializerOptions options) =>
-            JsonSerializer.Serialize(writer, value.ToArray(), options);
+            JsonSerializer.Serialize(writer, value?.ToArray(), options);
     }
 }

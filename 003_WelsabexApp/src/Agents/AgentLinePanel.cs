@@ -74,10 +74,12 @@ internal sealed class AgentLinePanel : Panel
         if (Primary?.Visibility == Visibility.Visible)
         {
             Primary.Measure(new Size(_primaryWidth, availableSize.Height));
+            high = Math.Max(high, Primary.DesiredSize.Height);
         }
         if (Secondary?.Visibility == Visibility.Visible)
         {
             Secondary.Measure(new Size(_secondaryWidth, availableSize.Height));
+            high = Math.Max(high, Secondary.DesiredSize.Height);
         }
         // The desired height is that of the tallest visible child.
         return new Size(headWidth + gaps + _primaryWidth + _secondaryWidth, high);

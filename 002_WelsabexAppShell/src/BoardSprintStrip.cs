@@ -50,8 +50,8 @@ public sealed record BoardSprintStrip(
         object.Equals(Bar, other.Bar) &&
         TechDebt == other.TechDebt &&
         TechDebtOpen == other.TechDebtOpen &&
-        Drawer.SequenceEqual(other.Drawer) &&
-        PullChoices.SequenceEqual(other.PullChoices) &&
+        Drawer.AsSpan().SequenceEqual(other.Drawer.AsSpan()) &&
+        PullChoices.AsSpan().SequenceEqual(other.PullChoices.AsSpan()) &&
         object.Equals(Notice, other.Notice) &&
         Busy == other.Busy;
 
@@ -60,5 +60,5 @@ public sealed record BoardSprintStrip(
     /// drawers with different titles hash alike. PullChoices and Busy are left out.
     /// </summary>
     public override int GetHashCode() =>
-        HashCode.Combine(Chip?.Label, Bar, TechDebt, TechDebtOpen, Drawer.Length, Notice);
+        HashCode.Combine(Chip?.Label, Bar, TechDebt, TechDebtOpen, Drawer.AsSpan().Length, Notice);
 }

@@ -256,7 +256,9 @@ internal sealed class TechDebtDrawerView
     private void DrawRows(BoardSprintStrip strip)
     {
         /// An unchanged snapshot leaves the rows, and any focus on them, alone.
-        bool same = _rowsDrawn.SequenceEqual(strip.Drawer) && _choicesDrawn.SequenceEqual(strip.PullChoices);
+        ImmutableArray<TechDebtRow> drawer = strip.Drawer.IsDefault ? ImmutableArray<TechDebtRow>.Empty : strip.Drawer;
+        ImmutableArray<SprintMenuEntry> choices = strip.PullChoices.IsDefault ? ImmutableArray<SprintMenuEntry>.Empty : strip.PullChoices;
+        bool same = _rowsDrawn.SequenceEqual(drawer) && _choicesDrawn.SequenceEqual(choices);
         if (same)
         {
             return;
@@ -265,14 +267,14 @@ internal sealed class TechDebtDrawerView
         /// Remember which pull button had focus: the rebuild strands it otherwise.
         string? focusedPull = FocusedPull();
 
-        (_rowsDrawn, _choicesDrawn) = (strip.Drawer, strip.PullChoices);
+        (_rowsDrawn, _choicesDrawn) = (drawer, choices);
         // Flyouts of buttons about to be removed are closed first, so no menu outlives its row.
         HideMenus();
         _rows.Children.Clear();
         _pulls.Clear();
-        foreach (TechDebtRow row in strip.Drawer)
+        foreach (TechDebtRow row in drawer)
         {
-            _rows.Children.Add(Card(row, strip.PullChoices));
+            _rows.Children.Add(Card(row, choices));
         }
 
         // A default or empty list shows the empty note in place of the scroller.

@@ -79,6 +79,7 @@ internal sealed class RelationshipsView
     private IReadOnlyList<BlockerKindChoice> _kinds = [];
     private IReadOnlyList<PersonPresentation> _candidates = [];
     private string _syncedWhat = string.Empty;
+    private string _syncedWho = string.Empty;
     private int _syncedKindIndex = -1;
 
     private bool IsRewriting => _rewrite.IsChecked == true;
@@ -218,6 +219,8 @@ internal sealed class RelationshipsView
             // The toggle is cleared without firing Rewrote, because setting IsChecked does not
             // raise Click.
             _rewrite.IsChecked = false;
+            // A different task always takes its stored who text.
+            _syncedWho = _who.Text;
         }
 
         _itemId = itemId;
@@ -478,7 +481,15 @@ internal sealed class RelationshipsView
         // OnKindChanged tell a programmatic reselect from a user choice.
         _syncedKindIndex = blocker is null ? NoBlockerIndex : IndexOfKind(blocker.Kind);
         _kind.SelectedIndex = _syncedKindIndex;
-        SetText(_who, blocker?.Who ?? string.Empty);
+        // The who text is written back only while the box still holds what the last sync wrote,
+        // so a person resolved from partial input never replaces what is being typed.
+        string who = blocker?.Who ?? string.Empty;
+        if (blocker is null || string.Equals(_who.Text, _syncedWho, StringComparison.Ordinal))
+        {
+            SetText(_who, who);
+        }
+
+        _syncedWho = who;
         _syncedWhat = blocker?.What ?? string.Empty;
         SetText(_what, _syncedWhat);
 

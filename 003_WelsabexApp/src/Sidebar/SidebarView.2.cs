@@ -232,11 +232,11 @@ internal sealed class SidebarView
             Width = Width,
             VerticalAlignment = VerticalAlignment.Stretch,
         };
+        _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         _root.RowDefinitions.Add(_artwork);
         _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        Grid.SetRow(titleArea, 1);
+        Grid.SetRow(titleArea, 0);
         Grid.SetRow(_items, 2);
         Grid.SetRow(footer, 3);
         _root.Children.Add(titleArea);

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace Welsabex.Boundary;
 
-#if false // Repeats Boundary.2.cs's UpsertPersonPayload, RenamePersonPayload and UpdateWorkItemTextPayload, which are built.
+#if false // Repeats BoundaryWire.cs's UpsertPersonPayload, RenamePersonPayload and UpdateWorkItemTextPayload, which are built.
 public sealed record UpsertPersonPayload
 {
     /// <summary>
@@ -112,7 +112,7 @@ public sealed record CommentOnAssumptionPayload
     public required string Comment { get; init; }
 }
 
-#if false // Repeats Boundary.2.cs's WorkLaneCommands, which is built: that copy refuses the Unknown lane WorkLane has.
+#if false // Repeats BoundaryWire.cs's WorkLaneCommands, which is built: that copy refuses the Unknown lane WorkLane has.
 /// <summary>
 /// Helpers for canonical work-item lane moves and creates. <c>BlockedHere</c> is rejected before send.
 /// </summary>

@@ -56,7 +56,7 @@ public static class AgentConnectionKinds
     };
 
     /// <summary>Only Codex opens straight into its CLI, so only Codex ever takes a copied
-    /// setup prompt — GA-05a. The other kinds are web-connector handoffs a pasted prompt
+    /// setup prompt. The other kinds are web-connector handoffs a pasted prompt
     /// has nowhere to go.</summary>
     public static bool OffersSetupPrompt(AgentConnectionClientKind kind) =>
         kind == AgentConnectionClientKind.Codex;

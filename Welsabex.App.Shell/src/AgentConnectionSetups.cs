@@ -23,7 +23,7 @@ public static class AgentConnectionSetups
             [AgentConnectionClientKind.Claude] = "claude.ai",
             // ChatGPT is deliberately absent: the ChatGPT client is dormant in this
             // release (opens straight to ChatGPT, which offers no one-link connector), so
-            // claude.ai/chatgpt.com are treated as ordinary handoff web links there—GA-05d.
+            // claude.ai/chatgpt.com are treated as ordinary handoff web links there.
         };
 
     /// <summary>The steps for a client kind, empty when the server sent none.</summary>

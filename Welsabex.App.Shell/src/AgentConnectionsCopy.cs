@@ -1,6 +1,6 @@
 namespace Welsabex.App.Shell;
 
-/// <summary>Account-wide copy for app connections and agent reporting (Phase G5) — one
+/// <summary>Account-wide copy for app connections and agent reporting — one
 /// voice, shared by the Account screen and every app-connections surface, with no
 /// per-window variants.</summary>
 public static class AgentConnectionsCopy

@@ -4,9 +4,9 @@ namespace Welsabex.App.Shell;
 
 /// <summary>
 /// One block of the agent task sheet's stacked detail page — a Runner brief, shown top to bottom
-/// exactly as handed over (Requirement AGD17, Task 345). The set is open to expansion: a new
+/// exactly as handed over. The set is open to expansion: a new
 /// agent-written block is one of these with new content, never a change to the page, which walks
-/// whatever arrives in task order (Requirement AGD17 "Open to expansion": one arm per boundary
+/// whatever arrives in task order (open to expansion: one arm per boundary
 /// section, so adding a block adds an arm everyone is forced to answer). Each says its own
 /// <see cref="Heading"/> (absent only when the block has no label, like Description) and its own
 /// <see cref="Caption"/> (absent when there is nothing to say beyond the rows). Built fresh per
@@ -14,7 +14,7 @@ namespace Welsabex.App.Shell;
 /// </summary>
 public sealed record AgentDetailBlock
 {
-    /// <param name="section">The boundary section this block renders — every consumer branches on it (AGD17 Step 3).</param>
+    /// <param name="section">The boundary section this block renders — every consumer branches on it.</param>
     /// <param name="heading">The block's label above its content, or <see langword="null"/> when it has none (Description: the text IS the answer to "what is this task doing").</param>
     /// <param name="caption">The block's whole caption, or <see langword="null"/> when there is nothing to say beyond the rows.</param>
     private AgentDetailBlock(AgentDetailSection section, string? heading, string? caption)
@@ -24,7 +24,7 @@ public sealed record AgentDetailBlock
         Caption = caption;
     }
 
-    /// <summary>The boundary section this block renders — every consumer branches on it (AGD17 Step 3).</summary>
+    /// <summary>The boundary section this block renders — every consumer branches on it.</summary>
     public AgentDetailSection Section { get; }
 
     /// <summary>The block's label above its content, or <see langword="null"/> when it has none.</summary>
@@ -35,13 +35,13 @@ public sealed record AgentDetailBlock
 
     /// <summary>
     /// One block per <see cref="AgentDetailSection"/> arm, exhaustive and compiler-checked — a new
-    /// arm is a compile error here until it has a block to show (Requirement AGD17 Step 3). The
+    /// arm is a compile error here until it has a block to show. The
     /// blocked caption keeps the name and the since-time on one line, joined with a low dot
     /// (<see cref="BlockedCaption"/>); a since-time without a zone to localise it adds nothing the
     /// caption does not already say, so it renders without one.
     /// </summary>
     /// <param name="section">The section to give a block.</param>
-    /// <param name="now">The moment the block is rendered at — the since-time's "minutes ago" (Requirement AGD19).</param>
+    /// <param name="now">The moment the block is rendered at — the since-time's "minutes ago".</param>
     /// <param name="zone">The time zone the since-time speaks in — <see langword="null"/> caption falls back to the bare name.</param>
     public static AgentDetailBlock Of(AgentDetailSection section, DateTimeOffset now, TimeZoneInfo? zone)
     {
@@ -66,9 +66,9 @@ public sealed record AgentDetailBlock
             messages => new AgentDetailBlock(section, "Agent messages", null));
     }
 
-    /// <summary>The blocked caption — <c>🚫 Waiting on &lt;name&gt; · since 45 minutes ago</c> (Requirement AGD17): the named dependency (kept whole), then how long the block has stood. A since-time with no zone adds nothing the caption does not already say, so it renders without one.</summary>
+    /// <summary>The blocked caption — <c>🚫 Waiting on &lt;name&gt; · since 45 minutes ago</c>: the named dependency (kept whole), then how long the block has stood. A since-time with no zone adds nothing the caption does not already say, so it renders without one.</summary>
     /// <param name="blocked">The blocked detail — the named dependency and, when learnt, the since-time.</param>
-    /// <param name="now">The moment the caption is rendered at — converts the since-time to elapsed minutes (Requirement AGD19).</param>
+    /// <param name="now">The moment the caption is rendered at — converts the since-time to elapsed minutes.</param>
     /// <param name="zone">The time zone the since-time speaks in — <see langword="null"/> renders the bare name.</param>
     public static string BlockedCaption(AgentDetailSection.Blocked blocked, DateTimeOffset now, TimeZoneInfo? zone)
     {
@@ -91,7 +91,7 @@ public sealed record AgentDetailBlock
 
 /// <summary>
 /// One identity the sheet shows — the selected task on the top level, or one of its child
-/// tasks once the page has drilled into the subtree (Requirement AGD36). Everything the sheet
+/// tasks once the page has drilled into the subtree. Everything the sheet
 /// builds from the held task — the frame, the lifecycle action row, the dismiss gesture — is
 /// built from this, never from the top-level selection, so the held child is what its page
 /// shows and what its actions act on.
@@ -115,7 +115,7 @@ public abstract record AgentDetailTarget
     /// <param name="onAgents">Runs when the task is an agent task.</param>
     public abstract T Match<T>(Func<OnYou, T> onYou, Func<OnAgents, T> onAgents);
 
-    /// <summary>The human's own task (AGD8) — every lifecycle action acts on it; no creating gate.</summary>
+    /// <summary>The human's own task — every lifecycle action acts on it; no creating gate.</summary>
     /// <param name="Id">The task this identity is about — its task folder, its status record.</param>
     public sealed record OnYou(string Id) : AgentDetailTarget(Id)
     {
@@ -128,7 +128,7 @@ public abstract record AgentDetailTarget
         }
     }
 
-    /// <summary>An agent task (AGD14) — message, cancel and, once it needs the human, take over.</summary>
+    /// <summary>An agent task — message, cancel and, once it needs the human, take over.</summary>
     /// <param name="Id">The task this identity is about — its task folder, its status record.</param>
     public sealed record OnAgents(string Id) : AgentDetailTarget(Id)
     {

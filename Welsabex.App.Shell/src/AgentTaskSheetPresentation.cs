@@ -2,10 +2,10 @@ namespace Welsabex.App.Shell;
 
 /// <summary>
 /// Every section the agent task sheet shows — the expanded detail page, its lifecycle action
-/// row, and the transient failure notice — from one immutable snapshot (Requirement AGD32).
+/// row, and the transient failure notice — from one immutable snapshot.
 /// Each piece is the resolver the pane uses, asked about one specific task: the detail page is
-/// current only while the viewport still shows the open sheet's task (AGD31), and the action
-/// row only while the page it beards still shows that task (AGD35).
+/// current only while the viewport still shows the open sheet's task, and the action
+/// row only while the page it beards still shows that task.
 /// </summary>
 public sealed record AgentTaskSheetPresentation(
     AgentTaskDetailPresentation? Detail,

@@ -233,7 +233,7 @@ public sealed record BriefPageState
         return this;
     }
 
-    /// <summary>Choose what happens to one block that moved away beneath what the doer wrote (§6).</summary>
+    /// <summary>Choose what happens to one block that moved away beneath what the doer wrote.</summary>
     public BriefPageState Choosing(BriefSectionKey section, BriefConflictChoice choice)
     {
         // Choose returns null for a choice the held conflict will not take, and then nothing
@@ -245,7 +245,7 @@ public sealed record BriefPageState
     }
 
     /// <summary>
-    /// Submit once every block is chosen (§6), under a fresh command id.
+    /// Submit once every block is chosen, under a fresh command id.
     /// </summary>
     public (BriefPageState State, BriefWrite? Write) Continuing(DeviceDay day, Guid freshCommandId)
     {

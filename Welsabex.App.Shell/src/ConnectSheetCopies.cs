@@ -7,11 +7,11 @@ using Welsabex.SharedApi;
 ///     Which text a <see cref="ConnectSheetCopied" /> refers to, read out of the loaded <see cref="AgentConnectionSetup" />
 ///     and the guide it carries for a client kind.
 /// </summary>
-/// <remarks>§10.13 — the host calls this when acting on a <see cref="ConnectViewAction.Copy" />, never the view.</remarks>
+/// <remarks>The host calls this when acting on a <see cref="ConnectViewAction.Copy" />, never the view.</remarks>
 public static class ConnectSheetCopies
 {
     /// <summary>The text a <paramref name="item" /> is, against the guide for this client kind.</summary>
-    /// <exception cref="ArgumentOutOfRangeException"><paramref name="item" /> is a copy this build does not know (§12 item 1).</exception>
+    /// <exception cref="ArgumentOutOfRangeException"><paramref name="item" /> is a copy this build does not know.</exception>
     public static string Text(AgentConnectionSetup setup, AgentConnectionClientKind kind, ConnectSheetCopied item)
     {
         ArgumentNullException.ThrowIfNull(setup);

@@ -5,15 +5,15 @@ using System.Linq;
 using Welsabex.SharedApi;
 
 /// <summary>
-///     What the Connect sheet should show, already joined to the rows it is about (§7C.5, §D3.A.15): the title, the
+///     What the Connect sheet should show, already joined to the rows it is about: the title, the
 ///     dismiss action's name, and the body. The view never consults <c>Sheet.Flow.Setup</c> for a name or URL or command at
-///     render time (§10.10) — every name, URL, and command inside <see cref="ConnectSheetBody.Guidance" /> is copied out of
+///     render time — every name, URL, and command inside <see cref="ConnectSheetBody.Guidance" /> is copied out of
 ///     the <see cref="AgentConnectionSetup" /> the host loaded, already resolved.
 /// </summary>
 /// <param name="Title">The sheet's navigation title, from <c>AgentConnectSheetPresentation.Title</c> joined with the project's name.</param>
 /// <param name="DismissTitle">
 ///     The leading toolbar item's title: Cancel until the flow connects, Done after — the same
-///     button, changing its title, matching the web sheet (§D3.A.15).
+///     button, changing its title, matching the web sheet.
 /// </param>
 /// <param name="Body">What the sheet's scroll content shows.</param>
 public sealed record ConnectSheetPresentation(string Title, string DismissTitle, ConnectSheetBody Body)
@@ -31,7 +31,7 @@ public sealed record ConnectSheetPresentation(string Title, string DismissTitle,
 
         if (sheet is null)
         {
-            // No loaded state yet. The standard opens the sheet in a "reading setup" phase immediately (§7B.5) —
+            // No loaded state yet. The standard opens the sheet in a "reading setup" phase immediately —
             // there is no phase that has surrendered without loading anything. This branch is the projection's own
             // honest guess at what the first frame shows before the host's load task has run.
             return new(AgentConnectSheetPresentation.Title(overlay.Kind, null),
@@ -39,9 +39,9 @@ public sealed record ConnectSheetPresentation(string Title, string DismissTitle,
                        ConnectSheetBody.Loading.Instance);
         }
 
-        // Only the named-project path names anyone by their shared name (§7C.5's two kickoffs). The picker path's
+        // Of the two kickoffs, only the named-project path names anyone by their shared name. The picker path's
         // title is just the connection's kind's own words until the kickoff stands up — the same fallback the
-        // standard uses (§10.22).
+        // standard uses.
         string? sharedName = sheet.Flow.ProjectId is { } projectId
             ? state.BoundSharedProject(projectId)?.Item3
             : null;

@@ -5,7 +5,7 @@ using Welsabex.SharedApi;
 namespace Welsabex.App.Shell;
 
 /// <summary>
-/// Everything the Connections panel draws, computed once from state (ADR-0034) — the
+/// Everything the Connections panel draws, computed once from state — the
 /// platform consumers turn it into UI controls, so neither carries context logic of its
 /// own beyond the conventions in <see cref="Framework.Controls"/>.
 /// </summary>

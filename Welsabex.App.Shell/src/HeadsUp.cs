@@ -34,7 +34,7 @@ public static class DropRequestWords
 
     public const string SignedOut = "Sign in to Welsabex Buzz to answer this request.";
 
-    /// <summary>The accepted reads the server laid down (ran/06-prototype.md).</summary>
+    /// <summary>The accepted reads the server laid down.</summary>
     public const string Unconfirmed =
         "Welsabex couldn’t confirm your answer. Check the request after the next update before you try again.";
 
@@ -111,7 +111,7 @@ public sealed record DropRequestAction(AgentReleaseAnswer Answer, string Title, 
 
 /// <summary>
 /// The agent and the task a drop request is about, kept straight apart. The request names
-/// the agent first and then the task, both in strong text (ran/06-prototype.md).
+/// the agent first and then the task, both in strong text.
 /// </summary>
 public sealed record DropRequestNames(string Agent, string Title)
 {
@@ -130,7 +130,7 @@ public sealed record DropRequestNames(string Agent, string Title)
 
     /// <summary>
     /// The names out of a drop-request line: two strong runs, the agent and then the
-    /// quoted title (ran/06-prototype.md), which parses only when both are present and
+    /// quoted title, which parses only when both are present and
     /// the title is quoted.
     /// </summary>
     public static DropRequestNames? Of(IReadOnlyList<HeadsUpSentenceRun> runs)

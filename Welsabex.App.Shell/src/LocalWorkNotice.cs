@@ -5,11 +5,11 @@ namespace Welsabex.App.Shell;
 #region LocalWorkNotice
 
 /// <summary>
-/// The sentence the app says while it holds the visitor's work before they have said any key (FR-12,
-/// stage 4c) — the surface that says the condition exists. The event has always said it:
+/// The sentence the app says while it holds the visitor's work before they have said any key —
+/// the surface that says the condition exists. The event has always said it:
 /// <see cref="Shell.Events.IEvent.LocalWorkCaption"/> carries it for <c>InitializationComplete</c>. The
 /// app now says it itself, because the ledger's win-event does not reach the Strip and <c>Welsabex status</c>
-/// is verb-only (NFR-8, encounter-witnessed 2026-05-29). This type is that caption's vocabulary: one home
+/// is verb-only. This type is that caption's vocabulary: one home
 /// for the sentence, the event projects it, the Strip renders it.
 /// </summary>
 /// <remarks>
@@ -19,12 +19,12 @@ namespace Welsabex.App.Shell;
 /// on the intake path <i>is everything still here</i> is the one fact the visitor's path waits on, and the
 /// frame when there is no catalog to read yet is not "readable, and nothing kept" — it is <i>we have not
 /// looked yet</i>. Saying "kept" there, before the read, is the same lie the Strip's words-before-nothing
-/// bug told (watch: <see href="memory/2026-06-08_velocity_goes_both_ways_witness.md"/>).
+/// bug told.
 /// </para>
 /// <para>
 /// <b>Nothing kept is an absence, not a sentence.</b> Local work's emptiness announces nothing — not on the
 /// event, and not here. An app that kept no projects has said nothing about them yet, and <i>nothing kept</i>
-/// is the exact sentence a returning visitor must not hear (watch 2026-06-08, the return-frame row): "your
+/// is the exact sentence a returning visitor must not hear: "your
 /// projects on this PC are kept" the moment one signs in, when there is nothing to keep. So emptiness says
 /// nothing — <see cref="For"/> answers it with <see cref="None"/>, whose sentence is no value at all, and a
 /// sentence Welsabex does not say is an absence a board shows no line for.
@@ -35,7 +35,7 @@ namespace Welsabex.App.Shell;
 /// cheap honest path, and <see cref="Kept.ProjectNames"/> never invents one: the names are the catalog's
 /// own.</para>
 /// <para>
-/// <b>The names close the LWCC carve-out failure mode</b> (<see href="memory/sentinels/lwcc_design_choice_review_sentinel.md"/>):
+/// <b>The names close the LWCC carve-out failure mode</b>:
 /// the carve-out stayed empty because the app surfaced the local state as an opaque "shape" — a sentence the
 /// visitor cannot act on by naming. The notice now names the thing: saying what is kept is what makes the
 /// state legible. A prose space, not diagram space — named items in the sentence, not an abstraction nobody
@@ -56,7 +56,7 @@ public abstract record LocalWorkNotice
     {
         /// <summary>
         /// The empty <b>state</b> reads <see cref="None"/>, never this — an absent catalog-read line on the
-        /// return frame ("displays nothing … until the app has something true to say", watch 2026-06-08).
+        /// return frame ("displays nothing … until the app has something true to say").
         /// So the two states read apart: not-yet-read waits, not-readable says so.
         /// </summary>
         public override string? Sentence =>
@@ -149,9 +149,9 @@ public abstract record LocalWorkNotice
 #region UpgradeAffordance
 
 /// <summary>
-/// What a board's plan line may end in (FR-2, stage 8a) — the local board's one honest decision, taken where
+/// What a board's plan line may end in — the local board's one honest decision, taken where
 /// the knowledge is. <see cref="Purchase"/> is real only where it is served; <see cref="Nudge"/> is a sentence
-/// with no control riding it (stance S2 — no broken affordance count). <see cref="WallEnding"/> is the
+/// with no control riding it (no broken affordance count). <see cref="WallEnding"/> is the
 /// projection the event's <c>CapCaption</c> consumes.
 /// </summary>
 public abstract record UpgradeAffordance
@@ -184,7 +184,7 @@ public abstract record UpgradeAffordance
             none(this);
     }
 
-    /// <summary>The wall's ending <i>is</i> the dollars-only Stripe-hosted control (the ADR-0021 ask).</summary>
+    /// <summary>The wall's ending <i>is</i> the dollars-only Stripe-hosted control.</summary>
     public sealed record Purchase : UpgradeAffordance
     {
         public static readonly Purchase Instance = new();

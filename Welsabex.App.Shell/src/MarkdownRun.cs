@@ -6,7 +6,7 @@ using System.Text;
 
 /// <summary>
 ///     One unit of inline markdown, already resolved: <c>IsBold</c> and <c>IsCode</c> are flags on the run, never
-///     markup the view has to interpret (§4.3).
+///     markup the view has to interpret.
 /// </summary>
 public sealed record MarkdownRun(string Text, bool IsBold, bool IsCode)
 {

@@ -3,7 +3,7 @@ using Welsabex.Boundary;
 namespace Welsabex.App.Shell;
 
 /// <summary>
-/// Priorities' Momentum surface (ia.md): content, or a wall carrying the plan-neutral affordance.
+/// Priorities' Momentum surface: content, or a wall carrying the plan-neutral affordance.
 /// CLOSED set by shape: armed plus no eligible plan is the only wall.
 /// </summary>
 public abstract record MomentumSurface

@@ -1,7 +1,7 @@
 namespace Welsabex.App.Shell;
 
 /// <summary>
-/// An own feature wall's action path (plans.md Feature-Wall Action Paths).
+/// An own feature wall's action path.
 /// CLOSED set: a purchase control, a nudge carrying its line, or nothing.
 /// </summary>
 public abstract record PlanWallEnding

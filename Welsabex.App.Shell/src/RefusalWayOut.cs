@@ -4,7 +4,7 @@ namespace Welsabex.App.Shell;
 
 // Walk away from a refusal (`docs/user/about-versioning.md` — "when Welsabex blocks
 // and what to do"). Closed: both escapes of a version-preflight refusal are on offer
-// at every refusal (OUT-26) — every `GateRefusal.CheckFailed`'s `ResetCheckPath`
+// at every refusal — every `GateRefusal.CheckFailed`'s `ResetCheckPath`
 // decides which the shell renders.
 //
 // The match is a closure separate from `GateRefusal`'s and `CheckStateDecision`'s.
@@ -26,7 +26,7 @@ public abstract record RefusalWayOut
 
     // Delete the cached verdict for these exact bytes, then re-check — blocking again if
     // they are genuinely out of date, opening if they are not (`ResetCheck` /
-    // `WriteCheckState`'s compare-against-current guards, OPEN-17). Only offered when a
+    // `WriteCheckState`'s compare-against-current guards). Only offered when a
     // verdict was actually cached (`ResetCheckPath = ResetArtifact(...) = Some _`).
     //
     // Both fields are pre-assembled copy; the core name stays out of the Explanation
@@ -49,7 +49,7 @@ public abstract record RefusalWayOut
     }
 
     // Open anyway — opening only ever waits on a verdict, so running anyway is a choice
-    // the shell offers openly rather than hides behind a checkbox (OUT-17).
+    // the shell offers openly rather than hides behind a checkbox.
     public sealed record OpenAnyway(string Explanation) : RefusalWayOut
     {
         public string Label => "Open anyway";

@@ -3,7 +3,7 @@ using Welsabex.Boundary;
 namespace Welsabex.App.Shell;
 
 /// <summary>
-/// The advisory shared inbox's in-shell client-side poller (spec/013): it
+/// The advisory shared inbox's in-shell client-side poller: it
 /// polls "now" while the signed-in shell is online on overview, gated by
 /// <see cref="PollDecision"/>, and holds no timer or threads of its own — the
 /// caller drives it. The server's <c>403</c> stops the loop, never a device

@@ -3,8 +3,8 @@ using Welsabex.Boundary;
 namespace Welsabex.App.Shell;
 
 /// <summary>
-/// The advisory shared inbox's opt-in rule for the one credential ask
-/// (spec/013): reading it may ask, writing to it may ask on the Heads-up
+/// The advisory shared inbox's opt-in rule for the one credential ask:
+/// reading it may ask, writing to it may ask on the Heads-up
 /// screen, and on any other screen only a write that is not a text autosave
 /// may ask.
 /// </summary>

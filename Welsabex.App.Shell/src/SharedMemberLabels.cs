@@ -4,7 +4,7 @@ using Welsabex.SharedApi;
 namespace Welsabex.App.Shell;
 
 /// <summary>
-/// Resolves the shared-inbox member names the shell shows (spec/013): the
+/// Resolves the shared-inbox member names the shell shows: the
 /// server's member list plus the roster's own members, the roster's names
 /// winning. The <c>created by</c> line resolves the same two sources, but a
 /// roster name that is an address is never used for it.

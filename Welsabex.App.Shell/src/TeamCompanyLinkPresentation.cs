@@ -4,7 +4,7 @@ using Welsabex.SharedApi;
 
 namespace Welsabex.App.Shell;
 
-// D-4080: Outcome is a sealed data union, tag read by the caller.
+// Outcome is a sealed data union, tag read by the caller.
 public abstract record TeamCompanyLinkPresentation
 {
     /// <summary>

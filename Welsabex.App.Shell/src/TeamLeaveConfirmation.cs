@@ -1,4 +1,4 @@
 namespace Welsabex.App.Shell;
 
-// D-3895: typed confirmation, not a native dialog.
+// Typed confirmation, not a native dialog.
 public sealed record TeamLeaveConfirmation(string Title, string Message);

@@ -13,13 +13,13 @@ using Windows.Foundation;
 
 namespace Welsabex.App.Agents;
 
-/// <summary>One card on the agent board, in the §5 model's vocabulary: a share of the
+/// <summary>One card on the agent board, in the card model's vocabulary: a share of the
 /// coral chat dot names it, the state is the only status, an empty interruption is
 /// silence, and the tagged card's label says what the click does. The card is a button
 /// with no visual of its own between cards.</summary>
 internal sealed class AgentCardView
 {
-    /// <summary>The spoken hint: read, not touch — board.md §5.2's promise in the card's
+    /// <summary>The spoken hint: read, not touch — the board's promise in the card's
     /// own vocabulary. A card's name and state already reach the screen reader through
     /// its automation name; this says what the click does, once.</summary>
     internal const string Hint = "Select to read progress, assumptions and outputs";
@@ -66,7 +66,7 @@ internal sealed class AgentCardView
         _age.VerticalAlignment = VerticalAlignment.Top;
         _age.Margin = new Thickness(0, 3, 0, 0);
         // The integration's *kind* — github or linear — read off the issue's id shape
-        // (board.md §5.10) in the agent's provider glyph colour, before the title. It is
+        // in the agent's provider glyph colour, before the title. It is
         // home's concern: a workspace agent is made of issues.
         _kind = Text(14, AgentInkRole.Soft);
         _kind.FontFamily = AgentGlyphs.Icons;
@@ -190,21 +190,21 @@ internal sealed class AgentCardView
 
     internal event Action<string> MoveToTechDebtRequested;
 
-    /// <summary>One radio under "Runs on" (board.md §5.11), carrying the machine answered
+    /// <summary>One radio under "Runs on", carrying the machine answered
     /// for — <see langword="null"/> for "any machine". The card renders the entries the
     /// brief carries, whole, with nothing of its own in them.</summary>
     internal event Action<string, Guid?> RouteRequested;
 
     /// <summary>Show this agent as the board's reading says right now: its metadata, its
     /// selection, its elapsed time. Rebuilding the same values is a repaint the eye misses,
-    /// so they are written in place (home_performance.md §2.10; G-12/G-16).</summary>
+    /// so they are written in place.</summary>
     internal void Update(AgentCard card, AgentEvidence evidence, bool selected, string age, AgentCardBrief brief)
     {
         // Only the card is required. A null brief or null evidence hides the lines they feed.
         ArgumentNullException.ThrowIfNull(card);
 
         // The age tooltip names the clock's meaning: *which happening* the number counts
-        // from. The board's pictures must say what their numbers mean (UX-008); the glyph
+        // from. The board's pictures must say what their numbers mean; the glyph
         // alone does not say which.
         UpdateBrief(brief);
         _title.Text = card.Title;
@@ -251,7 +251,7 @@ internal sealed class AgentCardView
 
         _brief = brief;
         // Rebuilt rather than patched: "Runs on" gains and loses entries with the
-        // workspace's machines (board.md §5.11) while the rest is one fixed set. The old
+        // workspace's machines while the rest is one fixed set. The old
         // menu lets go of the shared "Expand details" item first — an item lives in one
         // menu at a time.
         if (_root.ContextFlyout is MenuFlyout old)
@@ -326,9 +326,9 @@ internal sealed class AgentCardView
     }
 
     /// <summary>
-    /// The state line: glyph, word, then the referent quieter than the word (§5.1). Never
+    /// The state line: glyph, word, then the referent quieter than the word. Never
     /// more than this — the old second line, what a card is doing "right now", went with the
-    /// sentence the runtime no longer calls working (V-18): a card that has nothing to say
+    /// sentence the runtime no longer calls working: a card that has nothing to say
     /// has no second line, rather than carrying the filler "Reviewing" to fill it.
     /// </summary>
     private void UpdateState(AgentState state)
@@ -349,7 +349,7 @@ internal sealed class AgentCardView
         }
     }
 
-    /// <summary>The middle line (board.md §5.4): what the agent reported, with a count of
+    /// <summary>The middle line: what the agent reported, with a count of
     /// the rest — or the quieter line that says nothing was reported.</summary>
     private void UpdateEvidence(AgentEvidence evidence)
     {
@@ -398,7 +398,7 @@ internal sealed class AgentCardView
         return text;
     }
 
-    /// <summary>An iconed line: a named line of the architecture (board.md §5.4/§5.5).</summary>
+    /// <summary>An iconed line: a named line of the architecture.</summary>
     private (AgentLinePanel Line, TextBlock Glyph, TextBlock Primary, TextBlock Secondary) Line(
         string glyph, FontFamily font)
     {

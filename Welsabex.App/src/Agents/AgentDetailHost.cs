@@ -1,7 +1,7 @@
 namespace Welsabex.App.Agents;
 
 /// <summary>
-/// The two forms the agent detail can appear in (G5): the wide inspector beside the board,
+/// The two forms the agent detail can appear in: the wide inspector beside the board,
 /// or the sheet the narrow tier reaches. The detail states never depend on which host shows them.
 /// </summary>
 internal enum AgentDetailHost

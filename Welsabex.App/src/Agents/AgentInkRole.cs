@@ -1,7 +1,7 @@
 namespace Welsabex.App.Agents;
 
 /// <summary>
-/// Which ink a lookup means. Roles, not hex strings (BO1.5.4 N6 item 1).
+/// Which ink a lookup means. Roles, not hex strings.
 /// </summary>
 internal enum AgentInkRole
 {
@@ -18,10 +18,10 @@ internal enum AgentInkRole
     /// Distinct from Warning. Info, the next role, marks waiting rather than attention.
     /// </summary>
     Critical,
-    /// <summary>Handoff/blocked ink (BO1.5.4 W1.1): periwinkle; warning means attention, handoff means waiting.</summary>
+    /// <summary>Handoff/blocked ink: periwinkle; warning means attention, handoff means waiting.</summary>
     Info,
     /// <summary>Close ink: green on its own weight, a sibling of Info rather than of
-    /// Soft (BO1.5.4 W1.1: soft is a demotion, not a positive state).</summary>
+    /// Soft (soft is a demotion, not a positive state).</summary>
     Positive,
     /// <summary>The two CARD_CREAM swatches (lane cards, Backlog cards).</summary>
     Card,
@@ -39,7 +39,7 @@ internal enum AgentInkRole
     Track,
     /// <summary>SEGMENT_SELECTED_CREAM: the filled value of a chosen segment — the You/Agents
     /// switch, the Tech Debt control and the bar's picker chips. A value separate from Accent,
-    /// which is a link's rung (J6).</summary>
+    /// which is a link's rung.</summary>
     Chosen,
     /// <summary>Ink drawn on a <see cref="Chosen"/> surface — both ends of a role pair:
     /// cream where the page is dark, near-black where the page is cream.</summary>

@@ -160,7 +160,7 @@ internal sealed class TaskSurfaceControls
     /// null takes it back off without a separate clear.</summary>
     internal void SetMessage(FrameworkElement? message) => _root.SetMessage(message);
 
-    /// <summary>The user asked to move the surface; the host decides whether it can (E8).</summary>
+    /// <summary>The user asked to move the surface; the host decides whether it can.</summary>
     internal event Action? SwitchRequested;
 
     /// <summary>The user chose a provider in the filter; only offered when there is one to choose.</summary>
@@ -318,7 +318,7 @@ internal sealed class TaskSurfaceControls
     }
 
     // The row is rebuilt only when the project's list of agents changes; a poll or a
-    // switch back to a surface re-checks which entry is chosen (E6).
+    // switch back to a surface re-checks which entry is chosen.
     private void ShowFilter(AgentProviderFilter filter)
     {
         // Only a change in options rebuilds the buttons. A change of selection alone just restyles

@@ -1,6 +1,6 @@
 namespace Welsabex.App.HeadsUp;
 
-/// <summary>The FTUE balloon's anchor points on the sample task (BO1.5.1).</summary>
+/// <summary>The FTUE balloon's anchor points on the sample task.</summary>
 internal enum HeadsUpTourAnchor
 {
     /// <summary>

@@ -16,13 +16,13 @@ namespace Welsabex.App.HeadsUp;
 
 /// <summary>
 /// Heads Up — the decision inbox. One reading column of sentences beside the
-/// workspace's own profile word for word (product.md F.3); the viewer's kind
+/// workspace's own profile word for word; the viewer's kind
 /// filter and the workspace's hand-assigned order are the entire sorting story.
 ///
 /// Held local and nothing
 /// more: which row the detail shows and where the text sits are
 /// presentation, and a sign-out or a deleted database takes the view tree
-/// with them (terminology §16.5). Repainting the same rows must not jump the
+/// with them. Repainting the same rows must not jump the
 /// page back to the top, so the list is rebuilt in place and the scroll offset
 /// never moves.
 ///
@@ -233,7 +233,7 @@ internal sealed class HeadsUpView
 
     /// <summary>
     /// Receiving keyboard focus is a walk arriving, not an activation: a row
-    /// takes intent only through an explicit DO-press (10.8 #17).
+    /// takes intent only through an explicit DO-press.
     /// </summary>
     private bool HandFocusOn(FocusState how) => HandFocusOn(how, null);
 

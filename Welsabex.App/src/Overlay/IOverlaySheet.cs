@@ -5,7 +5,7 @@ using Microsoft.UI.Xaml.Controls;
 namespace Welsabex.App.Overlay;
 
 /// <summary>
-/// A drawn overlay sheet (20.2 F2): rebuilt from a presentation value on every change, its
+/// A drawn overlay sheet: rebuilt from a presentation value on every change, its
 /// identity stable for the sheet's whole life so focus survives across updates. The host keeps
 /// the typed reference and calls Render directly.
 /// </summary>

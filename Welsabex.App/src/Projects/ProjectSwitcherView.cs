@@ -11,7 +11,7 @@ using Welsabex.App.Shell;
 
 namespace Welsabex.App.Projects;
 
-// The cross-project switcher (#567). A pre-built window-local surface overlaid above the
+// The cross-project switcher. A pre-built window-local surface overlaid above the
 // window, holding a horizontal row of project cards; the current project is marked by the
 // calm accent wash and accent border on its card.
 // A tap outside the switcher closes it without selecting anything, and a tap inside the
@@ -38,7 +38,7 @@ internal sealed class ProjectSwitcherView
     private readonly Border _panel;
     // What shipped last time, so a presentation replay with the same tiles keeps its cards.
     private IReadOnlyList<ProjectTile>? _shownTiles;
-    // Where focus was when the modal last opened, restored on close (SF-08).
+    // Where focus was when the modal last opened, restored on close.
     private Control? _focusBeforeOpen;
     private string? _activeProjectId;
 
@@ -79,8 +79,7 @@ internal sealed class ProjectSwitcherView
             Text = "Projects",
             FontSize = 22,
             FontWeight = FontWeights.SemiBold,
-            // The project picker surfaces the near-black wordmark
-            // (handoff "Other surfaces"; DARK_REQUIREMENTS.md).
+            // The project picker surfaces the near-black wordmark.
             Foreground = Palette.Brush("WelsabexInk"),
         };
         _close = new Button
@@ -104,8 +103,8 @@ internal sealed class ProjectSwitcherView
         header.Children.Add(title);
         header.Children.Add(_close);
 
-        // Per-project state lives in the cards, not a shared dialog (handoff "Other
-        // surfaces"), so this is a plain modal dialog on the cream dialog sibling surface
+        // Per-project state lives in the cards, not a shared dialog, so this
+        // is a plain modal dialog on the cream dialog sibling surface
         // rather than the Glass accessory plane.
         _panel = new Border
         {
@@ -145,7 +144,7 @@ internal sealed class ProjectSwitcherView
         {
             Background = new SolidColorBrush(ColorHelper.FromArgb(0x2E, 0, 0, 0)),
             Visibility = Visibility.Collapsed,
-            // SF-08: tabbing off either edge cycles back inside the switcher.
+            // Tabbing off either edge cycles back inside the switcher.
             TabFocusNavigation = KeyboardNavigationMode.Cycle,
             Children = { _panel },
         };
@@ -267,8 +266,8 @@ internal sealed class ProjectSwitcherView
         }
     }
 
-    // Initial focus lands on the active project card when it is in the set (#568),
-    // else the first card, else the close button (#567 SC7).
+    // Initial focus lands on the active project card when it is in the set,
+    // else the first card, else the close button.
     private void FocusOnOpen()
     {
         var cards = _cards.Children.OfType<Button>().ToList();

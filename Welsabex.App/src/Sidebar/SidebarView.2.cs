@@ -11,13 +11,13 @@ using Windows.System;
 namespace Welsabex.App.Sidebar;
 
 /// <summary>
-/// The sidebar (HD.1): chrome title, the four destinations, and the account footer. It
-/// consumes the shared navigation vocabulary rather than defining a fifth page set (CD.4).
+/// The sidebar: chrome title, the four destinations, and the account footer. It
+/// consumes the shared navigation vocabulary rather than defining a fifth page set.
 ///
-/// Keyboard navigation (NH.4): items live in one container so arrow moves keyboard focus
+/// Keyboard navigation: items live in one container so arrow moves keyboard focus
 /// between them; pointer hover is a separate state and never moves focus. The currently
 /// open destination (AccessibilityState) remains distinguishable from keyboard focus.
-/// Title edits are keyboard-completable (RH.1).
+/// Title edits are keyboard-completable.
 /// </summary>
 internal sealed class SidebarView
 {
@@ -49,7 +49,7 @@ internal sealed class SidebarView
 
     internal FrameworkElement Root => _root;
 
-    /// <summary>The UI element hosting a section, for focus holds (ON.5).</summary>
+    /// <summary>The UI element hosting a section, for focus holds.</summary>
     internal FrameworkElement? RowFor(NavigationSection section)
         => _sections.TryGetValue(section, out var item) ? item.Root : null;
 
@@ -124,7 +124,7 @@ internal sealed class SidebarView
         title.Children.Add(_renameField);
         _titleRow = titleLine;
 
-        // RH.1: a refusing or failed rename is announced, because its effect — the title
+        // A refusing or failed rename is announced, because its effect — the title
         // keeping its settled value — is silent by its nature.
         _renameRefusal = new TextBlock
         {
@@ -248,8 +248,8 @@ internal sealed class SidebarView
     }
 
     /// <summary>
-    /// HD.1: "a visually quiet internal artwork area between the title/product identity and
-    /// the primary navigation, keeping the navigation centered when the window is taller".
+    /// A visually quiet internal artwork area between the title/product identity and
+    /// the primary navigation, keeping the navigation centered when the window is taller.
     ///
     /// The first rows are pinned at the top and the footer at the bottom. This area's minimum
     /// height is a share of the window height: clamped between bounds on taller windows, and
@@ -300,7 +300,7 @@ internal sealed class SidebarView
             item.Update(section == selected, section == NavigationSection.HeadsUp ? headsUpBadge : null);
     }
 
-    // --- HD.2: in-place rename -----------------------------------------------------------
+    // --- In-place rename -----------------------------------------------------------------
 
     private void SetTitleHovered(bool hovered)
     {
@@ -314,7 +314,7 @@ internal sealed class SidebarView
     {
         // Opening the editor clears any shown refusal, so an old failure message is not left
         // beside a new edit.
-        RenameRefusalDismissed?.Invoke(); // a settled outcome, once (RH.3)
+        RenameRefusalDismissed?.Invoke(); // a settled outcome, once
         _renaming = true;
         _renameField.Text = _projectName.Text;
         _renameField.Visibility = Visibility.Visible;

@@ -6,8 +6,8 @@ namespace Welsabex.Boundary;
 /// This turn's scope between the boundary and its sprint folders, as the host says it.
 ///
 /// A boundary that is permitted to act is permitted to act *somewhere*, and it cannot
-/// choose that for itself. HANDOFF §"The host owns the boundary's movement between
-/// sprints" keeps it that way: the host is the only thing that wanders.
+/// choose that for itself. The rule that the host owns the boundary's movement between
+/// sprints keeps it that way: the host is the only thing that wanders.
 ///
 /// There are two ways to come down out of a sprint:
 /// <list type="bullet">
@@ -20,7 +20,7 @@ namespace Welsabex.Boundary;
 /// </list>
 ///
 /// A new case is a source edit and a boundary rebuild, not a field the caller supplies;
-/// the closed set is the point (ADR-0003).
+/// the closed set is the point.
 /// </summary>
 public abstract record AgentScope
 {

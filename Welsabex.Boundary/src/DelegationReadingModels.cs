@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace Welsabex.Boundary;
 
-/// <summary>One "Waiting on" card (spec §4.5.3 / decision #27: server-derived).</summary>
+/// <summary>One "Waiting on" card (server-derived).</summary>
 public sealed record MomentumWaitingOnRow
 {
     /// <summary>
@@ -16,8 +16,8 @@ public sealed record MomentumWaitingOnRow
     [JsonPropertyName("name")] public string Name { get; init; }
 }
 
-/// <summary>Momentum's own badge numbers — <c>*.inboundOpenCount</c> on each dependency rollup
-/// (spec §4.5.3). Deliberately NOT the held-item counts, which Inbox/Activity carry.</summary>
+/// <summary>Momentum's own badge numbers — <c>*.inboundOpenCount</c> on each dependency rollup.
+/// Deliberately NOT the held-item counts, which Inbox/Activity carry.</summary>
 public sealed record MomentumBadges
 {
     /// <summary>

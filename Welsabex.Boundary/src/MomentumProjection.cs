@@ -44,17 +44,17 @@ public sealed record MomentumProjection
     public SignalTone DeltaTone { get; init; }
 
     /// <summary>The footer of the Flow row's own tile — *"2 more tasks awaiting your
-    /// call"*, the quiet badge on the small tile (see Layout.md).</summary>
+    /// call"*, the quiet badge on the small tile.</summary>
     [JsonPropertyName("assumptionsAwaitingCallLabel")]
     public string? AssumptionsAwaitingCallLabel { get; init; }
 
-    /// <summary>Every task moving this week, single-group or cross-group — see Layout.md → Flow row.</summary>
+    /// <summary>Every task moving this week, single-group or cross-group.</summary>
     [JsonPropertyName("flowRows")]
     public IReadOnlyList<MomentumFlowRow> FlowRows { get; init; } = System.Array.Empty<MomentumFlowRow>();
 
     /// <summary>Footer of the Flow row's own tile — *"+ 3 more rows hidden — expand to
-    /// see them."* Nullable on purpose; present only when rows were collapsed (see
-    /// Layout.md → FLOW ROW — cross-group and can collapse).</summary>
+    /// see them."* Nullable on purpose; present only when rows were collapsed (the Flow
+    /// row is cross-group and can collapse).</summary>
     [JsonPropertyName("collapsedRowsLabel")]
     public string? CollapsedRowsLabel { get; init; }
 
@@ -83,19 +83,19 @@ public sealed record MomentumProjection
     [JsonPropertyName("scoreChipSummary")]
     public string? ScoreChipSummary { get; init; }
 
-    /// <summary>Other people's tasks holding *your* week — see Layout.md → Waiting on
+    /// <summary>Other people's tasks holding *your* week — the Waiting on
     /// column. Stall-annotated rows get a red line + warm tint in the card itself.</summary>
     [JsonPropertyName("waitingOn")]
     public IReadOnlyList<MomentumWaitingOnRow> WaitingOn { get; init; } = System.Array.Empty<MomentumWaitingOnRow>();
 
-    /// <summary>Tasks others are waiting on you for — see Layout.md → Waiting on
+    /// <summary>Tasks others are waiting on you for — the Waiting on
     /// you column.</summary>
     [JsonPropertyName("waitingOnYouRows")]
     public IReadOnlyList<MomentumFlowRow> WaitingOnYouRows { get; init; } = System.Array.Empty<MomentumFlowRow>();
 }
 
 /// <summary>One-week end-to-end lifecycle timeline — the body of the Flow row's own
-/// stacked tile (see Layout.md → Flow row).</summary>
+/// stacked tile.</summary>
 public sealed record MomentumFlowRow
 {
     /// <summary>Phrased for screen readers, not the visual timeline alone — reducer owns
@@ -120,7 +120,7 @@ public sealed record MomentumFlowRow
     public string Id { get; init; } = string.Empty;
 
     /// <summary>Stall annotation when the row is held — warm tint, dashed urgent segment
-    /// ending in "Ghost · stalled", and the footer line under the production tile (see Layout.md → FLOW ROW).</summary>
+    /// ending in "Ghost · stalled", and the footer line under the production tile.</summary>
     [JsonPropertyName("stallAnnotation")]
     public string? StallAnnotation { get; init; }
 
@@ -166,8 +166,8 @@ public sealed record MomentumDayCell
     public TaskFlowDayState State { get; init; }
 }
 
-/// <summary>"Waiting on" column row — one task someone else is holding for you (see Layout.md
-/// → Flow row → header band + WAITING ON column).</summary>
+/// <summary>"Waiting on" column row — one task someone else is holding for you (the Flow row's
+/// header band and the Waiting on column).</summary>
 public sealed record MomentumWaitingOnRow
 {
     /// <summary>
@@ -181,7 +181,7 @@ public sealed record MomentumWaitingOnRow
     public string Id { get; init; }
 
     /// <summary>Red line + warm tint when the wait has crossed the long-wait threshold
-    /// — same treatment as a stall-annotated Flow row (see Layout.md → WAITING ON column).</summary>
+    /// — same treatment as a stall-annotated Flow row.</summary>
     [JsonPropertyName("isLongWait")]
     public bool IsLongWait { get; init; }
 
@@ -200,7 +200,7 @@ public sealed record MomentumWaitingOnRow
 
 /// <summary>Headline chip values — "7 blocking you" and "12 you're blocking". They sit
 /// up in the card header so a resolved card still shows the count rather than a bare
-/// title (see Layout.md → Flow row).</summary>
+/// title.</summary>
 public sealed record MomentumBadges
 {
     /// <summary>

@@ -17,7 +17,7 @@ public sealed record SharedBoardSnapshot
     /// </summary>
     public IReadOnlyList<BoardColumn>? Board { get; init; }
     /// <summary>Present only on mutation responses. False means the event was
-    /// <i>queued</i> for resend, not lost and not applied (PRODUCT.md FR-18).</summary>
+    /// <i>queued</i> for resend, not lost and not applied.</summary>
     public bool? Delivered { get; init; }
     /// <summary>
     /// Set only when a mutation created an item; null on reads and on other mutations.
@@ -25,7 +25,7 @@ public sealed record SharedBoardSnapshot
     public string? CreatedItemId { get; init; }
 
     /// <summary>
-    /// The open-task inspection result (PRODUCT.md FR-66): a mutation's own
+    /// The open-task inspection result: a mutation's own
     /// re-read when the edited picker is still open, else the shared detail
     /// read behind it. <c>null</c> when no detail was requested — never a
     /// detail for a different mutation than the one named here.
@@ -37,7 +37,7 @@ public sealed record SharedBoardSnapshot
     /// at a shared project. Once the focused target returns to Local FS the
     /// spine still carries the last <c>Board</c> the server sent, and a
     /// renderer that paints it anyway shows isolated shared rows indistinguishable
-    /// from local tasks (PRODUCT.md FR-59): a snapshot without a
+    /// from local tasks: a snapshot without a
     /// <c>sync.activeProject</c> is a truthful <i>local</i> board, so
     /// presenting it as the snapshot's board silently commits the lie the
     /// moment the operator can mutate a shared target through it.

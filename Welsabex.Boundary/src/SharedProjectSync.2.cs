@@ -29,9 +29,9 @@ public sealed record SharedProjectSync
     /// </summary>
     [JsonPropertyName("role")] public SharedWorkspaceRole Role { get; init; }
 
-    /// <summary>Collective work is claim-gated (FR-6, FR-20).</summary>
+    /// <summary>Collective work is claim-gated.</summary>
     [JsonIgnore] public bool RequiresClaimToMove => BoardMode == ProjectBoardMode.Collective;
 
-    /// <summary>Only the owner may release another member's task (FR-12).</summary>
+    /// <summary>Only the owner may release another member's task.</summary>
     [JsonIgnore] public bool MayReleaseAnothersTask => Role == SharedWorkspaceRole.Owner;
 }

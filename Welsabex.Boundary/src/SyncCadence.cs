@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Welsabex.Boundary;
 
 /// <summary>
-/// Server-owned sync timing (PRODUCT.md FR-7, FR-25, NFR-3). A client that
+/// Server-owned sync timing. A client that
 /// cannot resolve it keeps its conservative default.
 /// </summary>
 public sealed record SyncCadence
@@ -30,7 +30,7 @@ public sealed record SyncCadence
 
     /// <summary>
     /// How long a pending shared opaque edit may accumulate before its
-    /// committing token is issued (PRODUCT.md FR-37). Server-owned so every
+    /// committing token is issued. Server-owned so every
     /// client coalesces and flushes on the same rhythm; <c>null</c> from a
     /// server that does not supply it means the client's own conservative
     /// default stands, exactly as for the other cadence fields.

@@ -5,9 +5,9 @@ namespace Welsabex.Boundary;
 
 /// <summary>
 /// A caller's proof of one shared-project identity: a confirmed brokered
-/// Claude: Code login, or a verified per-workspace Jira account (PRODUCT.md
-/// FR-16, FR-23). Carried in a header only — never in a URL, a query, or a
-/// log (FR-45).
+/// Claude: Code login, or a verified per-workspace Jira account.
+/// Carried in a header only — never in a URL, a query, or a
+/// log.
 /// </summary>
 /// <param name="AccessToken">Opaque access token.</param>
 /// <param name="AuthUserId">Server-derived stable user id for this credential.</param>

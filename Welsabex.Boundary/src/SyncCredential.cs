@@ -3,17 +3,17 @@ using System.Text;
 
 namespace Welsabex.Boundary;
 
-/// <summary>The in-process credential a Windows/Android client holds directly (step 18, decision
-/// #21). Both fields are required — a real signed-in Auth.js session always carries an api key and
+/// <summary>The in-process credential a Windows/Android client holds directly.
+/// Both fields are required — a real signed-in Auth.js session always carries an api key and
 /// its Auth.js <c>UserID</c>. Presence of <see cref="AccessToken"/> is what makes every per-user
 /// command on this platform's own path — delegation and qualifying Clockless gear alike — run
 /// against the sync-backend rather than a local stub fallback; the element's `!workerMode` branch is
 /// external-agent-only and is never what a Windows/Android device takes.
 /// </summary>
 /// <remarks>Deliberately no delegation-only second key: CoworkRun works a Collective or Multiplayer
-/// project's source of truth over the one signed-in api key an R7 collaborator already holds, same
-/// as delegation itself (step 24). <c>WELSABEX_SYNC_ACCESS_TOKEN</c>'s own absence, not any richer
-/// credential shape, is what tells Run there is no api-key credential to source from (F06).</remarks>
+/// project's source of truth over the one signed-in api key a collaborator already holds, same
+/// as delegation itself. <c>WELSABEX_SYNC_ACCESS_TOKEN</c>'s own absence, not any richer
+/// credential shape, is what tells Run there is no api-key credential to source from.</remarks>
 [DebuggerDisplay("SyncCredential {{ {AuthUserId,nq}, token redacted }}")]
 public sealed record SyncCredential(string AccessToken, string AuthUserId)
 {

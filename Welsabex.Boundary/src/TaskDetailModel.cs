@@ -13,7 +13,7 @@ public sealed record TaskDetail
 
     /// <summary>
     /// The three blocker kind choices the picker offers, in Core's declaration order,
-    /// titles resolved at authoring (phase-10). Always present — Core emits all three
+    /// titles resolved at authoring. Always present — Core emits all three
     /// on every read, so an EMPTY list means an old build, which the app omits.
     /// </summary>
     [JsonPropertyName("blockerKindOptions")] public IReadOnlyList<BlockerKindOption> BlockerKindOptions { get; init; } = [];
@@ -25,8 +25,7 @@ public sealed record TaskDetail
     [JsonPropertyName("id")] public string Id { get; init; } = string.Empty;
     /// <summary>
     /// The people available as “Who's affected” candidates — the workspace
-    /// roster minus anyone already on the task. Server-computed, like the pickers
-    /// (phase-pu2 → phase-c169).
+    /// roster minus anyone already on the task. Server-computed, like the pickers.
     /// </summary>
     [JsonPropertyName("personCandidates")] public IReadOnlyList<PersonReference> PersonCandidates { get; init; } = [];
     [JsonPropertyName("unblockedBy")] public IReadOnlyList<RelatedWorkItem> UnblockedBy { get; init; } = [];
@@ -37,8 +36,8 @@ public sealed record TaskDetail
 }
 
 /// <summary>
-/// The *active* blocker — the non-resolved row, already projected (phase-g7p, ADR-015
-/// archival). Not a kind+resolved pair the app derives from: the host owns which row is
+/// The *active* blocker — the non-resolved row, already projected.
+/// Not a kind+resolved pair the app derives from: the host owns which row is
 /// active and says so, the app just renders.
 /// </summary>
 public sealed record BlockerDetail
@@ -47,7 +46,7 @@ public sealed record BlockerDetail
     /// No default, so a missing kind reads as the enum's zero value instead of failing.
     /// </summary>
     [JsonPropertyName("kind")] public BlockerKind Kind { get; init; }
-    /// <summary>Core's "…" fallbacks for the missing-input case (R24): a present, sayable string per kind.</summary>
+    /// <summary>Core's "…" fallbacks for the missing-input case: a present, sayable string per kind.</summary>
     [JsonPropertyName("kindTitle")] public string KindTitle { get; init; } = string.Empty;
     /// <summary>
     /// Optional, unlike Reason and What, which read as empty strings when absent.
@@ -55,7 +54,7 @@ public sealed record BlockerDetail
     [JsonPropertyName("owner")] public PersonReference? Owner { get; init; }
     [JsonPropertyName("reason")] public string Reason { get; init; } = string.Empty;
     /// <summary>
-    /// Custom reasons stay visible explicitly (blocker-workflow §5) — never disguised as
+    /// Custom reasons stay visible explicitly — never disguised as
     /// vocabulary. The host decides; the app reads.
     /// </summary>
     [JsonPropertyName("reasonIsCustom")] public bool ReasonIsCustom { get; init; }

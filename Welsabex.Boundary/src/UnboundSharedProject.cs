@@ -3,8 +3,8 @@ using System.Text.Json.Serialization;
 namespace Welsabex.Boundary;
 
 /// <summary>
-/// A shared Bidi project no selectable DuckEnd target is linked to (PRODUCT.md
-/// FR-42) — the row the app fills in by linking a local project to the
+/// A shared Bidi project no selectable DuckEnd target is linked to —
+/// the row the app fills in by linking a local project to the
 /// project's server id, per target.
 /// </summary>
 public sealed record UnboundSharedProject

@@ -11,7 +11,7 @@ namespace Welsabex.SharedApi;
 /// response's. A read decodes strictly, throwing <see cref="SharedApiException"/> on an incomplete payload.
 public sealed class BriefClient : IBriefClient, IDisposable
 {
-    /// This client's own response cap, per ADR-0035 §3: generous against a real Brief, small against a
+    /// This client's own response cap: generous against a real Brief, small against a
     /// hostile server.
     public const long MaxBodyBytes = 1 * 1024 * 1024;
 

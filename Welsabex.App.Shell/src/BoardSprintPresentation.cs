@@ -324,10 +324,10 @@ public static partial class BoardSprintPresentation
 
         // Done cards get no tech-debt move and an empty machine menu.
         var done = lane == AgentCardLane.Done;
-        var k = KindGlyph(pendingKinds, card.Id, card.TaskKindGlyph, card.TaskKindTitle);
+        var kind = KindGlyph(pendingKinds, card.Id, card.TaskKindGlyph, card.TaskKindTitle);
         var brief = new AgentCardBrief(
-            k?.Icon,
-            k?.Title,
+            kind?.Icon,
+            kind?.Title,
             card.RunsOn is { } runsOn ? BoardWords.RunsOnLine(runsOn.Name) : null,
             OffersTechDebt(agents) && card.TechDebt != true && !done ? card.MoveToTechDebt : null,
             done ? ImmutableArray<RunsOnEntry>.Empty : RunsOnMenu(agents, card.RunsOn) ?? ImmutableArray<RunsOnEntry>.Empty)

@@ -365,10 +365,10 @@ internal sealed class AgentCardView
             none => ("\uE738", none, 0, AgentInkRole.Soft));
         _evidenceGlyph.Text = glyph;
         _evidence.Text = shown;
-        string more2 = AgentBoardChrome.More(more);
-        _evidenceMore.Text = more2 ?? string.Empty;
+        string moreText = AgentBoardChrome.More(more);
+        _evidenceMore.Text = moreText ?? string.Empty;
         // A null from More hides the count block instead of leaving an empty gap.
-        _evidenceMore.Visibility = Shown(more2 is not null);
+        _evidenceMore.Visibility = Shown(moreText is not null);
 
         // Glyph, text and count share one colour: Ink when something was reported, Soft when not.
         foreach (TextBlock line in new[] { _evidenceGlyph, _evidence, _evidenceMore })
@@ -402,20 +402,20 @@ internal sealed class AgentCardView
     private (AgentLinePanel Line, TextBlock Glyph, TextBlock Primary, TextBlock Secondary) Line(
         string glyph, FontFamily font)
     {
-        TextBlock glyph1 = Text(11, AgentInkRole.Soft);
-        glyph1.Text = glyph;
-        glyph1.FontFamily = font;
+        TextBlock glyphBlock = Text(11, AgentInkRole.Soft);
+        glyphBlock.Text = glyph;
+        glyphBlock.FontFamily = font;
         TextBlock primary = Text(12, AgentInkRole.Soft);
         primary.TextTrimming = TextTrimming.CharacterEllipsis;
         TextBlock secondary = Text(12, AgentInkRole.Soft);
         AgentLinePanel line = new() { Spacing = 6, Primary = primary };
-        foreach (TextBlock block in new[] { glyph1, primary, secondary })
+        foreach (TextBlock block in new[] { glyphBlock, primary, secondary })
         {
             block.VerticalAlignment = VerticalAlignment.Center;
             line.Children.Add(block);
         }
 
-        return (line, glyph1, primary, secondary);
+        return (line, glyphBlock, primary, secondary);
     }
 
     private static Visibility Shown(bool shown) => shown ? Visibility.Visible : Visibility.Collapsed;

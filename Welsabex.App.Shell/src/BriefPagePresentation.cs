@@ -46,7 +46,7 @@ public sealed record BriefPagePresentation
         // IsFirstLoad is true only with no answer and no error, so a failed first load shows the
         // error, not the loading line. Sprints and Section stay null until an answer exists, and
         // Section is built only on a section page.
-        var presentation = new BriefPagePresentation
+        return new BriefPagePresentation
         {
             Page = page,
             IsFirstLoad = read is null && state.LoadError is null,
@@ -57,7 +57,6 @@ public sealed record BriefPagePresentation
                 ? SectionPage(state, read, section.Name)
                 : null
         };
-        return presentation;
     }
 
     private static SprintsPagePresentation SprintsPage(

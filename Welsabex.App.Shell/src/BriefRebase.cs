@@ -26,14 +26,12 @@ internal static class BriefRebase
         // Choose is true and the card is passed, so held sections take the card's pick.
         // BaseRevision moves to the card's read and the phase returns to editing with no card, so
         // the settled edit is not offered the same conflict again.
-        var settled = Rebased(edit, held.On, held, choose: true) with
+        return Rebased(edit, held.On, held, choose: true) with
         {
             BaseRevision = held.On.DocumentRevision,
             CommandId = commandId,
             Phase = new BriefEditPhase.Editing(null),
         };
-
-        return settled;
     }
 
     /// <summary>
@@ -44,14 +42,12 @@ internal static class BriefRebase
     {
         // With no card, every section takes the unheld path in Value: the base comes from the
         // read, and typed words are kept only where the attempt edited.
-        var withBase = Rebased(edit, read, null, choose: true) with
+        return Rebased(edit, read, null, choose: true) with
         {
             BaseRevision = read.DocumentRevision,
             CommandId = commandId,
             Phase = new BriefEditPhase.Editing(null),
         };
-
-        return withBase;
     }
 
     /// <summary>
@@ -63,9 +59,7 @@ internal static class BriefRebase
     {
         // Choose false keeps the old base under held sections, so they still read as conflicting
         // against held.On. Revision and command id stay as they were.
-        var renders = Rebased(edit, held.On, held, choose: false) with { Phase = held };
-
-        return renders;
+        return Rebased(edit, held.On, held, choose: false) with { Phase = held };
     }
 
     /// <summary>

@@ -80,7 +80,7 @@ public static class ProjectsPaneRules
     {
         ArgumentNullException.ThrowIfNull(workspaces);
         ArgumentNullException.ThrowIfNull(culture);
-        var rows = workspaces
+        return workspaces
             .Where(workspace => IsVisible(workspace, now))
             .GroupBy(workspace => DedupeKey(workspace.Name), StringComparer.Ordinal)
             .Select(sameName => sameName.Aggregate((best, next) => OutranksForDisplay(next, best) ? next : best))
@@ -88,7 +88,6 @@ public static class ProjectsPaneRules
             .ThenByDescending(workspace => Updated(workspace))
             .ThenBy(workspace => workspace.Id, WelsabexTextOrder.IdComparer)
             .ToArray();
-        return rows;
     }
 
     // Spelling for dedupe: combining marks are stripped and case is folded fully, so ß and ss collide.

@@ -300,7 +300,7 @@ public sealed record SprintsSettingsState
         {
             return this;
         }
-        var landed = this with
+        return this with
         {
             IsWriting = false,
             Sending = null,
@@ -318,7 +318,6 @@ public sealed record SprintsSettingsState
             MessageFor = sent.Action,
             MessageIsError = false,
         };
-        return landed;
     }
 
     /// <summary>

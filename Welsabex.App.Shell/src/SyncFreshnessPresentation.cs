@@ -102,14 +102,13 @@ public abstract record SyncFreshnessPresentation
 
         // Each bin truncates toward zero and excludes its upper bound: 59m59s gives "59m ago", 60m
         // gives "1h ago", 23h59m gives "23h ago", 1440m gives "1d ago".
-        var updated = new Updated(Label: gap.TotalMinutes < oneMinute
+        return new Updated(Label: gap.TotalMinutes < oneMinute
             ? "Updated just now"
             : gap.TotalMinutes < oneHour
                 ? $"Updated {(int)gap.TotalMinutes}m ago"
                 : gap.TotalMinutes < oneDay
                     ? $"Updated {(int)gap.TotalHours}h ago"
                     : $"Updated {(int)gap.TotalDays}d ago");
-        return updated;
     }
 
     /// <summary>The sync-freshness line of a mark that arrived.</summary>

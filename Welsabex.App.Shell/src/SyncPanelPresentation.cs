@@ -35,7 +35,7 @@ public sealed record SyncPanelPresentation
         // excluded from the first count, e.g. three members with one blank gives "2 of 3 named".
         SharedRoster? roster = state.SharedRoster;
         // The four diagnostic fields are all null when SyncDiagnostics is absent.
-        SyncPanelPresentation presentation = new()
+        return new()
         {
             Binding = state.SharedBoard is null ? "Local project" : "Collective board",
             LocalEvents = state.Board?.EventCount,
@@ -61,7 +61,5 @@ public sealed record SyncPanelPresentation
                     CultureInfo.CurrentCulture,
                     $"{roster.Members.Count(member => !string.IsNullOrWhiteSpace(member.DisplayName))} of {roster.Members.Count} named"),
         };
-
-        return presentation;
     }
 }

@@ -28,10 +28,9 @@ public sealed record UnsureMove(string ItemId, WorkLane? Lane, SharedWritePresen
         // empty AlsoFrom, or one holding only To, keeps To as the lane.
         var claimedOrigin = move.Finds(move.To) && move.AlsoFrom.Any(lane => lane != move.To);
         // MayBeIn lists To last and keeps duplicates: AlsoFrom [A, B] with To B gives [A, B, B].
-        var unsure = new UnsureMove(move.ItemId, claimedOrigin ? null : move.To, notice)
+        return new UnsureMove(move.ItemId, claimedOrigin ? null : move.To, notice)
         {
             MayBeIn = [.. move.AlsoFrom, move.To]
         };
-        return unsure;
     }
 }

@@ -23,7 +23,7 @@ public sealed record VersionRefusalPresentation
         ArgumentNullException.ThrowIfNull(refusal);
         // The same own version is used in both body texts and in the Reset text.
         ReleaseVersion own = refusal.Own;
-        VersionRefusalPresentation presentation = new()
+        return new()
         {
             Title = refusal.Match(_ => "A newer Welsabex has used this workspace", _ => "Welsabex could not check this workspace"),
             Body = refusal.Match(
@@ -46,6 +46,5 @@ public sealed record VersionRefusalPresentation
                 _ => throw new InvalidOperationException(),
             },
         };
-        return presentation;
     }
 }

@@ -43,7 +43,7 @@ internal sealed record WorkspaceDto
         // Members need a parsed user id and a non-blank email. Pending matching is ordinal, so
         // "Pending" is skipped. InviteCount counts invites of every status. Projects stop at the
         // first unreadable entry, and an absent list reads as empty.
-        var summary = new SharedWorkspaceSummary
+        return new SharedWorkspaceSummary
         {
             Id = Id,
             Name = Name ?? string.Empty,
@@ -81,8 +81,6 @@ internal sealed record WorkspaceDto
                     .ToList()
                 : [],
         };
-
-        return summary;
     }
 }
 

@@ -368,7 +368,7 @@ internal sealed class IntroductionCoachCardView
 
     private static FrameworkElement Drawn(Geometry geometry, Brush stroke, double thickness)
     {
-        var path = new Path
+        return new Path
         {
             Data = geometry,
             Stroke = stroke,
@@ -382,7 +382,6 @@ internal sealed class IntroductionCoachCardView
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        return path;
     }
 
     private static FrameworkElement BranchMark()

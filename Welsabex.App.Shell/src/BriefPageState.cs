@@ -204,12 +204,12 @@ public sealed record BriefPageState
     {
         // The reason is capped at 500 characters, and goal and impact at 2000. Text past the cap
         // is turned away, not cut.
-        if (Edit is not BriefEdit.Section section || !section.CanType || !BriefTextLimits.Admits(reason, section.Reason, 500)) return this;
+        if (Edit is not BriefEdit.Section section || !section.CanType || !BriefTextLimits.Admits(reason, section.Reason, BriefTextLimits.Reason)) return this;
         return this with { Edit = section with { Reason = reason } };
     }
 
     private static bool Admits(string next, string current)
-        => BriefTextLimits.Admits(next, current, 2000);
+        => BriefTextLimits.Admits(next, current, BriefTextLimits.Entry);
 
     /// <summary>The goal, as typed — for a new sprint or an ongoing one being edited.</summary>
     public BriefPageState GoalChanged(string goal)

@@ -141,7 +141,7 @@ public static class BriefSectionEdits
         // text is reported even when a blank name or a shared machine name also exists.
         foreach (var text in BriefTextLimits.Texts(prepared))
         {
-            var check = BriefTextLimits.Check(text, 2000);
+            var check = BriefTextLimits.Check(text, BriefTextLimits.Entry);
             // The control-character verdict is reported ahead of TooLong, so that message wins
             // when one text is both.
             if (check.Verdict == BriefTextVerdict.ControlCharacter)
@@ -151,7 +151,7 @@ public static class BriefSectionEdits
 
             if (check.Verdict == BriefTextVerdict.TooLong)
             {
-                return BriefWords.TooLong(2000);
+                return BriefWords.TooLong(BriefTextLimits.Entry);
             }
         }
 
@@ -196,7 +196,7 @@ public static class BriefSectionEdits
     private static bool In<T>(ImmutableArray<T> list, int index) => index >= 0 && index < list.Length;
 
     /// <summary>Whether an edit's result would still hold, against what it stands in place of — the text's rule.</summary>
-    private static bool Admits(string next, string current) => BriefTextLimits.Admits(next, current, 2000);
+    private static bool Admits(string next, string current) => BriefTextLimits.Admits(next, current, BriefTextLimits.Entry);
 
     /// <summary>
     /// Blankness is judged on the canonical form, so a text counts as blank when

@@ -48,8 +48,8 @@ internal abstract record BriefSubmit
             return new Nothing();
         if (BriefSectionEdits.Problem(prepared) is { } problem) return new Problem(problem);
         // The reason has its own 500 limit, apart from the 2000 that goals and impact get.
-        if (!BriefTextLimits.Fits(section.Reason, 500))
-            return new Problem(BriefWords.TooLong(500));
+        if (!BriefTextLimits.Fits(section.Reason, BriefTextLimits.Reason))
+            return new Problem(BriefWords.TooLong(BriefTextLimits.Reason));
 
         // The editor's text can be too long to fit together with the rest, then no revision
         // of it would save at all; that shows here instead of as a refusal afterwards.
@@ -147,9 +147,9 @@ internal abstract record BriefSubmit
         string.Equals(BriefCanonical.Text(left), BriefCanonical.Text(right), StringComparison.Ordinal);
 
     /// <summary>A sentence for a goal or impact that cannot be saved; null when it fits.</summary>
-    private static string? TextProblem(string text) => BriefTextLimits.Check(text, 2000).Verdict switch
+    private static string? TextProblem(string text) => BriefTextLimits.Check(text, BriefTextLimits.Entry).Verdict switch
     {
-        BriefTextVerdict.TooLong => BriefWords.TooLong(2000),
+        BriefTextVerdict.TooLong => BriefWords.TooLong(BriefTextLimits.Entry),
         BriefTextVerdict.ControlCharacter => "Remove the tab or other special character, then try again.",
         _ => null,
     };
@@ -160,7 +160,7 @@ internal abstract record BriefSubmit
     /// shorten.
     /// </summary>
     private static string? RevisionProblem(BriefDocument document) =>
-        BriefTextLimits.RevisionTotal(document) > 32000
+        BriefTextLimits.RevisionTotal(document) > BriefTextLimits.Revision
             ? "The Brief is too long to save. Shorten something and try again."
             : null;
 }

@@ -50,11 +50,11 @@ public sealed record SprintOneDraft(
     /// <summary>
     /// Takes the new text only where the limit admits it; otherwise the draft keeps what it held.
     /// </summary>
-    public SprintOneDraft WithGoal(string goal) => BriefTextLimits.Admits(goal, Goal, 2000) ? this with { Goal = goal } : this;
+    public SprintOneDraft WithGoal(string goal) => BriefTextLimits.Admits(goal, Goal, BriefTextLimits.Entry) ? this with { Goal = goal } : this;
     /// <summary>
     /// The 2000 limit matches the one ToStart checks before sending.
     /// </summary>
-    public SprintOneDraft WithImpact(string impact) => BriefTextLimits.Admits(impact, Impact, 2000) ? this with { Impact = impact } : this;
+    public SprintOneDraft WithImpact(string impact) => BriefTextLimits.Admits(impact, Impact, BriefTextLimits.Entry) ? this with { Impact = impact } : this;
 
     /// <summary>
     /// The start to send, or the problem to show. The impact and its base revision go out only
@@ -77,10 +77,10 @@ public sealed record SprintOneDraft(
         // shown.
         foreach (var text in impactChanged ? new[] { Goal, Impact } : new[] { Goal })
         {
-            switch (BriefTextLimits.Check(text, 2000).Verdict)
+            switch (BriefTextLimits.Check(text, BriefTextLimits.Entry).Verdict)
             {
                 case BriefTextVerdict.TooLong:
-                    return (null, BriefWords.TooLong(2000));
+                    return (null, BriefWords.TooLong(BriefTextLimits.Entry));
                 case BriefTextVerdict.ControlCharacter:
                     return (null, "Remove the tab or other special character, then try again.");
             }

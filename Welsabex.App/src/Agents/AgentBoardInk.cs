@@ -39,7 +39,7 @@ internal sealed class AgentBoardInk
             [AgentInkRole.Positive] = Argb("WelsabexPositive"),
             [AgentInkRole.Card] = AgentBoardChrome.Over(quiet, canvas),
             [AgentInkRole.Banner] = canvas,
-            [AgentInkRole.LaneFill] = AgentBoardChrome.WithOpacity(quiet, 0.62),
+            [AgentInkRole.LaneFill] = AgentBoardChrome.WithOpacity(quiet, AgentBoardChrome.LaneFillOpacity),
             [AgentInkRole.Rim] = AgentBoardChrome.WithOpacity(White, 0.16),
             [AgentInkRole.CardRing] = AgentBoardChrome.WithOpacity(ink, 0.10),
             [AgentInkRole.Selection] = accent,

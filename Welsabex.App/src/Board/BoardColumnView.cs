@@ -262,7 +262,7 @@ internal sealed class BoardColumnView
 
         _root = new Border
         {
-            Width = 286,
+            Width = BoardColumnMetrics.MinWidth,
             Padding = new Thickness(16),
             CornerRadius = new CornerRadius(24),
             Background = ColumnWash(),

@@ -30,7 +30,7 @@ internal sealed class BoardView
         _columns = new StackPanel
         {
             Orientation = Orientation.Horizontal,
-            Spacing = 16,
+            Spacing = BoardColumnMetrics.Spacing,
             VerticalAlignment = VerticalAlignment.Stretch,
         };
         _availableText = new TextBlock

@@ -298,7 +298,7 @@ internal sealed class BoardColumnView
         inner.Children.Add(scroller);
         _root = new()
         {
-            Width = 286,
+            Width = BoardColumnMetrics.MinWidth,
             Padding = new(16),
             CornerRadius = new(24),
             Background = ColumnWash(),

@@ -40,7 +40,7 @@ internal sealed class BoardView
     {
         // Vertical scrolling is off so each column stretches to the window height and only the
         // strip scrolls sideways.
-        _columns = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 16, VerticalAlignment = VerticalAlignment.Stretch };
+        _columns = new StackPanel { Orientation = Orientation.Horizontal, Spacing = BoardColumnMetrics.Spacing, VerticalAlignment = VerticalAlignment.Stretch };
         _scroll = new ScrollViewer
         {
             Content = _columns,

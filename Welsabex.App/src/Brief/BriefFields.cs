@@ -100,7 +100,7 @@ internal sealed class BriefFields
         string text,
         string label,
         Action<string> changed,
-        int limit = 2000,
+        int limit = BriefTextLimits.Entry,
         bool centred = false,
         bool enabled = true,
         string? placeholder = null)

@@ -263,7 +263,7 @@ internal sealed class BriefView
     private StackPanel SprintEditor(string key, SprintEditPresentation edit)
     {
         var box = new StackPanel { Spacing = 10 };
-        var goal = _fields.Field(key + ":goal", edit.Goal, "Goal", _presenter.ChangeBriefGoal, 2000, centred: false, edit.CanTypeGoal, edit.GoalPlaceholder);
+        var goal = _fields.Field(key + ":goal", edit.Goal, "Goal", _presenter.ChangeBriefGoal, BriefTextLimits.Entry, centred: false, edit.CanTypeGoal, edit.GoalPlaceholder);
         // During a conflict, the editable field moves into the "mine" column next to their text.
         box.Children.Add(edit.GoalConflict is { } goalConflict ? Conflicted(goalConflict, [TheirsText(goalConflict)], goal) : (UIElement)goal);
         if (edit.ShowsPresets)
@@ -294,7 +294,7 @@ internal sealed class BriefView
                 BriefFields.DayPicker(ends, "Ends", edit.CanType, day => _presenter.ChangeBriefDates(starts, day)),
             },
         });
-        var impact = _fields.Field(key + ":impact", edit.Impact, BriefWords.SectionTitle(BriefSectionName.Impact), _presenter.ChangeBriefImpact, 2000, centred: true, edit.CanTypeImpact);
+        var impact = _fields.Field(key + ":impact", edit.Impact, BriefWords.SectionTitle(BriefSectionName.Impact), _presenter.ChangeBriefImpact, BriefTextLimits.Entry, centred: true, edit.CanTypeImpact);
         box.Children.Add(edit.ImpactConflict is { } impactConflict ? Conflicted(impactConflict, [TheirsText(impactConflict)], impact) : (UIElement)impact);
         if (edit.Message is { } message)
         {
@@ -368,7 +368,7 @@ internal sealed class BriefView
 
             // The reason field sits outside the conflict grid, so it belongs to neither side of
             // the choice.
-            content.Add(_fields.Field("reason", section.Reason, "Why this change", _presenter.ChangeBriefReason, 500, centred: false, section.CanTypeReason));
+            content.Add(_fields.Field("reason", section.Reason, "Why this change", _presenter.ChangeBriefReason, BriefTextLimits.Reason, centred: false, section.CanTypeReason));
             if (section.Message is { } message)
             {
                 content.Add(BriefFields.Message(message, centre: true));
@@ -461,14 +461,14 @@ internal sealed class BriefView
         var midpoint = section.CanType;
         if (typed is BriefSection.Impact impact)
         {
-            yield return _fields.Field("impact", impact.Text, BriefWords.SectionTitle(BriefSectionName.Impact), text => _presenter.ChangeBriefSection(new BriefSectionEdit.ImpactText(text)), 2000, centred: true, midpoint);
+            yield return _fields.Field("impact", impact.Text, BriefWords.SectionTitle(BriefSectionName.Impact), text => _presenter.ChangeBriefSection(new BriefSectionEdit.ImpactText(text)), BriefTextLimits.Entry, centred: true, midpoint);
             yield break;
         }
 
         if (typed is BriefSection.About about)
         {
-            yield return _fields.Field("about:stage", about.Stage, "Stage", text => _presenter.ChangeBriefSection(new BriefSectionEdit.AboutStage(text)), 2000, centred: false, midpoint);
-            yield return _fields.Field("about:text", about.Text, BriefWords.SectionTitle(BriefSectionName.About), text => _presenter.ChangeBriefSection(new BriefSectionEdit.AboutText(text)), 2000, centred: true, midpoint);
+            yield return _fields.Field("about:stage", about.Stage, "Stage", text => _presenter.ChangeBriefSection(new BriefSectionEdit.AboutStage(text)), BriefTextLimits.Entry, centred: false, midpoint);
+            yield return _fields.Field("about:text", about.Text, BriefWords.SectionTitle(BriefSectionName.About), text => _presenter.ChangeBriefSection(new BriefSectionEdit.AboutText(text)), BriefTextLimits.Entry, centred: true, midpoint);
             yield break;
         }
 
@@ -481,7 +481,7 @@ internal sealed class BriefView
                 var at = i;
                 // Keys are positional, such as "rule:0". After a removal, a key names whichever
                 // row now sits at that index.
-                yield return Row(_fields.Field("rule:" + at, rules.Rules[at], "House rule", text => _presenter.ChangeBriefSection(new BriefSectionEdit.RuleText(at, text)), 2000, centred: true, midpoint), BriefFields.Quiet("Remove", midpoint, () => _presenter.ChangeBriefSection(new BriefSectionEdit.RemoveRule(at)), key: "WelsabexInkSoft"));
+                yield return Row(_fields.Field("rule:" + at, rules.Rules[at], "House rule", text => _presenter.ChangeBriefSection(new BriefSectionEdit.RuleText(at, text)), BriefTextLimits.Entry, centred: true, midpoint), BriefFields.Quiet("Remove", midpoint, () => _presenter.ChangeBriefSection(new BriefSectionEdit.RemoveRule(at)), key: "WelsabexInkSoft"));
             }
 
             yield return BriefFields.Quiet("Add", midpoint, () => _presenter.ChangeBriefSection(new BriefSectionEdit.AddRule()), key: "WelsabexAccent");
@@ -495,13 +495,13 @@ internal sealed class BriefView
                 var areaIndex = a;
                 // Invariant culture keeps the field keys independent of the current culture.
                 var area = areaIndex.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                yield return Row(_fields.Field("area:" + area, standards.Areas[areaIndex].Area, "Area", text => _presenter.ChangeBriefSection(new BriefSectionEdit.AreaText(areaIndex, text)), 2000, centred: false, midpoint), BriefFields.Quiet("Remove", midpoint, () => _presenter.ChangeBriefSection(new BriefSectionEdit.RemoveArea(areaIndex)), key: "WelsabexInkSoft"));
+                yield return Row(_fields.Field("area:" + area, standards.Areas[areaIndex].Area, "Area", text => _presenter.ChangeBriefSection(new BriefSectionEdit.AreaText(areaIndex, text)), BriefTextLimits.Entry, centred: false, midpoint), BriefFields.Quiet("Remove", midpoint, () => _presenter.ChangeBriefSection(new BriefSectionEdit.RemoveArea(areaIndex)), key: "WelsabexInkSoft"));
                 for (var i = 0; i < standards.Areas[areaIndex].Items.Length; i++)
                 {
                     var itemIndex = i;
                     // A key reads like "area:1:item:0", with area and item positions both in
                     // invariant digits.
-                    var row = Row(_fields.Field("area:" + area + ":item:" + itemIndex.ToString(System.Globalization.CultureInfo.InvariantCulture), standards.Areas[areaIndex].Items[itemIndex], "Standard", text => _presenter.ChangeBriefSection(new BriefSectionEdit.ItemText(areaIndex, itemIndex, text)), 2000, centred: true, midpoint), BriefFields.Quiet("Remove", midpoint, () => _presenter.ChangeBriefSection(new BriefSectionEdit.RemoveItem(areaIndex, itemIndex)), key: "WelsabexInkSoft"));
+                    var row = Row(_fields.Field("area:" + area + ":item:" + itemIndex.ToString(System.Globalization.CultureInfo.InvariantCulture), standards.Areas[areaIndex].Items[itemIndex], "Standard", text => _presenter.ChangeBriefSection(new BriefSectionEdit.ItemText(areaIndex, itemIndex, text)), BriefTextLimits.Entry, centred: true, midpoint), BriefFields.Quiet("Remove", midpoint, () => _presenter.ChangeBriefSection(new BriefSectionEdit.RemoveItem(areaIndex, itemIndex)), key: "WelsabexInkSoft"));
                     row.Margin = new Thickness(24, 0, 0, 0);
                     yield return row;
                 }
@@ -561,7 +561,7 @@ internal sealed class BriefView
                     stack.Children.Add(BriefFields.Line(BriefWords.ShortDate(row.Date) + "  ·  " + label, 12.5, "WelsabexInkMeta"));
                 }
 
-                stack.Children.Add(Row(_fields.Field("decision:" + at.ToString(System.Globalization.CultureInfo.InvariantCulture), row.Text, "Decision", text => _presenter.ChangeBriefSection(new BriefSectionEdit.DecisionText(at, text)), 2000, centred: true, midpoint), BriefFields.Quiet("Remove", midpoint, () => _presenter.ChangeBriefSection(new BriefSectionEdit.RemoveDecision(at)), key: "WelsabexInkSoft")));
+                stack.Children.Add(Row(_fields.Field("decision:" + at.ToString(System.Globalization.CultureInfo.InvariantCulture), row.Text, "Decision", text => _presenter.ChangeBriefSection(new BriefSectionEdit.DecisionText(at, text)), BriefTextLimits.Entry, centred: true, midpoint), BriefFields.Quiet("Remove", midpoint, () => _presenter.ChangeBriefSection(new BriefSectionEdit.RemoveDecision(at)), key: "WelsabexInkSoft")));
                 yield return stack;
             }
 
@@ -582,9 +582,9 @@ internal sealed class BriefView
                     Spacing = 6,
                     Children =
                     {
-                        Row(_fields.Field(key + ":name", machine.Name, "Name", text => _presenter.ChangeBriefSection(new BriefSectionEdit.MachineText(at, MachineField.Name, text)), 2000, centred: false, midpoint), BriefFields.Quiet("Remove", midpoint, () => _presenter.ChangeBriefSection(new BriefSectionEdit.RemoveMachine(at)), key: "WelsabexInkSoft")),
-                        _fields.Field(key + ":os", machine.Os, "Operating system", text => _presenter.ChangeBriefSection(new BriefSectionEdit.MachineText(at, MachineField.Os, text)), 2000, centred: false, midpoint),
-                        _fields.Field(key + ":can", machine.Can, "What it can do", text => _presenter.ChangeBriefSection(new BriefSectionEdit.MachineText(at, MachineField.Can, text)), 2000, centred: false, midpoint),
+                        Row(_fields.Field(key + ":name", machine.Name, "Name", text => _presenter.ChangeBriefSection(new BriefSectionEdit.MachineText(at, MachineField.Name, text)), BriefTextLimits.Entry, centred: false, midpoint), BriefFields.Quiet("Remove", midpoint, () => _presenter.ChangeBriefSection(new BriefSectionEdit.RemoveMachine(at)), key: "WelsabexInkSoft")),
+                        _fields.Field(key + ":os", machine.Os, "Operating system", text => _presenter.ChangeBriefSection(new BriefSectionEdit.MachineText(at, MachineField.Os, text)), BriefTextLimits.Entry, centred: false, midpoint),
+                        _fields.Field(key + ":can", machine.Can, "What it can do", text => _presenter.ChangeBriefSection(new BriefSectionEdit.MachineText(at, MachineField.Can, text)), BriefTextLimits.Entry, centred: false, midpoint),
                     },
                 };
             }

@@ -106,7 +106,7 @@ internal sealed class SprintOneFieldsView
         if (_updating || current is null) return;
 
         // An edit past the limit is undone, with the caret at the end.
-        if (!BriefTextLimits.Admits(field.Text, current, 2000))
+        if (!BriefTextLimits.Admits(field.Text, current, BriefTextLimits.Entry))
         {
             // Setting Text raises TextChanged again, and the flag keeps that echo from re-entering
             // the limit check or raising GoalChanged or ImpactChanged.

@@ -43,7 +43,7 @@ public sealed record SharedProjectRequest
 
         // The limit counts runes, so a character outside the Basic Multilingual Plane counts once:
         // 255 such characters pass, although the string's Length is 510.
-        if (trimmed.EnumerateRunes().Count() > 255)
+        if (trimmed.EnumerateRunes().Count() > WorkspacesClient.MaxNameRunes)
         {
             return new SharedProjectRequestParse.Rejected(SharedProjectCreationCopy.NameTooLong);
         }

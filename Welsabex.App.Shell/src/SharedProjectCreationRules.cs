@@ -238,7 +238,7 @@ public static class SharedProjectCreationCopy
     /// The interpolation has an int placeholder, so this cannot be a const and is computed once at
     /// type initialisation, e.g. "A project name is at most 255 characters."
     /// </summary>
-    public static readonly string NameTooLong = $"A project name is at most {255} characters.";
+    public static readonly string NameTooLong = $"A project name is at most {WorkspacesClient.MaxNameRunes} characters.";
     public const string InvalidRequest = "That project could not be created as asked.";
     public const string Unavailable = "Shared projects are not available here.";
     /// <summary>

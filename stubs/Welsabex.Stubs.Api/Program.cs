@@ -15,7 +15,7 @@ using Welsabex.Stubs.Api;
 
 var port = int.Parse(Option("--port") ?? "5080");
 var clerkPort = int.Parse(Option("--clerk-port") ?? "0");
-if (clerkPort == 0) clerkPort = FreePort();
+var clerkPortPicked = clerkPort == 0;
 var certPath = Path.GetFullPath(Option("--cert") ?? Path.Combine(Path.GetTempPath(), $"welsabex-stubs-{Environment.ProcessId}.pem"));
 
 var state = new State();
@@ -25,17 +25,32 @@ File.WriteAllText(certPath, certificate.ExportCertificatePem());
 var api = Build(kestrel => kestrel.Listen(IPAddress.Loopback, port));
 ApiRoutes.Map(api, state, args.Contains("--test-billing"));
 if (args.Contains("--test-agents")) AgentRoutes.MapTest(api, state);
-var clerk = Build(kestrel => kestrel.ListenLocalhost(clerkPort, listen => listen.UseHttps(certificate)));
-ClerkRoutes.Map(clerk, state);
 
 await api.StartAsync();
-await clerk.StartAsync();
+WebApplication clerk;
+while (true)
+{
+    if (clerkPortPicked) clerkPort = FreePort();
+    clerk = Build(kestrel => kestrel.ListenLocalhost(clerkPort, listen => listen.UseHttps(certificate)));
+    ClerkRoutes.Map(clerk, state);
+    try
+    {
+        await clerk.StartAsync();
+        break;
+    }
+    catch (IOException) when (clerkPortPicked)
+    {
+        // Another process took the picked port between the probe and this bind: pick again.
+        await clerk.DisposeAsync();
+    }
+}
 Console.WriteLine($"ready api={api.Urls.First()} clerk=https://localhost:{clerkPort} cert={certPath}");
 await Task.WhenAll(api.WaitForShutdownAsync(), clerk.WaitForShutdownAsync());
 
 string? Option(string name) => Array.IndexOf(args, name) is var at and >= 0 && at + 1 < args.Length ? args[at + 1] : null;
 
-// Kestrel binds both loopbacks for "localhost" and so takes no port 0: one free port is picked here.
+// Kestrel binds both loopbacks for "localhost" and so takes no port 0: one free port is picked here,
+// again when another process binds it first.
 static int FreePort()
 {
     var probe = new TcpListener(IPAddress.Loopback, 0);
